@@ -1,0 +1,186 @@
+/*
+ * Builds the prerequisites page. On activation it walks the shared software items, creates one
+ * product row per item that needs installing, lays the rows out in the Products view and puts
+ * their count in the page title. It sums their download sizes into a sentence and disables the
+ * licences page when none carries licence text. It then enqueues downloads for each pending item
+ * not yet enqueued and asks the tasks manager to start them. Going back is disabled and Continue
+ * enabled as soon as the page appears.
+ */
+using System;
+using System.Collections.Generic;
+
+using Foundation;
+using AppKit;
+
+using Xamarin.Web.Installer;
+
+namespace MacInstaller
+{
+	[Register ("WizardPagePrerequisitesController")]
+	public class WizardPagePrerequisitesController : WizardPageProductListController
+	{
+		/// <summary>
+		/// Format string filled in Activated with the item count and a plural suffix.
+		/// </summary>
+		private static readonly string title = "We’ll install the following {0} component{1}";
+		private List<ProductInfoController> productInfoControllers;
+		/// <summary>
+		/// The constructors pass this while it is still empty; Activated replaces it with a
+		/// download-size sentence when there is something to download.
+		/// </summary>
+		private string BULLET_TEXT = String.Empty;
+
+		public WizardPagePrerequisitesController (IntPtr handle)
+			: base (handle)
+		{
+			Initialize (WizardPages.Prerequisites, BULLET_TEXT, title);
+		}
+
+		[Export ("initWithCoder:")]
+		public WizardPagePrerequisitesController (NSCoder coder)
+			: base (coder)
+		{
+			Initialize (WizardPages.Prerequisites, BULLET_TEXT, title);
+		}
+
+		public WizardPagePrerequisitesController ()
+			: base ("WizardPagePrerequisites", NSBundle.MainBundle)
+		{
+			Initialize (WizardPages.Prerequisites, BULLET_TEXT, title);
+		}
+		#region Outlets
+
+		[Outlet]
+		private NSTextField Banner { get; set; }
+
+		[Outlet]
+		private NSView Products { get; set; }
+
+		#endregion
+
+		#region Designer Outlets
+
+		private void ReleaseDesignerOutlets ()
+		{
+			if (Banner != null) {
+				Banner.Dispose ();
+				Banner = null;
+			}
+
+			if (Products != null) {
+				Products.Dispose ();
+				Products = null;
+			}
+		}
+
+		#endregion
+
+		#region NSView Strongly typed Properties
+
+		public WizardPagePrerequisites View {
+			get {
+				return (WizardPagePrerequisites)base.View;
+			}
+		}
+
+		#endregion
+
+		#region NSObject overrides 
+
+		/// <summary>
+		/// Empty override, so the base AwakeFromNib is not called for this page.
+		/// </summary>
+		public override void AwakeFromNib ()
+		{
+		}
+
+		#endregion
+
+		#region Overriding ViewController Methods
+
+		public override void Activated (bool returningFromErrorPage)
+		{
+			Owner.DisableGoBack ();
+			Owner.EnableContinue ();
+
+			InstallationState iis = InstallationState.Instance;
+
+			nfloat bottomMargin; //1st time Products frame is used to calculate layout. It's empty. So the height is ok.
+			nfloat productInfoHeight = 0;
+
+			bottomMargin = Products.Frame.Height; // As soon as we give Products subviews, the height changes.
+
+			productInfoControllers = new List<ProductInfoController> ();
+			bool anyLicensePresent = false;
+			ulong downloadLength = 0;
+			foreach (var kvp in iis.SoftwareItems) {
+				var si = kvp.Value;
+				if (si == null || !si.NeedsInstall)
+					continue;
+
+				// Once one item has non-blank licence text the flag stays true and later items are
+				// not checked.
+				if (!anyLicensePresent) {
+					var lic = (si.License ?? String.Empty).Trim ();
+					if (!String.IsNullOrWhiteSpace (lic)) {
+						anyLicensePresent = true;
+					}
+				}
+
+				// Icon for the product (software item)
+				var pic = new ProductInfoController (false, si.Name, si.VersionFull, false) {
+					
+					IconImage = si.Icon.GetNativeImage<NSImage> ("missingimage")
+				};
+
+				// Save controller instance for reference later
+				productInfoControllers.Add (pic);
+				downloadLength += si.DownloadSize;
+			}
+
+			ArrangeProductInfo (productInfoControllers, Products, null);
+
+			// Update title
+			PageTitle = string.Format (title,
+			                           productInfoControllers.Count,
+			                           (productInfoControllers.Count == 0 || productInfoControllers.Count > 1) ? "s" : string.Empty);
+			
+			// Update text
+			if (downloadLength > 0) {
+				decimal amt;
+				string unit;
+				// FormatAmount splits the summed size into a number and a unit, which are then
+				// joined into the sentence.
+				Utilities.FormatAmount (downloadLength, out amt, out unit);
+				var sb = new System.Text.StringBuilder ("It's a total of ");
+				var idx = sb.Length - 1;
+				sb.Append (amt);
+				sb.Append (String.Format (" {0}", unit));
+				sb.Append (" to download.");
+				BULLET_TEXT = sb.ToString ();
+			}
+			
+			// Disable licenses page if no licenses
+			if (!anyLicensePresent) {
+				// Only disables; when licence text exists the page keeps whatever state earlier
+				// pages gave it.
+				Owner.DisablePage (WizardPages.Licenses);
+			}
+
+			// Queue downloads for software items
+			foreach (var kvp in iis.SoftwareItems) {
+				var si = kvp.Value;
+				// The DownloadsEnqueued check keeps a repeat activation from queueing an item's
+				// downloads twice.
+				if (si == null || si.NeedsInstall == false || si.DownloadsEnqueued)
+					continue;
+				si.EnqueueDownloads ();
+			}
+
+			// Everything is ready, start downloads
+			TasksManager.Instance.StartDownloads ();
+		}
+
+		#endregion
+	}
+}

@@ -1,0 +1,13 @@
+/*
+ * Holds an executable's path and the list of arguments to pass to it.
+ */
+using System.Collections.Generic;
+
+namespace Xamarin.Web.Installer
+{
+	public sealed class DocExecutable
+	{
+		public string Path { get; set; }
+		public List<string> Arguments { get; set; }
+	}
+}

@@ -1,0 +1,124 @@
+/*
+ * Checks whether the interactive workbook app bundle under /Applications is present and older than
+ * the offered version. NeedsUpdate starts from "install needed" and clears that only when Detect
+ * reads and parses CFBundleShortVersionString from the bundle's Info.plist and the offered version
+ * is not newer. The paths are built once in the static constructor.
+ */
+using System;
+using Xamarin.Installer.Common;
+using Xamarin.MacDev;
+using Environment = System.Environment;
+using System.IO;
+
+namespace Xamarin.Web.Installer.Installer {
+	public class InspectorSoftwareItem : BaseSoftwareItem {
+		const string ProductName = "Xamarin Workbooks & Inspector";
+		static readonly string AppPath;
+		static readonly string PlistPath;
+
+		public InspectorSoftwareItem ()
+		{
+		}
+
+		public override string ShortServerName {
+			get { return "Xamarin"; }
+		}
+
+		protected override string IconBaseName {
+			get {
+				return "icon-row-tools";
+			}
+		}
+
+		/// <summary>
+		/// An empty or unparsable offered version leaves NeedsInstall true, so such an entry is
+		/// reported as needing install. Example: installed 1.3.0 with offered 1.3.0 gives false,
+		/// and offered 1.4.0 gives true.
+		/// </summary>
+		public override bool NeedsUpdate ()
+		{
+			Log.Info ($"Checking whether {ProductName} needs to be installed/update");
+
+			IsInstalled = false;
+			NeedsInstall = true;
+			InstalledVersion = null;
+
+			string availablev = Info.Version;
+			if (string.IsNullOrEmpty (availablev)) {
+				Log.Info ($"Version of {ProductName} is not a string");
+			} else {
+				// Get software version.
+				Version installedv;
+				if (Detect (out installedv)) {
+					// Going here means we can read the version info from local machine
+					IsInstalled = true;
+					InstalledVersion = installedv;
+
+					Version availablev_parsed;
+					if (!Version.TryParse (availablev, out availablev_parsed)) {
+						Log.Error ($"Failed to parse new {ProductName} version from '{availablev}'");
+					} else {
+						NeedsInstall = availablev_parsed > installedv;
+					}
+				}
+			}
+
+			if (NeedsInstall) {
+				Log.Info ($"{ProductName} {Info.Version} needs to be installed.");
+			}
+
+			return NeedsInstall;
+		}
+
+		/// <summary>
+		/// A missing directory or plist, an unreadable plist, an absent or empty key, or an
+		/// unparsable string each returns false with the version left null.
+		/// </summary>
+		bool Detect (out Version inspectorv)
+		{
+			const string productName = ProductName;
+
+			inspectorv = null;
+			if (!Directory.Exists(AppPath)) {
+				Log.Info ($"{productName} app directory not found at '{AppPath}'");
+				return false;
+			}
+
+			if (!File.Exists (PlistPath)) {
+				Log.Info ($"{productName} app info not found at '{PlistPath}'. Cannot read version information");
+				return false;
+			}
+
+			PDictionary val = null;
+			if (!Utilities.LoadPlist (PlistPath, out val) || val == null) {
+				Log.Info ($"Unable to read {productName} information file '{PlistPath}'");
+				return false;
+			}
+
+			PString val_version;
+			if (!val.TryGetValue<PString> ("CFBundleShortVersionString", out val_version) || val_version == null || string.IsNullOrEmpty (val_version.Value)) {
+				Log.Info ($"{productName}: no bundle version found.");
+				return false;
+			}
+
+			Version version_n;
+			if (!Version.TryParse (val_version.Value, out version_n)) {
+				Log.Info ($"Unable to parse {productName} version info from string '{val_version.Value}'");
+				return false;
+			}
+
+			// Going here means we have a valid version string...
+			inspectorv = version_n.CloneValidVersion ();
+
+			return true;
+		}
+
+		static InspectorSoftwareItem ()
+		{
+			// Rooting the path at the separator makes it absolute, /Applications/<app>.app, with
+			// Info.plist inside its Contents folder.
+			AppPath = Path.Combine ($"{Path.DirectorySeparatorChar}", "Applications", "Xamarin Workbooks.app");
+			PlistPath = Path.Combine (AppPath, "Contents", "Info.plist");
+		}
+	}
+}

@@ -1,0 +1,140 @@
+/*
+ * Checks whether the profiler app bundle under /Applications is present and older than the offered
+ * version. Its version key holds a version and a numeric revision joined by a dash. Detect splits
+ * the two and passes the revision as the fourth CloneValidVersion argument. NeedsUpdate starts
+ * from "install needed" and clears that only when the offered version parses and is not newer than
+ * the detected one.
+ */
+using System;
+using Xamarin.Installer.Common;
+using Xamarin.MacDev;
+using Environment = System.Environment;
+using System.IO;
+
+namespace Xamarin.Web.Installer.Installer {
+	public class ProfilerSoftwareItem : BaseSoftwareItem {
+		const string ProductName = "Xamarin Profiler";
+		static readonly string AppPath;
+		static readonly string PlistPath;
+
+		public ProfilerSoftwareItem ()
+		{
+		}
+
+		public override string ShortServerName {
+			get { return "Xamarin"; }
+		}
+
+		protected override string IconBaseName {
+			get {
+				return "profiler";
+			}
+		}
+
+		/// <summary>
+		/// NeedsInstall stays true when the offered version is empty or unparsable, or when Detect
+		/// fails. Example: installed 1.6.3 with offered 1.6.3 gives false.
+		/// </summary>
+		public override bool NeedsUpdate ()
+		{
+			Log.Info ($"Checking whether {ProductName} needs to be installed/update");
+
+			IsInstalled = false;
+			NeedsInstall = true;
+			InstalledVersion = null;
+
+			string availablev = Info.Version;
+
+			if (string.IsNullOrEmpty (availablev)) {
+				Log.Info ($"Version of {ProductName} is not a string");
+			} else {
+				// Get software version.
+				Version installedv;
+				if (Detect (out installedv)) {
+					// Going here means we can read the version info from local machine
+					IsInstalled = true;
+					InstalledVersion = installedv;
+
+					Version availablev_parsed;
+					if (!Version.TryParse (availablev, out availablev_parsed)) {
+						Log.Error ($"Failed to parse new {ProductName} version from '{availablev}'");
+					} else {
+						NeedsInstall = availablev_parsed > installedv;
+					}
+				}
+			}
+
+			if (NeedsInstall) {
+				Log.Info ($"{ProductName} {Info.Version} needs to be installed.");
+			}
+
+			return NeedsInstall;
+		}
+
+		bool Detect (out Version profilerv)
+		{
+			const string productName = ProductName;
+
+			profilerv = null;
+			if (!Directory.Exists(AppPath)) {
+				Log.Info ($"{productName} app directory not found at '{AppPath}'");
+				return false;
+			}
+
+			if (!File.Exists (PlistPath)) {
+				Log.Info ($"{productName} app info not found at '{PlistPath}'. Cannot read version information");
+				return false;
+			}
+
+			PDictionary val = null;
+			if (!Utilities.LoadPlist (PlistPath, out val) || val == null) {
+				Log.Info ($"Unable to read {productName} information file '{PlistPath}'");
+				return false;
+			}
+
+			PString val_version;
+			if (!val.TryGetValue<PString> ("CFBundleShortVersionString", out val_version) || val_version == null || string.IsNullOrEmpty (val_version.Value)) {
+				Log.Info ($"{productName}: no bundle version found.");
+				return false;
+			}
+
+			// Comes in the form "<version>-<revision>"
+			var indexOfRevisionStr = val_version.Value.IndexOf ('-');
+
+			// Splits at the first dash: "1.6.3-12" gives revision 12 and version 1.6.3. "1.6.3"
+			// has no dash and fails, and "1.6-beta-3" fails because "beta-3" is not an integer.
+			if (indexOfRevisionStr < 0) {
+				Log.Info ($"Unexpected {productName} version format: '{val_version.Value}'");
+				return false;
+			}
+
+			int revision;
+			if (!int.TryParse (val_version.Value.Substring (indexOfRevisionStr + 1), out revision)) {
+				Log.Info ($"Unable to parse {productName} revision number from version string '{val_version.Value}'");
+				return false;
+			}
+
+			Version version_n;
+			// Only the text before the dash has to parse as a Version; any failure leaves
+			// profilerv null.
+			if (!Version.TryParse (val_version.Value.Substring (0, indexOfRevisionStr), out version_n)) {
+				Log.Info ($"Unable to parse {productName} version info from string '{val_version.Value}'");
+				return false;
+			}
+
+			// Going here means we have a valid version string...
+			int revisionToUse = revision;
+			profilerv = version_n.CloneValidVersion (-1, -1, -1, revisionToUse);
+
+			return true;
+		}
+
+		static ProfilerSoftwareItem ()
+		{
+			// Rooting the path at the separator makes it absolute, /Applications/<app>.app, with
+			// Info.plist inside its Contents folder.
+			AppPath = Path.Combine ($"{Path.DirectorySeparatorChar}", "Applications", "Xamarin Profiler.app");
+			PlistPath = Path.Combine (AppPath, "Contents", "Info.plist");
+		}
+	}
+ }

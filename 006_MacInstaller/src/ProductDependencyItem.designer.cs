@@ -1,0 +1,11 @@
+using Foundation;
+
+namespace MacInstaller
+{
+	partial class ProductDependencyItem
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}

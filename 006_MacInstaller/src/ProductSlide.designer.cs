@@ -1,0 +1,11 @@
+using Foundation;
+
+namespace MacInstaller
+{
+	partial class ProductSlide
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}

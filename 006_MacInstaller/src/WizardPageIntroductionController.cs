@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+using AppKit;
+using Foundation;
+
+using Xamarin.Web.Installer;
+using Xamarin.Web.Installer.Installer;
+
+namespace MacInstaller {
+	/// <summary>
+	/// First page, which waits for the initial detection task and then picks the next page from the
+	/// detected state.
+	/// </summary>
+	[Register ("WizardPageIntroductionController")]
+	public class WizardPageIntroductionController : WizardPageBaseController
+	{
+		static readonly string title = string.Format ("Preparing to install {0}…", "Visual Studio for Mac Preview");
+		const string BULLET_TEXT = "Introduction";
+		
+		#region Constructors
+
+		// Called when created from unmanaged code
+		public WizardPageIntroductionController (IntPtr handle) : base (handle)
+		{
+			Initialize (WizardPages.Introduction, BULLET_TEXT, title);
+		}
+		
+		// Called when created directly from a XIB file
+		[Export ("initWithCoder:")]
+		public WizardPageIntroductionController (NSCoder coder) : base (coder)
+		{
+			Initialize (WizardPages.Introduction, BULLET_TEXT, title);
+		}
+		
+		// Call to load from the XIB/NIB file
+		public WizardPageIntroductionController () : base ("WizardPageIntroduction", NSBundle.MainBundle)
+		{
+			Initialize (WizardPages.Introduction, BULLET_TEXT, title);
+		}
+		#endregion
+
+		[Outlet]
+		AppKit.NSTextField InitialTaskStatusLabel { get; set; }
+
+		[Outlet]
+		AppKit.NSProgressIndicator Spinner { get; set; }
+
+		void ReleaseDesignerOutlets ()
+		{
+			if (Spinner != null) {
+				Spinner.Dispose ();
+				Spinner = null;
+			}
+
+			if (InitialTaskStatusLabel != null) {
+				InitialTaskStatusLabel.Dispose ();
+				InitialTaskStatusLabel = null;
+			}
+		}
+
+		//strongly typed view accessor
+		public new WizardPageIntroduction View {
+			get {
+				return (WizardPageIntroduction)base.View;
+			}
+		}
+
+		protected override void Initialize (WizardPages kind, string bulletText, string pageTitle)
+		{
+			base.Initialize (kind, bulletText, pageTitle);
+		}
+
+		public override void AwakeFromNib ()
+		{
+			base.AwakeFromNib ();
+		}
+
+		/// <summary>
+		/// async void because the wizard calls Activated as a fire-and-forget event; the detection
+		/// wait runs on a background task.
+		/// </summary>
+		public override async void Activated (bool returningFromErrorPage)
+		{
+			if (Owner == null)
+				return;
+
+			Owner.DisableGoBack ();
+			Owner.DisableContinue ();
+			this.Spinner.StartAnimation (this);
+
+			var tm = TasksManager.Instance;
+			// Progress can arrive off the main thread, so the label is only updated through
+			// BeginInvokeOnMainThread.
+			tm.InitialTaskProgress += (string message) => {
+				using (ThreadWrapper.Get ()) {
+
+					BeginInvokeOnMainThread(() => {
+						InitialTaskStatusLabel.StringValue = message;
+					});
+
+				}
+			};
+			tm.Start ();
+
+			var iis = InstallationState.Instance;
+
+			Task.Factory.StartNew ((state) => {
+				using (ThreadWrapper.Get ()) {
+
+					WaitForDetection (iis, tm);
+
+				}
+			}, iis.CancellationToken, TaskCreationOptions.PreferFairness).ContinueWith ((t) => {
+				using (ThreadWrapper.Get ()) {
+
+					// A faulted or cancelled wait leaves Continue disabled, but routing to the
+					// next page still happens.
+					DetectionComplete (iis, !t.IsFaulted && !t.IsCanceled);
+
+				}
+			}, iis.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current);
+		}
+
+		public override void Deactivated ()
+		{
+			Spinner.StopAnimation (this);
+		}
+
+		void WaitForDetection (InstallationState iis, TasksManager tm)
+		{
+			Log.Debug ("Waiting for manifests to finish downloading.");
+			Task task = tm.InitialTask;
+
+			if (task != null && !task.IsCompleted)
+				tm.WaitForTask (task, "Initial");
+		}
+
+		async Task DetectionComplete (InstallationState iis, bool canContinue)
+		{
+			Log.Debug ("Detection complete on the introduction page, determining the next step.");
+		    Utilities.ChangeManualInstructionsMenuState (true);
+
+            if (canContinue)
+				Owner.EnableContinue ();
+
+			// After cancellation no page is activated.
+			if (iis.CancellationTokenSource.IsCancellationRequested)
+				return;
+
+			if (iis.DetectionException != null || iis.Failure) {
+				Owner.ActivateErrorPage (true);
+				return;
+			}
+
+			if (iis.UserInteractionNeeded)
+				Owner.EnablePage (WizardPages.Interactions);
+
+			List <ISoftwareItem> licenseItems = iis.LicenseItems;
+
+			bool enableLicenses = false;
+			if (licenseItems != null && licenseItems.Count > 0) {
+				// Licenses count only when the item needs install, has not been shown yet and has
+				// non-blank text.
+				enableLicenses = licenseItems.Count (item => item != null && item.NeedsInstall && !item.LicenseShown && !String.IsNullOrWhiteSpace (item.License)) > 0;
+			}
+
+			// Any selectable item that needs install, or a MonoDevelopSoftwareItem that needs
+			// install, means the product selection page must be shown.
+			var noVSWin = iis.SoftwareItems.Count (kvp => {
+				var item = kvp.Value;
+				if (item is MonoDevelopSoftwareItem)
+					if(item.NeedsInstall)
+						return true;
+				if (item == null || !item.NeedsInstall || !item.IsSelectable)
+					return false;
+				
+				return true;
+			}) > 0;
+
+			if (enableLicenses) {
+				Owner.EnablePage (WizardPages.Licenses);
+			}
+			else {
+				Owner.DisablePage (WizardPages.Licenses);
+			}
+			
+			EnableXcodeWarningIfNeeded();
+			
+			var nextPage = WizardPages.Unknown;
+			if (noVSWin) {
+				nextPage = WizardPages.ProductSelection;
+
+				Owner.EnablePage (WizardPages.ProductSelection);
+			} else {
+				Owner.DisablePage (WizardPages.ProductSelection);
+
+				if (iis.UserInteractionNeeded)
+					Owner.EnablePage (WizardPages.Interactions);
+
+				// With existing installations the flow goes through interactions or prerequisites,
+				// and otherwise straight to Xcode or download.
+				if (iis.NumberOfInstallations > 0)
+					nextPage = iis.UserInteractionNeeded ? WizardPages.Interactions : WizardPages.Prerequisites;
+				else
+					nextPage =  iis.XCodeIsMissing ? WizardPages.XCode : WizardPages.DownloadInstall;
+			}
+
+			if (nextPage == WizardPages.Unknown)
+				throw new InstallException ("Internal error: unable to determine page to transition to");
+
+			Owner.ActivatePage (nextPage);
+		}
+	}
+}
