@@ -257,12 +257,12 @@ namespace Xamarin.Installer.AndroidSDK
 			} catch (Exception) {
 				// The exception is rethrown unchanged after the status is marked, so Install still
 				// catches and wraps it.
-				Logger.SetOperationStatus (OperationStatus.Failure);
+				Logger.SetOperationStatus (OperationStatus.Failed);
 				throw;
 			}
 
 			if (!ret) {
-				Logger.SetOperationStatus (OperationStatus.Failure);
+				Logger.SetOperationStatus (OperationStatus.Failed);
 				return ret;
 			}
 
