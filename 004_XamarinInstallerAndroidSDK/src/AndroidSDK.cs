@@ -344,5 +344,7 @@ namespace Xamarin.Installer.AndroidSDK {
 		X86_64,
 		Mips,
 		ARMV7a,
+		ARM64_8A,
+		Any,
 	}
 }

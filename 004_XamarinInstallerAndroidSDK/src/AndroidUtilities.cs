@@ -43,6 +43,8 @@ namespace Xamarin.Installer.AndroidSDK
 				return AndroidSystemImageAbi.Mips;
 			case "armeabi-v7a":
 				return AndroidSystemImageAbi.ARMV7a;
+			case "arm64-v8a":
+				return AndroidSystemImageAbi.ARM64_8A;
 			default:
 				return AndroidSystemImageAbi.X86;
 			}

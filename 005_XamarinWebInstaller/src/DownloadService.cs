@@ -157,7 +157,7 @@ namespace Xamarin.Web.Installer
 
 						// Each URL's size is looked up before any download starts, so progress
 						// events can report a total for the whole pass.
-						totalToDownload += Utilities.GetDownloadSize (durl.Url, writeThroughCache: false, headers: durl.Headers, cookies: durl.Cookies);
+						totalToDownload += Utilities.GetDownloadSize (durl.Url, quiet: false, headers: durl.Headers, cookies: durl.Cookies);
 					}
 					if (completedDownloads < urls.Count)
 						items.Add (item);
@@ -244,7 +244,7 @@ namespace Xamarin.Web.Installer
 					failedUrl = url;
 					state.Url = url;
 
-					downloadedFilePaths [url] = Utilities.DownloadUrl (url, DoDownload, OnProgressUpdate, destinationFile: itemUrl.DestinationFileName, state: state, headers: itemUrl.Headers, cookies: itemUrl.Cookies);
+					downloadedFilePaths [url] = Utilities.DownloadUrl (url, DoDownload, OnProgressUpdate, targetFileName: itemUrl.DestinationFileName, state: state, headers: itemUrl.Headers, cookies: itemUrl.Cookies);
 				}
 			} catch (WebException wex) {
 				// Web failures get the formatted reason in both texts, while other exceptions get

@@ -20,8 +20,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Configuration;
 
-using MonoDevelop.MacInstaller;
-
 using Xamarin.Web.Installer.Installer;
 using Xamarin.Web.Installer.Reporting;
 using Xamarin.Installer.Common;

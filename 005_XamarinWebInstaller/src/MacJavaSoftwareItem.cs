@@ -18,7 +18,6 @@ using Xamarin.MacDev;
 using Foundation;
 using AppKit;
 using Mono.Unix.Native;
-using Xamarin.Installer.Common.Security;
 using System.Security.Cryptography;
 
 namespace Xamarin.Web.Installer
@@ -153,7 +152,7 @@ namespace Xamarin.Web.Installer
 			// skipped.
 			foreach (string jdk in Directory.EnumerateDirectories (javaLocation, "*.jdk")) {
 				string plist = Path.Combine (jdk, "Contents", "Info.plist");
-				if (!Utilities.FileExists (plist, throwIfInsecure: true))
+				if (!Utilities.FileExists (plist, followSymlinks: true))
 					continue;
 
 				string home = Path.Combine (jdk, "Contents", "Home");
@@ -177,7 +176,7 @@ namespace Xamarin.Web.Installer
 					continue;
 
 				string cur = Path.Combine (dir, rel);
-				if (!Utilities.FileExists (cur, throwIfInsecure: true))
+				if (!Utilities.FileExists (cur, followSymlinks: true))
 					return false;
 			}
 
@@ -186,9 +185,9 @@ namespace Xamarin.Web.Installer
 			// For a bundle's Contents/Home, the parent is Contents, which holds the bundle's
 			// Info.plist.
 			infoPlist = Path.Combine (dir, "Info.plist");
-			if (!Utilities.FileExists (infoPlist, throwIfInsecure: true)) {
+			if (!Utilities.FileExists (infoPlist, followSymlinks: true)) {
 				infoPlist = Path.Combine (dir, "..", "Info.plist");
-				if (!Utilities.FileExists (infoPlist, throwIfInsecure: true)) {
+				if (!Utilities.FileExists (infoPlist, followSymlinks: true)) {
 					Log.Warning ("{0} JDK Info.plist not found, will reinstall JDK blindly", JDKName);
 					return false;
 				}
@@ -283,7 +282,7 @@ namespace Xamarin.Web.Installer
 		
 		string GetJavaVMVersion (string infoPlistPath, bool getUpdateInfo = false)
 		{
-			if (!Utilities.FileExists (infoPlistPath, throwIfInsecure: true)) {
+			if (!Utilities.FileExists (infoPlistPath, followSymlinks: true)) {
 				Log.Warning ("Current {0} JDK version information not available.", JDKName);
 				return null;
 			}

@@ -20,7 +20,7 @@ using Xamarin.Web.Installer.Reporting;
 
 namespace Xamarin.Web.Installer
 {
-	public static class MiscExtensions
+	public static partial class MiscExtensions
 	{
 		#region String
 		

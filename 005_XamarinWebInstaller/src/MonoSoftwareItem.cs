@@ -12,7 +12,6 @@ using System.Text;
 using System.Collections.Generic;
 using Mono.Unix;
 using Mono.Unix.Native;
-using Xamarin.Utils;
 using Xamarin.Web.Installer.Installer;
 
 namespace Xamarin.Web.Installer

@@ -7,7 +7,6 @@
  */
 using System;
 using System.IO;
-using Xamarin.Utils;
 using Xamarin.Web.Installer.Installer;
 
 namespace Xamarin.Web.Installer

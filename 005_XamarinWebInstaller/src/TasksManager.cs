@@ -92,7 +92,7 @@ namespace Xamarin.Web.Installer
                         // result.
                         if (!iis.ItemsLoaded) {
                             OnInitialTaskProgress (GettextHelper.GetString ("Warming up the registers…"));
-                            iis.SetInstallationPath (Utilities.GetInstallerManifest(), throwOnMissingComponent: false);
+                            iis.SetInstallationPath (Utilities.GetInstallerManifest(), force: false);
                             iis.InstallationSizes = Utilities.GetInstallationSizes ();
                             DetectComponents ();
                         }
@@ -190,7 +190,7 @@ namespace Xamarin.Web.Installer
                 }
 
                 ErrorService.Instance.Post (GettextHelper.GetString ("Network is not reachable"), ErrorLocation.TasksManager,
-                    details: GettextHelper.GetString ("Installer wasn't able to reach Xamarin servers. Please try again later."));
+                    detail: GettextHelper.GetString ("Installer wasn't able to reach Xamarin servers. Please try again later."));
 
                 Utilities.LogStatus (InstallationStatus.AbortedByUser);
                 return false;
@@ -235,11 +235,11 @@ namespace Xamarin.Web.Installer
                     string.Format (GettextHelper.GetString ("{0} task was disposed"), taskName),
                     ErrorLocation.TasksManager, ex);
                 iis.Status = InstallationStatus.Failed;
-                Utilities.LogStatus (iis.Status, exception: ex);
+                Utilities.LogStatus (iis.Status, ex: ex);
                 return false;
             } catch (AggregateException aex) {
                 iis.Status = InstallationStatus.Failed;
-                Utilities.LogStatus (iis.Status, exception: aex);
+                Utilities.LogStatus (iis.Status, ex: aex);
                 Log.Exception ("{0} task interrupted by exception", aex, taskName);
                 if (aex.InnerExceptions != null && aex.InnerExceptions.Count > 0) {
                     var eservice = ErrorService.Instance;

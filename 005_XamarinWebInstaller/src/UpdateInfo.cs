@@ -264,7 +264,7 @@ namespace Xamarin.Web.Installer
 				Version version;
 				// An unparseable version is logged and skipped rather than failing the entry;
 				// Version.TryParse needs at least major.minor, so "5" is skipped.
-				if (!Version.TryParse (e.InnerText.Trim (), out version)) {
+				if (!System.Version.TryParse (e.InnerText.Trim (), out version)) {
 					Log.Error ("Failed to parse text '{0}' as version", e.InnerText);
 					continue;
 				}

@@ -63,7 +63,7 @@ namespace Xamarin.Web.Installer.Installer
 		/// Key for the main SDK archive in componentToUrl, which shares the map with keys that are
 		/// component names from the installer's download items.
 		/// </summary>
-		const string COMPONENT_MAIN_SDK_NAME		= ".:|MainSdkComponent|:.";
+		const string COMPONENT_MAIN_SDK_NAME		= "Android SDK";
 
 		/// <summary>
 		/// Maps tool keys to file names relative to an SDK subdirectory; it is filled once by the
@@ -766,7 +766,7 @@ namespace Xamarin.Web.Installer.Installer
 		/// <summary>
 		/// Forwards installer progress messages to this item's status line.
 		/// </summary>
-		void InstallerInstallationProgress (object sender, InstallationProgressEventArgs args)
+		void InstallerInstallationProgress (object sender, Xamarin.Installer.AndroidSDK.InstallationProgressEventArgs args)
 		{
 			UpdateStatus (args.Message);
 		}

@@ -10,7 +10,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Xamarin.Installer;
-using Xamarin.Installer.Properties;
 
 namespace Xamarin.Web.Installer.Installer
 {
