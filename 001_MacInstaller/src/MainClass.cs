@@ -13,7 +13,6 @@ using Mono.Options;
 using Mono.Unix.Native;
 
 using Xamarin;
-using Xamarin.Analytics;
 using Xamarin.Installer;
 using Xamarin.Web;
 using Xamarin.Web.Installer;

@@ -11,8 +11,7 @@ using AppKit;
 using MonoDevelop.Core.Web;
 using Xamarin.Web.Installer;
 using Xamarin.Web.Installer.Installer;
-using Xamarin.Web.Installer.Installer.AndroidSoftwareItem;
-using Xamarin.Web.Installer.Installer.JavaSoftwareItem;
+using static Xamarin.Web.Installer.Installer.AndroidSoftwareItem;
 
 using Host = MonoDevelop.Core.Web.WebService;
 

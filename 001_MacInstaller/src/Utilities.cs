@@ -14,7 +14,6 @@ using System.Runtime.Versioning;
 using System.Threading;
 
 using Xamarin.Web.Installer;
-using Xamarin.Analytics;
 
 namespace MacInstaller
 {
@@ -27,7 +26,7 @@ namespace MacInstaller
                 Log.AnonimizationMappings.TryAdd (Xamarin.Web.Installer.Utilities.UserApplicationDataPath, "<USER_HOME>");
             } catch {
             }
-            InitializeInstallerCommon (analyticsMode);
+            InitializeInstallerCommon ();
         }
 
         static public void ShutdownInstaller ()
@@ -54,7 +53,7 @@ namespace MacInstaller
                     Analytics.Event ("installCancelled", payload);
                 }
 
-                LogStatus (Reporting.InstallationStatus.Abort, default (Reporting.InstallationFailureCause), null, bypassAnonimization: true);
+                LogStatus (Reporting.InstallationStatus.Abort, default (Reporting.InstallationFailureCause), null);
             }
             LogStatus (Reporting.InstallationStatus.Complete, state.FailureCause, null, false);
 

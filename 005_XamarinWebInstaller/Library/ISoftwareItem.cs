@@ -41,6 +41,26 @@ namespace Xamarin.Web.Installer.Installer
 		bool IsDocConditionSet (string name, bool defaultValue = false);
 		DocExecutable GetDocExecutable (string name);
 
+		dynamic Info { get; }
+		object State { get; }
+		IImageResource Icon { get; }
+		bool SelectedByDefault { get; }
+		bool UserInteractionRequired { get; }
+		bool LicenseIsRtf { get; }
+
+		bool SupportsDownloads { get; }
+		List<string> AllDownloadURLs { get; }
+		List<string> NoInstallDownloadedPaths { get; }
+		ulong DownloadSize { get; }
+		bool DownloadsEnqueued { get; }
+		void EnqueueDownloads ();
+
+		event EventHandler<SoftwareItemStatusUpdateEventArgs> StatusUpdate;
+		event EventHandler InstallationStart;
+		bool InstallationCompleted { get; set; }
+		bool InstallationFailed { get; set; }
+		bool Install (uint tryNumber);
+
 		void Init (UpdateInfo info);
 		bool NeedsUpdate ();
 		void ScheduleUserInteractions ();

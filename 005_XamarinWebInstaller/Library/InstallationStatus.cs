@@ -13,6 +13,12 @@ namespace Xamarin.Web.Installer.Reporting
 		Failed = 3,
 		AbortedByUser = 4,
 		UnhandledException = 5,
-		Completed = 6
+		Completed = 6,
+		// The names the UI gives the same states.
+		Success = Successful,
+		Failure = Failed,
+		Abort = AbortedByUser,
+		Crash = UnhandledException,
+		Complete = Completed
 	}
 }

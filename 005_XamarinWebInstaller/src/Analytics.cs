@@ -4,6 +4,8 @@
  */
 using Microsoft.VisualStudio.Telemetry;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Xamarin.Web.Installer
 {
@@ -20,9 +22,19 @@ namespace Xamarin.Web.Installer
 				session = TelemetryService.CreateAndGetDefaultSession(null, "YOUR_TELEMETRY_APP_ID");
 				session.IsOptedIn = true;
 				session.Start ();
+				session.Posted += (sender, e) => Log.Debug ("Telemetry {0}", e);
 			} catch (Exception ex) {
 				Log.Exception ("Failed to generate a telemetry session", ex);
 			}
+		}
+
+		public static bool Enabled {
+			get { return session != null && session.IsOptedIn; }
+		}
+
+		public static void Event (string name, IDictionary<string, object> payload)
+		{
+			session?.PostOperation (name, TelemetryResult.Success, payload == null ? null : String.Join (", ", payload.Select (kvp => kvp.Key + "=" + kvp.Value)));
 		}
 
 		public static void Stop ()

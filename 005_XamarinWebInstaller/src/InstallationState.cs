@@ -716,5 +716,6 @@ namespace Xamarin.Web.Installer
 		}
 
 		public XcodeRequirementStatus XcodeRequirement { get; set; }
+		public bool XCodeIsMissing { get; set; }
 	}
 }

@@ -593,6 +593,11 @@ namespace Xamarin.Web.Installer
 			return reason;
 		}
 
+		public static void InitializeAnalytics (AnalyticsEnable analyticsMode)
+		{
+			Log.Info ("Analytics ({0}): {1}", analyticsMode, Analytics.Enabled ? "on" : "off");
+		}
+
 		public static void InitializeInstallerCommon ()
 		{
 			CreateAndRegisterLoggers ();
@@ -1708,7 +1713,7 @@ namespace Xamarin.Web.Installer
 			return Math.Round (current * 100 / max, 2);
 		}
 
-		static void FormatAmount (ulong bytes, out decimal value, out string unit)
+		public static void FormatAmount (ulong bytes, out decimal value, out string unit)
 		{
 			if (bytes < UL_KILOBYTE) {
 				unit = "B";

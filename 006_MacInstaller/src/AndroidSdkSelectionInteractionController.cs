@@ -146,7 +146,7 @@ namespace MacInstaller
 				size = FormatSize (downloadSize);
 			} catch (Exception ex) {
 				Console.Error.WriteLine ("Exception while trying to update sizes on the UI: {0}", ex);
-				Installer.LogError (1, "Exception while trying to update sizes on the UI: {0}", ex);
+				Log.Error ("Exception while trying to update sizes on the UI: {0}", ex);
 				size = "unknown (error)";
 			}
 

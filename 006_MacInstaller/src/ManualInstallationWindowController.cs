@@ -6,7 +6,6 @@ using AppKit;
 using System.Text;
 
 using Xamarin.Web.Installer;
-using Installer = Xamarin.Web.Installer.Installer;
 using System.Linq;
 
 namespace MacInstaller

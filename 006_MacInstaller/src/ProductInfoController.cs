@@ -7,7 +7,6 @@ using CoreGraphics;
 using Foundation;
 
 using Xamarin.Web.Installer;
-using Xamarin.Web.Installer.Mac;
 
 namespace MacInstaller
 {

@@ -126,7 +126,7 @@ namespace MacInstaller
 				// cleared.
 				var isSelected = (si.IsRequiredDependency || si.SelectedByDefault) ? isRequired: si.SelectedByDefault;
 				si.SelectedForInstallation = isSelected;
-				si.UserSelectedForInstallation = false;
+				si.UserSelectedForInstallation = UserSelectionState.NotSelected;
 			}
 			foreach (var item in state.SoftwareItems) 
 			{
@@ -202,7 +202,7 @@ namespace MacInstaller
 			// The counter moves by one per click. Continue is disabled when it reaches zero or
 			// below.
 			this.selectedProducts += select ? 1 : -1;
-			item.UserSelectedForInstallation = select;
+			item.UserSelectedForInstallation = select ? UserSelectionState.Selected : UserSelectionState.Unselected;
 			item.SelectedForInstallation = select;
 			if (this.selectedProducts <= 0)
 				Owner.DisableContinue();
@@ -233,7 +233,7 @@ namespace MacInstaller
 				// When nothing is to be installed, the wizard goes to NoXCode if Xcode is missing,
 				// and to Summary otherwise.
 				if (0 == numberOfInstallations)
-			  	  nextPage = state.XCodeIsMissing ? WizardPages.NoXCode : WizardPages.Summary;
+			  	  nextPage = state.XCodeIsMissing ? WizardPages.PrerequisitesNoXCode : WizardPages.Summary;
 				else nextPage = base.SelectNextPage ();
 			}
 #endregion

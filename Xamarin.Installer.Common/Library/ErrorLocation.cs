@@ -8,6 +8,7 @@ namespace Xamarin.Installer.Common
 		Other,
 		Unknown,
 		DownloadService,
-		TasksManager
+		TasksManager,
+		Install
 	}
 }

@@ -20,7 +20,6 @@ using MonoDevelop.Core.Web;
 using Mono.Options;
 using Xamarin.Web.Installer;
 using Xamarin.Installer.Common;
-using Xamarin.Analytics;
 
 namespace OfflineDownloader
 {
@@ -176,7 +175,7 @@ namespace OfflineDownloader
             TasksManager tm = TasksManager.Instance;
             tm.Start ();
 
-            Utilities.CreateAndRegisterLoggers (AnalyticsEnable.Enabled);
+            Utilities.CreateAndRegisterLoggers ();
 
             // DoRun iterates builderComponents, which DetectionComplete fills, so Start must come
             // after detection has finished. The window flashes after the run whether it succeeds
@@ -258,7 +257,7 @@ namespace OfflineDownloader
         {
             Log.Debug ("Downloading {0}", name);
             watch.Restart ();
-            string downloadedFilePath = Utilities.DownloadUrl (url, DoDownload, cache: NO_CACHE, targetFileName: targetFileName);
+            string downloadedFilePath = Utilities.DownloadUrl (url, DoDownload, noCache: NO_CACHE, targetFileName: targetFileName);
             downloaded.Add (downloadedFilePath);
         }
 

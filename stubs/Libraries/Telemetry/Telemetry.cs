@@ -1,7 +1,8 @@
 /*
  * Stand-in for Microsoft.VisualStudio.Telemetry (TelemetryService, TelemetrySession,
  * TelemetryResult), the maker's telemetry client. Nothing is sent anywhere: a session keeps the
- * operations and faults posted to it while it is started and opted in.
+ * operations and faults posted to it while it is started and opted in, and raises Posted for each,
+ * so the host writes them to its own log.
  */
 using System;
 using System.Collections.Generic;
@@ -98,6 +99,11 @@ namespace Microsoft.VisualStudio.Telemetry
 		public bool IsDisposed { get; private set; }
 
 		/// <summary>
+		/// Raised for every event the session records, so the host can write it to its own log.
+		/// </summary>
+		public event EventHandler<TelemetryEvent> Posted;
+
+		/// <summary>
 		/// A copy of the events recorded so far.
 		/// </summary>
 		public IList<TelemetryEvent> Events {
@@ -147,6 +153,7 @@ namespace Microsoft.VisualStudio.Telemetry
 					events.RemoveAt (0);
 				events.Add (e);
 			}
+			Posted?.Invoke (this, e);
 		}
 	}
 }

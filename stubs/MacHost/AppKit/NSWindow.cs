@@ -113,6 +113,10 @@ namespace AppKit
 
 		string WindowNibName { get; }
 
+		public bool IsWindowLoaded {
+			get { return window != null; }
+		}
+
 		/// <summary>Loads the nib on first use, as AppKit does.</summary>
 		public virtual NSWindow Window {
 			get {
