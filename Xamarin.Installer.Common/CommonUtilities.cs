@@ -4,6 +4,7 @@
  */
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 
 namespace Xamarin.Installer.Common
@@ -42,7 +43,7 @@ namespace Xamarin.Installer.Common
 		/// </summary>
 		public static string RunCommand (string workingDirectory, string command, ref int exitCode, bool quiet, Action<ProcessStartInfo> configure, params string[] args)
 		{
-			var psi = new ProcessStartInfo (command) {
+			var psi = new ProcessStartInfo (ResolveHostCommand (command)) {
 				UseShellExecute = false,
 				RedirectStandardOutput = true,
 				RedirectStandardError = true,
@@ -74,6 +75,20 @@ namespace Xamarin.Installer.Common
 			if (!quiet)
 				Logger.Debug ("{0} exited with code {1}", command, exitCode);
 			return output.ToString ();
+		}
+
+		/// <summary>
+		/// The macOS programs the installer runs at fixed paths (e.g. /usr/sbin/installer) are looked
+		/// up first under the folder that the XI_HOST_TOOLS environment variable names, where the
+		/// stand-ins for them lie.
+		/// </summary>
+		public static string ResolveHostCommand (string command)
+		{
+			string tools = Environment.GetEnvironmentVariable ("XI_HOST_TOOLS");
+			if (String.IsNullOrEmpty (tools) || String.IsNullOrEmpty (command) || !command.StartsWith ("/", StringComparison.Ordinal))
+				return command;
+			string standIn = tools.TrimEnd ('/') + command;
+			return File.Exists (standIn) ? standIn : command;
 		}
 
 		/// <summary>

@@ -167,6 +167,13 @@ namespace Xamarin.Web.Installer
 				return;
 			systemDrive = "/"; // it's always "/", right?
 
+			// The Android catalogue to use, from the app config unless already set.
+			bool useTestAndroidManifest;
+			if (!UseTestXamarinAndroidSDKManifest && Boolean.TryParse (System.Configuration.ConfigurationManager.AppSettings ["UseTestXamarinAndroidSDKManifest"], out useTestAndroidManifest))
+				UseTestXamarinAndroidSDKManifest = useTestAndroidManifest;
+			if (String.IsNullOrEmpty (TestXamarinAndroidSDKManifestURL))
+				TestXamarinAndroidSDKManifestURL = System.Configuration.ConfigurationManager.AppSettings ["TestXamarinAndroidSDKManifestURL"];
+
 			if (UtilitiesConfigrationProvider == null) {
 				config = new MacUtilitiesConfiguration ();
 			} else {
@@ -1835,7 +1842,7 @@ namespace Xamarin.Web.Installer
 				return true;
 			}
 
-			string resourceUrl = @"http://microsoft.com";
+			string resourceUrl = System.Configuration.ConfigurationManager.AppSettings ["NetworkAvailableCheckUrl"] ?? Constants.NetworkAvailableCheckUrl;
 
 			WebResponse webResponse = null;
 			bool exception = false;

@@ -43,6 +43,7 @@ namespace MonoDevelop.MacInterop
 				CreateNoWindow = true
 			};
 
+			command = Xamarin.Installer.Common.CommonUtilities.ResolveHostCommand (command);
 			if (IsRoot ()) {
 				psi.FileName = command;
 			} else {
