@@ -166,6 +166,8 @@ namespace Xamarin.Web.Installer
 			if (config != null)
 				return;
 			systemDrive = "/"; // it's always "/", right?
+			// DotNetZip reads entry names in the IBM437 code page, which .NET serves through this provider.
+			System.Text.Encoding.RegisterProvider (System.Text.CodePagesEncodingProvider.Instance);
 
 			// The Android catalogue to use, from the app config unless already set.
 			bool useTestAndroidManifest;
