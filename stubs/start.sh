@@ -7,4 +7,6 @@ here="$(cd "$(dirname "$0")/.." && pwd)"
 export XI_HOST_TOOLS="$here/stubs/mactools"
 export XI_HOST_ROOT="${XI_HOST_ROOT:-/}"
 export XDG_DOCUMENTS_DIR="${XDG_DOCUMENTS_DIR:-$HOME}"
+# A Mac always has /Applications, and the wizard's pages look at it.
+mkdir -p "$XI_HOST_ROOT/Applications"
 exec dotnet run --project "$here/001_MacInstaller" -- "$@"

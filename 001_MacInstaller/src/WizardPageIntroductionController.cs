@@ -255,6 +255,9 @@ namespace MacInstaller
 				Owner.DisablePage (WizardPages.Licenses);
 			}
 
+			// Check for Xcode and perhaps install warning page
+			EnableXcodeWarningIfNeeded ();
+
 			// Example: nothing selectable, two pending installations and no user interaction
 			// needed leads to Prerequisites; with zero pending installations the page goes
 			// straight to Summary.
@@ -269,8 +272,6 @@ namespace MacInstaller
 				if (iis.UserInteractionNeeded) {
 					Owner.EnablePage (WizardPages.Interactions);
 				}
-				// Check for Xcode and perhaps install warning page
-				EnableXcodeWarningIfNeeded ();
 
 				// Installations are pending, go to interactions or prerequisites
 				if (iis.NumberOfInstallations > 0) {

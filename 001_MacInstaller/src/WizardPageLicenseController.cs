@@ -159,9 +159,7 @@ namespace MacInstaller
 					si.LicenseAccepted = accept;
 				}
 			}
-			// Passing null makes UpdateButtonsState re-read the unfiltered list from
-			// InstallationState.
-			UpdateButtonsState (null);
+			UpdateButtonsState (licenseItems);
 		}
 
 		public override void Activated (bool returningFromErrorPage)

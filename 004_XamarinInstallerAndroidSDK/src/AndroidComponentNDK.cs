@@ -302,7 +302,7 @@ namespace Xamarin.Installer.AndroidSDK
 			if (!String.IsNullOrEmpty (ArchiveUrl)) {
 				ulong size = 0;
 				try {
-					size = CommonUtilities.Helpers.GetUrlContentLength (new Uri (ArchiveUrl));
+					size = CommonUtilities.Helpers.GetUrlContentLength (FullArchiveURL);
 				} catch (Exception ex) {
 					Logger.Warning ("Failed to determine size of the Android NDK component, 0 will be used instead. {0}", ex.Message);
 				}

@@ -700,9 +700,9 @@ namespace Xamarin.Installer.AndroidSDK
 			if (component == null || !component.NeedsUpdate || installationSet.Platforms == null)
 				return false;
 
-			return installationSet.Platforms.Select (c => String.Compare (c.ApiLevel, component.ApiLevel, StringComparison.OrdinalIgnoreCase) == 0 &&
+			return installationSet.Platforms.Any (c => String.Compare (c.ApiLevel, component.ApiLevel, StringComparison.OrdinalIgnoreCase) == 0 &&
 								c.SystemImages != null &&
-								c.SystemImages.Any (si => SystemImageMatchesSpec (component, si))).Any ();
+								c.SystemImages.Any (si => SystemImageMatchesSpec (component, si)));
 		}
 
 		/// <summary>
@@ -828,9 +828,9 @@ namespace Xamarin.Installer.AndroidSDK
 				return true;
 
 			var sdesc = desc as AndroidSystemImageDescriptor;
-			if (sdesc != null && installationSet.Platforms.Select (c => String.Compare (c.ApiLevel, sdesc.ApiLevel, StringComparison.OrdinalIgnoreCase) == 0 &&
+			if (sdesc != null && installationSet.Platforms.Any (c => String.Compare (c.ApiLevel, sdesc.ApiLevel, StringComparison.OrdinalIgnoreCase) == 0 &&
 									       c.SystemImages != null &&
-									       c.SystemImages.Any (si => si.ABI == AndroidUtilities.StringToAbi (sdesc.Abi))).Any ())
+									       c.SystemImages.Any (si => si.ABI == AndroidUtilities.StringToAbi (sdesc.Abi))))
 				return true;
 
 			return desc.IsEssential;

@@ -346,7 +346,8 @@ namespace OfflineDownloader
 
             manifestFilePath = Path.Combine (Utilities.DownloadsDirectory, "addons_list-2.xml");
             targetFilePath = Path.Combine (offlineStore, "addons_list-2.xml");
-            File.Copy (manifestFilePath, targetFilePath);
+            if (File.Exists (manifestFilePath))
+                File.Copy (manifestFilePath, targetFilePath);
             downloadedPaths.Clear ();
             // Reuses downloadedPaths to collect the extra files each downloadable item fetched
             // without installing.
@@ -431,6 +432,8 @@ namespace OfflineDownloader
             // is deleted first.
             if (File.Exists (monoBundleConfig))
                 File.Delete (monoBundleConfig);
+            // The program here is a plain folder, not a bundle with Contents/MonoBundle.
+            Directory.CreateDirectory (Path.GetDirectoryName (monoBundleConfig));
 
             File.Move (baseConfig, monoBundleConfig);
         }

@@ -224,7 +224,7 @@ namespace Xamarin.Web.Installer.Installer
 
 			// Matches each AVD's BasePlatform against the platform string without regard to case;
 			// an AVD for "21" only counts toward platform "21".
-			List <AvdInfo> platformAvdList = avds.Where (avd => String.Compare (avd.BasePlatform, platform, StringComparison.OrdinalIgnoreCase) == 0).ToList ();
+			List <AvdInfo> platformAvdList = avds?.Where (avd => String.Compare (avd.BasePlatform, platform, StringComparison.OrdinalIgnoreCase) == 0).ToList ();
 			if (platformAvdList == null || platformAvdList.Count == 0) {
 				Log.Warning ("No AVD defined for platform '{0}'", platform);
 				return null;
@@ -411,7 +411,7 @@ namespace Xamarin.Web.Installer.Installer
 			List <AndroidSdkInstance> discoveredSdks = installer.DiscoveredSdkInstances;
 			// Manifests without ABI elements get defaultABI here. Without it, the ABI×tag loops in
 			// AvdNeedsUpdate and CreateAvd would run zero times for such an AVD.
-			foreach (AvdInfo avd in Info.AVDs) {
+			foreach (AvdInfo avd in Info.AVDs ?? new List <AvdInfo> ()) {
 				// Old-style manifests didn't define the ABI element for the AVD definition
 				if (avd != null && (avd.ABIs == null || avd.ABIs.Count == 0))
 				    avd.ABIs = new List <AndroidSystemImageAbi> { defaultABI };
@@ -1380,6 +1380,9 @@ namespace Xamarin.Web.Installer.Installer
 				throw new InvalidOperationException ("Installation set hasn't been initialized yet");
 			
 			try {
+				// The whole set includes the main SDK archive, which otherwise only the SDK choice
+				// hands on.
+				installationSet.MainSdkUrl = new Uri (Info.Url as string, UriKind.Absolute);
 				return installer.GetDownloadItems (installationSet).Select (aurl => aurl.Url.ToString ()).ToList ();
 			} catch (Exception ex) {
 				throw new InstallException (Xamarin.Web.Installer.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.CouldNotGetComponentList, ex);
@@ -1407,10 +1410,10 @@ namespace Xamarin.Web.Installer.Installer
 		/// </summary>
 		void UpdateManualInstallationEnvironmentForPlatform (string targetDir, NdkInfo ndk)
 		{
-			// This checks the NDK's raw TargetDir, while the NDKTargetDir variable holds the
-			// placeholder-expanded path.
+			// Checks the placeholder-expanded NDK path, as the NDKTargetDir variable holds it; an
+			// NDK without a TargetDir is not under ~/Library.
 			if (ndk != null)
-				SetDocCondition ("NDKTargetDirIsLibrary", ndk.TargetDir.StartsWith (libraryDir, StringComparison.Ordinal));
+				SetDocCondition ("NDKTargetDirIsLibrary", (AndroidUtilities.ParseDirectoryWithSpecialFolderPlaceholders (ndk.TargetDir) ?? String.Empty).StartsWith (libraryDir, StringComparison.Ordinal));
 
 			SetDocCondition ("TargetDirIsLibrary", targetDir.StartsWith (libraryDir, StringComparison.Ordinal));
 
@@ -1738,20 +1741,15 @@ namespace Xamarin.Web.Installer.Installer
 			}
 
 			/// <summary>
-			/// Downloads the URL into memory and decodes it as UTF-8. A failure is logged and
-			/// returns false with output left null.
+			/// Downloads the URL into the downloads directory, where the offline builder copies
+			/// the catalogue from, and reads it as UTF-8. A failure is logged and returns false
+			/// with output left null.
 			/// </summary>
 			public bool DownloadToString (Uri url, out string output)
 			{
 				output = null;
 				try {
-					using (var ms = new MemoryStream ()) {
-						Utilities.DownloadUrl (url.ToString (), DoDownload, null, true, null, 60000, ms, null, null, null);
-						ms.Seek (0, SeekOrigin.Begin);
-						// GetBuffer can be longer than the data written, so decoding stops at the
-						// stream's Length.
-						output = Encoding.UTF8.GetString (ms.GetBuffer (), 0, (int)ms.Length);
-					}
+					output = File.ReadAllText (Utilities.DownloadUrl (url.ToString (), DoDownload, null, true, null, 60000, null, null, null, null), Encoding.UTF8);
 					return true;
 				} catch (Exception ex) {
 					Log.Exception ("Download of {0} failed", ex, url);

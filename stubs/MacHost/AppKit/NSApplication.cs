@@ -155,14 +155,33 @@ namespace AppKit
 
 		public bool OpenUrl (NSUrl url)
 		{
-			Console.WriteLine ("[host] would open URL: {0}", url);
-			return true;
+			return Open (url.ToString ());
 		}
 
 		public bool OpenFile (string fullPath)
 		{
-			Console.WriteLine ("[host] would open file: {0}", fullPath);
-			return true;
+			return Open (fullPath);
+		}
+
+		/// <summary>
+		/// Opens as the workspace does on a Mac, through /usr/bin/open: its stand-in under
+		/// $XI_HOST_TOOLS (this machine's own /usr/bin/open is another program); without one it
+		/// only says what it would open.
+		/// </summary>
+		static bool Open (string what)
+		{
+			string tools = Environment.GetEnvironmentVariable ("XI_HOST_TOOLS");
+			string open = (tools ?? "").TrimEnd ('/') + "/usr/bin/open";
+			if (String.IsNullOrEmpty (tools) || !System.IO.File.Exists (open)) {
+				Console.WriteLine ("[host] would open: {0}", what);
+				return false;
+			}
+			var psi = new System.Diagnostics.ProcessStartInfo (open) { UseShellExecute = false };
+			psi.ArgumentList.Add (what);
+			using (var process = System.Diagnostics.Process.Start (psi)) {
+				process.WaitForExit ();
+				return process.ExitCode == 0;
+			}
 		}
 
 		public void ActivateFileViewer (NSUrl[] fileUrls)

@@ -67,6 +67,8 @@ namespace AppKit
 			tableColumn.DataCell.ControlView = this;
 		}
 
+		public void RemoveColumn (NSTableColumn tableColumn) => columns.Remove (tableColumn);
+
 		public nint FindColumn (NSString identifier) => columns.FindIndex (c => c.Identifier == (string) identifier);
 
 		public void ScrollRowToVisible (nint row) { }

@@ -154,6 +154,7 @@ namespace AppKit
 				Nib.ConnectOutlets (this, newWindow.ContentView, created);
 				if (newWindow.GetType ().Assembly != typeof (NSWindow).Assembly)
 					Nib.ConnectOutlets (newWindow, newWindow.ContentView, created);
+				Nib.ApplyXib (WindowNibName, this);
 				created.Insert (0, newWindow);
 				Nib.Awake (created, this);
 			} finally {

@@ -28,7 +28,8 @@ namespace MacHost
   choose NAME ITEM        choose a popup item, combo box item, table row or web link (by number or text)
   menu [ACTION]           list the application's menu actions, or invoke one
   quit                    quit the application (as the Quit menu item does)
-  help                    this text";
+  help                    this text
+NAME#N is the Nth outlet called NAME in the order 'windows' lists them (e.g. tick Check#2)";
 
 		/// <summary>An outlet as the user sees it: its owner, name and current object.</summary>
 		sealed class Outlet
@@ -136,11 +137,18 @@ namespace MacHost
 			return owners;
 		}
 
+		/// <summary>An outlet by name; "Check#2" is the second outlet named Check, counted in the order 'windows' lists them.</summary>
 		static Outlet FindOutlet (string name)
 		{
+			int hash = name.LastIndexOf ('#');
+			int nth = 1;
+			if (hash > 0 && int.TryParse (name.Substring (hash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out nth) && nth > 0)
+				name = name.Substring (0, hash);
+			else
+				nth = 1;
 			foreach (var owner in AllOwners ())
 				foreach (var outlet in OutletsOf (owner))
-					if (outlet.Value != null && string.Equals (outlet.Name, name, StringComparison.OrdinalIgnoreCase))
+					if (outlet.Value != null && string.Equals (outlet.Name, name, StringComparison.OrdinalIgnoreCase) && --nth == 0)
 						return outlet;
 			// A control made in code has no outlet name: find it by its title.
 			foreach (var window in Windows ()) {

@@ -110,6 +110,36 @@ namespace MacHost
 			}
 		}
 
+		/// <summary>
+		/// Applies what a nib's Interface Builder file sets beyond its outlets, when the owner's
+		/// assembly embeds one as a resource named "*.NIBNAME.xib": the columns (identifier, header
+		/// title, data cell tag) of each table an owner outlet points at.
+		/// </summary>
+		public static void ApplyXib (string nibName, object owner)
+		{
+			var assembly = owner.GetType ().Assembly;
+			var resource = assembly.GetManifestResourceNames ().FirstOrDefault (n => n.EndsWith ("." + nibName + ".xib", StringComparison.Ordinal));
+			if (resource == null)
+				return;
+			System.Xml.Linq.XDocument xib;
+			using (var stream = assembly.GetManifestResourceStream (resource))
+				xib = System.Xml.Linq.XDocument.Load (stream);
+			var byId = xib.Descendants ().Where (e => e.Attribute ("id") != null).ToDictionary (e => (string) e.Attribute ("id"));
+			foreach (var outlet in xib.Descendants ("outlet")) {
+				var prop = Outlets (owner).FirstOrDefault (p => p.Name == (string) outlet.Attribute ("property"));
+				if (prop == null || !(prop.GetValue (owner) is NSTableView table) || !byId.TryGetValue ((string) outlet.Attribute ("destination") ?? "", out var element))
+					continue;
+				foreach (var old in table.TableColumns ())
+					table.RemoveColumn (old);
+				foreach (var col in element.Descendants ("tableColumn")) {
+					var column = new NSTableColumn ((string) col.Attribute ("identifier"));
+					column.HeaderCell.StringValue = (string) col.Element ("tableHeaderCell")?.Attribute ("title") ?? "";
+					column.DataCell.Tag = (int?) col.Element ("textFieldCell")?.Attribute ("tag") ?? 0;
+					table.AddColumn (column);
+				}
+			}
+		}
+
 		/// <summary>Sends AwakeFromNib to the objects of the nib, the owner last.</summary>
 		public static void Awake (List<NSObject> created, NSObject owner)
 		{
