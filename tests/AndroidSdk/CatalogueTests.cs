@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Tests.AndroidSdk
 {
+	[Collection ("Installer")]
 	public class CatalogueTests : IDisposable
 	{
 		const string CatalogueUrl = "http://127.0.0.1:1/android/catalogue.xml";
