@@ -102,8 +102,12 @@ namespace MacHost
 				if (view != null && container != null)
 					container.AddSubview (view);
 				var menuItem = value as NSMenuItem;
-				if (menuItem != null && menuItem.Menu == null)
+				if (menuItem != null && menuItem.Menu == null) {
+					// Untitled without a nib file: the outlet's name stands for the item's title.
+					if (menuItem.Title.Length == 0)
+						menuItem.Title = prop.Name;
 					NSApplication.SharedApplication.MainMenu.AddItem (menuItem);
+				}
 				// Outlets of a custom view or controller made for this nib are connected too.
 				if (value.GetType ().Assembly != typeof (Nib).Assembly)
 					ConnectOutlets (value, view ?? container, created, depth + 1);

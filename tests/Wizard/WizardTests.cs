@@ -1,0 +1,104 @@
+// The wizard's jobs as a user drives them through the host stand-in's commands (see README).
+using System.IO;
+using System.Text.RegularExpressions;
+
+using Xunit;
+
+namespace Tests.Wizard
+{
+	public class WizardTests
+	{
+		// From the start to the product list, with the EULA accepted.
+		static void ToProductSelection (WizardRun run)
+		{
+			run.Start ();
+			run.WaitFor ("WizardPageEulaController");
+			run.Type ("press ContinueButton", "ContinueButton is disabled");
+			run.Type ("tick AgreeToEula", "is now ticked");
+			run.Type ("press ContinueButton");
+			run.WaitFor ("\"Which components would you like to install?\"");
+		}
+
+		// Keeps the Mac SDK alone ticked (the IDE, listed first, is checked after its install at the
+		// absolute /Applications path, out of a test's reach) and walks to the installation page.
+		static void ToInstallation (WizardRun run)
+		{
+			ToProductSelection (run);
+			run.Type ("tick Check#1", "is now not ticked");
+			run.Type ("tick Check#3", "is now not ticked");
+			run.Type ("press ContinueButton");
+			run.WaitFor ("\"Please configure the installation\"");
+			run.Type ("press ContinueButton");
+			run.WaitFor ("\"Remember to install Xcode\"");
+			run.Type ("press GetXcodeButton", "open: https://itunes.apple.com/");
+			run.Type ("press ContinueButton");
+			run.WaitFor ("install the following 3 components\"");
+			string listed = run.Output.Substring (run.Output.LastIndexOf ("install the following"));
+			Assert.Contains ("Stand-in Mac SDK 6.0.0", listed);
+			Assert.DoesNotContain ("Stand-in IDE", listed);
+			Assert.DoesNotContain ("Android bindings", listed);
+			run.Type ("press ContinueButton");
+			run.WaitFor ("\"Software License Agreements\"");
+			run.Type ("tick AcceptLicense", "is now ticked");
+			run.Type ("tick AcceptLicense", "is now not ticked");
+			run.Type ("press ContinueButton", "ContinueButton is disabled");
+			run.Type ("tick AcceptLicense", "is now ticked");
+			run.Type ("press ContinueButton");
+		}
+
+		[Fact]
+		public void WalkInstallsTheSelectedProductsIntoTheHostRoot ()
+		{
+			using (var run = new WizardRun ()) {
+				ToInstallation (run);
+				run.WaitFor ("\"Installation successful\"");
+				run.Quit ();
+
+				Assert.True (File.Exists (Path.Combine (run.HostRoot, "Library/Frameworks/Xamarin.Mac.framework/Versions/6.0.0/Version")));
+				Assert.True (File.Exists (Path.Combine (run.HostRoot, "Library/Frameworks/Mono.framework/Versions/6.12.0/bin/mono")));
+				Assert.False (Directory.Exists (Path.Combine (run.HostRoot, "Applications/Visual Studio.app")));
+				Assert.False (Directory.Exists (Path.Combine (run.HostRoot, "Developer/MonoAndroid")));
+			}
+		}
+
+		[Fact]
+		public void MenuOpensTheLogAndTheInstructionsAndNothingSelectedCannotContinue ()
+		{
+			using (var run = new WizardRun ()) {
+				ToProductSelection (run);
+				run.Type ("menu OnViewManualInstallationInstructions", "window shown");
+				run.Type ("show InstructionsView", "Stand-in Mac SDK (version 6.0.0) and open the package");
+				run.Type ("press DoneButton", "window closed");
+				run.Type ("menu OnOpenInstallationLog");
+				run.Type ("help", "commands:");
+				string log = Regex.Match (run.OpenLog, @"--args (\S+/Library/Logs/\S+/InstallLog\.\d+\.txt)").Groups [1].Value;
+				Assert.StartsWith (run.Home, log);
+				Assert.True (File.Exists (log));
+
+				run.Type ("tick Check#1");
+				run.Type ("tick Check#2");
+				run.Type ("tick Check#3", "is now not ticked");
+				run.Type ("press ContinueButton", "ContinueButton is disabled");
+				run.Quit ();
+			}
+		}
+
+		[Fact]
+		public void ServerStoppedDuringTheDownloadsFailsAndRetryRecoversOnceItIsBack ()
+		{
+			using (var run = new WizardRun ()) {
+				run.HoldDownloads ();
+				ToInstallation (run);
+				run.WaitFor ("Waiting for the download of");
+				run.StopServer ();
+				run.WaitFor ("\"Download failure.\"");
+
+				run.StartServer ();
+				run.Type ("press RetryOperations");
+				run.WaitFor ("\"Installation successful\"");
+				run.Quit ();
+				Assert.True (File.Exists (Path.Combine (run.HostRoot, "Library/Frameworks/Xamarin.Mac.framework/Versions/6.0.0/Version")));
+			}
+		}
+	}
+}
