@@ -21,49 +21,26 @@ namespace Tests.Android
 	{
 		const string Script = "#!/bin/sh\n";
 		const string MkSdCard = "#!/bin/sh\nfor last; do :; done\ntruncate -s 1M \"$last\"\n";
-		readonly HttpListener listener = new HttpListener ();
-		readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]> ();
+		readonly FileServer server = new FileServer ();
+		readonly Dictionary<string, byte[]> files;
 		readonly string site;
 
 		public AndroidItemTests ()
 		{
-			var probe = new TcpListener (IPAddress.Loopback, 0);
-			probe.Start ();
-			site = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
-			probe.Stop ();
-			listener.Prefixes.Add (site);
-			listener.Start ();
-			Task.Run (Serve);
+			files = server.Files;
+			site = server.Site;
 			Utilities.UseTestXamarinAndroidSDKManifest = true;
 			Utilities.TestXamarinAndroidSDKManifestURL = site + "android/sdk.xml";
 		}
 
 		public void Dispose ()
 		{
-			listener.Close ();
+			server.Dispose ();
 			foreach (string dir in new[] { ".android", "Library/Developer" })
 				if (Directory.Exists (Path.Combine (Utilities.HomeDirectory, dir)))
 					Directory.Delete (Path.Combine (Utilities.HomeDirectory, dir), true);
 		}
 
-		async Task Serve ()
-		{
-			while (listener.IsListening) {
-				HttpListenerContext c;
-				try {
-					c = await listener.GetContextAsync ();
-				} catch {
-					return;
-				}
-				if (files.TryGetValue (c.Request.Url.AbsolutePath, out byte[] body)) {
-					c.Response.ContentLength64 = body.Length;
-					if (c.Request.HttpMethod == "GET")
-						c.Response.OutputStream.Write (body, 0, body.Length);
-				} else
-					c.Response.StatusCode = 404;
-				c.Response.Close ();
-			}
-		}
 
 		static byte[] Zip (params (string path, string text)[] entries)
 		{

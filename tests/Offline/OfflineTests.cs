@@ -22,19 +22,14 @@ namespace Tests.Offline
 	{
 		const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 		static readonly Type Creator = typeof (IOfflineBuilderWindow).Assembly.GetType ("OfflineDownloader.OfflineInstallerCreator");
-		readonly HttpListener listener = new HttpListener ();
-		readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]> ();
+		readonly FileServer server = new FileServer ();
+		readonly Dictionary<string, byte[]> files;
 		readonly string site, root = Path.Combine (Path.GetTempPath (), "offline-tests-" + Guid.NewGuid ().ToString ("N"));
 
 		public OfflineTests ()
 		{
-			var probe = new TcpListener (IPAddress.Loopback, 0);
-			probe.Start ();
-			site = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
-			probe.Stop ();
-			listener.Prefixes.Add (site);
-			listener.Start ();
-			Task.Run (Serve);
+			files = server.Files;
+			site = server.Site;
 			Directory.CreateDirectory (root);
 			files ["/Mac/Universal/InstallationManifest.xml"] = Encoding.UTF8.GetBytes ($@"<Updates>
   <Update><Name>Framework</Name><GenericName>MONO</GenericName><Version>1.0</Version><Url>{site}dl/fw.pkg</Url></Update>
@@ -48,7 +43,7 @@ namespace Tests.Offline
 
 		public void Dispose ()
 		{
-			listener.Close ();
+			server.Dispose ();
 			Utilities.ForcedManifestUrl = null;
 			Utilities.UseTestXamarinAndroidSDKManifest = false;
 			Utilities.TestXamarinAndroidSDKManifestURL = null;
@@ -58,24 +53,6 @@ namespace Tests.Offline
 			Directory.Delete (root, true);
 		}
 
-		async Task Serve ()
-		{
-			while (listener.IsListening) {
-				HttpListenerContext c;
-				try {
-					c = await listener.GetContextAsync ();
-				} catch {
-					return;
-				}
-				if (files.TryGetValue (c.Request.Url.AbsolutePath, out byte[] body)) {
-					c.Response.ContentLength64 = body.Length;
-					if (c.Request.HttpMethod == "GET")
-						c.Response.OutputStream.Write (body, 0, body.Length);
-				} else
-					c.Response.StatusCode = 404;
-				c.Response.Close ();
-			}
-		}
 
 		static void SetOffline (bool on, string store)
 		{
@@ -157,7 +134,7 @@ namespace Tests.Offline
 			Directory.CreateDirectory (Path.Combine (store, "Mac/Universal"));
 			File.WriteAllText (Path.Combine (store, "Mac/Universal/InstallationManifest.xml"), "<Updates><Update><Name>Framework</Name><GenericName>MONO</GenericName><Url>file://ROOT/fw.pkg</Url></Update></Updates>");
 			File.WriteAllBytes (Path.Combine (store, "fw.pkg"), new byte[] { 1, 2, 3 });
-			listener.Close ();
+			server.Dispose ();
 			Utilities.ForcedManifestUrl = null;
 			SetOffline (true, store);
 

@@ -1,0 +1,52 @@
+// A web server for the tests on 127.0.0.1 and a free port: it serves the bytes in Files by path
+// (HEAD answers with the length, GET sends the body) and answers 404 to any other path.
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+
+namespace Tests
+{
+	sealed class FileServer : IDisposable
+	{
+		readonly HttpListener listener = new HttpListener ();
+		public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]> ();
+		public readonly string Site;
+
+		public FileServer ()
+		{
+			var probe = new TcpListener (IPAddress.Loopback, 0);
+			probe.Start ();
+			Site = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
+			probe.Stop ();
+			listener.Prefixes.Add (Site);
+			listener.Start ();
+			Task.Run (Serve);
+		}
+
+		public void Dispose ()
+		{
+			listener.Close ();
+		}
+
+		async Task Serve ()
+		{
+			while (listener.IsListening) {
+				HttpListenerContext c;
+				try {
+					c = await listener.GetContextAsync ();
+				} catch {
+					return;
+				}
+				if (Files.TryGetValue (c.Request.Url.AbsolutePath, out byte[] body)) {
+					c.Response.ContentLength64 = body.Length;
+					if (c.Request.HttpMethod == "GET")
+						c.Response.OutputStream.Write (body, 0, body.Length);
+				} else
+					c.Response.StatusCode = 404;
+				c.Response.Close ();
+			}
+		}
+	}
+}
