@@ -181,26 +181,17 @@ namespace Xamarin.Installer.AndroidSDK
 				if (!mergeWithExisting && Directory.Exists (target))
 					Directory.Delete (target, true);
 				if (removeTopLevelDirectory) {
-					CopyDirectory (topDir, target);
+					CommonUtilities.CopyDirectory (topDir, target, true);
 					unpackedDir = target;
 				} else {
 					unpackedDir = Path.Combine (target, Path.GetFileName (topDir));
-					CopyDirectory (topDir, unpackedDir);
+					CommonUtilities.CopyDirectory (topDir, unpackedDir, true);
 				}
 				return true;
 			} finally {
 				if (Directory.Exists (temp))
 					Directory.Delete (temp, true);
 			}
-		}
-
-		static void CopyDirectory (string source, string destination)
-		{
-			Directory.CreateDirectory (destination);
-			foreach (string dir in Directory.GetDirectories (source))
-				CopyDirectory (dir, Path.Combine (destination, Path.GetFileName (dir)));
-			foreach (string file in Directory.GetFiles (source))
-				File.Copy (file, Path.Combine (destination, Path.GetFileName (file)), true);
 		}
 	}
 }
