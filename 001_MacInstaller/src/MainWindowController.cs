@@ -479,8 +479,6 @@ namespace MacInstaller
                 else if (pageController.PageKind == WizardPages.Summary)
                     ContinueButton.Cell.Title = "Done";
 
-                DescriptionLabel.Cell.Title = pageController.BulletText;
-
                 // True only when the page being replaced is the error page and its view is still
                 // attached. Activated receives it so a page can tell it is being returned to after
                 // an error.
@@ -517,6 +515,7 @@ namespace MacInstaller
                         activeSequencePageController = pageController;
                     pageController.Activated (fromErrorPage);
                     PageTitle.StringValue = pageController.PageTitle;
+                    DescriptionLabel.Cell.Title = pageController.BulletText;
                 }
             } catch (Exception ex) {
                 AppDelegate.ProcessUnhandledException (ex, "While activating new page.");

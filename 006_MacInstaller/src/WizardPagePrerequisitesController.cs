@@ -160,7 +160,7 @@ namespace MacInstaller
 				sb.Append (amount);
 				sb.Append (string.Format (" {0}", scale)); 
 				sb.Append (" to download.");
-				this.BULLET_TEXT = sb.ToString ();
+				this.BulletText = sb.ToString ();
             }
 			
 			if (!dependenciesFoundWithLicense)

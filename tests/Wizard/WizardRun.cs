@@ -1,5 +1,5 @@
-// The program as a user starts it (stubs/start.sh): a copy whose settings point at this run's own
-// download site (made by stubs/server/make-site.sh, served here so that a test can hold a
+// The program as a user starts it (stubs/start.sh): a copy laid out as the program's build is, in a
+// bundle's Contents/MonoBundle, whose settings point at this run's own download site (made by stubs/server/make-site.sh, served here so that a test can hold a
 // download and stop the server under it), the stand-in macOS programs, and a temp host root and
 // home. Commands are typed on its standard input and its output is read back.
 using System;
@@ -24,7 +24,8 @@ namespace Tests.Wizard
 		public string HostRoot => Path.Combine (Root, "host");
 		public string Home => Path.Combine (Root, "home");
 		string Site => Path.Combine (Root, "site");
-		string App => Path.Combine (Root, "app");
+		public string App => Path.Combine (Root, "MacInstaller.app", "Contents", "MonoBundle");
+		public string ManifestOption => "--manifest=http://127.0.0.1:" + Port + "/Mac/Universal/InstallationManifest.xml";
 
 		HttpListener listener;
 		readonly ManualResetEventSlim release = new ManualResetEventSlim (true);
@@ -41,7 +42,7 @@ namespace Tests.Wizard
 			Directory.CreateDirectory (Home);
 			Run ("sh", Path.Combine (Repo, "stubs/server/make-site.sh"), Site, Port.ToString ());
 			CopyDirectory (Path.GetDirectoryName (typeof (AppDelegate).Assembly.Location), App);
-			string config = Path.Combine (App, "MacInstaller.dll.config");
+			string config = Path.Combine (App, "QuadeLin.exe.config");
 			File.WriteAllText (config, File.ReadAllText (config).Replace ("127.0.0.1:8765", "127.0.0.1:" + Port));
 			StartServer ();
 		}
@@ -97,7 +98,8 @@ namespace Tests.Wizard
 			}
 		}
 
-		public void Start ()
+		/// <summary>Starts the program in the folder with the arguments.</summary>
+		public void Start (string app, params string[] args)
 		{
 			var psi = new ProcessStartInfo ("dotnet") {
 				RedirectStandardInput = true,
@@ -105,8 +107,9 @@ namespace Tests.Wizard
 				RedirectStandardError = true,
 				UseShellExecute = false,
 			};
-			psi.ArgumentList.Add (Path.Combine (App, "MacInstaller.dll"));
-			psi.ArgumentList.Add ("--manifest=http://127.0.0.1:" + Port + "/Mac/Universal/InstallationManifest.xml");
+			psi.ArgumentList.Add (Path.Combine (app, "MacInstaller.dll"));
+			foreach (var a in args)
+				psi.ArgumentList.Add (a);
 			psi.Environment ["HOME"] = Home;
 			psi.Environment ["XDG_DOCUMENTS_DIR"] = Home;
 			psi.Environment ["XI_HOST_ROOT"] = HostRoot;
@@ -179,9 +182,11 @@ namespace Tests.Wizard
 			throw new InvalidOperationException ("repository not found");
 		}
 
-		static void Run (string file, params string[] args)
+		/// <summary>Runs a command on this run's host root and checks that it succeeds.</summary>
+		public void Run (string file, params string[] args)
 		{
 			var psi = new ProcessStartInfo (file) { UseShellExecute = false, RedirectStandardOutput = true };
+			psi.Environment ["XI_HOST_ROOT"] = HostRoot;
 			foreach (var a in args)
 				psi.ArgumentList.Add (a);
 			using (var p = Process.Start (psi)) {

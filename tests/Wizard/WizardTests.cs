@@ -1,5 +1,6 @@
 // The wizard's jobs as a user drives them through the host stand-in's commands (see README).
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 using Xunit;
@@ -8,10 +9,14 @@ namespace Tests.Wizard
 {
 	public class WizardTests
 	{
-		// From the start to the product list, with the EULA accepted.
-		static void ToProductSelection (WizardRun run)
+		// From the start (of the program in app, else of the run's copy pointed at its server) to the
+		// product list, with the EULA accepted.
+		static void ToProductSelection (WizardRun run, string app = null)
 		{
-			run.Start ();
+			if (app == null)
+				run.Start (run.App, run.ManifestOption);
+			else
+				run.Start (app);
 			run.WaitFor ("WizardPageEulaController");
 			run.Type ("press ContinueButton", "ContinueButton is disabled");
 			run.Type ("tick AgreeToEula", "is now ticked");
@@ -21,9 +26,9 @@ namespace Tests.Wizard
 
 		// Keeps the Mac SDK alone ticked (the IDE, listed first, is checked after its install at the
 		// absolute /Applications path, out of a test's reach) and walks to the installation page.
-		static void ToInstallation (WizardRun run)
+		static void ToInstallation (WizardRun run, string app = null)
 		{
-			ToProductSelection (run);
+			ToProductSelection (run, app);
 			run.Type ("tick Check#1", "is now not ticked");
 			run.Type ("tick Check#3", "is now not ticked");
 			run.Type ("press ContinueButton");
@@ -33,6 +38,7 @@ namespace Tests.Wizard
 			run.Type ("press GetXcodeButton", "open: https://itunes.apple.com/");
 			run.Type ("press ContinueButton");
 			run.WaitFor ("install the following 3 components\"");
+			Assert.Matches ("DescriptionLabel +NSTextField +\"It's a total of [0-9.]+ KB to download.\"", run.Output);
 			string listed = run.Output.Substring (run.Output.LastIndexOf ("install the following"));
 			Assert.Contains ("Stand-in Mac SDK 6.0.0", listed);
 			Assert.DoesNotContain ("Stand-in IDE", listed);
@@ -60,6 +66,37 @@ namespace Tests.Wizard
 				Assert.False (Directory.Exists (Path.Combine (run.HostRoot, "Developer/MonoAndroid")));
 			}
 		}
+
+		// The image as the offline builder makes it, mounted and its program copy started as it is:
+		// the copy reads the config the builder wrote and finds the store beside its bundle.
+		[Fact]
+		public void OfflineBuiltImageInstallsFromItsStoreWithTheServerStopped ()
+		{
+			using (var run = new WizardRun ()) {
+				string image = Path.Combine (run.Root, "Offline.dmg"), volume = Path.Combine (run.Root, "volume");
+				run.Start (run.App, "--offline-build", "--output=" + image, run.ManifestOption);
+				run.WaitFor ("\"Total size:");
+				// The save panel takes the next line typed, so nothing may come between.
+				run.Type ("press StartButton");
+				run.Type ("ok");
+				run.WaitFor ("\"Offline installer created successfully.\"");
+				run.Quit ();
+				run.StopServer ();
+				run.Run (Path.Combine (WizardRun.Repo, "stubs/mactools/usr/bin/hdiutil"), "attach", image, "-mountpoint", volume);
+				Directory.Delete (Path.Combine (run.Home, "Library/Caches"), true);
+				string before = Listing (volume);
+
+				ToInstallation (run, Path.Combine (volume, "MacInstaller.app/Contents/MonoBundle"));
+				run.WaitFor ("\"Installation successful\"");
+				run.Quit ();
+				Assert.True (File.Exists (Path.Combine (run.HostRoot, "Library/Frameworks/Xamarin.Mac.framework/Versions/6.0.0/Version")));
+				Assert.True (File.Exists (Path.Combine (run.HostRoot, "Library/Frameworks/Mono.framework/Versions/6.12.0/bin/mono")));
+				Assert.Equal (before, Listing (volume));
+			}
+		}
+
+		static string Listing (string folder) => string.Join ("\n", Directory.GetFiles (folder, "*", SearchOption.AllDirectories).OrderBy (f => f)
+			.Select (f => f + " " + new FileInfo (f).Length + " " + File.GetLastWriteTimeUtc (f).Ticks));
 
 		[Fact]
 		public void MenuOpensTheLogAndTheInstructionsAndNothingSelectedCannotContinue ()

@@ -48,6 +48,7 @@ namespace AppKit
 	public class NSCell : NSObject
 	{
 		string text = "";
+		NSAttributedString attributed;
 
 		public NSCell () { }
 		public NSCell (string aString) { text = aString ?? ""; }
@@ -62,9 +63,13 @@ namespace AppKit
 			set { text = value ?? ""; }
 		}
 
+		/// <summary>The attributed text set last, while the plain text is still its text.</summary>
 		public NSAttributedString AttributedStringValue {
-			get { return new NSAttributedString (text); }
-			set { text = value == null ? "" : value.Value; }
+			get { return attributed != null && attributed.Value == text ? attributed : new NSAttributedString (text); }
+			set {
+				attributed = value;
+				text = value == null ? "" : value.Value;
+			}
 		}
 
 		public NSCellStateValue State { get; set; }

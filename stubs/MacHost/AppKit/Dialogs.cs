@@ -145,7 +145,13 @@ namespace AppKit
 
 		public override nint RunModal ()
 		{
-			var path = AskForPath (CanChooseDirectories && !CanChooseFiles ? "open panel (folder)" : "open panel", DefaultPath ());
+			var kind = CanChooseDirectories && !CanChooseFiles ? "open panel (folder)" : "open panel";
+			var path = AskForPath (kind, DefaultPath ());
+			// As on a Mac, what the panel's settings exclude can't be chosen: it asks again.
+			while (path != null && (!CanChooseFiles && System.IO.File.Exists (path) || !CanChooseDirectories && System.IO.Directory.Exists (path))) {
+				Console.WriteLine ("  {0} can't be chosen here: the panel chooses {1} only", path, CanChooseFiles ? "files" : "folders");
+				path = AskForPath (kind, DefaultPath ());
+			}
 			if (path == null) {
 				Urls = new NSUrl[0];
 				return (nint) (long) NSModalResponse.Cancel;

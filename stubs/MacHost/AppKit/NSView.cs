@@ -177,6 +177,7 @@ namespace AppKit
 				Nib.ConnectOutlets (this, newView, created);
 				if (newView.GetType ().Assembly != typeof (NSView).Assembly)
 					Nib.ConnectOutlets (newView, newView, created);
+				Nib.ApplyXib (NibName, this);
 				created.Insert (0, newView);
 				Nib.Awake (created, this);
 			} finally {

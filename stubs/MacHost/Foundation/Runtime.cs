@@ -8,12 +8,21 @@ using MacHost;
 
 namespace Foundation
 {
-	/// <summary>The program's bundle: its folder, and resources found there or in its Resources folder.</summary>
+	/// <summary>
+	/// The program's bundle: the NAME.app folder when the program lies in its Contents/MonoBundle,
+	/// as on a Mac, else the program's folder; resources are found there or in its Resources folder.
+	/// </summary>
 	public class NSBundle : NSObject
 	{
 		NSBundle (string path) { BundlePath = path; }
 
-		public static NSBundle MainBundle { get; } = new NSBundle (AppContext.BaseDirectory.TrimEnd (Path.DirectorySeparatorChar));
+		public static NSBundle MainBundle { get; } = new NSBundle (BundleOf (AppContext.BaseDirectory.TrimEnd (Path.DirectorySeparatorChar)));
+
+		static string BundleOf (string folder)
+		{
+			var contents = Path.GetDirectoryName (folder);
+			return Path.GetFileName (folder) == "MonoBundle" && Path.GetFileName (contents) == "Contents" ? Path.GetDirectoryName (contents) : folder;
+		}
 
 		public string BundlePath { get; }
 

@@ -96,6 +96,9 @@ namespace Foundation
 
 		public nint Length => content.Length;
 
+		/// <summary>The link attributes set on the text: the text they cover and their value.</summary>
+		public List<KeyValuePair<string, NSObject>> Links { get; } = new List<KeyValuePair<string, NSObject>> ();
+
 		public override string ToString () => Value;
 	}
 
@@ -120,7 +123,11 @@ namespace Foundation
 			content.SetString (new NSString (text.Remove (start, length).Insert (start, newValue ?? "")));
 		}
 
-		public void AddAttribute (NSString attributeName, NSObject value, NSRange range) { }
+		public void AddAttribute (NSString attributeName, NSObject value, NSRange range)
+		{
+			if (NSStringAttributeKey.Link.Equals (attributeName) && range.Location >= 0 && range.Location + range.Length <= Length)
+				Links.Add (new KeyValuePair<string, NSObject> (Value.Substring ((int) range.Location, (int) range.Length), value));
+		}
 
 		public void AddAttributes (NSDictionary attributes, NSRange range) { }
 

@@ -25,7 +25,8 @@ namespace MacHost
                           or NAME may be an [Action]/[Export] method of a controller of an open window)
   type NAME TEXT          type TEXT into a text field or text view
   tick NAME               click a check box (toggles it)
-  choose NAME ITEM        choose a popup item, combo box item, table row or web link (by number or text)
+  choose NAME ITEM        choose a popup item, combo box item, table row, web link or a label's link
+                          (by number or text)
   menu [ACTION]           list the application's menu actions, or invoke one
   quit                    quit the application (as the Quit menu item does)
   help                    this text
@@ -436,8 +437,17 @@ NAME#N is the Nth outlet called NAME in the order 'windows' lists them (e.g. tic
 				Console.WriteLine ("  {0}: following \"{1}\" ({2})", outlet.Name, links [index].Key, links [index].Value);
 				web.FollowLink (links [index].Value);
 				return;
+			case NSTextField label when label.Selectable && label.AttributedStringValue.Links.Count > 0:
+				// A link in a selectable label opens as a click on it does: through the workspace.
+				var labelLinks = label.AttributedStringValue.Links;
+				index = PickIndex (item, labelLinks.Select (l => l.Key).ToList (), 1);
+				if (index < 0)
+					break;
+				Console.WriteLine ("  {0}: following \"{1}\" ({2})", outlet.Name, labelLinks [index].Key, labelLinks [index].Value);
+				NSWorkspace.SharedWorkspace.OpenUrl (labelLinks [index].Value as NSUrl ?? new NSUrl (labelLinks [index].Value.ToString ()));
+				return;
 			default:
-				Console.WriteLine ("{0} is a {1}; choose works on popups, combo boxes, tables and web views", name, outlet.Value.GetType ().Name);
+				Console.WriteLine ("{0} is a {1}; choose works on popups, combo boxes, tables, web views and links in labels", name, outlet.Value.GetType ().Name);
 				return;
 			}
 			Console.WriteLine ("no item '{0}' in {1}", item, name);

@@ -116,8 +116,9 @@ namespace MacHost
 
 		/// <summary>
 		/// Applies what a nib's Interface Builder file sets beyond its outlets, when the owner's
-		/// assembly embeds one as a resource named "*.NIBNAME.xib": the columns (identifier, header
-		/// title, data cell tag) of each table an owner outlet points at.
+		/// assembly embeds one as a resource named "*.NIBNAME.xib", on the views the owner's outlets
+		/// point at: hidden="YES", a text field's cell title, and a table's columns (identifier,
+		/// header title, data cell tag).
 		/// </summary>
 		public static void ApplyXib (string nibName, object owner)
 		{
@@ -131,7 +132,13 @@ namespace MacHost
 			var byId = xib.Descendants ().Where (e => e.Attribute ("id") != null).ToDictionary (e => (string) e.Attribute ("id"));
 			foreach (var outlet in xib.Descendants ("outlet")) {
 				var prop = Outlets (owner).FirstOrDefault (p => p.Name == (string) outlet.Attribute ("property"));
-				if (prop == null || !(prop.GetValue (owner) is NSTableView table) || !byId.TryGetValue ((string) outlet.Attribute ("destination") ?? "", out var element))
+				if (prop == null || !(prop.GetValue (owner) is NSView view) || !byId.TryGetValue ((string) outlet.Attribute ("destination") ?? "", out var element))
+					continue;
+				view.Hidden |= (string) element.Attribute ("hidden") == "YES";
+				var title = element.Elements ("textFieldCell").FirstOrDefault (e => (string) e.Attribute ("key") == "cell")?.Attribute ("title");
+				if (view is NSTextField field && title != null)
+					field.StringValue = title.Value;
+				if (!(view is NSTableView table))
 					continue;
 				foreach (var old in table.TableColumns ())
 					table.RemoveColumn (old);
