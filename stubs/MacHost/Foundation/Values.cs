@@ -82,7 +82,7 @@ namespace Foundation
 	{
 	}
 
-	/// <summary>Text with attributes; only the text is kept.</summary>
+	/// <summary>Text with attributes; only the text and its links are kept.</summary>
 	public class NSAttributedString : NSObject
 	{
 		internal readonly NSMutableString content = new NSMutableString ();
@@ -97,7 +97,7 @@ namespace Foundation
 		public nint Length => content.Length;
 
 		/// <summary>The link attributes set on the text: the text they cover and their value.</summary>
-		public List<KeyValuePair<string, NSObject>> Links { get; } = new List<KeyValuePair<string, NSObject>> ();
+		internal List<KeyValuePair<string, NSObject>> Links { get; } = new List<KeyValuePair<string, NSObject>> ();
 
 		public override string ToString () => Value;
 	}
