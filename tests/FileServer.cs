@@ -1,7 +1,9 @@
 // A web server for the tests on 127.0.0.1 and a free port: it serves the bytes in Files by path
-// (HEAD answers with the length, GET sends the body) and answers 404 to any other path.
+// (HEAD answers with the length, GET sends the body, or has the given sender send it) and answers
+// 404 to any other path.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -13,9 +15,12 @@ namespace Tests
 		readonly HttpListener listener = new HttpListener ();
 		public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]> ();
 		public readonly string Site;
+		readonly Action<string, Stream, byte[]> send;
 
-		public FileServer ()
+		/// <summary>Serves Files; send, when given, writes a GET's body (path, response stream, body).</summary>
+		public FileServer (Action<string, Stream, byte[]> send = null)
 		{
+			this.send = send ?? ((path, output, body) => output.Write (body, 0, body.Length));
 			var probe = new TcpListener (IPAddress.Loopback, 0);
 			probe.Start ();
 			Site = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
@@ -39,13 +44,17 @@ namespace Tests
 				} catch {
 					return;
 				}
-				if (Files.TryGetValue (c.Request.Url.AbsolutePath, out byte[] body)) {
-					c.Response.ContentLength64 = body.Length;
-					if (c.Request.HttpMethod == "GET")
-						c.Response.OutputStream.Write (body, 0, body.Length);
-				} else
-					c.Response.StatusCode = 404;
-				c.Response.Close ();
+				try {
+					string path = c.Request.Url.AbsolutePath;
+					if (Files.TryGetValue (path, out byte[] body)) {
+						c.Response.ContentLength64 = body.Length;
+						if (c.Request.HttpMethod == "GET")
+							send (path, c.Response.OutputStream, body);
+					} else
+						c.Response.StatusCode = 404;
+					c.Response.Close ();
+				} catch {
+				}
 			}
 		}
 	}

@@ -5,9 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 
 using Xamarin.Installer.Common;
 using Xamarin.Web.Installer;
@@ -18,56 +16,32 @@ namespace Tests.Library
 	[Collection ("Installer")]
 	public class DownloadTests : IDisposable
 	{
-		readonly HttpListener listener = new HttpListener ();
-		readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]> ();
+		readonly FileServer server;
+		readonly Dictionary<string, byte[]> files;
 		readonly ConcurrentQueue<string> gets = new ConcurrentQueue<string> ();
 		readonly string site;
 
 		public DownloadTests ()
 		{
-			var probe = new TcpListener (IPAddress.Loopback, 0);
-			probe.Start ();
-			site = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
-			probe.Stop ();
-			listener.Prefixes.Add (site);
-			listener.Start ();
-			Task.Run (Serve);
+			server = new FileServer (SendInHalves);
+			files = server.Files;
+			site = server.Site;
 		}
 
 		public void Dispose ()
 		{
-			listener.Close ();
+			server.Dispose ();
 		}
 
-		async Task Serve ()
+		// Half now, half a little over a second later for /slow*, so progress is reported midway.
+		void SendInHalves (string path, Stream output, byte[] body)
 		{
-			while (listener.IsListening) {
-				HttpListenerContext c;
-				try {
-					c = await listener.GetContextAsync ();
-				} catch {
-					return;
-				}
-				try {
-					string path = c.Request.Url.AbsolutePath;
-					if (!files.TryGetValue (path, out byte[] body)) {
-						c.Response.StatusCode = 404;
-					} else {
-						c.Response.ContentLength64 = body.Length;
-						if (c.Request.HttpMethod == "GET") {
-							gets.Enqueue (path);
-							// Half now, half a little over a second later, so progress is reported midway.
-							c.Response.OutputStream.Write (body, 0, body.Length / 2);
-							c.Response.OutputStream.Flush ();
-							if (path.StartsWith ("/slow"))
-								Thread.Sleep (1200);
-							c.Response.OutputStream.Write (body, body.Length / 2, body.Length - body.Length / 2);
-						}
-					}
-					c.Response.Close ();
-				} catch {
-				}
-			}
+			gets.Enqueue (path);
+			output.Write (body, 0, body.Length / 2);
+			output.Flush ();
+			if (path.StartsWith ("/slow"))
+				Thread.Sleep (1200);
+			output.Write (body, body.Length / 2, body.Length - body.Length / 2);
 		}
 
 		static byte[] Bytes (int n, byte seed) => Enumerable.Range (0, n).Select (i => (byte) (i * seed)).ToArray ();
