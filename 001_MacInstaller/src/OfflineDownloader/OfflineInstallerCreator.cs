@@ -432,7 +432,7 @@ namespace OfflineDownloader
             // is deleted first.
             if (File.Exists (monoBundleConfig))
                 File.Delete (monoBundleConfig);
-            // The program here is a plain folder, not a bundle with Contents/MonoBundle.
+            // A program run from a plain folder (as under the tests' host) has no Contents/MonoBundle.
             Directory.CreateDirectory (Path.GetDirectoryName (monoBundleConfig));
 
             File.Move (baseConfig, monoBundleConfig);
