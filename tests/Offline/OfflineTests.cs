@@ -3,15 +3,12 @@
 // (stubs/mactools), and a store read with no server.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Threading.Tasks;
 
 using OfflineDownloader;
+using Xamarin.Installer.Common;
 using Xamarin.Web.Installer;
 using Xunit;
 
@@ -60,17 +57,7 @@ namespace Tests.Offline
 			typeof (InstallationState).GetProperty ("OfflineStorePath").SetValue (InstallationState.Instance, store);
 		}
 
-		static string Run (string file, params string[] args)
-		{
-			var psi = new ProcessStartInfo (file) { RedirectStandardOutput = true };
-			foreach (string a in args)
-				psi.ArgumentList.Add (a);
-			using (Process p = Process.Start (psi)) {
-				string output = p.StandardOutput.ReadToEnd ();
-				p.WaitForExit ();
-				return output;
-			}
-		}
+		static string Run (string file, params string[] args) => CommonUtilities.RunCommand (file, out _, true, args);
 
 		sealed class Window : IOfflineBuilderWindow
 		{
@@ -94,8 +81,7 @@ namespace Tests.Offline
 		[Fact]
 		public void BuilderDownloadsEveryProductAndMakesTheImageWithItsOfflineConfig ()
 		{
-			string repo = Path.GetFullPath (Path.Combine (AppContext.BaseDirectory, "../../../.."));
-			Environment.SetEnvironmentVariable ("XI_HOST_TOOLS", Path.Combine (repo, "stubs/mactools"));
+			Environment.SetEnvironmentVariable ("XI_HOST_TOOLS", Path.Combine (Wizard.WizardRun.Repo, "stubs/mactools"));
 			Environment.SetEnvironmentVariable ("XI_HOST_ROOT", root);
 			Utilities.UseTestXamarinAndroidSDKManifest = true;
 			Utilities.TestXamarinAndroidSDKManifestURL = site + "android/sdk.xml";

@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading;
 
 using MacInstaller;
+using Xamarin.Installer.Common;
 using Xunit;
 
 namespace Tests.Wizard
@@ -41,7 +42,7 @@ namespace Tests.Wizard
 			Directory.CreateDirectory (HostRoot);
 			Directory.CreateDirectory (Home);
 			Run ("sh", Path.Combine (Repo, "stubs/server/make-site.sh"), Site, Port.ToString ());
-			CopyDirectory (Path.GetDirectoryName (typeof (AppDelegate).Assembly.Location), App);
+			CommonUtilities.CopyDirectory (Path.GetDirectoryName (typeof (AppDelegate).Assembly.Location), App);
 			string config = Path.Combine (App, "QuadeLin.exe.config");
 			File.WriteAllText (config, File.ReadAllText (config).Replace ("127.0.0.1:8765", "127.0.0.1:" + Port));
 			StartServer ();
@@ -185,24 +186,8 @@ namespace Tests.Wizard
 		/// <summary>Runs a command on this run's host root and checks that it succeeds.</summary>
 		public void Run (string file, params string[] args)
 		{
-			var psi = new ProcessStartInfo (file) { UseShellExecute = false, RedirectStandardOutput = true };
-			psi.Environment ["XI_HOST_ROOT"] = HostRoot;
-			foreach (var a in args)
-				psi.ArgumentList.Add (a);
-			using (var p = Process.Start (psi)) {
-				p.StandardOutput.ReadToEnd ();
-				p.WaitForExit ();
-				Assert.Equal (0, p.ExitCode);
-			}
-		}
-
-		static void CopyDirectory (string from, string to)
-		{
-			foreach (var dir in Directory.GetDirectories (from, "*", SearchOption.AllDirectories))
-				Directory.CreateDirectory (dir.Replace (from, to));
-			Directory.CreateDirectory (to);
-			foreach (var file in Directory.GetFiles (from, "*", SearchOption.AllDirectories))
-				File.Copy (file, file.Replace (from, to));
+			CommonUtilities.RunCommand (file, out int exitCode, true, psi => psi.Environment ["XI_HOST_ROOT"] = HostRoot, args);
+			Assert.Equal (0, exitCode);
 		}
 	}
 }
