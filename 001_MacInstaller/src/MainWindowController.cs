@@ -304,15 +304,16 @@ namespace MacInstaller
         }
 
         /// <summary>
-        /// The current caption is saved in AlternateTitle so DisableQuit can restore it. quitMode
-        /// is set only after the main-thread block has run, and then EnableContinue makes sure the
-        /// Quit button can be clicked.
+        /// The current caption, unless it is already Quit, is saved in AlternateTitle so DisableQuit
+        /// can restore it. quitMode is set only after the main-thread block has run, and then
+        /// EnableContinue makes sure the Quit button can be clicked.
         /// </summary>
         public void EnableQuit ()
         {
             using (ThreadWrapper.Get ()) {
                 InvokeOnMainThread (() => {
-                    ContinueButton.AlternateTitle = ContinueButton.Title;
+                    if (ContinueButton.Title != "Quit")
+                        ContinueButton.AlternateTitle = ContinueButton.Title;
                     ContinueButton.Title = "Quit";
                 });
                 quitMode = true;
@@ -682,10 +683,10 @@ namespace MacInstaller
         [Action ("OnContinueClicked:")]
         void OnContinueClicked (NSObject sender)
         {
-            // No return follows the termination request, so ActivateNextPage still runs in quit
-            // mode.
+            // In quit mode only termination is requested; the wizard does not move on.
             if (quitMode) {
                 NSRunningApplication.CurrentApplication.Terminate ();
+                return;
             }
             ActivateNextPage ();
         }

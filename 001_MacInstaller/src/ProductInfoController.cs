@@ -186,7 +186,7 @@ namespace MacInstaller {
 					// The range starts at the separating space; for "Kit" and "2.1", text is "Kit
 					// 2.1", versionStart is 3 and versionLength is 4.
 					versionStart = text.Length - 1;
-					text.Append (version);
+					text.Append (productVersion);
 					versionLength = text.Length - versionStart;
 				}
 			}
@@ -195,7 +195,7 @@ namespace MacInstaller {
 				return;
 
 			if (versionStart < 0 || VersionColor == null) {
-				Info.StringValue = text.ToString ();
+				Info.StringValue = text == null ? String.Empty : text.ToString ();
 				return;
 			}
 

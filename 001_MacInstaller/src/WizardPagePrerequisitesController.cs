@@ -25,7 +25,7 @@ namespace MacInstaller
 		private static readonly string title = "We’ll install the following {0} component{1}";
 		private List<ProductInfoController> productInfoControllers;
 		/// <summary>
-		/// The constructors pass this while it is still empty; Activated replaces it with a
+		/// The constructors pass this while it is still empty; Activated replaces BulletText with a
 		/// download-size sentence when there is something to download.
 		/// </summary>
 		private string BULLET_TEXT = String.Empty;
@@ -110,6 +110,11 @@ namespace MacInstaller
 
 			bottomMargin = Products.Frame.Height; // As soon as we give Products subviews, the height changes.
 
+			// A repeat activation first takes the rows of the last one out of Products.
+			if (productInfoControllers != null) {
+				foreach (var old in productInfoControllers)
+					old.View.RemoveFromSuperview ();
+			}
 			productInfoControllers = new List<ProductInfoController> ();
 			bool anyLicensePresent = false;
 			ulong downloadLength = 0;
@@ -157,7 +162,7 @@ namespace MacInstaller
 				sb.Append (amt);
 				sb.Append (String.Format (" {0}", unit));
 				sb.Append (" to download.");
-				BULLET_TEXT = sb.ToString ();
+				BulletText = sb.ToString ();
 			}
 			
 			// Disable licenses page if no licenses

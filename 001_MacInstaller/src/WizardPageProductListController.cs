@@ -93,7 +93,7 @@ namespace MacInstaller
 			rhs = (nfloat)Math.Min((double)half, (double)rhs);
 
 			// See how much spare space we have on the left and the right and put half into the middle.
-			nfloat spareWidth = (parent.Frame.Width - lhs - rhs + sep) / 2.0f;
+			nfloat spareWidth = (parent.Frame.Width - lhs - rhs - sep) / 2.0f;
 			nfloat leftShift = lhs + spareWidth + sep;
 
 			for (int i = 0; i < productInfoControllers.Count; i++) {

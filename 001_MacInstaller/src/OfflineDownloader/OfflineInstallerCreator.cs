@@ -705,6 +705,7 @@ namespace OfflineDownloader
                     outputStream.Write (buffer, 0, bytesRead);
                 } else {
                     currentFileRead = totalBytes;
+                    totalSoFar += (ulong) totalBytes;
                 }
 
                 // Reports on the first read and then when at least a second has passed on the
