@@ -71,10 +71,9 @@ namespace Xamarin.Installer.AndroidSDK
 		}
 
 		/// <summary>
-		/// An installed API level at or above ours means no update, whatever the revision. A
-		/// missing AndroidVersion.ApiLevel counts as 0, so for example an installed 0 against our
-		/// 23 falls through to the revision comparison. If our own ApiLevel is 0, the first test
-		/// always passes.
+		/// An installed API level above ours means no update, whatever the revision; an equal or
+		/// lower one falls through to the revision comparison. A missing AndroidVersion.ApiLevel
+		/// counts as 0, so for example an installed 0 against our 23 compares revisions.
 		/// </summary>
 		protected override bool Detect (string androidSdkRoot)
 		{
@@ -92,7 +91,7 @@ namespace Xamarin.Installer.AndroidSDK
 			if (!props.GetProperty ("AndroidVersion.ApiLevel", out installedApiLevel))
 				installedApiLevel = 0;
 
-			if (installedApiLevel >= ApiLevel)
+			if (installedApiLevel > ApiLevel)
 				return SetNeedsUpdateForDetect (false);
 
 			return SetNeedsUpdateForDetect (AndroidExtensions.TryParseAsAndroidVersion (Revision, true) > installedVersion);

@@ -139,10 +139,10 @@ namespace Xamarin.Installer.AndroidSDK
 			if (!props.GetProperty ("SystemImage.Abi", out installedAbi) || String.IsNullOrEmpty (installedAbi))
 				return true;
 
-			// A matching ABI, compared case-insensitively, means no update regardless of revision.
-			// Only a different ABI falls through to the revision comparison.
-			if (String.Compare (installedAbi, AbiString, StringComparison.OrdinalIgnoreCase) == 0)
-				return SetNeedsUpdateForDetect (false);
+			// A different ABI, compared case-insensitively, always needs an update. Only a matching
+			// ABI falls through to the revision comparison.
+			if (String.Compare (installedAbi, AbiString, StringComparison.OrdinalIgnoreCase) != 0)
+				return SetNeedsUpdateForDetect (true);
 
 			return SetNeedsUpdateForDetect (AndroidExtensions.TryParseAsAndroidVersion (Revision, true) > installedVersion);
 		}
@@ -178,10 +178,10 @@ namespace Xamarin.Installer.AndroidSDK
 				props.SetProperty ("SystemImage.TagId", TagId);
 			}
 
-			// The source URL joins the archive URL's scheme and server, a "/", and the directory
-			// part of the archive path, so the archive file name itself is dropped.
+			// The source URL joins the archive URL's scheme and server and the directory part of
+			// the archive path, which starts with "/", so the archive file name itself is dropped.
 			string dirName = System.IO.Path.GetDirectoryName (FullArchiveURL.AbsolutePath);
-			string url = FullArchiveURL.GetComponents (UriComponents.SchemeAndServer, UriFormat.SafeUnescaped) + "/" + dirName;
+			string url = FullArchiveURL.GetComponents (UriComponents.SchemeAndServer, UriFormat.SafeUnescaped) + dirName;
 			SaveUrlInProperties (props, new Uri (url), "Pkg.SourceUrl");
 
 			SaveLicenseInProperties (props);

@@ -284,7 +284,7 @@ namespace Xamarin.Installer.AndroidSDK {
 			// Records the source as scheme and server plus the directory holding the archive,
 			// dropping the archive's file name.
 			string repoBaseURI = Path.GetDirectoryName (FullArchiveURL.AbsolutePath);
-			string uri = FullArchiveURL.GetComponents (UriComponents.SchemeAndServer, UriFormat.SafeUnescaped) + '/' + repoBaseURI;
+			string uri = FullArchiveURL.GetComponents (UriComponents.SchemeAndServer, UriFormat.SafeUnescaped) + repoBaseURI;
 			SaveUrlInProperties (properties, new Uri (uri), "Pkg.SourceUrl");
 			SaveLicenseInProperties (properties);
 			SaveProperties (properties, androidSdkRoot, new [] { basePath });

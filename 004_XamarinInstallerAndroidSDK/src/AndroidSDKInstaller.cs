@@ -471,9 +471,10 @@ namespace Xamarin.Installer.AndroidSDK
 		}
 
 		/// <summary>
-		/// Returns null when the set selects no components. Otherwise the main SDK licence comes
-		/// first if needed, then one entry per licence id of the outdated components, ids compared
-		/// ignoring case. The callback returns false so every component is visited.
+		/// Returns null when the set selects no components or none needs a licence. Otherwise the
+		/// main SDK licence comes first if needed, then one entry per licence id of the outdated
+		/// components, ids compared ignoring case. The callback returns false so every component
+		/// is visited.
 		/// </summary>
 		public List<string> GetLicenses (AndroidSdkInstance instance, InstallationSet installationSet)
 		{
@@ -496,7 +497,7 @@ namespace Xamarin.Installer.AndroidSDK
 				return false;
 			});
 
-			return ret.Count >= 0 ? ret : null;
+			return ret.Count > 0 ? ret : null;
 		}
 
 		/// <summary>
@@ -1317,13 +1318,12 @@ namespace Xamarin.Installer.AndroidSDK
 			double percentPresent;
 			bool exists = AndroidUtilities.CheckWheterFilesExist (sdkInstance.Path, "Android SDK Core", coreFiles, out percentPresent);
 			// Any missing core file marks the instance for a main SDK update; all files present
-			// clears the flag.
+			// leave the flag as the tools revision set it.
 			if (!exists || percentPresent < 100d) {
 				if (exists)
 					Logger.Info ("'Android SDK Core' has less than 100% of its files on disk. Update is necessary.");
 				sdkInstance.NeedsMainSDKUpdate = true;
-			} else
-				sdkInstance.NeedsMainSDKUpdate = false;
+			}
 		}
 
 		/// <summary>

@@ -99,6 +99,43 @@ namespace Tests.AndroidSdk
 		}
 
 		[Fact]
+		public void OlderToolsWithAllCoreFilesNeedMainSdkUpdate ()
+		{
+			WriteProperties ("tools", "Pkg.Revision=25.2.3\n", "android", "mksdcard", "emulator");
+
+			Assert.True (Discover ().NeedsMainSDKUpdate);
+		}
+
+		[Theory]
+		[InlineData ("x86", "3", true)]
+		[InlineData ("x86", "4", false)]
+		[InlineData ("armeabi-v7a", "5", true)]
+		public void SystemImageOfAnotherAbiOrOlderRevisionNeedsUpdate (string abi, string revision, bool needsUpdate)
+		{
+			WriteProperties (Path.Combine ("system-images", "android-25", "default", "x86"), $"Pkg.Revision={revision}\nSystemImage.Abi={abi}\n",
+				"kernel-qemu", "system.img", "ramdisk.img", "userdata.img");
+
+			AndroidComponentBase image = Discover ().Components.Single (c => c.Name == "sys-img-android-25-x86-default");
+
+			Assert.True (image.Present);
+			Assert.Equal (needsUpdate, image.NeedsUpdate);
+		}
+
+		[Fact]
+		public void DownloadItemsWithoutAnInstanceTakeOnlySystemImagesOfTheListedAbi ()
+		{
+			Discover ();
+			var arm = new SystemImageSpec { ABI = AndroidSystemImageAbi.ARMV7a };
+			var set = new AndroidSDKInstaller.InstallationSet { Platforms = new List<AndroidSDKInstaller.InstallationSetPlatform> {
+				new AndroidSDKInstaller.InstallationSetPlatform { ApiLevel = "25", SystemImages = new List<SystemImageSpec> { arm } } } };
+
+			IList<AndroidDownloadItem> items = installer.GetDownloadItems (set);
+
+			Assert.Contains (items, i => i.Name == "android-25");
+			Assert.DoesNotContain (items, i => i.Name.StartsWith ("sys-img", StringComparison.Ordinal));
+		}
+
+		[Fact]
 		public void PresentComponentMissingItsFilesNeedsUpdate ()
 		{
 			WriteProperties (Path.Combine ("platforms", "android-25"), "Pkg.Revision=3\nPlatform.Version=7.1.1\n");
