@@ -199,6 +199,7 @@ namespace Xamarin.Web.Installer
 					if (queue.IsEmpty) {
 						totalToDownload           = 0;
 						downloadedSoFar           = 0;
+						previousDownloadedSoFar   = 0;
 					}
 				}
 

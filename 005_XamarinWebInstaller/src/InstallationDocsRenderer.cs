@@ -306,7 +306,7 @@ body {
 					if (String.IsNullOrEmpty (text))
 						break;
 
-					parent.AppendChild (doc.CreateTextNode (text.HtmlEncode ()));
+					parent.AppendChild (doc.CreateTextNode (text));
 					break;
 				}
 			}
@@ -372,7 +372,7 @@ body {
 						string ni = i.SafeTrim ();
 						if (String.IsNullOrEmpty (ni))
 							continue;
-						repeatItems.Add (ni.HtmlEncode ());
+						repeatItems.Add (ni);
 					}
 				} else {
 					// An unsupported format is only reported when the variable has a value,
@@ -656,11 +656,11 @@ body {
 			doc.AppendChild (doc.CreateDocumentType ("html", "-//W3C//DTD XHTML 1.0 Strict//EN", "http://www.w3.org/TR/xhtml1/DTD/xhtml1-strict.dtd", null));
 
 			XmlElement root = doc.CreateElement ("html");
-			root.SetAttribute ("lang", "en");
 			doc.AppendChild (root);
 
 			XmlElement head = doc.CreateElement ("head");
 			root.RemoveAllAttributes ();
+			root.SetAttribute ("lang", "en");
 			root.AppendChild (head);
 
 			XmlElement elem = doc.CreateElement ("title");

@@ -609,7 +609,7 @@ namespace Xamarin.Web.Installer
 			
 			var items = new Dictionary <UpdateInfo, ISoftwareItem> ();
 			var map = new Dictionary <string, ISoftwareItem> (StringComparer.Ordinal);
-			updateList = new List <UpdateInfo> ();
+			var updates = new List <UpdateInfo> ();
 
 			var doc = new XmlDocument ();
 			doc.XmlResolver = null;
@@ -626,7 +626,7 @@ namespace Xamarin.Web.Installer
 				if (e == null)
 					continue;
 				info = new UpdateInfo (e, i++);
-				updateList.Add (info);
+				updates.Add (info);
 				si = GetSoftwareItem (info);
 				// Items are keyed by their UpdateInfo. The name map keeps the first item seen for
 				// each generic name.
@@ -649,7 +649,7 @@ namespace Xamarin.Web.Installer
 			foreach (var id in idsToRemove) {
 				// Find returns only the first update with that generic name, so that single entry
 				// is removed from items. It stays in updateList.
-				info = updateList.Find ((UpdateInfo u) => {
+				info = updates.Find ((UpdateInfo u) => {
 					return String.Compare (u.GenericName, id, StringComparison.Ordinal) == 0;
 				});
 				
@@ -662,6 +662,9 @@ namespace Xamarin.Web.Installer
 					map.Remove (id);
 			}
 
+			// Set with the maps, so a manifest that fails to load or parse is read again on the
+			// next call.
+			updateList = updates;
 			softwareItems = items;
 			softwareItemMap = map;
 			// Set only after both maps are assigned, so a true value means the lookups are

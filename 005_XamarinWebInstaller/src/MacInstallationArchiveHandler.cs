@@ -352,12 +352,12 @@ namespace Xamarin.Web.Installer
 			Log.Debug ("Path {0} writable? {1}", applicationsParentDirectory, applicationsDirectoryWritable);
 
 			// An upgrade first moves the existing bundle aside, and the writability of the parent
-			// decides whether that move needs privileges. IsPathWritable also returns false for a
-			// path that no longer exists, so after a successful move the copy below runs elevated.
+			// decides whether that move needs privileges. Only a bundle still in place (no backup
+			// name was free) that this process cannot write makes the copy below run elevated.
 			if (Directory.Exists (targetApplicationPath)) {
 				// Upgrade process - rename existing bundle to the backup name
 				MakeDirectoryBackup (targetApplicationPath, FindApplicationBackupDirectoryName (applicationsParentDirectory, applicationBaseName), applicationsDirectoryWritable);
-				if (!IsPathWritable (targetApplicationPath))
+				if (Directory.Exists (targetApplicationPath) && !IsPathWritable (targetApplicationPath))
 					applicationsDirectoryWritable = false;
 			}
 			

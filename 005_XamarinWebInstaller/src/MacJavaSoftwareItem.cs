@@ -158,6 +158,7 @@ namespace Xamarin.Web.Installer
 				string home = Path.Combine (jdk, "Contents", "Home");
 				if (IsUpToDateOracleJavaThere (home, updateVersion)) {
 					Log.Info ("Found {0} JDK at {1}.", JDKName, home);
+					IsInstalled = true;
 					return false; // new update not needed
 				}
 			}

@@ -974,7 +974,7 @@ namespace Xamarin.Web.Installer
 				shouldThrow = throwOnMissing;
 			}
 
-			if (!quiet && shouldThrow)
+			if (shouldThrow)
 				throw new InstallException (Xamarin_Web_Installer_Installer_Utilities.CannotGetListFromResources, lastException);
 
 			return null;

@@ -1049,8 +1049,12 @@ namespace Xamarin.Web.Installer.Installer
 					abiType = "x86_64";
 					break;
 
-				// Every ABI other than X86 and X86_64, ARM64_8A included, is mapped to arm /
-				// armeabi-v7a.
+				case AndroidSystemImageAbi.ARM64_8A:
+					abiName = "arm64";
+					abiType = "arm64-v8a";
+					break;
+
+				// Every other ABI is mapped to arm / armeabi-v7a.
 				default:
 				    abiName = "arm";
 				    abiType = "armeabi-v7a";

@@ -575,6 +575,10 @@ namespace Xamarin.Web.Installer.Installer
 						continue;
 					dlCount++;
 					downloadUrlsMap[url] = this;
+					// An item re-enqueued after an unsuccessful attempt had its sizes counted when
+					// it was first enqueued.
+					if (item.DownloadFinished)
+						continue;
 					if (sizes == null) {
 						this.DownloadSize += Utilities.GetDownloadSize (url, true, iu.Headers, iu.Cookies);
 						continue;
@@ -585,11 +589,11 @@ namespace Xamarin.Web.Installer.Installer
 						// URLs missing from the precomputed table add nothing. The unpacked data
 						// size is charged to the system drive and the package size to the
 						// download's destination drive.
-						if (!sizes.GetSizes (url, out dataSize, out packageSize))
+						if (!sizes.GetSizes (url, out packageSize, out dataSize))
 							continue;
 						UpdateDiskRequirementsForDrive (Utilities.SystemDrive, dataSize);
 						UpdateDiskRequirementsForDrive (iu.DestinationDrive, packageSize);
-						this.DownloadSize += (ulong)dataSize;
+						this.DownloadSize += (ulong)packageSize;
 					} catch {
 						// ignore
 					}
@@ -656,7 +660,8 @@ namespace Xamarin.Web.Installer.Installer
 			
 			using (ManualResetEventSlim evt = new ManualResetEventSlim (false)) {
 				try {
-					downloadEvents [item] = evt;
+					lock (downloadEvents)
+						downloadEvents [item] = evt;
 					item.Completed += ItemDownloadCompleted;
 					
 					Log.Info ("{0} is waiting for download to finish.", Name);
@@ -671,6 +676,11 @@ namespace Xamarin.Web.Installer.Installer
 					}
 				} catch (Exception) {
 					throw;
+				} finally {
+					// The wait can end on the poll or by cancellation before Completed fires.
+					item.Completed -= ItemDownloadCompleted;
+					lock (downloadEvents)
+						downloadEvents.Remove (item);
 				}
 			}
 		}
@@ -714,9 +724,11 @@ namespace Xamarin.Web.Installer.Installer
 		{
 			this.DownloadItem.Completed -= ItemDownloadCompleted;
 			ManualResetEventSlim evt;
-			if (downloadEvents.TryGetValue (e.Item, out evt)) {
-				downloadEvents.Remove (e.Item);
-				evt.Set ();
+			lock (downloadEvents) {
+				if (downloadEvents.TryGetValue (e.Item, out evt)) {
+					downloadEvents.Remove (e.Item);
+					evt.Set ();
+				}
 			}
 		}
 		
