@@ -249,7 +249,7 @@ namespace MacInstaller {
 
 			query.Predicate = NSPredicate.FromFormat ("kMDItemCFBundleIdentifier = 'com.apple.dt.Xcode'");
 			// The observer fills the list, and Query returns that same list once the event is set.
-			NSNotificationCenter.DefaultCenter.AddObserver (NSMetadataQuery.DidFinishGatheringNotification, obj => QueryFinished (obj, query, xcodeInstances), query);
+			NSObject observer = NSNotificationCenter.DefaultCenter.AddObserver (NSMetadataQuery.DidFinishGatheringNotification, obj => QueryFinished (obj, query, xcodeInstances), query);
 
 			NSApplication.SharedApplication.InvokeOnMainThread (() => {
 				// NSMetadataQuery is started on the main thread because it delivers its
@@ -258,9 +258,16 @@ namespace MacInstaller {
 			});
 
 			// On timeout or partial completion the list may be empty or incomplete; a cancelled
-			// token throws instead.
-			if (!finished.Wait (QueryTimeout, ctoken))
-				return xcodeInstances;
+			// token throws instead. In every case the observer is removed and the query stopped.
+			try {
+				if (!finished.Wait (QueryTimeout, ctoken))
+					return xcodeInstances;
+			} finally {
+				NSNotificationCenter.DefaultCenter.RemoveObserver (observer);
+				NSApplication.SharedApplication.InvokeOnMainThread (() => {
+					query.StopQuery ();
+				});
+			}
 
 			return xcodeInstances;
 		}
