@@ -460,19 +460,19 @@ namespace Xamarin.Web.Installer
 			}
 
 			if (element.GetChildValue <bool> ("GPU", out dynamic)) {
-				avd.GPUEnabled = true;
+				avd.GPUEnabled = dynamic;
 			}
 
 			if (element.GetChildValue <bool> ("OrientationSensor", out dynamic)) {
-				avd.OrientationSensor = true;
+				avd.OrientationSensor = dynamic;
 			}
 
 			if (element.GetChildValue <bool> ("ProximitySensor", out dynamic)) {
-				avd.ProximitySensor = true;
+				avd.ProximitySensor = dynamic;
 			}
 
 			if (element.GetChildValue <bool> ("TrackBall", out dynamic)) {
-				avd.TrackBall = true;
+				avd.TrackBall = dynamic;
 			}
 
 			if (element.GetChildValue <bool> ("DPad", out dynamic)) {

@@ -73,10 +73,12 @@ namespace Tests.Android
   <platform-tools revision='25.0.3' license='android-sdk-license'><urls><url os='macosx'>pt.zip</url></urls></platform-tools>
   <platform api='25' version='7.1.1' revision='3' license='android-sdk-license'><urls><url>p25.zip</url></urls></platform>
   <system-image api='25' abi='x86' tag-id='default' revision='4' license='android-sdk-license'><urls><url>img.zip</url></urls></system-image>
+  <system-image api='25' abi='x86_64' tag-id='default' revision='4' license='android-sdk-license'><urls><url>img64.zip</url></urls></system-image>
   <ndk release='13' release-tag='b' revision='13.1' license='android-sdk-license'><urls><url os='macosx'>ndk.zip</url></urls></ndk></sdk>");
 			files ["/android/pt.zip"] = Zip (("platform-tools/source.properties", "Pkg.Revision=25.0.3\n"), ("platform-tools/adb", Script));
 			files ["/android/p25.zip"] = Zip (("android-7.1.1/source.properties", "Pkg.Revision=3\nPlatform.Version=7.1.1\nAndroidVersion.ApiLevel=25\n"), ("android-7.1.1/android.jar", "jar"));
 			files ["/android/img.zip"] = Zip (("x86/source.properties", "Pkg.Revision=4\nAndroidVersion.ApiLevel=25\nSystemImage.Abi=x86\nSystemImage.TagId=default\n"), ("x86/userdata.img", "data"), ("x86/system.img", "s"), ("x86/kernel-qemu", "k"), ("x86/ramdisk.img", "r"));
+			files ["/android/img64.zip"] = Zip (("x86_64/source.properties", "Pkg.Revision=4\nAndroidVersion.ApiLevel=25\nSystemImage.Abi=x86_64\nSystemImage.TagId=default\n"), ("x86_64/userdata.img", "data64"), ("x86_64/system.img", "s"), ("x86_64/kernel-qemu", "k"), ("x86_64/ramdisk.img", "r"));
 			files ["/android/ndk.zip"] = Zip (("android-ndk-r13b/source.properties", "Pkg.Revision = 13.1\n"), ("android-ndk-r13b/ndk-build", Script));
 		}
 
@@ -84,9 +86,10 @@ namespace Tests.Android
 		public void SdkComponentsNdkAndAvdInstallIntoTheDefaultFolderAndAreCurrentNextTime ()
 		{
 			Publish ();
-			const string extras = @"<DefaultABI>x86</DefaultABI><SystemImageABIs>x86</SystemImageABIs><SystemImageTags>default</SystemImageTags>
+			const string extras = @"<DefaultABI>x86</DefaultABI><SystemImageABIs>x86,x86_64</SystemImageABIs><SystemImageTags>default</SystemImageTags>
   <NDK><Version>13</Version><VersionTag>b</VersionTag><TargetDir>~/Library/Developer/android-ndk</TargetDir></NDK>
-  <AVD><Name>Test AVD</Name><BasePlatform>25</BasePlatform><SdCardSize>1</SdCardSize><SystemImageKinds>default</SystemImageKinds></AVD>";
+  <AVD><Name>Test AVD</Name><BasePlatform>25</BasePlatform><SdCardSize>1</SdCardSize><SystemImageKinds>default</SystemImageKinds></AVD>
+  <AVD><Name>Pair</Name><BasePlatform>25</BasePlatform><ABIs>x86,x86_64</ABIs><GPU>false</GPU></AVD>";
 			AndroidSoftwareItem item = Item (Manifest (extras));
 
 			Assert.True (item.NeedsUpdate ());
@@ -114,10 +117,29 @@ namespace Tests.Android
 			Assert.Equal ("data", File.ReadAllText (Path.Combine (avd, "userdata.img")));
 			Assert.Equal (1 << 20, new FileInfo (Path.Combine (avd, "sdcard.img")).Length);
 			Assert.Contains ("image.sysdir.1=system-images/android-25/default/x86/", File.ReadAllLines (Path.Combine (avd, "config.ini")));
+			// One AVD per ABI of an AVD listing two; an unset SD card size gets the default, and a false GPU stays off.
+			Assert.Equal ("data64", File.ReadAllText (Path.Combine (home, ".android/avd/Pair_default_x86_64.avd/userdata.img")));
+			string[] pair = File.ReadAllLines (Path.Combine (home, ".android/avd/Pair_default_x86.avd/config.ini"));
+			Assert.Contains ("sdcard.size=512M", pair);
+			Assert.Contains ("hw.gpu.enabled=no", pair);
 
 			AndroidSoftwareItem next = Item (Manifest (extras));
 			Assert.False (next.NeedsUpdate ());
 			Assert.True (next.IsInstalled);
+		}
+
+		[Fact]
+		public void LinkCopiedOverADanglingLinkReplacesIt ()
+		{
+			string dir = Path.Combine (Utilities.HomeDirectory, "Library/Developer/links");
+			Directory.CreateDirectory (dir);
+			File.WriteAllText (Path.Combine (dir, "real"), "r");
+			string source = Path.Combine (dir, "source"), target = Path.Combine (dir, "target");
+			File.CreateSymbolicLink (source, "real");
+			File.CreateSymbolicLink (target, "gone");
+
+			Utilities.CopySpecialFile (source, target);
+			Assert.Equal ("real", new FileInfo (target).LinkTarget);
 		}
 
 		[Fact]

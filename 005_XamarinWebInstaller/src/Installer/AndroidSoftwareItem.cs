@@ -1093,9 +1093,11 @@ namespace Xamarin.Web.Installer.Installer
 
 		string GetAvdName (AvdInfo info, AndroidSystemImageAbi abi, string tagId)
 		{
-			// The name comes only from info.Name, or DEFAULT_AVD_NAME when that is empty, with
-			// spaces and tabs turned into underscores; for example, "My Phone" gives "My_Phone".
-			return $"{GetAvdConfig (info.Name, DEFAULT_AVD_NAME).Replace (' ', '_').Replace ('\t', '_')}";
+			// The name comes from info.Name, or DEFAULT_AVD_NAME when that is empty, with spaces and
+			// tabs turned into underscores; for example, "My Phone" gives "My_Phone". An AVD listing
+			// several ABIs or tags gets one name per pair, such as "My_Phone_default_x86".
+			string pair = info.ABIs.Count > 1 || info.Tags.Count > 1 ? $"_{tagId}_{abi.ToString ().ToLowerInvariant ()}" : String.Empty;
+			return $"{GetAvdConfig (info.Name, DEFAULT_AVD_NAME)}{pair}".Replace (' ', '_').Replace ('\t', '_');
 		}
 		
 		/// <summary>
@@ -1110,9 +1112,9 @@ namespace Xamarin.Web.Installer.Installer
 			string basePlatform = info.BasePlatform;
 			// An empty BasePlatform falls back to "15", giving target android-15.
 			string buildTarget = "android-" + GetAvdConfig (basePlatform, DEFAULT_AVD_PLATFORM);
-			// The size gets an "M" suffix; for example, 512 gives "512M", the form passed to
-			// mksdcard and written as sdcard.size.
-			string sdcardSize = GetAvdConfig (info.SdCardSize, null) + "M";
+			// The size, 512 when unset, gets an "M" suffix; for example, 512 gives "512M", the form
+			// passed to mksdcard and written as sdcard.size.
+			string sdcardSize = GetAvdConfig (info.SdCardSize, DEFAULT_AVD_SD_SIZE) + "M";
 			string ramSize = GetAvdConfig (info.RamSize, DEFAULT_AVD_RAM_SIZE);
 			string skinName = GetAvdConfig (info.SkinName, DEFAULT_AVD_SKIN);
 			string platformDir = Path.Combine (basePath, "platforms", buildTarget);
