@@ -4,8 +4,8 @@
  * started by the static constructor drains the queue every 100 ms. It hands each context to every
  * registered logger whose trigger level allows it, or to a fallback file when no logger is
  * registered. Error and Exception calls also post a telemetry fault. QuitWriters must be called at
- * shutdown; it stops each logger's thread and then ends the central writer, which otherwise keeps
- * the process alive.
+ * shutdown; it ends the central writer, which otherwise keeps the process alive, hands on what is
+ * still queued and then stops each logger's thread.
  */
 using System;
 using System.Collections.Concurrent;
@@ -22,7 +22,8 @@ namespace Xamarin.Web.Installer
     public static class Log
     {
         /// <summary>
-        /// Maximum wait for each logger's worker thread in QuitWriters, in milliseconds.
+        /// Maximum wait for the central writer and each logger's worker thread in QuitWriters, in
+        /// milliseconds.
         /// </summary>
         const int LOGGER_THREAD_JOIN_TIMEOUT = 15 * 1000; // 15s
         
@@ -44,6 +45,7 @@ namespace Xamarin.Web.Installer
         /// Set by QuitWriters; the WriterWorker loop ends the next time it checks this flag.
         /// </summary>
         static bool quit;
+        static Thread writer;
         static ThreadStart dj;
         
         /// <summary>
@@ -60,7 +62,7 @@ namespace Xamarin.Web.Installer
             AnonimizationMappings = new ConcurrentDictionary <string, string> (StringComparer.Ordinal);
 
             // Not a background thread, so the process stays alive until QuitWriters sets quit.
-            var writer = new Thread (WriterWorker);
+            writer = new Thread (WriterWorker);
             writer.IsBackground = false;
             writer.Start ();
         }
@@ -295,12 +297,19 @@ namespace Xamarin.Web.Installer
         #endregion
         
         /// <summary>
-        /// Tells each logger to quit and joins its worker thread for up to 15 s; a timeout or
-        /// exception is written through BaseLogger.WriteFallback and the loop moves on. Only after
-        /// that is quit set, so WriterWorker ends after its current pass.
+        /// Sets quit, waits up to 15 s for WriterWorker to end and hands what is still queued to
+        /// the loggers. Then it tells each logger to quit and joins its worker thread for up to
+        /// 15 s; a timeout or exception is written through BaseLogger.WriteFallback and the loop
+        /// moves on.
         /// </summary>
         public static void QuitWriters ()
         {
+            quit = true;
+            writer.Join (LOGGER_THREAD_JOIN_TIMEOUT);
+            IErrorContext c;
+            while (logMessageQueue.TryDequeue (out c))
+                WriteContextToLoggers (c);
+
             foreach (var kvp in loggers) {
                 ILogger w = kvp.Value;
                 
@@ -317,8 +326,6 @@ namespace Xamarin.Web.Installer
                     BaseLogger.WriteFallback (LogErrorLevel.Error, String.Format ("Failed to join logger worker thread. {0}", ex.ToString ()));
                 }
             }
-
-            quit = true;
         }
 
         /// <summary>
@@ -345,8 +352,9 @@ namespace Xamarin.Web.Installer
         
         /// <summary>
         /// Anonymizes the data unless it is a file path, then stamps the level, data and path flag
-        /// onto the context and queues it. A context supplied by the caller is changed in place and
-        /// queued as that same object. Null data becomes an empty string and is not anonymized.
+        /// onto a new context and queues it. A context supplied by the caller gives only its logger
+        /// data and exception, so it can carry several messages. Null data becomes an empty string
+        /// and is not anonymized.
         /// </summary>
         static void WriteToLoggers(LogErrorLevel level, IErrorContext context, string data, bool isFilePath = false)
         {
@@ -362,8 +370,7 @@ namespace Xamarin.Web.Installer
                 }
             }
             
-            if (context == null)
-                context = new InternalErrorContext { Data = data };
+            context = new InternalErrorContext { LoggerData = context?.LoggerData, Exception = context?.Exception };
             
             context.Level = level;
             context.Data = data;

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
 
 using Xamarin.Installer.Common;
 using Xamarin.Web.Installer;
@@ -34,12 +32,11 @@ namespace Tests.Library
 			Log.Info ("info {0} in {1}", id, userPath);
 			Log.Warning ("warning {0", id);
 			Log.Error ("error {0}", id);
+			var context = new LoggerErrorContext ();
+			Log.Info ("first {0}", context, id);
+			Log.Info ("second {0}", context, id);
 			Log.Exception ("exception {0}", new InvalidOperationException ("boom"), id);
-			// The faults log gets only the last message, so once it has text every message has been
-			// handed to the loggers; quitting them writes out what they hold.
-			var watch = Stopwatch.StartNew ();
-			while (!(File.Exists (faultsLog) && new FileInfo (faultsLog).Length > 0) && watch.Elapsed.TotalSeconds < 20)
-				Thread.Sleep (50);
+			// Quitting at once still writes out every message logged before it.
 			Log.QuitWriters ();
 			Log.AnonimizationMappings.TryRemove (userPath, out _);
 
@@ -50,6 +47,8 @@ namespace Tests.Library
 			Assert.DoesNotContain (userPath, all);
 			Assert.Contains ("[Warning] Invalid format: warning {0", all);
 			Assert.Contains ("[Error] error " + id, all);
+			Assert.Contains ("[Info] first " + id, all);
+			Assert.Contains ("[Info] second " + id, all);
 			Assert.Contains ("[Exception] System.InvalidOperationException: boom", all);
 
 			string faults = File.ReadAllText (faultsLog);
