@@ -217,7 +217,7 @@ body {
 				return node;
 			}
 
-			node = item.ManualInstructionsRoot.FirstOrDefault (r => IsRequiredLanguage (r, (string) null));
+			node = item.ManualInstructionsRoot.FirstOrDefault (r => IsRequiredLanguage (r, String.Empty));
 			if (node != null) {
 				Log.Debug ("  found a default item (no language specified)");
 				return node;
@@ -314,6 +314,7 @@ body {
 
 		void HandleListTag (ISoftwareItem item, XmlDocument doc, XmlElement parent, XmlElement self)
 		{
+			bool outerInList = inList;
 			inList = true;
 			try {
 				// Only "ul" or "ol", matched with case, pick the list type; anything else,
@@ -332,7 +333,7 @@ body {
 				RenderItemRecursively (item, doc, elem, self);
 				parent.AppendChild (elem);
 			} finally {
-				inList = false;
+				inList = outerInList;
 			}
 		}
 

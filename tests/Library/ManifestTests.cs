@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 
 using Xamarin.Installer.AndroidSDK;
@@ -85,6 +87,27 @@ namespace Tests.Library
 			var ex = Assert.Throws<InvalidOperationException> (() => state.UpdateList);
 			Assert.Contains ("'sparc'", ex.Message);
 			Assert.False (state.ItemsLoaded);
+		}
+
+		[Fact]
+		public void InstructionsWithoutALanguageServeOthersAndListsGoOnAfterANestedOne ()
+		{
+			InstallationState state = InstallationState.Instance;
+			state.SetInstallationPath (@"<Manifest><Update><Name>Docs</Name>
+  <ManualInstructions lang='de'>Deutsch</ManualInstructions>
+  <ManualInstructions>Default<List><ListItem>outer<List><ListItem>inner</ListItem></List></ListItem><ListItem>after</ListItem></List></ManualInstructions>
+</Update></Manifest>", force: true);
+			var html = new StringWriter ();
+			CultureInfo ui = CultureInfo.CurrentUICulture;
+			try {
+				CultureInfo.CurrentUICulture = new CultureInfo ("fr-FR");
+				Assert.True (new InstallationDocsRenderer ().Render (state.SoftwareItems.Values.ToList (), html));
+			} finally {
+				CultureInfo.CurrentUICulture = ui;
+			}
+
+			Assert.DoesNotContain ("Deutsch", html.ToString ());
+			Assert.Matches ("Default(?s:.*)<li>outer(?s:.*)<li>inner(?s:.*)<li>after", html.ToString ());
 		}
 	}
 }
