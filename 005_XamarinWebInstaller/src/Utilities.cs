@@ -1212,7 +1212,8 @@ namespace Xamarin.Web.Installer
 
 				if (!quiet)
 					Log.Debug ("Download size for '{0}': {1}", url, webResponse.ContentLength);
-				return (ulong) webResponse.ContentLength;
+				// A length the server leaves out reads -1 and counts as unknown, as a failure does.
+				return webResponse.ContentLength < 0 ? 0 : (ulong) webResponse.ContentLength;
 			} catch (WebException ex) {
 				if (!quiet)
 					Log.Exception ("Failed to get content size at '{0}'", ex, url);
@@ -1823,10 +1824,12 @@ namespace Xamarin.Web.Installer
 
 				// We have nothing to compare against
 				if (String.IsNullOrEmpty (filePath) && !haveName)
-					return null;
+					continue;
 
 				try {
-					if (String.Compare (byName, p.ProcessName, StringComparison.OrdinalIgnoreCase) != 0)
+					if (haveName && String.Compare (byName, p.ProcessName, StringComparison.OrdinalIgnoreCase) != 0)
+						continue;
+					if (!String.IsNullOrEmpty (filePath) && !filePath.StartsWith (inPath, StringComparison.Ordinal))
 						continue;
 
 					return p;
