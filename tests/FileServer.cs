@@ -1,6 +1,6 @@
 // A web server for the tests on 127.0.0.1 and a free port: it serves the bytes in Files by path
-// (HEAD answers with the length, GET sends the body, or has the given sender send it) and answers
-// 404 to any other path.
+// (HEAD answers with the length unless the path is Unsized, GET sends the body, or has the given
+// sender send it) and answers 404 to any other path.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +14,8 @@ namespace Tests
 	{
 		readonly HttpListener listener = new HttpListener ();
 		public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]> ();
+		/// <summary>Paths answered without a length: the answer is sent chunked.</summary>
+		public readonly HashSet<string> Unsized = new HashSet<string> ();
 		public readonly string Site;
 		readonly Action<string, Stream, byte[]> send;
 
@@ -47,7 +49,10 @@ namespace Tests
 				try {
 					string path = c.Request.Url.AbsolutePath;
 					if (Files.TryGetValue (path, out byte[] body)) {
-						c.Response.ContentLength64 = body.Length;
+						if (Unsized.Contains (path))
+							c.Response.SendChunked = true;
+						else
+							c.Response.ContentLength64 = body.Length;
 						if (c.Request.HttpMethod == "GET")
 							send (path, c.Response.OutputStream, body);
 					} else

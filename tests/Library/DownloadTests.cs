@@ -96,6 +96,16 @@ namespace Tests.Library
 		}
 
 		[Fact]
+		public void SizeTheServerLeavesOutCountsAsNothing ()
+		{
+			files ["/sized.bin"] = files ["/unsized.bin"] = Bytes (10, 1);
+			server.Unsized.Add ("/unsized.bin");
+
+			Assert.Equal (0ul, Utilities.GetDownloadSize (site + "unsized.bin"));
+			Assert.Equal (10ul, Utilities.GetDownloadSize (new[] { site + "sized.bin", site + "unsized.bin" }.Select (u => new DownloadItemUrl { Url = u })));
+		}
+
+		[Fact]
 		public void ArchiveAlreadyDownloadedIsKeptEvenWhenTheServerFails ()
 		{
 			string cached = Path.Combine (Utilities.DownloadsDirectory, "cached.zip");
