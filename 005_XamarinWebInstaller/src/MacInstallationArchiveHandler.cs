@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Mono.Unix.Native;
 
@@ -276,7 +277,7 @@ namespace Xamarin.Web.Installer
 					double percentage = 0.0;
 
 					if (line.StartsWith ("installer:%", StringComparison.OrdinalIgnoreCase)) {
-						if (!Double.TryParse (line.Substring (11), out percentage))
+						if (!Double.TryParse (line.Substring (11), NumberStyles.Float, CultureInfo.InvariantCulture, out percentage))
 							Log.Info ("Installer passed unexpected percentage string: {0}", line);
 					} else if (line.StartsWith ("installer:PHASE:", StringComparison.Ordinal)) {
 						message = line.Substring (16).Trim ();
