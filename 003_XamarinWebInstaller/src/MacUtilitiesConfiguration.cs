@@ -367,8 +367,8 @@ namespace Xamarin.Web.Installer
 				return;
 
 			// symlink fails when the target name already exists, so an existing target is deleted
-			// first.
-			if (FileExists (target, true))
+			// first; lstat sees a link itself, so a dangling link is deleted too.
+			if (Syscall.lstat (target, out Stat _) == 0)
 				File.Delete (target);
 
 			Stat sbuf;

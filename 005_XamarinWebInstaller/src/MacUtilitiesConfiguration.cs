@@ -368,8 +368,8 @@ namespace Xamarin.Web.Installer
 				return;
 			
 			// symlink() fails when the target name already exists, so any existing target is
-			// removed first.
-			if (FileExists (target, true))
+			// removed first; lstat sees a link itself, so a dangling link is removed too.
+			if (Syscall.lstat (target, out Stat _) == 0)
 				File.Delete (target);
 
 			Stat st;
