@@ -128,8 +128,7 @@ namespace Xamarin.Web.Installer
         }
 
         /// <summary>
-        /// Performs the raw insert; both InsertItem and IList.Add call it while they already hold
-        /// syncRoot.
+        /// Performs the raw insert; InsertItem calls it while it already holds syncRoot.
         /// </summary>
         protected virtual void InsertItemNoLock(int index, T item)
         {
@@ -144,14 +143,17 @@ namespace Xamarin.Web.Installer
         public bool Remove(T item)
         {
             // Returns false without touching the list when IndexOf yields -1; otherwise it removes
-            // only the first match.
-            int index = IndexOf(item);
-            if (index == -1)
+            // only the first match. Both steps run under one lock, so the index cannot go stale.
+            lock (syncRoot)
             {
-                return false;
+                int index = IndexOf(item);
+                if (index == -1)
+                {
+                    return false;
+                }
+                RemoveItem(index);
+                return true;
             }
-            RemoveItem(index);
-            return true;
         }
 
         public void RemoveAt(int index)
@@ -303,16 +305,16 @@ namespace Xamarin.Web.Installer
         }
 
         /// <summary>
-        /// Unlike Add, this calls InsertItemNoLock directly inside its own lock, so an overriding
-        /// InsertItem is not reached on this path. It returns the index where the item landed,
-        /// which is the old Count.
+        /// Like Add, this goes through InsertItem inside its own lock, so an overriding InsertItem
+        /// is reached on this path too. It returns the index where the item landed, which is the
+        /// old Count.
         /// </summary>
         int IList.Add(Object value)
         {
             lock (syncRoot)
             {
                 int index = list.Count;
-                InsertItemNoLock(index, ConvertItem(value));
+                InsertItem(index, ConvertItem(value));
                 return index;
             }
         }
@@ -355,12 +357,15 @@ namespace Xamarin.Web.Installer
             // ignored silently.
             CheckWritable(list);
 
-            int index = IndexOf(ConvertItem(value));
-            if (index == -1)
+            lock (syncRoot)
             {
-                return;
+                int index = IndexOf(ConvertItem(value));
+                if (index == -1)
+                {
+                    return;
+                }
+                RemoveItem(index);
             }
-            RemoveItem(index);
         }
 
         bool ICollection.IsSynchronized
