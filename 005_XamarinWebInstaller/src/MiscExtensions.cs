@@ -347,14 +347,18 @@ namespace Xamarin.Web.Installer
 		{
 			var ret = new NSMutableAttributedString(message);
 			Match m;
+			int start = 0;
 
-			// Each pass re-runs the match from the start of the already modified text, so ranges
-			// from earlier replacements need no offset adjustment.
-			while ((m = Regex.Match(ret.Value, linkMessageFormat)).Success) {
+			// Each pass re-runs the match on the already modified text, from its start or past the
+			// last span that is no link, so ranges from earlier replacements need no offset
+			// adjustment.
+			while ((m = new Regex(linkMessageFormat).Match(ret.Value, start)).Success) {
 				// replace all <link> constructs with their values at this point
 				var msgLink = new MacLinkString(m.Value);
-				if (msgLink.Link == null)
+				if (msgLink.Link == null) {
+					start = m.Index + m.Length;
 					continue;
+				}
 
 				// The matched text is replaced by the display text, and only that new range gets
 				// the link attribute. m.Index and NSRange both count UTF-16 units, so the
