@@ -260,7 +260,7 @@ body {
 			
 			XmlElement name = doc.CreateElement ("div");
 			name.SetAttribute ("class", "itemTitle");
-			name.AppendChild (doc.CreateTextNode (item.Name.HtmlEncode ()));
+			name.AppendChild (doc.CreateTextNode (item.Name));
 			// The title goes in front of the rendered content, making it the div's first child.
 			itemElement.InsertBefore (name, itemElement.FirstChild);
 			

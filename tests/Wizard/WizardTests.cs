@@ -38,8 +38,9 @@ namespace Tests.Wizard
 			run.Type ("press GetXcodeButton", "open: https://itunes.apple.com/");
 			run.Type ("press ContinueButton");
 			run.WaitFor ("install the following 3 components\"");
-			// Commands run in turn: once this answers, the listings asked before it are whole.
-			run.Type ("show DescriptionLabel", "It's a total of");
+			// Commands run in turn: once the help answers, the listings asked before it are whole
+			// (a listing's own lines can't answer it).
+			run.Type ("help", "commands:");
 			Assert.Matches ("DescriptionLabel +NSTextField +\"It's a total of [0-9.]+ KB to download.\"", run.Output);
 			string listed = run.Output.Substring (run.Output.LastIndexOf ("install the following"));
 			Assert.Contains ("Stand-in Mac SDK 6.0.0", listed);
