@@ -398,7 +398,8 @@ namespace MacInstaller {
 			// RefineSelectedSDK is an async method, so its task is blocked on here and the size
 			// lookups run on the calling thread. Each lookup is also awaited with
 			// ConfigureAwait(false), so the method continues off the UI thread. That makes this
-			// call block until every available SDK's download size has been computed.
+			// call block until the picked SDK's download size (with none picked, every available
+			// SDK's) has been computed.
 			item = RefineSelectedSDK (item).GetAwaiter ().GetResult ();
 			UpdateUI (item, showDownloadSize);
 
@@ -425,11 +426,10 @@ namespace MacInstaller {
 			foreach (var r in interaction.AvailableSdks) {
 				if (r == null)
 					continue;
-				// If a non-null sdk is passed in, every entry's Selected flag is set to match that
-				// sdk's flag. Because SelectSdk has just set that flag to true, all entries end up
-				// selected for the size comparison below.
-				if (sdk != null && r.Selected != sdk.Selected)
-					r.Selected = sdk.Selected;
+				// If a non-null sdk is passed in, it alone is compared, so the user's pick and the
+				// Selected flags SelectSdk has just set stay as they are.
+				if (sdk != null && r != sdk)
+					continue;
 				var size = await Task.Factory.StartNew<ulong> (() => r.GetDownloadSize (interaction.Installer, interaction.InstallationSet)).ConfigureAwait (false);
 				// The first non-null entry always becomes the best pick, whatever its size. After
 				// that, only a selected entry with a strictly smaller size replaces it. Example:

@@ -113,6 +113,8 @@ namespace MacInstaller
 			}).ConfigureAwait (false);
 		}
 		
+		AndroidSdkInstance sizeShownFor;
+
 		sealed class Sizes
 		{
 			public string DownloadSize;
@@ -132,9 +134,10 @@ namespace MacInstaller
 			               where s != null && s.Selected
 			               select s).FirstOrDefault ();
 			string size;
+			sizeShownFor = sdk;
 
 			// The continuation after ConfigureAwait(false) may run off the main thread, so every
-			// label write is marshalled back.
+			// label write is marshalled back; a later selection's size wins over this one.
 			InvokeOnMainThread (delegate {
 				DownloadSize.StringValue = "Calculating...";
 			});
@@ -151,7 +154,8 @@ namespace MacInstaller
 			}
 
 			InvokeOnMainThread (delegate {
-				DownloadSize.StringValue = size;
+				if (sizeShownFor == sdk)
+					DownloadSize.StringValue = size;
 			});
 			
 		}

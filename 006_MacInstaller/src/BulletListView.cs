@@ -89,8 +89,8 @@ namespace MacInstaller
 			if (isCurrent)
 				defaultBullet = bullet;
 
-			// Subviews.Last throws if every label is hidden, since no element matches.
-			PositionBullet (bullet.Label, Subviews != null && Subviews.Length > 0 ? Subviews.Last (v => !v.Hidden) : null);
+			// With every label hidden there is none to go below, so the new one is pinned to the top.
+			PositionBullet (bullet.Label, Subviews != null && Subviews.Length > 0 ? Subviews.LastOrDefault (v => !v.Hidden) : null);
 			bulletsByKind [kind] = bullet;
 			AddSubview (bullet.Label);
 		}

@@ -132,8 +132,9 @@ namespace MacInstaller {
 
         private void OnShowLicense()
         {
-			// With no subscribers, a click on the license button does nothing.
-			if (ShowLicense == null)
+			// With no subscribers, or no item (a controller made from a handle or coder), a click
+			// on the license button does nothing.
+			if (ShowLicense == null || softwareItem == null)
 				return;
 			ShowLicense(this, new ShowLicenseEventArgs(softwareItem));
 		}

@@ -101,9 +101,11 @@ namespace MacInstaller
 		void UpdateContent ()
 		{
 			Window.Title = origTitle.Replace ("@NAME@", name);
-			// Value is set before RichText is switched.
+			// Value is set before RichText is switched; rich text then replaces it as read from its markup.
 			License.Value = licenseText;
 			License.RichText = isRTF;
+			if (isRTF)
+				License.ReplaceRtfInRange (new NSRange (0, License.Value.Length), NSData.FromString (licenseText));
 		}
 	}
 }

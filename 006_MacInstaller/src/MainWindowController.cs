@@ -617,9 +617,10 @@ namespace MacInstaller
 		[Action("OnContinueClicked:")]
 		void OnContinueClicked (NSObject sender)
 		{
-			// Terminate is asynchronous, so navigation still runs before the application exits.
+			// Terminate is asynchronous, so quit mode returns before navigating on.
 			if (quitMode) {
 				NSRunningApplication.CurrentApplication.Terminate ();
+				return;
 			}
 			ActivateNextPage ();
 		}

@@ -253,16 +253,17 @@ namespace MacInstaller
 				bool fileExists = File.Exists (path);
 				bool dirExists = !fileExists && Directory.Exists (path);
 				
-				// Directory is the default. dir=0 clears it and file=1 sets file mode. Conflicting
-				// or absent flags fall back to directory.
+				// Directory is the default. dir=0 clears it and file=1 sets file mode in its place.
+				// Absent flags, or dir=0 alone, fall back to directory.
 				bool shouldBeDir = true;
 				bool shouldBeFile = false;
 				
 				Xamarin.Web.Installer.Utilities.ForEachQueryVariable (url.Query, arg => {
-					if (arg.StartsWith ("dir=", StringComparison.Ordinal) || arg.Length < 8) {
+					if (arg.StartsWith ("dir=", StringComparison.Ordinal)) {
 						shouldBeDir &= !Xamarin.Web.Installer.Utilities.QueryVariableEquals (arg, "0");
-					} else if (arg.StartsWith ("file=", StringComparison.Ordinal) || arg.Length < 8) {
+					} else if (arg.StartsWith ("file=", StringComparison.Ordinal)) {
 						shouldBeFile |= Xamarin.Web.Installer.Utilities.QueryVariableEquals (arg, "1");
+						shouldBeDir &= !shouldBeFile;
 					}
 				});
 				
@@ -273,8 +274,8 @@ namespace MacInstaller
 				
 				string dir;
 				// A missing target is created as a directory, using the parent folder when a file
-				// was requested. A failure is only logged. The reveal is abandoned only if no
-				// ancestor exists.
+				// was requested. A failure is only logged. The deepest existing folder is then
+				// revealed, and the reveal is abandoned only if no ancestor exists.
 				if (!fileExists && !dirExists) {
 					// Client is asking us to create a path: either a file or a directory in the final path component (the one following
 					// the last / character in the path)
@@ -296,6 +297,7 @@ namespace MacInstaller
 						Log.Warning ("Unable to reveal {0} in Finder. File or directory does not exist", path);
 						return;
 					}
+					path = existing;
 				}
 				
 				if (fileExists) {

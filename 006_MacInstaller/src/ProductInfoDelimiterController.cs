@@ -32,7 +32,7 @@ namespace MacInstaller
 					// superview's right edge, e.g. a label ending at 120 in a 400-wide parent
 					// gives a line from 128 that is 272 wide.
 					var left = Info.Frame.Right + 8;
-					var width = Info.Superview.Frame.Right - left;
+					var width = Info.Superview.Bounds.Right - left;
 
 					Line.Frame = new CoreGraphics.CGRect (left, Line.Frame.Y, width, Line.Frame.Height);
 				});
@@ -84,8 +84,8 @@ namespace MacInstaller
 			View.Controller = this;
 
 			// Replays text that was set before the outlets existed so the label and line get laid
-			// out.
-			Text = text;
+			// out; with none set, the label is empty.
+			Text = text ?? String.Empty;
 		}
 
 		void RunOnMainThread (Action code)

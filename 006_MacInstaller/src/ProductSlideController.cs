@@ -260,7 +260,7 @@ namespace MacInstaller
 		{
 			base.CursorUpdate (theEvent);
 			// Shows the pointing-hand cursor over the whole slide to signal that it is clickable.
-			View.AddCursorRect (View.Bounds, NSCursor.PointingHandCursor);
+			NSCursor.PointingHandCursor.Set ();
 		}
 
 		/// <summary>
@@ -271,8 +271,8 @@ namespace MacInstaller
 			if (Header == null || Description == null || Link == null)
 				return;
 
-			Header.StringValue = slideModel.Header;
-			Description.StringValue = slideModel.Description;
+			Header.StringValue = slideModel.Header ?? string.Empty;
+			Description.StringValue = slideModel.Description ?? string.Empty;
 			SetLink ();
 			BackgroundImage = MiscExtensions.GetImageResource (slideModel.BackgroundImgName).GetNativeImage<NSImage> ();
 		}

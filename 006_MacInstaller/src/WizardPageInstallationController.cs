@@ -194,7 +194,7 @@ namespace MacInstaller
 			state.ErrorContext = null;
 
 			DownloadService ds = TasksManager.Instance.DownloadService;
-			// Handlers are added on every call, including retries.
+			// Handlers are added on every call, including retries, and removed when the run completes.
 			ds.ProgressUpdate += DownloadProgressUpdate;
 			ds.DownloadStart += DownloadService_DownloadStart;
 			ds.DownloadEnd += DownloadService_DownloadEnd;
@@ -231,12 +231,12 @@ namespace MacInstaller
 			
 			// Cancelling the state's token stops the worker from starting and also skips the
 			// completion continuation.
-			Task.Factory.StartNew (t => {
+			Task.Factory.StartNew (() => {
 				using (ThreadWrapper.Get ()) {
 					Log.Debug ("Starting installation task.");
 					InstallationWorker ();
 				}
-			}, state.CancellationToken, TaskCreationOptions.PreferFairness | TaskCreationOptions.AttachedToParent)
+			}, state.CancellationToken, TaskCreationOptions.PreferFairness | TaskCreationOptions.AttachedToParent, TaskScheduler.Default)
 				.ContinueWith (t => {
 					using (ThreadWrapper.Get ()) {
 						Log.Debug ("Starting installation complete task.");
@@ -323,8 +323,9 @@ namespace MacInstaller
 					continue;
 
 				// Items that already succeeded in an earlier run are skipped, so a retry only
-				// redoes failed or unattempted ones.
-				if (!si.NeedsInstall || (si.InstallationCompleted && !si.InstallationFailed)) {
+				// redoes failed or unattempted ones; so are selectable items left unselected, as
+				// the page's list leaves them out.
+				if (!si.NeedsInstall || (si.IsSelectable && !si.SelectedForInstallation) || (si.InstallationCompleted && !si.InstallationFailed)) {
 					Log.Info ("Skipping installation of software item '{0}'", si.Name);
 					continue;
 				}
@@ -415,8 +416,8 @@ namespace MacInstaller
 					}
 
 					// A false return from Install sets retry without calling checkRetry, so the
-					// loop condition alone ends it after the third attempt.
-					if (retry) {
+					// attempt count is checked here too: the third attempt is the last.
+					if (retry && counter < 3) {
 						counter += 1;
 						Log.Info ("Retrying installation (attempt #{0}, {1} to go)", counter, 3 - counter);
 					} else {
@@ -497,9 +498,12 @@ namespace MacInstaller
 			DownloadProgress.StringValue = string.Empty;
 			DownloadProgress.Hidden = true;
 
-			// Only the progress handler is removed here; start and end handlers stay subscribed.
-			if (TasksManager.Instance.DownloadService != null)
+			// The download handlers are removed here; a retry adds them again.
+			if (TasksManager.Instance.DownloadService != null) {
 				TasksManager.Instance.DownloadService.ProgressUpdate -= DownloadProgressUpdate;
+				TasksManager.Instance.DownloadService.DownloadStart -= DownloadService_DownloadStart;
+				TasksManager.Instance.DownloadService.DownloadEnd -= DownloadService_DownloadEnd;
+			}
 					
 			InstallationState state = InstallationState.Instance;
 

@@ -97,7 +97,10 @@ namespace MacInstaller {
 					continue;
 
 				// Busy events toggle Continue so the user cannot leave while an interaction is
-				// working; they are unsubscribed in SelectNextPage.
+				// working; they are unsubscribed in SelectNextPage, and first here so that a page
+				// left another way and activated again subscribes once.
+				uis.BusyStart -= InteractionBusyStart;
+				uis.BusyStop -= InteractionBusyStop;
 				uis.BusyStart += InteractionBusyStart;
 				uis.BusyStop += InteractionBusyStop;
 

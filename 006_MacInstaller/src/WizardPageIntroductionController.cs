@@ -20,6 +20,7 @@ namespace MacInstaller {
 	{
 		static readonly string title = string.Format ("Preparing to install {0}…", "Visual Studio for Mac Preview");
 		const string BULLET_TEXT = "Introduction";
+		Action<string> initialTaskProgress;
 		
 		#region Constructors
 
@@ -94,8 +95,8 @@ namespace MacInstaller {
 
 			var tm = TasksManager.Instance;
 			// Progress can arrive off the main thread, so the label is only updated through
-			// BeginInvokeOnMainThread.
-			tm.InitialTaskProgress += (string message) => {
+			// BeginInvokeOnMainThread. The handler is removed when the page is left.
+			tm.InitialTaskProgress += initialTaskProgress = (string message) => {
 				using (ThreadWrapper.Get ()) {
 
 					BeginInvokeOnMainThread(() => {
@@ -108,18 +109,18 @@ namespace MacInstaller {
 
 			var iis = InstallationState.Instance;
 
-			Task.Factory.StartNew ((state) => {
+			Task.Factory.StartNew (() => {
 				using (ThreadWrapper.Get ()) {
 
 					WaitForDetection (iis, tm);
 
 				}
-			}, iis.CancellationToken, TaskCreationOptions.PreferFairness).ContinueWith ((t) => {
+			}, iis.CancellationToken, TaskCreationOptions.PreferFairness, TaskScheduler.Default).ContinueWith ((t) => {
 				using (ThreadWrapper.Get ()) {
 
 					// A faulted or cancelled wait leaves Continue disabled, but routing to the
-					// next page still happens.
-					DetectionComplete (iis, !t.IsFaulted && !t.IsCanceled);
+					// next page still happens, on the main thread since it drives the wizard.
+					BeginInvokeOnMainThread (() => DetectionComplete (iis, !t.IsFaulted && !t.IsCanceled));
 
 				}
 			}, iis.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current);
@@ -128,6 +129,7 @@ namespace MacInstaller {
 		public override void Deactivated ()
 		{
 			Spinner.StopAnimation (this);
+			TasksManager.Instance.InitialTaskProgress -= initialTaskProgress;
 		}
 
 		void WaitForDetection (InstallationState iis, TasksManager tm)

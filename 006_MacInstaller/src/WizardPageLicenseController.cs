@@ -152,6 +152,9 @@ namespace MacInstaller {
 
 			ScrollableCustomViewContainerController svc = new ScrollableCustomViewContainerController ();
 			svc.View.Frame = new CGRect(0,0, Licenses.Frame.Width, Licenses.Frame.Height);
+			// The container of an earlier activation goes, so the list is shown once.
+			foreach (var v in Licenses.Subviews)
+				v.RemoveFromSuperview ();
 			Licenses.AddSubview (svc.View);
 
 			// Clamped so that licenseX cannot go negative, e.g. container 400 and widest 300 gives

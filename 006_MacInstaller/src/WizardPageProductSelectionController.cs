@@ -144,9 +144,10 @@ namespace MacInstaller
 				pic.Clicked+= ProductSelected;
 				this.productInfoControllers.Add(pic);
 				si.SelectedForInstallation = isSelected;
-				// This counts every listed item, not only the selected ones, so Continue is
-				// enabled whenever anything is listed.
-				selectedProducts++;
+				// Counts the selected items (each of them one the user can toggle), so Continue
+				// is enabled only while something is selected.
+				if (isSelected)
+					selectedProducts++;
 			}
 			// Runs before the layout, so each view already shows the selection forced by
 			// dependencies.

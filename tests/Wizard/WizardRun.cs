@@ -24,7 +24,7 @@ namespace Tests.Wizard
 		public readonly int Port;
 		public string HostRoot => Path.Combine (Root, "host");
 		public string Home => Path.Combine (Root, "home");
-		string Site => Path.Combine (Root, "site");
+		public string Site => Path.Combine (Root, "site");
 		public string App => Path.Combine (Root, "MacInstaller.app", "Contents", "MonoBundle");
 		public string ManifestOption => "--manifest=http://127.0.0.1:" + Port + "/Mac/Universal/InstallationManifest.xml";
 

@@ -123,6 +123,28 @@ namespace Tests.Wizard
 			}
 		}
 
+		// A manual instructions link to a file (fileopen:PATH?file=1) that is missing makes only the
+		// file's folder, and reveals that.
+		[Fact]
+		public void InstructionsFileLinkToAMissingFileMakesItsFolderOnly ()
+		{
+			using (var run = new WizardRun ()) {
+				string manifest = Path.Combine (run.Site, "Mac/Universal/InstallationManifest.xml"), text = File.ReadAllText (manifest);
+				Assert.Contains ("<DefaultABI>x86</DefaultABI>", text);
+				File.WriteAllText (manifest, text.Replace ("<DefaultABI>x86</DefaultABI>", "<DefaultABI>x86</DefaultABI><ManualInstructions><Para>"
+					+ "<Link handler=\"file\" target=\"NDKTargetDir\" isDir=\"false\" isFile=\"true\">NDK file</Link></Para></ManualInstructions>"));
+				ToProductSelection (run);
+				run.Type ("menu OnViewManualInstallationInstructions", "window shown");
+				run.Type ("choose InstructionsView NDK file", "following");
+				run.Type ("help", "commands:");
+				string folder = Path.Combine (run.Home, "Library/Developer");
+				Assert.Contains ("-R " + folder + "/ .", run.OpenLog);
+				Assert.True (Directory.Exists (folder));
+				Assert.False (Directory.Exists (Path.Combine (folder, "android-ndk")));
+				run.Quit ();
+			}
+		}
+
 		[Fact]
 		public void ServerStoppedDuringTheDownloadsFailsAndRetryRecoversOnceItIsBack ()
 		{
