@@ -110,9 +110,9 @@ namespace MacInstaller
 
 			NSView previous;
 			// The new label goes below the last label that is not hidden, so hidden ones leave no
-			// gap.
+			// gap; with every label hidden it goes to the top.
 			if (Subviews != null && Subviews.Length > 0) 
-				previous = Subviews.Last (v => !v.Hidden);
+				previous = Subviews.LastOrDefault (v => !v.Hidden);
 			else 
 				previous = null;
 

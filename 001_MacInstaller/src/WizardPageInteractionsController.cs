@@ -91,7 +91,10 @@ namespace MacInstaller {
 				}
 
 				// Continue is disabled while an interaction reports itself busy; SelectNextPage
-				// removes these handlers when the page is left forward.
+				// removes these handlers when the page is left forward, and they are removed first
+				// here so that a page left another way and activated again subscribes once.
+				interaction.BusyStart -= InteractionBusyStart;
+				interaction.BusyStop -= InteractionBusyStop;
 				interaction.BusyStart += InteractionBusyStart;
 				interaction.BusyStop += InteractionBusyStop;
 

@@ -28,6 +28,7 @@ namespace MacInstaller
 		/// </summary>
 		private static readonly string title = string.Format ("Preparing to install {0}…",
 		                                                     MainClass.Branding.ProductName);
+		Action<string> initialTaskProgress;
 
 		public WizardPageIntroductionController (IntPtr handle)
 			: base (handle)
@@ -124,8 +125,8 @@ namespace MacInstaller
 
 			TasksManager tm = TasksManager.Instance;
 			// Progress messages may arrive on any thread, so each one is passed to the main thread
-			// before the label is changed.
-			tm.InitialTaskProgress += (message) => {
+			// before the label is changed. The handler is removed when the page is left.
+			tm.InitialTaskProgress += initialTaskProgress = (message) => {
 				using (var ctx = ThreadWrapper.Get ()) {
 					BeginInvokeOnMainThread (() => {
 						InitialTaskStatusLabel.StringValue = message;
@@ -139,13 +140,14 @@ namespace MacInstaller
 			// Start a task which starts block until the tasks inside are finished: network request, json
 			// manifest deserialization, other system detection, etc.
 			var waitForDetectionTask = System.Threading.Tasks.Task.Factory.StartNew (
-				state => {
+				() => {
 					using (var ctx = ThreadWrapper.Get ()) {
 						WaitForDetection (iis, tm);
 					}
 				},
 				iis.CancellationToken,
-				System.Threading.Tasks.TaskCreationOptions.PreferFairness);
+				System.Threading.Tasks.TaskCreationOptions.PreferFairness,
+				System.Threading.Tasks.TaskScheduler.Default);
 			 
 			// Decide how to transition off this page when detection finishes
 			waitForDetectionTask.ContinueWith (t => {
@@ -153,8 +155,8 @@ namespace MacInstaller
 					// Detection counts as successful only when the wait task ran to completion; a
 					// faulted or cancelled task passes false and Continue stays disabled. The
 					// continuation uses the same cancellation token, so it is not run if that
-					// token is cancelled before it starts.
-					DetectionComplete (iis, t.IsFaulted == false && t.IsCanceled == false);
+					// token is cancelled before it starts. The wizard is driven on the main thread.
+					BeginInvokeOnMainThread (() => DetectionComplete (iis, t.IsFaulted == false && t.IsCanceled == false));
 				}
 			}, iis.CancellationToken,
 				System.Threading.Tasks.TaskContinuationOptions.PreferFairness,
@@ -165,6 +167,7 @@ namespace MacInstaller
 		{
 			// Stop spinner (cease infinite progress animation)
 			Spinner.StopAnimation (this);
+			TasksManager.Instance.InitialTaskProgress -= initialTaskProgress;
 		}
 		
 		#endregion
