@@ -42,7 +42,7 @@ namespace Xamarin.Web.Installer
         /// </summary>
         static int loggerId;
         /// <summary>
-        /// Set by QuitWriters; the WriterWorker loop ends the next time it checks this flag.
+        /// Set by QuitWriters; the WriterWorker loop ends after the pass that first sees it.
         /// </summary>
         static bool quit;
         static Thread writer;
@@ -297,18 +297,14 @@ namespace Xamarin.Web.Installer
         #endregion
         
         /// <summary>
-        /// Sets quit, waits up to 15 s for WriterWorker to end and hands what is still queued to
-        /// the loggers. Then it tells each logger to quit and joins its worker thread for up to
-        /// 15 s; a timeout or exception is written through BaseLogger.WriteFallback and the loop
-        /// moves on.
+        /// Sets quit and waits up to 15 s for WriterWorker to hand on what is still queued and end.
+        /// Then it tells each logger to quit and joins its worker thread for up to 15 s; a timeout
+        /// or exception is written through BaseLogger.WriteFallback and the loop moves on.
         /// </summary>
         public static void QuitWriters ()
         {
             quit = true;
             writer.Join (LOGGER_THREAD_JOIN_TIMEOUT);
-            IErrorContext c;
-            while (logMessageQueue.TryDequeue (out c))
-                WriteContextToLoggers (c);
 
             foreach (var kvp in loggers) {
                 ILogger w = kvp.Value;
@@ -385,7 +381,9 @@ namespace Xamarin.Web.Installer
         /// </summary>
         static void WriterWorker ()
         {
-            while (!quit) {
+            // Once quit is seen, the queue is drained one last time before the loop ends.
+            for (bool last = false; !last; ) {
+                last = quit;
                 while (!logMessageQueue.IsEmpty) {
                     IErrorContext c;
                     
@@ -395,7 +393,8 @@ namespace Xamarin.Web.Installer
                     WriteContextToLoggers (c);
                 }
                 
-                Thread.Sleep (100);
+                if (!last)
+                    Thread.Sleep (100);
             }
         }
         

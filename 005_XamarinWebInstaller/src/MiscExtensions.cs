@@ -346,13 +346,14 @@ namespace Xamarin.Web.Installer
 		public static NSMutableAttributedString GetAttributedStringWithHyperlinks(this NSAttributedString message)
 		{
 			var ret = new NSMutableAttributedString(message);
+			var link = new Regex(linkMessageFormat);
 			Match m;
 			int start = 0;
 
 			// Each pass re-runs the match on the already modified text, from its start or past the
 			// last span that is no link, so ranges from earlier replacements need no offset
 			// adjustment.
-			while ((m = new Regex(linkMessageFormat).Match(ret.Value, start)).Success) {
+			while ((m = link.Match(ret.Value, start)).Success) {
 				// replace all <link> constructs with their values at this point
 				var msgLink = new MacLinkString(m.Value);
 				if (msgLink.Link == null) {
