@@ -23,7 +23,7 @@ namespace MacInstaller
         {
             try {
                 // Any failure while adding the mapping is swallowed so startup continues.
-                Log.AnonimizationMappings.TryAdd (Xamarin.Web.Installer.Utilities.UserApplicationDataPath, "<USER_HOME>");
+                Log.AnonymizationMappings.TryAdd (Xamarin.Web.Installer.Utilities.UserApplicationDataPath, "<USER_HOME>");
             } catch {
             }
             InitializeInstallerCommon ();

@@ -91,7 +91,7 @@ namespace MacInstaller {
 			try {
 				// Maps the user data path to a placeholder so logs leave out the home directory; a
 				// failure here must not block startup.
-				Log.AnonimizationMappings.TryAdd (UserApplicationDataPath, AnonimizedHomeDirectory);
+				Log.AnonymizationMappings.TryAdd (UserApplicationDataPath, AnonimizedHomeDirectory);
 			} catch {
 				// Ignore
 			}

@@ -46,20 +46,19 @@ namespace Xamarin.Web.Installer
         /// </summary>
         static bool quit;
         static Thread writer;
-        static ThreadStart dj;
         
         /// <summary>
         /// Text to hide: each key found in a message is replaced by its value before the message is
         /// queued. Entries are applied in dictionary order, which is unspecified, so overlapping
         /// keys can give results that depend on order.
         /// </summary>
-        public static ConcurrentDictionary <string, string> AnonimizationMappings {
+        public static ConcurrentDictionary <string, string> AnonymizationMappings {
             get; private set;
         }
 
         static Log ()
         {
-            AnonimizationMappings = new ConcurrentDictionary <string, string> (StringComparer.Ordinal);
+            AnonymizationMappings = new ConcurrentDictionary <string, string> (StringComparer.Ordinal);
 
             // Not a background thread, so the process stays alive until QuitWriters sets quit.
             writer = new Thread (WriterWorker);
@@ -307,14 +306,14 @@ namespace Xamarin.Web.Installer
             writer.Join (LOGGER_THREAD_JOIN_TIMEOUT);
 
             foreach (var kvp in loggers) {
-                ILogger w = kvp.Value;
+                ILogger logger = kvp.Value;
                 
-                if (w == null)
+                if (logger == null)
                     continue;
 
                 try {
-                    w.Quit = true;
-                    Thread t = w.WorkerThread;
+                    logger.Quit = true;
+                    Thread t = logger.WorkerThread;
 
                     if (t != null && !t.Join (LOGGER_THREAD_JOIN_TIMEOUT))
                         BaseLogger.WriteFallback (LogErrorLevel.Error, "Failed to join logger worker thread.");
@@ -357,9 +356,9 @@ namespace Xamarin.Web.Installer
             if (data == null) {
                 data = String.Empty;
             } else if (!isFilePath) {
-                foreach (KeyValuePair <string, string> de in AnonimizationMappings) {
-                    string key = de.Key;
-                    string value = de.Value;
+                foreach (KeyValuePair <string, string> mapping in AnonymizationMappings) {
+                    string key = mapping.Key;
+                    string value = mapping.Value;
                     if (String.IsNullOrEmpty(key)) continue;
                     if (!data.Contains(key)) continue;
                     data = data.Replace(key, value);

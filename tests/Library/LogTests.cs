@@ -26,7 +26,7 @@ namespace Tests.Library
 			Log.RegisterLogger (new FileLogger (faultsLog) { TriggerLevel = LogErrorLevel.Exception });
 			string id = Guid.NewGuid ().ToString ("N");
 			string userPath = Path.Combine (home.Root, id);
-			Log.AnonimizationMappings [userPath] = "<USER_HOME>";
+			Log.AnonymizationMappings [userPath] = "<USER_HOME>";
 
 			Log.Debug ("debug {0}", id);
 			Log.Info ("info {0} in {1}", id, userPath);
@@ -38,7 +38,7 @@ namespace Tests.Library
 			Log.Exception ("exception {0}", new InvalidOperationException ("boom"), id);
 			// Quitting at once still writes out every message logged before it.
 			Log.QuitWriters ();
-			Log.AnonimizationMappings.TryRemove (userPath, out _);
+			Log.AnonymizationMappings.TryRemove (userPath, out _);
 
 			Assert.StartsWith (Path.Combine (home.Root, "Library", "Logs"), installLog);
 			string all = File.ReadAllText (installLog);
