@@ -484,8 +484,7 @@ namespace MacInstaller
                 // attached. Activated receives it so a page can tell it is being returned to after
                 // an error.
                 bool fromErrorPage;
-                WizardPageBase activeView = null;
-                activeView = activePageController != null ? activePageController.View : null;
+                WizardPageBase activeView = activePageController != null ? activePageController.View : null;
                 if (activeView != null && activeView.Superview != null) {
                     fromErrorPage = activePageController.PageKind == WizardPages.ErrorPage;
                     if (view == null)
@@ -502,11 +501,11 @@ namespace MacInstaller
                     // The placeholder exists only to supply the frame. It is removed from the
                     // window on the first activation, after which its Superview is null and the
                     // removal is skipped.
-                    var bounds = this.PagePlaceHolder.Frame;
+                    var frame = this.PagePlaceHolder.Frame;
 
                     if (this.PagePlaceHolder.Superview != null)
                         this.PagePlaceHolder.RemoveFromSuperviewWithoutNeedingDisplay ();
-                    view.Frame = bounds;
+                    view.Frame = frame;
                     view.Hidden = false;
                     Window.ContentView.AddSubview (view);
                     activePageController = pageController;
@@ -552,16 +551,16 @@ namespace MacInstaller
 
                 // find the next non-out-of-sequence page
 
-                int _index;
+                int nextIndex;
 
                 // FindIndex returns -1 when no later page qualifies, and JumpToPage ignores -1.
-                _index = pages.FindIndex (pageIndex, (page) => {
+                nextIndex = pages.FindIndex (pageIndex, (page) => {
                     if (page.OutOfSequence)
                         return false;
                     return true;
                 });
 
-                JumpToPage (_index);
+                JumpToPage (nextIndex);
             } catch (Exception ex) {
                 AppDelegate.ProcessUnhandledException (ex, "While activating next page.");
             }
@@ -574,7 +573,7 @@ namespace MacInstaller
         public void ActivatePreviousPage ()
         {
             try {
-                int idx;
+                int pageIndex;
 
                 if (NoPages)
                     return;
@@ -588,24 +587,25 @@ namespace MacInstaller
                     }
                 }
 
-                if (!GetPageNavIndex (startIndex: out idx, direction: -1))
+                if (!GetPageNavIndex (startIndex: out pageIndex, direction: -1))
                     return;
 
-                int _curIndex = 0, _index;
+                int visitedCount = 0, previousIndex;
 
-                // FindIndex calls the predicate once per element from index 0, and _curIndex
-                // counts those calls, so the result is idx itself. Example idx 5: elements 0 to 4
-                // return false while _curIndex climbs to 5, and element 5 returns true, giving 5.
-                _index = pages.FindIndex (_curIndex, delegate(WizardPageBaseController page) {
-                    if (_curIndex > idx)
+                // FindIndex calls the predicate once per element from index 0, and visitedCount
+                // counts those calls, so the result is pageIndex itself. Example pageIndex 5:
+                // elements 0 to 4 return false while visitedCount climbs to 5, and element 5
+                // returns true, giving 5.
+                previousIndex = pages.FindIndex (visitedCount, delegate(WizardPageBaseController page) {
+                    if (visitedCount > pageIndex)
                         return false;
-                    if (_curIndex == idx)
+                    if (visitedCount == pageIndex)
                         return true;
-                    _curIndex++;
+                    visitedCount++;
                     return false;
                 });
 
-                JumpToPage (_index);
+                JumpToPage (previousIndex);
             } catch (Exception ex) {
                 AppDelegate.ProcessUnhandledException (ex, "While activating previous page.");
             }
@@ -649,8 +649,8 @@ namespace MacInstaller
 
             startIndex = startIndex + direction;
             while (startIndex >= 0 && startIndex < pages.Count) {
-                var nextpageController = pages [startIndex];
-                if (nextpageController != null && !nextpageController.IsHidden)
+                var nextPageController = pages [startIndex];
+                if (nextPageController != null && !nextPageController.IsHidden)
                     return true;
                 startIndex = startIndex + direction;
             }
