@@ -87,16 +87,16 @@ namespace MacInstaller
 			FormatErrorDetail (InstallationState.Instance);
 		}
 
-		void FormatErrorDetail (InstallationState iis)
+		void FormatErrorDetail (InstallationState state)
 		{
-			IList<ErrorContext> ec = iis.PostedErrors;
+			IList<ErrorContext> postedErrors = state.PostedErrors;
 			bool exceptionMessageUsed;
 			string errorMessage;
 			NSTextView errors = ErrorsTextView;
 
 			// A null or empty list yields a single italic red placeholder line instead of a
 			// report.
-			if (ec == null || ec.Count == 0) {
+			if (postedErrors == null || postedErrors.Count == 0) {
 				AppendLineWithStyle (errors, 
 					"No errors to report.", 
 					NSColor.Red, 
@@ -105,7 +105,7 @@ namespace MacInstaller
 			}
 
 			NSTextStorage ts = errors.TextStorage;
-			foreach (ErrorContext error in ec) {
+			foreach (ErrorContext error in postedErrors) {
 				if (error == null)
 					continue;
 
@@ -250,28 +250,28 @@ namespace MacInstaller
 			if (indent > 0) {
 				// One indent level is 8 points, applied to both the first and the wrapped lines;
 				// level 3 gives 24 points.
-				float indnt = indent * 8;
+				float indentWidth = indent * 8;
 				var para = new NSMutableParagraphStyle ();
-				para.FirstLineHeadIndent = indnt;
-				para.HeadIndent = indnt;
+				para.FirstLineHeadIndent = indentWidth;
+				para.HeadIndent = indentWidth;
 				dict.Add (NSStringAttributeKey.ParagraphStyle, para);
 			}
 			return new NSAttributedString (str, NSDictionary.FromDictionary (dict));
 		}
 
-		string FormatErrorSummary (ErrorContext ec, out bool exceptionMessageUsed)
+		string FormatErrorSummary (ErrorContext error, out bool exceptionMessageUsed)
 		{
 			exceptionMessageUsed = false;
-			if (ec == null)
+			if (error == null)
 				return null;
 			
 			// Returns an empty string when the error has neither a summary nor an exception;
 			// exceptionMessageUsed is true only when the exception message became the summary.
 			string errorSummary = string.Empty;
-			if (!string.IsNullOrEmpty (ec.ErrorSummary))
-				errorSummary = ec.ErrorSummary;
-			else if (ec.Exception != null) {
-				errorSummary = ec.Exception.Message;
+			if (!string.IsNullOrEmpty (error.ErrorSummary))
+				errorSummary = error.ErrorSummary;
+			else if (error.Exception != null) {
+				errorSummary = error.Exception.Message;
 				exceptionMessageUsed = true;
 			} 
 			return errorSummary;
@@ -280,10 +280,10 @@ namespace MacInstaller
 		public override void AddedToOwner (MainWindowController owner)
 		{
 			if (owner != null) {
-				ErrorContext glob_err = InstallationState.Instance.ErrorContext;
+				ErrorContext errorContext = InstallationState.Instance.ErrorContext;
 				// Quit is enabled only for a terminating error, and the owner's error display is
 				// hidden while this page is shown.
-				if (glob_err != null && glob_err.TerminateApplication)
+				if (errorContext != null && errorContext.TerminateApplication)
 					owner.EnableQuit ();
 
 				owner.HideErrors ();
@@ -293,10 +293,10 @@ namespace MacInstaller
 		public override void RemovedFromOwner (MainWindowController owner)
 		{
 			if (owner != null) {
-				ErrorContext glob_err = InstallationState.Instance.ErrorContext;
+				ErrorContext errorContext = InstallationState.Instance.ErrorContext;
 				// Leaving the page after a terminating error quits the application; otherwise the
 				// owner's error display is restored.
-				if (glob_err != null && glob_err.TerminateApplication) {
+				if (errorContext != null && errorContext.TerminateApplication) {
 					owner.DisableQuit ();
 					NSRunningApplication.CurrentApplication.Terminate ();
 				}
@@ -320,12 +320,12 @@ namespace MacInstaller
 
 		WizardPages GetReturnPage ()
 		{
-			ErrorContext glob_err = InstallationState.Instance.ErrorContext;
+			ErrorContext errorContext = InstallationState.Instance.ErrorContext;
 			WizardPages returnTo = WizardPages.Unknown;
 			// ReturnToPage is used only if its runtime type is exactly WizardPages, and ErrorPage
 			// maps to Unknown so the page never returns to itself.
-			if (glob_err != null && glob_err.ReturnToPage != null && ((object)glob_err.ReturnToPage).GetType () == typeof(WizardPages)) {
-				returnTo = (WizardPages)((object)glob_err.ReturnToPage);
+			if (errorContext != null && errorContext.ReturnToPage != null && errorContext.ReturnToPage.GetType () == typeof(WizardPages)) {
+				returnTo = (WizardPages)errorContext.ReturnToPage;
 				if (returnTo == WizardPages.ErrorPage)
 					returnTo = WizardPages.Unknown;
 			}
