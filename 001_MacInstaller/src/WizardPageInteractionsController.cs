@@ -147,7 +147,7 @@ namespace MacInstaller {
 
 			// Stays true only if no item needed downloads queued now; in that case the
 			// prerequisites page is disabled and Summary comes next.
-			bool do_setup = true;
+			bool noDownloadsEnqueued = true;
 			ISoftwareItem item;
 			foreach (var kvp in state.SoftwareItems) {
 				item = kvp.Value;
@@ -155,11 +155,11 @@ namespace MacInstaller {
 					continue;
 				}
 
-				do_setup = false;
+				noDownloadsEnqueued = false;
 				item.EnqueueDownloads ();
 			}
 
-			if (do_setup) {
+			if (noDownloadsEnqueued) {
 				Owner.DisablePage (WizardPages.Prerequisites);
 				return WizardPages.Summary;
 			}

@@ -123,42 +123,42 @@ namespace MacInstaller
 			// Start spinner (animate progress by indeterminate amount)
 			Spinner.StartAnimation (this);
 
-			TasksManager tm = TasksManager.Instance;
+			TasksManager tasksManager = TasksManager.Instance;
 			// Progress messages may arrive on any thread, so each one is passed to the main thread
 			// before the label is changed. The handler is removed when the page is left.
-			tm.InitialTaskProgress += initialTaskProgress = (message) => {
-				using (var ctx = ThreadWrapper.Get ()) {
+			tasksManager.InitialTaskProgress += initialTaskProgress = (message) => {
+				using (ThreadWrapper.Get ()) {
 					BeginInvokeOnMainThread (() => {
 						InitialTaskStatusLabel.StringValue = message;
 					});
 				}
 			};
-			tm.Start ();
+			tasksManager.Start ();
 
-			InstallationState iis = InstallationState.Instance;
+			InstallationState state = InstallationState.Instance;
 			 
 			// Start a task which starts block until the tasks inside are finished: network request, json
 			// manifest deserialization, other system detection, etc.
 			var waitForDetectionTask = System.Threading.Tasks.Task.Factory.StartNew (
 				() => {
-					using (var ctx = ThreadWrapper.Get ()) {
-						WaitForDetection (iis, tm);
+					using (ThreadWrapper.Get ()) {
+						WaitForDetection (state, tasksManager);
 					}
 				},
-				iis.CancellationToken,
+				state.CancellationToken,
 				System.Threading.Tasks.TaskCreationOptions.PreferFairness,
 				System.Threading.Tasks.TaskScheduler.Default);
 			 
 			// Decide how to transition off this page when detection finishes
 			waitForDetectionTask.ContinueWith (t => {
-				using (var ctx = ThreadWrapper.Get ()) {
+				using (ThreadWrapper.Get ()) {
 					// Detection counts as successful only when the wait task ran to completion; a
 					// faulted or cancelled task passes false and Continue stays disabled. The
 					// continuation uses the same cancellation token, so it is not run if that
 					// token is cancelled before it starts. The wizard is driven on the main thread.
-					BeginInvokeOnMainThread (() => DetectionComplete (iis, t.IsFaulted == false && t.IsCanceled == false));
+					BeginInvokeOnMainThread (() => DetectionComplete (state, t.IsFaulted == false && t.IsCanceled == false));
 				}
-			}, iis.CancellationToken,
+			}, state.CancellationToken,
 				System.Threading.Tasks.TaskContinuationOptions.PreferFairness,
 				System.Threading.Tasks.TaskScheduler.Current);
 		}
@@ -176,18 +176,18 @@ namespace MacInstaller
 
 		/// <summary>
 		/// Blocks the calling thread until the manager's initial task has finished. If there is no
-		/// initial task, or it has already completed, it returns at once. The iis parameter is not
+		/// initial task, or it has already completed, it returns at once. The state parameter is not
 		/// read here.
 		/// </summary>
-		private void WaitForDetection (InstallationState iis, TasksManager tm)
+		private void WaitForDetection (InstallationState state, TasksManager tasksManager)
 		{
 			Xamarin.Web.Installer.Log.Debug ("Waiting for manifests to finish downloading.");
-			var initialTask = tm.InitialTask;
+			var initialTask = tasksManager.InitialTask;
 
-			// In case all of the tasks already happend to be executed we want to check if the tasks ended.
+			// In case all of the tasks already happened to be executed we want to check if the tasks ended.
 			if (initialTask != null && !initialTask.IsCompleted) {
 				// wait for this task able to detect any installation currently installed 
-				tm.WaitForTask (initialTask, "Initial");
+				tasksManager.WaitForTask (initialTask, "Initial");
 			}
 		}
 		
@@ -197,7 +197,7 @@ namespace MacInstaller
 		/// the error page. Only after that are the licence and product pages enabled or disabled
 		/// and a next page chosen.
 		/// </summary>
-		private void DetectionComplete (InstallationState iis, bool canContinue)
+		private void DetectionComplete (InstallationState state, bool canContinue)
 		{
 			Log.Debug ("Detection complete on the introduction page, determining the next step.");
 
@@ -210,22 +210,22 @@ namespace MacInstaller
 			}
 
 			// Cancelled, do not continue stepping through the wizard
-			if (iis.CancellationTokenSource.IsCancellationRequested)
+			if (state.CancellationTokenSource.IsCancellationRequested)
 				return;
 
 			// Exception in the detection, or flagged failure
-			if (iis.DetectionException != null || iis.Failure) {
+			if (state.DetectionException != null || state.Failure) {
 				Owner.ActivateErrorPage (true);
 				return;
 			}
 
 			// Allow the user to go to interactions page if user interaction is needed
-			if (iis.UserInteractionNeeded) {
+			if (state.UserInteractionNeeded) {
 				Owner.EnablePage (WizardPages.Interactions);
 			}
 
 			// See if any of the items need license agreements.
-			List<ISoftwareItem> licenseItems = iis.LicenseItems;
+			List<ISoftwareItem> licenseItems = state.LicenseItems;
 			bool anyLicenses = false;
 			if (licenseItems != null && licenseItems.Count > 0) {
 				// A licence page is needed when at least one non-null item still needs installing,
@@ -240,7 +240,7 @@ namespace MacInstaller
 			}
 			
 			// See if we can proceed directly to product selection page
-			bool anyInstalls = iis.SoftwareItems.Count (kvp => {
+			bool anyInstalls = state.SoftwareItems.Count (kvp => {
 				ISoftwareItem item = kvp.Value;
 				// Monodevelop is always installable
 				if (item is MonoDevelopSoftwareItem && item.NeedsInstall)
@@ -272,13 +272,13 @@ namespace MacInstaller
 				Owner.DisablePage (WizardPages.ProductSelection);
 				// Whether we need to show the interactions page depends on the 
 				// UserInteractionNeeded property
-				if (iis.UserInteractionNeeded) {
+				if (state.UserInteractionNeeded) {
 					Owner.EnablePage (WizardPages.Interactions);
 				}
 
 				// Installations are pending, go to interactions or prerequisites
-				if (iis.NumberOfInstallations > 0) {
-					nextPage = iis.UserInteractionNeeded ? WizardPages.Interactions : WizardPages.Prerequisites;
+				if (state.NumberOfInstallations > 0) {
+					nextPage = state.UserInteractionNeeded ? WizardPages.Interactions : WizardPages.Prerequisites;
 				} else {
 					nextPage = WizardPages.Summary;
 				}

@@ -129,8 +129,8 @@ namespace MacInstaller
 			if (index < 0 || index >= licenseItems.Count)
 				return;
 			
-			var si = licenseItems[(int)index];
-			if (si == null)
+			var item = licenseItems[(int)index];
+			if (item == null)
 				return;
 			
 			// always show on main thread
@@ -138,11 +138,11 @@ namespace MacInstaller
 			{
 				if (licenseWindow == null || licenseWindow.Window == null)
 				{
-					licenseWindow = new LicenseWindowController(si.Name, si.License, si.LicenseIsRtf);
+					licenseWindow = new LicenseWindowController(item.Name, item.License, item.LicenseIsRtf);
 				}
 				else
 				{
-					licenseWindow.SetLicense(si.Name, si.License, si.LicenseIsRtf);
+					licenseWindow.SetLicense(item.Name, item.License, item.LicenseIsRtf);
 				}
 				licenseWindow.ShowWindow(this);
 			});
@@ -155,8 +155,8 @@ namespace MacInstaller
 				// One checkbox covers every listed item, so unchecking it withdraws acceptance
 				// from all of them.
 				bool accept = AcceptLicense.State == NSCellStateValue.On;
-				foreach (var si in licenseItems) {
-					si.LicenseAccepted = accept;
+				foreach (var item in licenseItems) {
+					item.LicenseAccepted = accept;
 				}
 			}
 			UpdateButtonsState (licenseItems);
@@ -182,8 +182,8 @@ namespace MacInstaller
 			}
 
 			var names = licenseItems.Select (li => li.Name).ToList ();
-			LicenseDataSource ds = new LicenseDataSource (names);
-			Licenses.DataSource = ds;
+			LicenseDataSource dataSource = new LicenseDataSource (names);
+			Licenses.DataSource = dataSource;
 			UpdateButtonsState (licenseItems);
 		}
 
@@ -206,21 +206,21 @@ namespace MacInstaller
 
 			bool accept = AcceptLicense.State == NSCellStateValue.On;
 			int count = items == null ? 0 : items.Count;
-			bool anyLicensesPresent = true;
+			bool allLicensesAccepted = true;
 			if (items != null) {
-				foreach (var si in items) {
-					if (si == null || si.LicenseAccepted)
+				foreach (var item in items) {
+					if (item == null || item.LicenseAccepted)
 						continue;
-					var lic = (si.License ?? String.Empty).Trim ();
-					if (String.IsNullOrWhiteSpace (lic))
+					var licenseText = (item.License ?? String.Empty).Trim ();
+					if (String.IsNullOrWhiteSpace (licenseText))
 						continue;
-					anyLicensesPresent = false;
+					allLicensesAccepted = false;
 					break;
 				}
 			}
 
 			ViewSelectedButton.Enabled = Licenses.SelectedRowCount > 0;
-			if (anyLicensesPresent || (count == 1 && accept)) {
+			if (allLicensesAccepted || (count == 1 && accept)) {
 				Owner.EnableContinue ();
 			} else {
 				Owner.DisableContinue ();

@@ -128,14 +128,14 @@ namespace MacInstaller
 		void LaunchMonoDevelopAction (NSButton sender)
 		{
 			// Launch MonoDevelop
-			var task = Task.Factory.StartNew (() => {
-				using (var ctx = ThreadWrapper.Get ()) {
-					var monodevelop = InstallationState.Instance.MonoDevelopPath;
-					var mdName = InstallationState.Instance.MonoDevelopName;
+			Task.Factory.StartNew (() => {
+				using (ThreadWrapper.Get ()) {
+					var monoDevelopPath = InstallationState.Instance.MonoDevelopPath;
+					var monoDevelopName = InstallationState.Instance.MonoDevelopName;
 
-					if (String.IsNullOrEmpty (monodevelop)) {
-						Log.Error (String.Format ("{0} path not specified, cannot launch the IDE.", mdName));
-						ErrorService.Instance.Post (String.Format ("{0} path not specified. Cannot launch the IDE.", mdName),
+					if (String.IsNullOrEmpty (monoDevelopPath)) {
+						Log.Error (String.Format ("{0} path not specified, cannot launch the IDE.", monoDevelopName));
+						ErrorService.Instance.Post (String.Format ("{0} path not specified. Cannot launch the IDE.", monoDevelopName),
 						                            ErrorLocation.Unknown,
 						                            null,
 						                            null);
@@ -144,12 +144,12 @@ namespace MacInstaller
 
 					// The IDE path names an application bundle, which is a directory, so
 					// Directory.Exists is the existence check.
-					if (!Directory.Exists (monodevelop)) {
-						Log.Error (String.Format ("{0} not found at '{1}', cannot launch the IDE.", mdName, monodevelop));
-						ErrorService.Instance.Post (String.Format ("{0} not found.", mdName),
+					if (!Directory.Exists (monoDevelopPath)) {
+						Log.Error (String.Format ("{0} not found at '{1}', cannot launch the IDE.", monoDevelopName, monoDevelopPath));
+						ErrorService.Instance.Post (String.Format ("{0} not found.", monoDevelopName),
 						                            ErrorLocation.Unknown,
 						                            null,
-						                            String.Format ("{0} application bundle not found in '{1}'", mdName, monodevelop));
+						                            String.Format ("{0} application bundle not found in '{1}'", monoDevelopName, monoDevelopPath));
 						return;
 					}
 					var minimumVersion = new Version (10, 7, 0);
@@ -158,16 +158,16 @@ namespace MacInstaller
 					// without restoring its windows; older versions get only the path. Example:
 					// 10.9 runs open -F path, 10.6 runs open path.
 					if (Utilities.OSInformation.Version >= minimumVersion) {
-						CommonUtilities.RunCommand ("/usr/bin/open", out exitCode, true, "-F", monodevelop);
+						CommonUtilities.RunCommand ("/usr/bin/open", out exitCode, true, "-F", monoDevelopPath);
 					} else {
-						CommonUtilities.RunCommand ("/usr/bin/open", out exitCode, true, monodevelop);
+						CommonUtilities.RunCommand ("/usr/bin/open", out exitCode, true, monoDevelopPath);
 					}
 
 					// Any nonzero exit code from open is reported; zero is taken as a successful
 					// launch.
 					if (exitCode != 0) {
-						Log.Error (String.Format ("Failed to launch {0}. Exit code {1}", mdName, exitCode));
-						ErrorService.Instance.Post (String.Format ("{0} failed to start.", mdName),
+						Log.Error (String.Format ("Failed to launch {0}. Exit code {1}", monoDevelopName, exitCode));
+						ErrorService.Instance.Post (String.Format ("{0} failed to start.", monoDevelopName),
 						                            ErrorLocation.Unknown,
 						                            null,
 						                            String.Format ("Exit code from /usr/bin/open was {0}", exitCode));
