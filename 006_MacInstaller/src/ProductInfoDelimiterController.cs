@@ -90,7 +90,7 @@ namespace MacInstaller
 
 		void RunOnMainThread (Action code)
 		{
-			using (var slide = ThreadWrapper.Get ())
+			using (ThreadWrapper.Get ())
 			{
 				InvokeOnMainThread (delegate {
 					code.Invoke ();

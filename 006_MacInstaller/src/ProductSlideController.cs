@@ -311,7 +311,7 @@ namespace MacInstaller
 		/// <param name="code">Code.</param>
 		void RunOnMainThread (Action code)
 		{
-			using (var slide = ThreadWrapper.Get ())
+			using (ThreadWrapper.Get ())
 			{
 				InvokeOnMainThread (delegate {
 					code.Invoke ();

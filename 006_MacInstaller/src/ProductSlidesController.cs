@@ -77,7 +77,7 @@ namespace MacInstaller
 
 			SoftwareItems = sis.ToList ();
 
-			PopulateSubviewsFromProducs ();
+			PopulateSubviewsFromProducts ();
 			StartSlidesSwitching ();
 		}
 
@@ -101,7 +101,7 @@ namespace MacInstaller
 		/// <summary>
 		/// Populates the subviews with controllers based on the <see cref="SoftwareItems" />.
 		/// </summary>
-		void PopulateSubviewsFromProducs ()
+		void PopulateSubviewsFromProducts ()
 		{
 			// This compares two constant strings, so it is always true and the Visual Studio slide
 			// is always chosen.
@@ -211,13 +211,13 @@ namespace MacInstaller
 
 			// Rebuilds all slide controllers from SoftwareItems and starts a fresh timer.
 			ClearSubviews ();
-			PopulateSubviewsFromProducs ();
+			PopulateSubviewsFromProducts ();
 			StartSlidesSwitching ();
 		}
 
 		void RunOnMainThread (Action code)
 		{
-			using (var slide = ThreadWrapper.Get ())
+			using (ThreadWrapper.Get ())
 			{
 				InvokeOnMainThread (delegate {
 					code.Invoke ();

@@ -134,7 +134,7 @@ namespace MacInstaller
 			Task.Factory.StartNew (() =>
 			{
 				// The wrapper is disposed when the launch attempt finishes, on every return path.
-				using (var wraper = ThreadWrapper.Get ())
+				using (ThreadWrapper.Get ())
 				{
 					const string FILE_LAUNCHER = "/usr/bin/open";
 					string monoDevelopDirectory = InstallationState.Instance.MonoDevelopPath;
