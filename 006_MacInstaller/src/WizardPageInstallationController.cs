@@ -137,12 +137,12 @@ namespace MacInstaller
 				if (si == null || !si.NeedsInstall || (si.IsSelectable && !si.SelectedForInstallation))
 					continue;
 
-				ProductInfoController picontr = new ProductInfoController (false, si, false) {
+				ProductInfoController productInfoController = new ProductInfoController (false, si, false) {
 					IconImage = si.Icon.GetNativeImage<NSImage> ("missingimage")
 				};
 
-				productInfoControllers.Add (picontr);
-				((dynamic) si.State).AssociatedControl = picontr;
+				productInfoControllers.Add (productInfoController);
+				((dynamic) si.State).AssociatedControl = productInfoController;
 			}
 			ArrangeProductInfo (productInfoControllers, Products, null);
 			
@@ -193,13 +193,13 @@ namespace MacInstaller
 			state.Failure = false;
 			state.ErrorContext = null;
 
-			DownloadService ds = TasksManager.Instance.DownloadService;
+			DownloadService downloadService = TasksManager.Instance.DownloadService;
 			// Handlers are added on every call, including retries, and removed when the run completes.
-			ds.ProgressUpdate += DownloadProgressUpdate;
-			ds.DownloadStart += DownloadService_DownloadStart;
-			ds.DownloadEnd += DownloadService_DownloadEnd;
+			downloadService.ProgressUpdate += DownloadProgressUpdate;
+			downloadService.DownloadStart += DownloadService_DownloadStart;
+			downloadService.DownloadEnd += DownloadService_DownloadEnd;
 			
-			if (ds.InProgress)
+			if (downloadService.InProgress)
 				ShowDownloadProgress ();
 			else
 				HideDownloadProgress ();
@@ -305,18 +305,18 @@ namespace MacInstaller
 		{
 			Log.Info ("Background installation worker called.");
 			int counter;
-			InstallationState iis = InstallationState.Instance;
-			iis.Failure = false;
+			InstallationState state = InstallationState.Instance;
+			state.Failure = false;
 
 			bool success = false;
 			// Integer share per item, e.g. 3 installations give 33 each; zero installations would
 			// divide by zero.
-			int ninstalls = 100 / (int) iis.NumberOfInstallations;
+			int percentPerInstallation = 100 / (int) state.NumberOfInstallations;
 			int percent = 0;
 			string currentItemName = null;
 			Log.Info ("Processing software items");
 			
-			foreach (KeyValuePair <UpdateInfo, Installer.ISoftwareItem> entry in iis.SoftwareItems) {
+			foreach (KeyValuePair <UpdateInfo, Installer.ISoftwareItem> entry in state.SoftwareItems) {
 				Installer.ISoftwareItem si = entry.Value;
 
 				if (si == null)
@@ -351,7 +351,7 @@ namespace MacInstaller
 				checkRetry = item => {
 					if (counter >= 3) {
 						item.InstallationFailed = true;
-						iis.Failure = true;
+						state.Failure = true;
 						return false;
 					}
 
@@ -381,11 +381,11 @@ namespace MacInstaller
 						
 						if (!success) {
 							Utilities.LogStatus (Reporting.InstallationStatus.Failure);
-							iis.Failure = true;
+							state.Failure = true;
 						} else {
 							Utilities.LogStatus (Reporting.InstallationStatus.Success);
-							iis.ErrorContext = null;
-							iis.Failure = false;
+							state.ErrorContext = null;
+							state.Failure = false;
 							break;
 						}
 					} catch (InstallException iex) {
@@ -396,7 +396,7 @@ namespace MacInstaller
 							success = false;
 							retry = false;
 							si.InstallationFailed = true;
-							iis.Failure = true;
+							state.Failure = true;
 						} else if (checkRetry (si)) {
 							retry = true;
 						} else {
@@ -476,7 +476,7 @@ namespace MacInstaller
 					Utilities.LogStatus (Reporting.InstallationStatus.Success);
 				}
 
-				percent += ninstalls;
+				percent += percentPerInstallation;
 				if (percent > 100)
 					percent = 100;
 
@@ -556,8 +556,8 @@ namespace MacInstaller
 		/// </summary>
 		public override WizardPages SelectNextPage ()
 		{
-			InstallationState iis = InstallationState.Instance;
-			if (iis.Failure) {
+			InstallationState state = InstallationState.Instance;
+			if (state.Failure) {
 				return WizardPages.InstallationFailure;
 			}
 			
