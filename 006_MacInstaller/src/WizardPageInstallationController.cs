@@ -349,7 +349,7 @@ namespace MacInstaller
 				// Allows another attempt until the third; on the third failure the item and the
 				// whole run are marked failed.
 				checkRetry = item => {
-					if (counter >= 3) {
+					if (counter >= Utilities.RETRIES) {
 						item.InstallationFailed = true;
 						state.Failure = true;
 						return false;
@@ -360,7 +360,7 @@ namespace MacInstaller
 
 				// Handlers are attached per attempt and removed in finally, so each attempt has
 				// exactly one subscription.
-				while (counter <= 3) {
+				while (counter <= Utilities.RETRIES) {
 					si.InstallationStart += InstallationStarted;
 					si.StatusUpdate += ItemStatusUpdate;
 					retry = false;
@@ -417,9 +417,9 @@ namespace MacInstaller
 
 					// A false return from Install sets retry without calling checkRetry, so the
 					// attempt count is checked here too: the third attempt is the last.
-					if (retry && counter < 3) {
+					if (retry && counter < Utilities.RETRIES) {
 						counter += 1;
-						Log.Info ("Retrying installation (attempt #{0}, {1} to go)", counter, 3 - counter);
+						Log.Info ("Retrying installation (attempt #{0}, {1} to go)", counter, Utilities.RETRIES - counter);
 					} else {
 						break;
 					}
