@@ -133,14 +133,12 @@ namespace MacInstaller
 					if (!string.IsNullOrWhiteSpace (license))
 						dependenciesFoundWithLicense = true;
 				}
-				var pic = new ProductInfoController (false, si, false) 
+				var productInfoController = new ProductInfoController (false, si, false) 
 				{
 					IconImage = si.Icon.GetNativeImage<NSImage> ("missingimage")
 				};
-				this.productInfoControllers.Add(pic);
-				// Sizes are summed as ulong, so the cast turns each item's DownloadSize into an
-				// unsigned byte count.
-				downloadSize+= (ulong)si.DownloadSize;
+				this.productInfoControllers.Add(productInfoController);
+				downloadSize+= si.DownloadSize;
             }
 			ArrangeProductInfo(this.productInfoControllers, Products);
 

@@ -135,14 +135,14 @@ namespace MacInstaller
 				var isRequired = si.NeedsInstall && !si.IsRequiredDependency;
 				var isSelected = si.SelectedForInstallation;
 				if (!(si.IsInstalled || si.NeedsInstall)) continue;
-				var pic = new ProductInfoController(true, si)
+				var productInfoController = new ProductInfoController(true, si)
 				{
 					IconImage = si.Icon.GetNativeImage<NSImage>("missingimage"),
 					Enabled = isRequired,
 					IsSelected = isSelected
 				};
-				pic.Clicked+= ProductSelected;
-				this.productInfoControllers.Add(pic);
+				productInfoController.Clicked+= ProductSelected;
+				this.productInfoControllers.Add(productInfoController);
 				si.SelectedForInstallation = isSelected;
 				// Counts the selected items (each of them one the user can toggle), so Continue
 				// is enabled only while something is selected.
@@ -174,32 +174,32 @@ namespace MacInstaller
 		{
 			// Any listed item found in the returned dependency map is forced to be selected.
 			var dependenciesToInstall = Utilities.UpdateComponentsInstallationState(changedSI);
-			foreach (var pic in productInfoControllers) 
+			foreach (var productInfoController in productInfoControllers) 
 			{
-				if (dependenciesToInstall.ContainsKey (pic.SoftwareItem))
-					pic.SoftwareItem.SelectedForInstallation = true;
-				pic.SetInfo ();
-				pic.IsSelected = pic.SoftwareItem.SelectedForInstallation;
+				if (dependenciesToInstall.ContainsKey (productInfoController.SoftwareItem))
+					productInfoController.SoftwareItem.SelectedForInstallation = true;
+				productInfoController.SetInfo ();
+				productInfoController.IsSelected = productInfoController.SoftwareItem.SelectedForInstallation;
 				// Enabled is recomputed on every pass, so an item that became a required
 				// dependency can no longer be toggled.
-				pic.Enabled = !pic.SoftwareItem.IsRequiredDependency && pic.SoftwareItem.NeedsInstall;
+				productInfoController.Enabled = !productInfoController.SoftwareItem.IsRequiredDependency && productInfoController.SoftwareItem.NeedsInstall;
 				if (logItemState) 
 				{
-					var item = pic.SoftwareItem.SelectedForInstallation ? 
+					var negation = productInfoController.SoftwareItem.SelectedForInstallation ? 
 						string.Empty : " NOT";
 					Log.Info(string.Format ("Component '{0}'{1} selected by user for installation", 
-					pic.SoftwareItem.Name, item));
+					productInfoController.SoftwareItem.Name, negation));
 				}
 			}
 		}		
 
 		private void ProductSelected (object sender, EventArgs e)
 		{
-			var pic = sender as ProductInfoController;
-			if (null == pic) return;
-			var item = pic.SoftwareItem;
+			var productInfoController = sender as ProductInfoController;
+			if (null == productInfoController) return;
+			var item = productInfoController.SoftwareItem;
 			if (null == item) return;
-			var select = pic.IsSelected;
+			var select = productInfoController.IsSelected;
 			// The counter moves by one per click. Continue is disabled when it reaches zero or
 			// below.
 			this.selectedProducts += select ? 1 : -1;
