@@ -249,22 +249,22 @@ namespace MacInstaller {
 
 			pickerDialog.Center ();
 			var result = pickerDialog.RunModal ();
-			// A RunModal result other than 1 means the panel was dismissed without a choice. In
+			// A RunModal result other than OK means the panel was dismissed without a choice. In
 			// that case null is returned, and both browse handlers treat null as no change.
-			if (result != 1 || pickerDialog.Urls == null || pickerDialog.Urls.Length == 0) {
+			if (result != (int) NSModalResponse.OK || pickerDialog.Urls == null || pickerDialog.Urls.Length == 0) {
 				return null;
 			}
 
-			NSUrl path = null;
-			foreach (var p in pickerDialog.Urls) {
-				if (p == null) {
+			NSUrl url = null;
+			foreach (var u in pickerDialog.Urls) {
+				if (u == null) {
 					continue;
 				}
-				path = p;
+				url = u;
 				break;
 			}
 
-			if (path == null) {
+			if (url == null) {
 				return null;
 			}
 
@@ -272,7 +272,7 @@ namespace MacInstaller {
 			// Path.GetFullPath normalises the panel's URL path before the folder is created if it
 			// is missing. CanCreateDirectories lets the user make a new, empty download target
 			// from within the panel.
-			string destination = Path.GetFullPath (path.AbsoluteUrl.Path);
+			string destination = Path.GetFullPath (url.AbsoluteUrl.Path);
 
 			if (!Directory.Exists (destination)) {
 				Directory.CreateDirectory (destination);
@@ -479,12 +479,10 @@ namespace MacInstaller {
 		async void UpdateUI (AndroidSdkInstance sdk = null, bool showDownloadSize = false)
 		{
 			if (showDownloadSize) {
-				var downloadSize = DownloadSizeLabel;
 				var downloadText = Catalog.GetString ("Download size for this location: {0}");
 				var bytes = await GetDownloadSizeAsync (sdk);
 				var size = Utilities.FormatSize (bytes);
-				var text = String.Format (downloadText, size);
-				downloadSize.StringValue = text;
+				DownloadSizeLabel.StringValue = String.Format (downloadText, size);
 			}
 		}
 
@@ -516,7 +514,7 @@ namespace MacInstaller {
 				// state.
 				previouslyExistingLocationWasSelected = currentlyExistingLocationIsSelected;
 				previousSelectedSdkPath = interaction.AvailableSdks.First (item => item.Selected).Path;
-				AndroidSI.UserInteractionComplete ((IUserInteractionState)interaction);
+				AndroidSI.UserInteractionComplete (interaction);
 				AndroidSI.CalculateDownloadSize ();
 				AndroidSI.NeedsUpdate ();
 				//Hand back control to the main view

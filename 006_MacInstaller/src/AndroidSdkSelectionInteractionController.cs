@@ -192,9 +192,8 @@ namespace MacInstaller
 			
 			dlg.Center ();
 			
-			// A result of 1 means the user pressed OK; cancel or an empty selection leaves the SDK
-			// list unchanged.
-			if (dlg.RunModal () != 1 || dlg.Urls == null || dlg.Urls.Length == 0)
+			// Cancel or an empty selection leaves the SDK list unchanged.
+			if (dlg.RunModal () != (int) NSModalResponse.OK || dlg.Urls == null || dlg.Urls.Length == 0)
 				return;
 			
 			NSUrl url = null;
