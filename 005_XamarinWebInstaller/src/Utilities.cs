@@ -156,7 +156,7 @@ namespace Xamarin.Web.Installer
 			set;
 		}
 
-		public static IUtilitiesConfigurationProvider UtilitiesConfigrationProvider {
+		public static IUtilitiesConfigurationProvider UtilitiesConfigurationProvider {
 			get;
 			set;
 		}
@@ -176,10 +176,10 @@ namespace Xamarin.Web.Installer
 			if (String.IsNullOrEmpty (TestXamarinAndroidSDKManifestURL))
 				TestXamarinAndroidSDKManifestURL = System.Configuration.ConfigurationManager.AppSettings ["TestXamarinAndroidSDKManifestURL"];
 
-			if (UtilitiesConfigrationProvider == null) {
+			if (UtilitiesConfigurationProvider == null) {
 				config = new MacUtilitiesConfiguration ();
 			} else {
-				config = UtilitiesConfigrationProvider.Create () as MacUtilitiesConfiguration;
+				config = UtilitiesConfigurationProvider.Create () as MacUtilitiesConfiguration;
 				if (config == null) {
 					throw new InvalidOperationException ("Invalid utilities configuration provider");
 				}
@@ -188,8 +188,8 @@ namespace Xamarin.Web.Installer
 
 		public static string GetDriveForPath (string path)
 		{
-			string apath = (path ?? String.Empty).Trim ();
-			if (String.IsNullOrEmpty (apath)) {
+			string trimmedPath = (path ?? String.Empty).Trim ();
+			if (String.IsNullOrEmpty (trimmedPath)) {
 				return "/";
 			}
 
@@ -800,10 +800,10 @@ namespace Xamarin.Web.Installer
 			CreateZipDirectory (Path.GetDirectoryName (extractPath), entry, fileOwnerName);
 
 			var buffer = new byte[4096];
-			using (FileStream sw = new FileStream (extractPath, FileMode.Create, FileAccess.Write, FileShare.None)) {
+			using (FileStream output = new FileStream (extractPath, FileMode.Create, FileAccess.Write, FileShare.None)) {
 				int size;
 				while ((size = zis.Read (buffer, 0, buffer.Length)) > 0) {
-					sw.Write (buffer, 0, size);
+					output.Write (buffer, 0, size);
 				}
 			}
 			SafeSetLastWriteTime (extractPath, entry.ModifiedTime);
@@ -835,8 +835,8 @@ namespace Xamarin.Web.Installer
 
 		static Stream GetInstallerManifestResourceStream (string name)
 		{
-			UtilitiesConfiguration bconfig = Config;
-			List <Assembly> asmList = bconfig.ResourceAssemblies;
+			UtilitiesConfiguration configuration = Config;
+			List <Assembly> asmList = configuration.ResourceAssemblies;
 
 			if (asmList == null || asmList.Count == 0)
 				return null;
@@ -845,7 +845,7 @@ namespace Xamarin.Web.Installer
 				if (asm == null)
 					continue;
 
-				Stream ret = GetManifestResourceStream (asm, name, bconfig.ManifestResourceNamespace);
+				Stream ret = GetManifestResourceStream (asm, name, configuration.ManifestResourceNamespace);
 				if (ret != null)
 					return ret;
 			}
@@ -1138,11 +1138,11 @@ namespace Xamarin.Web.Installer
 			if (!InstallationState.Instance.OfflineMode)
 				return url;
 
-			string aUrl = (url ?? String.Empty).Trim ();
-			if (String.IsNullOrEmpty (aUrl))
+			string trimmedUrl = (url ?? String.Empty).Trim ();
+			if (String.IsNullOrEmpty (trimmedUrl))
 				return String.Empty;
 
-			Uri uri = new Uri (aUrl);
+			Uri uri = new Uri (trimmedUrl);
 			string uriPath;
 
 			if (uri.AbsolutePath.Length > 0)
@@ -1158,7 +1158,7 @@ namespace Xamarin.Web.Installer
 				return Path.Combine (Path.GetDirectoryName (offlinePath), fileNameOverride);
 		}
 
-		static WebRequest CreateStandardWebResponse (string url, List<WebNameValueItem> headers = null, List<WebNameValueItem> cookies = null)
+		static WebRequest CreateStandardWebRequest (string url, List<WebNameValueItem> headers = null, List<WebNameValueItem> cookies = null)
 		{
 			try {
 				return AddHeadersAndCookies (WebRequest.Create (url), headers, cookies);
@@ -1196,7 +1196,7 @@ namespace Xamarin.Web.Installer
 			WebResponse webResponse = null;
 			try {
 				webResponse = RequestHelper.GetResponse (
-					request: () => CreateStandardWebResponse (url, headers, cookies),
+					request: () => CreateStandardWebRequest (url, headers, cookies),
 					onRequestCreated: (req) => {
 						if (req == null)
 							throw new ArgumentNullException ("req");
@@ -1414,11 +1414,11 @@ namespace Xamarin.Web.Installer
 				GetFileNameAndLocation (url, out fileName, out filePath, targetFileName);
 				if (File.Exists (filePath)) {
 					if (!noCache) {
-						CurrentDownloadState cds = state as CurrentDownloadState;
-						if (cds != null) {
-							cds.CurrentOperation = DownloadServiceOperationKind.Verification;
+						CurrentDownloadState downloadState = state as CurrentDownloadState;
+						if (downloadState != null) {
+							downloadState.CurrentOperation = DownloadServiceOperationKind.Verification;
 							if (reportProgress != null)
-								reportProgress (cds);
+								reportProgress (downloadState);
 						}
 						if (ValidateDownloadedFile (filePath, doDownload, state, bytes)) {
 							Log.Debug ("URL {0} already fully downloaded.", url);
@@ -1638,9 +1638,9 @@ namespace Xamarin.Web.Installer
 		}
 
 		/// <summary>
-		/// Wether a file is "special". On mac, it means its a symlink, because the standard file APIs (File, FileInfo) can't copy those.
+		/// Whether a file is "special". On mac, it means it's a symlink, because the standard file APIs (File, FileInfo) can't copy those.
 		/// </summary>
-		 public static bool IsSpecialFile (string path)
+		public static bool IsSpecialFile (string path)
 		{
 			if (String.IsNullOrEmpty (path))
 				return false;
@@ -2127,28 +2127,28 @@ namespace Xamarin.Web.Installer
 			if (handler == null)
 				throw new ArgumentNullException ("handler");
 
-			foreach (string var in query.Split ('&')) {
-				string v = var.SafeTrim ();
-				if (String.IsNullOrEmpty (v))
+			foreach (string part in query.Split ('&')) {
+				string variable = part.SafeTrim ();
+				if (String.IsNullOrEmpty (variable))
 					continue;
 
-				handler (v);
+				handler (variable);
 			}
 		}
 
 		public static bool QueryVariableEquals (string variable, string value)
 		{
 			variable = variable.SafeTrim ();
-			bool hasValue = String.IsNullOrEmpty (value);
+			bool valueIsEmpty = String.IsNullOrEmpty (value);
 
 			if (String.IsNullOrEmpty (variable))
-				return hasValue;
+				return valueIsEmpty;
 
 			int idx = variable.IndexOf ('=');
 			if (idx < 0)
 				return String.IsNullOrEmpty (value);
 
-			return String.Compare (variable.Substring (idx + 1), hasValue ? String.Empty : value) == 0;
+			return String.Compare (variable.Substring (idx + 1), valueIsEmpty ? String.Empty : value) == 0;
 		}
 
 		public static string GetDeepestExistingDir (string path)
