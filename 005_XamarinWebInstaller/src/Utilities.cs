@@ -1026,8 +1026,7 @@ namespace Xamarin.Web.Installer
 				}
 
 				if (!String.IsNullOrEmpty (downloadedManifest) && File.Exists (downloadedManifest)) {
-					ret = File.ReadAllText (downloadedManifest);
-					return ret;
+					return File.ReadAllText (downloadedManifest);
 				}
 				if (fineIfMissing)
 					return null;
@@ -1850,7 +1849,6 @@ namespace Xamarin.Web.Installer
 			string resourceUrl = System.Configuration.ConfigurationManager.AppSettings ["NetworkAvailableCheckUrl"] ?? Constants.NetworkAvailableCheckUrl;
 
 			WebResponse webResponse = null;
-			bool exception = false;
 
 			try {
 				webResponse = RequestHelper.GetResponse (
@@ -1869,7 +1867,6 @@ namespace Xamarin.Web.Installer
 				);
 				return true;
 			} catch (WebException) {
-				exception = true;
 				return false;
 			} catch (Exception) {
 				return false;
@@ -1879,7 +1876,6 @@ namespace Xamarin.Web.Installer
 						webResponse.Close ();
 				} catch (Exception ex) {
 					Log.Exception ("Failed to close response while checking network availability", ex);
-					exception = true;
 				}
 			}
 		}
