@@ -93,7 +93,7 @@ namespace Xamarin.Web.Installer
 		/// Orders by Priority from smallest to largest, with nulls first, so an item with Priority
 		/// 1 downloads before one with Priority 5.
 		/// </summary>
-		int CompareWorkItemsDescending (DownloadServiceWorkItem a, DownloadServiceWorkItem b)
+		int CompareWorkItemsByPriority (DownloadServiceWorkItem a, DownloadServiceWorkItem b)
 		{
 			if (a == null) {
 				if (b == null)
@@ -148,23 +148,23 @@ namespace Xamarin.Web.Installer
 
 					// Counts null or blank URL entries. An item whose entries are all blank is
 					// dropped here and never reaches Done.
-					int completedDownloads = 0;
-					foreach (DownloadItemUrl durl in urls) {
-						if (durl == null || String.IsNullOrEmpty (durl.Url)) {
-							completedDownloads += 1;
+					int blankUrls = 0;
+					foreach (DownloadItemUrl itemUrl in urls) {
+						if (itemUrl == null || String.IsNullOrEmpty (itemUrl.Url)) {
+							blankUrls += 1;
 							continue;
 						}
 
 						// Each URL's size is looked up before any download starts, so progress
 						// events can report a total for the whole pass.
-						totalToDownload += Utilities.GetDownloadSize (durl.Url, quiet: false, headers: durl.Headers, cookies: durl.Cookies);
+						totalToDownload += Utilities.GetDownloadSize (itemUrl.Url, quiet: false, headers: itemUrl.Headers, cookies: itemUrl.Cookies);
 					}
-					if (completedDownloads < urls.Count)
+					if (blankUrls < urls.Count)
 						items.Add (item);
 				}
 
 				if (items.Count > 0) {
-					items.Sort (CompareWorkItemsDescending);
+					items.Sort (CompareWorkItemsByPriority);
 					bool firstDownload = true;
 
 					try {
@@ -172,17 +172,17 @@ namespace Xamarin.Web.Installer
 						// finally block disposes it and raises DownloadEnd even if the loop
 						// throws.
 						timer = new Timer (DownloadTimerTick, null, 0, 1000);
-						foreach (DownloadServiceWorkItem item2 in items) {
-							if (item2 == null)
+						foreach (DownloadServiceWorkItem batchItem in items) {
+							if (batchItem == null)
 								continue;
 
 							// Because the stopwatch restarts for each item, the first throttled
 							// progress event of an item comes about a second after it starts,
 							// apart from the one DownloadItem raises at once.
 							watch.Restart ();
-							item2.IsInProgress = true;
+							batchItem.IsInProgress = true;
 							// Only the first item of a pass raises DownloadStart.
-							DownloadItem (item2, firstDownload);
+							DownloadItem (batchItem, firstDownload);
 
 							if (firstDownload)
 								firstDownload = false;
@@ -334,17 +334,17 @@ namespace Xamarin.Web.Installer
 			if (totalBytes < 0)
 				totalBytes = 0;
 
-			CurrentDownloadState cds = state as CurrentDownloadState;
-			if (cds != null) {
-				cds.CurrentDownloadSize = (ulong) totalBytes;
-				cds.CurrentOperation = DownloadServiceOperationKind.Download;
+			CurrentDownloadState downloadState = state as CurrentDownloadState;
+			if (downloadState != null) {
+				downloadState.CurrentDownloadSize = (ulong) totalBytes;
+				downloadState.CurrentOperation = DownloadServiceOperationKind.Download;
 			}
 
 			// When either stream is missing, nothing is copied and the whole reported size counts
 			// as downloaded at once.
 			if (responseStream == null || outputStream == null) {
 				downloadedSoFar += (ulong) totalBytes;
-				OnProgressUpdate (cds);
+				OnProgressUpdate (downloadState);
 				return;
 			}
 
@@ -363,7 +363,7 @@ namespace Xamarin.Web.Installer
 				// Progress events are raised here at most about once per second of stopwatch time,
 				// so a download that finishes sooner raises none from this loop.
 				if (watch.ElapsedMilliseconds >= 1000) {
-					OnProgressUpdate (cds);
+					OnProgressUpdate (downloadState);
 					watch.Restart ();
 				}
 			} while (true);
