@@ -385,9 +385,9 @@ namespace Xamarin.Web.Installer
 			avd.Name = element.GetChildValue ("Name");
 			avd.SkinName = element.GetChildValue ("SkinName");
 
-			bool dynamic;
-			if (element.GetChildValue <bool> ("SkinDynamic", out dynamic))
-				avd.SkinDynamic = dynamic;
+			bool boolValue;
+			if (element.GetChildValue <bool> ("SkinDynamic", out boolValue))
+				avd.SkinDynamic = boolValue;
 
 			string basePlatform;
 			if (element.GetChildValue <string> ("BasePlatform", out basePlatform))
@@ -406,16 +406,16 @@ namespace Xamarin.Web.Installer
 				avd.LcdDensity = uintValue;
 			}
 
-			if (element.GetChildValue <bool> ("Accelerometer", out dynamic)) {
-				avd.Accelerometer = dynamic;
+			if (element.GetChildValue <bool> ("Accelerometer", out boolValue)) {
+				avd.Accelerometer = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("AudioOutput", out dynamic)) {
-				avd.AudioOutput = dynamic;
+			if (element.GetChildValue <bool> ("AudioOutput", out boolValue)) {
+				avd.AudioOutput = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("AudioInput", out dynamic)) {
-				avd.AudioInput = dynamic;
+			if (element.GetChildValue <bool> ("AudioInput", out boolValue)) {
+				avd.AudioInput = boolValue;
 			}
 
 			string stringValue;
@@ -427,56 +427,56 @@ namespace Xamarin.Web.Installer
 				avd.CameraFront = ParseAVDEnum <AVDCameraType> (stringValue, "CameraFront/Camera");
 			}
 
-			if (element.GetChildValue <bool> ("Battery", out dynamic)) {
-				avd.Battery = dynamic;
+			if (element.GetChildValue <bool> ("Battery", out boolValue)) {
+				avd.Battery = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("TouchScreen", out dynamic)) {
-				avd.TouchScreen = dynamic;
+			if (element.GetChildValue <bool> ("TouchScreen", out boolValue)) {
+				avd.TouchScreen = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("Gps", out dynamic)) {
-				avd.Gps = dynamic;
+			if (element.GetChildValue <bool> ("Gps", out boolValue)) {
+				avd.Gps = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("GsmModem", out dynamic)) {
-				avd.GsmModem = dynamic;
+			if (element.GetChildValue <bool> ("GsmModem", out boolValue)) {
+				avd.GsmModem = boolValue;
 			}
 
 			if (element.GetChildValue <uint> ("HeapSize", out uintValue)) {
 				avd.HeapSize = uintValue;
 			}
 
-			if (element.GetChildValue <bool> ("KeyboardLid", out dynamic)) {
-				avd.KeyboardLid = dynamic;
+			if (element.GetChildValue <bool> ("KeyboardLid", out boolValue)) {
+				avd.KeyboardLid = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("Keyboard", out dynamic)) {
-				avd.Keyboard = dynamic;
+			if (element.GetChildValue <bool> ("Keyboard", out boolValue)) {
+				avd.Keyboard = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("MainKeys", out dynamic)) {
-				avd.MainKeys = dynamic;
+			if (element.GetChildValue <bool> ("MainKeys", out boolValue)) {
+				avd.MainKeys = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("GPU", out dynamic)) {
-				avd.GPUEnabled = dynamic;
+			if (element.GetChildValue <bool> ("GPU", out boolValue)) {
+				avd.GPUEnabled = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("OrientationSensor", out dynamic)) {
-				avd.OrientationSensor = dynamic;
+			if (element.GetChildValue <bool> ("OrientationSensor", out boolValue)) {
+				avd.OrientationSensor = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("ProximitySensor", out dynamic)) {
-				avd.ProximitySensor = dynamic;
+			if (element.GetChildValue <bool> ("ProximitySensor", out boolValue)) {
+				avd.ProximitySensor = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("TrackBall", out dynamic)) {
-				avd.TrackBall = dynamic;
+			if (element.GetChildValue <bool> ("TrackBall", out boolValue)) {
+				avd.TrackBall = boolValue;
 			}
 
-			if (element.GetChildValue <bool> ("DPad", out dynamic)) {
-				avd.DPad = dynamic;
+			if (element.GetChildValue <bool> ("DPad", out boolValue)) {
+				avd.DPad = boolValue;
 			}
 
 			if (element.GetChildValue <string> ("SystemImageKinds", out stringValue)) {
