@@ -377,8 +377,8 @@ namespace Xamarin.Web.Installer
 					offlineStorePath = Path.GetFullPath (Path.Combine (dir, offlineStorePath));
 				}
 				if (offlineStorePath.StartsWith ("file://", StringComparison.OrdinalIgnoreCase)) {
-					var osStoreUri = new Uri (offlineStorePath);
-					offlineStorePath = osStoreUri.LocalPath;
+					var offlineStoreUri = new Uri (offlineStorePath);
+					offlineStorePath = offlineStoreUri.LocalPath;
 				}
 				
 				OfflineStorePath = offlineStorePath;
@@ -681,16 +681,16 @@ namespace Xamarin.Web.Installer
 
 			// The welcome URL has to be absolute. A malformed value is logged and leaves
 			// welcomeUrl null.
-			Uri wu = null;
+			Uri welcomeUri = null;
 			XmlNode welcomeNode = doc.DocumentElement.SelectSingleNode ("Global/WelcomeUrl");
 			if (welcomeNode != null) {
 				try {
-					wu = new Uri (welcomeNode.InnerText.Trim (), UriKind.Absolute);
+					welcomeUri = new Uri (welcomeNode.InnerText.Trim (), UriKind.Absolute);
 				} catch (Exception ex) {
 					Log.Warning ("Malformed welcome URL. It will not be open at the end of installation. {0}", ex.Message);
 				}
 			}
-			welcomeUrl = wu == null ? null : wu.ToString ();
+			welcomeUrl = welcomeUri == null ? null : welcomeUri.ToString ();
 		}
 
 		/// <summary>
