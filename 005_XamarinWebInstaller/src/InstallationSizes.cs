@@ -11,8 +11,6 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Text.RegularExpressions;
 
-using Tuple = System.Tuple;
-
 using Xamarin.Installer.Common;
 
 namespace Xamarin.Web.Installer {
