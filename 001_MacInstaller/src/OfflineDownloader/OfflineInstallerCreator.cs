@@ -144,8 +144,8 @@ namespace OfflineDownloader
             Utilities.Init ();
             WebService.Initialize ();
 
-            InstallationState iis = InstallationState.Instance;
-            iis.OfflineBuildMode = true;
+            InstallationState state = InstallationState.Instance;
+            state.OfflineBuildMode = true;
 
             // The window comes from the app delegate, so that object must already exist; its
             // output path may be changed by the user before Start, and BuildOfflineInstaller reads
@@ -172,8 +172,8 @@ namespace OfflineDownloader
                 Utilities.DeleteDirectoryRecursively (targetDir, false);
             }
 
-            TasksManager tm = TasksManager.Instance;
-            tm.Start ();
+            TasksManager tasksManager = TasksManager.Instance;
+            tasksManager.Start ();
 
             Utilities.CreateAndRegisterLoggers ();
 
@@ -183,16 +183,16 @@ namespace OfflineDownloader
             builderWindow.Start += (sender, e) => {
                 Task.Factory.StartNew (() => {
                     try {
-                        DoRun (targetDir, tm);
+                        DoRun (targetDir, tasksManager);
                     } finally {
                         builderWindow.FlashWindow ();
                     }
-                }, iis.CancellationToken, TaskCreationOptions.PreferFairness, TaskScheduler.Current)
+                }, state.CancellationToken, TaskCreationOptions.PreferFairness, TaskScheduler.Current)
                     .ContinueWith (t => {
                         if (t.IsFaulted)
                             LogTaskFailure (t, "Build run failed", "See log file for details.");
                         builderWindow.FlashWindow ();
-                    }, iis.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current);
+                    }, state.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current);
             };
 
             // Detection chain: wait for the manifest task, then build the component list; a failed
@@ -200,20 +200,20 @@ namespace OfflineDownloader
             Task.Factory.StartNew (() => {
                 Step ("Waiting for detection...");
                 // We trick the tasks manager to wait for initial task only but stop before the actual detection starts
-                WaitForDetection (iis, tm);
-            }, iis.CancellationToken, TaskCreationOptions.PreferFairness, TaskScheduler.Current)
+                WaitForDetection (state, tasksManager);
+            }, state.CancellationToken, TaskCreationOptions.PreferFairness, TaskScheduler.Current)
                 .ContinueWith (t => {
                     if (t.IsFaulted) {
                         LogTaskFailure (t, "Detection failed", "See log file for details.");
                         return;
                     }
 
-                    DetectionComplete (iis);
-                }, iis.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current)
+                    DetectionComplete (state);
+                }, state.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current)
                 .ContinueWith (t => {
                     if (t.IsFaulted)
                         LogTaskFailure (t, "Detection failed", "See log file for details.");
-                }, iis.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current);
+                }, state.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current);
 
             // ShutDown stops the task manager, log writers and analytics when the app terminates.
             MacInstaller.AppDelegate.Instance.OnTerminationAction = ShutDown;
@@ -266,7 +266,7 @@ namespace OfflineDownloader
         /// manifests into offlineStore, copies the app bundle and builds the DMG, updating the
         /// window's mode as it goes.
         /// </summary>
-        void DoRun (string targetDir, TasksManager tm)
+        void DoRun (string targetDir, TasksManager tasksManager)
         {
             watch = new Stopwatch ();
             var downloadedPaths = new List<string> ();
@@ -310,9 +310,9 @@ namespace OfflineDownloader
             string manifestFilePath = Path.Combine (Utilities.DownloadsDirectory, "InstallationManifest.xml");
             // Reads the repository file name from the first RepositoryUrl in the manifest and
             // copies that downloaded file beside the others.
-            string gmrName = GetGoogleRepositoryFileName (manifestFilePath);
-            Step ("Copying Google repository manifest ({0})", gmrName);
-            File.Copy (Path.Combine (Utilities.DownloadsDirectory, gmrName), Path.Combine (offlineStore, gmrName));
+            string repositoryFileName = GetGoogleRepositoryFileName (manifestFilePath);
+            Step ("Copying Google repository manifest ({0})", repositoryFileName);
+            File.Copy (Path.Combine (Utilities.DownloadsDirectory, repositoryFileName), Path.Combine (offlineStore, repositoryFileName));
 
             Step ("Copying downloaded files to installer directory");
             string targetFilePath, fileName;
@@ -368,7 +368,7 @@ namespace OfflineDownloader
                 if (String.Compare (fileName, "InstallationManifest.xml", StringComparison.OrdinalIgnoreCase) == 0 ||
                     String.Compare (fileName, "InstallationSizes.xml", StringComparison.OrdinalIgnoreCase) == 0 ||
                     String.Compare (fileName, "addons_list-2.xml", StringComparison.OrdinalIgnoreCase) == 0 ||
-                    String.Compare (fileName, gmrName, StringComparison.OrdinalIgnoreCase) == 0)
+                    String.Compare (fileName, repositoryFileName, StringComparison.OrdinalIgnoreCase) == 0)
                     continue;
 
                 // Only .xml files that are not among the four manifests copied above reach this
@@ -680,7 +680,7 @@ namespace OfflineDownloader
             long lastFileRead = 0;
             long currentFileRead = 0;
 
-            long seconds;
+            long bytesPerSecond;
             ulong secondsRemaining;
             int speedUpdates = 0;
 
@@ -717,12 +717,12 @@ namespace OfflineDownloader
 
                     // Bytes read since the last tick; with ticks about one second apart this is
                     // used as the speed in bytes per second.
-                    seconds = currentFileRead - lastFileRead;
+                    bytesPerSecond = currentFileRead - lastFileRead;
                     lastFileRead = currentFileRead;
 
                     // Remaining time is the bytes left across all downloads divided by that rate;
                     // it is 0 when no bytes arrived or the total has been reached.
-                    secondsRemaining = seconds > 0 && totalSize > totalSoFar ? (totalSize - totalSoFar) / (ulong) seconds : 0;
+                    secondsRemaining = bytesPerSecond > 0 && totalSize > totalSoFar ? (totalSize - totalSoFar) / (ulong) bytesPerSecond : 0;
 
                     // On a timed tick with less than a hundredth read, the rate and counters still
                     // advance but the window is not updated.
@@ -733,7 +733,7 @@ namespace OfflineDownloader
                         string speedSuffix;
                         speedUpdates++;
 
-                        Utilities.FormatSpeed ((ulong) seconds, out speedAmount, out speedSuffix);
+                        Utilities.FormatSpeed ((ulong) bytesPerSecond, out speedAmount, out speedSuffix);
                         builderWindow.SetDownloadProgress (currentFileRead, totalBytes, percentExact, percentDownloaded, speedAmount, speedSuffix, TimeSpan.FromSeconds (secondsRemaining));
                         currentHundredth = 0;
                     }
@@ -751,26 +751,26 @@ namespace OfflineDownloader
         /// Blocks until the task manager's initial task, which downloads the manifests, completes
         /// or times out; it returns at once if there is no such task or it has already finished.
         /// </summary>
-        void WaitForDetection (InstallationState iis, TasksManager tm)
+        void WaitForDetection (InstallationState state, TasksManager tasksManager)
         {
             Step ("Waiting for manifests to finish downloading");
 
-            var initialTask = tm.InitialTask;
+            var initialTask = tasksManager.InitialTask;
             if (initialTask != null && !initialTask.IsCompleted)
-                tm.WaitForTask (initialTask, "Initial"); // Waits until manifests are downloaded or timeout
+                tasksManager.WaitForTask (initialTask, "Initial"); // Waits until manifests are downloaded or timeout
         }
 
         /// <summary>
         /// Builds one component per download URL of every downloadable item and sums their sizes
         /// into totalSize, which DoDownload later uses for overall progress.
         /// </summary>
-        void DetectionComplete (InstallationState iis)
+        void DetectionComplete (InstallationState state)
         {
             builderComponents = new List<OfflineBuilderComponent> ();
 
             Step ("Determining download size");
             totalSize = 0;
-            ulong work;
+            ulong downloadSize;
             foreach (var kvp in InstallationState.Instance.SoftwareItems) {
                 Installer.ISoftwareItem item = kvp.Value;
                 if (!item.SupportsDownloads)
@@ -780,13 +780,13 @@ namespace OfflineDownloader
                 // ending in /a.pkg becomes "Foo (a.pkg)".
                 bool hasMoreURLs = item.AllDownloadURLs.Count > 1;
                 foreach (string url in item.AllDownloadURLs) {
-                    work = Utilities.GetDownloadSize (url, false);
-                    totalSize += work;
+                    downloadSize = Utilities.GetDownloadSize (url, false);
+                    totalSize += downloadSize;
 
                     builderComponents.Add (new OfflineBuilderComponent () {
                         Name = hasMoreURLs ? String.Format ("{0} ({1})", item.Name, url.Substring (url.LastIndexOf ('/') + 1)) : item.Name,
                         Url = url,
-                        Size = work
+                        Size = downloadSize
                     });
                 }
             }
