@@ -28,10 +28,10 @@ namespace MacInstaller {
 		string defaultOutputDirectory;
 		string outputPath;
 		/// <summary>
-		/// cds and components stay null until BackendReady, which is why the download callbacks
-		/// check them before use.
+		/// componentsDataSource and components stay null until BackendReady, which is why the
+		/// download callbacks check them before use.
 		/// </summary>
-		ComponentListDataSource cds;
+		ComponentListDataSource componentsDataSource;
 		List <OfflineBuilderComponent> components;
 		OfflineDownloader.OfflineInstallerCreator offlineCreator;
 
@@ -154,7 +154,7 @@ namespace MacInstaller {
 				return;
 
 			// The panel is prefilled with the folder and file name of the current OutputPath.
-			var sp = new NSSavePanel () {
+			var savePanel = new NSSavePanel () {
 				AllowedFileTypes = new string[] {"dmg"},
 				AllowsOtherFileTypes = false,
 				CanCreateDirectories = true,
@@ -165,12 +165,11 @@ namespace MacInstaller {
 			};
 
 			string path = null;
-			nint result = sp.RunModal ();
-			// 1 is the OK response; any other result, such as Cancel, leaves without raising
-			// Start. A path that Utilities.IsSpecialFile reports is dropped and replaced by the
-			// default below.
-			if (result == 1) {
-				path = sp.Url.Path;
+			nint result = savePanel.RunModal ();
+			// Any result other than OK, such as Cancel, leaves without raising Start. A path that
+			// Utilities.IsSpecialFile reports is dropped and replaced by the default below.
+			if (result == (int) NSModalResponse.OK) {
+				path = savePanel.Url.Path;
 				if (Utilities.IsSpecialFile (path))
 					path = null;
 			} else
@@ -360,8 +359,8 @@ namespace MacInstaller {
 
 				component.Done = false;
 				// Setting CurrentComponent makes that row bold when the table reloads.
-				if (cds != null)
-					cds.CurrentComponent = component;
+				if (componentsDataSource != null)
+					componentsDataSource.CurrentComponent = component;
 				ComponentList.ScrollRowToVisible (currentIndex);
 				ComponentList.ReloadData ();
 			});
@@ -382,8 +381,8 @@ namespace MacInstaller {
 					return;
 
 				component.Done = true;
-				if (cds != null)
-					cds.CurrentComponent = null;
+				if (componentsDataSource != null)
+					componentsDataSource.CurrentComponent = null;
 				ComponentList.ScrollRowToVisible (currentIndex);
 				ComponentList.ReloadData ();
 			});
@@ -405,7 +404,7 @@ namespace MacInstaller {
 				if (sizeColIndex < 0 || sizeColIndex >= ComponentList.ColumnCount)
 					throw new InvalidOperationException ("Internal error: size column is gone");
 
-				NSTableColumn column = ComponentList.TableColumns () [(long) sizeColIndex];
+				NSTableColumn column = ComponentList.TableColumns () [sizeColIndex];
 				// The total is appended to the existing header text; for example, "Size" becomes
 				// "Size (1.25 GB)" when FormatAmount returns 1.25 and "GB".
 				column.HeaderCell.StringValue = String.Format ("{0} ({1:F2} {2})", column.HeaderCell.StringValue, totalSize, totalSizeUnit);
@@ -413,8 +412,8 @@ namespace MacInstaller {
 				// The data source keeps the same list reference that DownloadStarting and
 				// DownloadDone search with IndexOf.
 				components = Components;
-				cds = new ComponentListDataSource (components);
-				ComponentList.DataSource = cds;
+				componentsDataSource = new ComponentListDataSource (components);
+				ComponentList.DataSource = componentsDataSource;
 				// BackendReady is the only place that enables Start.
 				StartButton.Enabled = true;
 			});
@@ -434,7 +433,7 @@ namespace MacInstaller {
 			if (code == null)
 				throw new ArgumentNullException ("code");
 
-			using (var tw = ThreadWrapper.Get ()) {
+			using (ThreadWrapper.Get ()) {
 				T result = default (T);
 				NSRunLoop.Main.InvokeOnMainThread (() => {
 					result = code ();
@@ -453,7 +452,7 @@ namespace MacInstaller {
 			if (code == null)
 				throw new ArgumentNullException ("code");
 
-			using (var tw = ThreadWrapper.Get ()) {
+			using (ThreadWrapper.Get ()) {
 				if (asynch) {
 					NSRunLoop.Main.BeginInvokeOnMainThread (() => {
 						code ();
@@ -531,16 +530,16 @@ namespace MacInstaller {
 				if (row < 0 || row >= components.Count)
 					throw new InvalidOperationException ("Corrupt data, not enough components for table view");
 
-				NSTextFieldCell tfc;
+				NSTextFieldCell cell;
 				OfflineBuilderComponent component = components [(int) row];
 				bool isCurrent = CurrentComponent != null && component == CurrentComponent;
 				// The tags 1 and 2 must be set on the columns' data cells in the nib; any other
 				// tag throws.
 				switch ((long) tableColumn.DataCell.Tag) {
 					case 1: // Name
-						tfc = (NSTextFieldCell) tableColumn.DataCell;
-						tfc.ControlView.ToolTip = component == null ? String.Empty : component.Url;
-						SetTextCellFont (tfc, isCurrent);
+						cell = (NSTextFieldCell) tableColumn.DataCell;
+						cell.ControlView.ToolTip = component == null ? String.Empty : component.Url;
+						SetTextCellFont (cell, isCurrent);
 						return new NSString (component == null ? "no component" : component.Name);
 
 					case 2: // Size
@@ -550,9 +549,9 @@ namespace MacInstaller {
 						if (component != null)
 							Utilities.FormatAmount (component.Size, out size, out unit);
 
-						tfc = (NSTextFieldCell) tableColumn.DataCell;
-						tfc.ControlView.ToolTip = component == null ? String.Empty : component.Url;
-						SetTextCellFont (tfc, isCurrent);
+						cell = (NSTextFieldCell) tableColumn.DataCell;
+						cell.ControlView.ToolTip = component == null ? String.Empty : component.Url;
+						SetTextCellFont (cell, isCurrent);
 						return new NSString (String.Format ("{0:F1} {1}", size, unit));
 				}
 
@@ -563,9 +562,9 @@ namespace MacInstaller {
 			/// A column's data cell is shared by all rows, so the font is set for every row, both
 			/// to bold and back, or one bold row would leave the rest bold.
 			/// </summary>
-			void SetTextCellFont (NSTextFieldCell tfc, bool bold)
+			void SetTextCellFont (NSTextFieldCell cell, bool bold)
 			{
-				tfc.Font = NSFont.FromDescription (tfc.Font.FontDescriptor, tfc.Font.PointSize).SetBold (bold);
+				cell.Font = NSFont.FromDescription (cell.Font.FontDescriptor, cell.Font.PointSize).SetBold (bold);
 			}
 		}
 	}
