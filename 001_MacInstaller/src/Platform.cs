@@ -13,8 +13,6 @@ using Xamarin.Web.Installer;
 using Xamarin.Web.Installer.Installer;
 using static Xamarin.Web.Installer.Installer.AndroidSoftwareItem;
 
-using Host = MonoDevelop.Core.Web.WebService;
-
 namespace MacInstaller {
 	public static class Platform
 	{
@@ -39,7 +37,7 @@ namespace MacInstaller {
 
 		public static void Init ()
 		{
-			Host.Initialize();
+			WebService.Initialize();
 		}
 	}
 

@@ -12,8 +12,6 @@ using Foundation;
 
 using Xamarin.Web.Installer;
 
-using Host = MonoDevelop.Core.Web.WebService;
-
 namespace MacInstaller {
 	[Register ("WizardPageEulaController")]
 	public class WizardPageEulaController : WizardPageBaseController {

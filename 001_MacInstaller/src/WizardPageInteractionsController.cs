@@ -16,8 +16,6 @@ using CoreGraphics;
 using Xamarin.Web.Installer;
 using Xamarin.Web.Installer.Installer;
 
-using Host = MonoDevelop.Core.Web.WebService;
-
 namespace MacInstaller {
 	[Register ("WizardPageInteractionsController")]
 	public class WizardPageInteractionsController : WizardPageBaseController {
