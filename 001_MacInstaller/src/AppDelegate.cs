@@ -150,16 +150,16 @@ namespace MacInstaller
 			if (string.IsNullOrEmpty (name) || mainMenu == null)
 				return;
 
-			var dn = MainClass.Branding.ProjectName;
+			var projectName = MainClass.Branding.ProjectName;
 
-			if (mainMenu.Title.IndexOf (dn, StringComparison.Ordinal) >= 0)
-				mainMenu.Title = mainMenu.Title.Replace (dn, name);
+			if (mainMenu.Title.IndexOf (projectName, StringComparison.Ordinal) >= 0)
+				mainMenu.Title = mainMenu.Title.Replace (projectName, name);
 			else if (mainMenu.Title.IndexOf ("MacCocoaApp", StringComparison.Ordinal) >= 0)
 				mainMenu.Title = mainMenu.Title.Replace ("MacCocoaApp", name);
 
 			foreach (var menuItem in mainMenu.ItemArray ()) {
-				if (menuItem.Title.IndexOf (dn, StringComparison.Ordinal) >= 0)
-					menuItem.Title = menuItem.Title.Replace (dn, name);
+				if (menuItem.Title.IndexOf (projectName, StringComparison.Ordinal) >= 0)
+					menuItem.Title = menuItem.Title.Replace (projectName, name);
 				else if (menuItem.Title.IndexOf ("MacInstaller", StringComparison.Ordinal) >= 0)
 					menuItem.Title = menuItem.Title.Replace ("MacInstaller", name);
 

@@ -22,18 +22,18 @@ namespace MacInstaller {
 
 		public WizardPageEulaController (IntPtr handle) : base (handle)
 		{
-			Initialize (WizardPages.Introduction, string.Empty, title);
+			Initialize (WizardPages.Introduction, BULLET_TEXT, title);
 		}
 
 		[Export ("initWithCoder:")]
 		public WizardPageEulaController (NSCoder coder) : base (coder)
 		{
-			Initialize (WizardPages.Introduction, string.Empty, title);
+			Initialize (WizardPages.Introduction, BULLET_TEXT, title);
 		}
 		
 		public WizardPageEulaController() : base ("WizardPageEula", NSBundle.MainBundle)
 		{
-			Initialize (WizardPages.Introduction, string.Empty, title);
+			Initialize (WizardPages.Introduction, BULLET_TEXT, title);
 		}
 
 		[Outlet]

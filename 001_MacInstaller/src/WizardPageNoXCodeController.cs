@@ -100,8 +100,8 @@ namespace MacInstaller
 			// Going back is disabled only when /Applications exists; the early return above leaves
 			// it as it was.
 			Owner.DisableGoBack ();
-			char[] testBuf = new char[4];
-			bool xcode4Found = false;
+			char[] bundleType = new char[4];
+			bool nonStandardXcodeFound = false;
 			foreach (var path in Directory.GetDirectories("/Applications", "Xcode*.app", SearchOption.TopDirectoryOnly)) {
 				// The comparison ignores case, so any casing of the standard path counts as the
 				// standard location.
@@ -116,18 +116,18 @@ namespace MacInstaller
 					continue;
 				using (var fs = File.OpenRead (pkgInfo)) {
 					using (var sr = new StreamReader (fs)) {
-						if (sr.ReadBlock (testBuf, 0, 4) != 4)
+						if (sr.ReadBlock (bundleType, 0, 4) != 4)
 							continue;
-						if (testBuf[0] != 'A' || testBuf[1] != 'P' || testBuf[2] != 'P' || testBuf[3] != 'L')
+						if (bundleType[0] != 'A' || bundleType[1] != 'P' || bundleType[2] != 'P' || bundleType[3] != 'L')
 							continue;
 					}
 				}
-				xcode4Found = true;
+				nonStandardXcodeFound = true;
 				break; // Found Xcode in non sanctioned path
 			}
 
 			// Xcode not found in a non standard location, nothing more to do
-			if (!xcode4Found) 
+			if (!nonStandardXcodeFound) 
 			{
 				return;
 			}
