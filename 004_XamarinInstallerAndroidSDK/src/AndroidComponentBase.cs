@@ -106,7 +106,7 @@ namespace Xamarin.Installer.AndroidSDK
 				return;
 
 			double percentPresent;
-			if (!AndroidUtilities.CheckWheterFilesExist (androidSdkRoot, Name, ExistenceCheckPaths, out percentPresent) || percentPresent < 100d)
+			if (!AndroidUtilities.CheckWhetherFilesExist (androidSdkRoot, Name, ExistenceCheckPaths, out percentPresent) || percentPresent < 100d)
 				NeedsUpdate = true;
 		}
 

@@ -1316,7 +1316,7 @@ namespace Xamarin.Installer.AndroidSDK
 			}
 
 			double percentPresent;
-			bool exists = AndroidUtilities.CheckWheterFilesExist (sdkInstance.Path, "Android SDK Core", coreFiles, out percentPresent);
+			bool exists = AndroidUtilities.CheckWhetherFilesExist (sdkInstance.Path, "Android SDK Core", coreFiles, out percentPresent);
 			// Any missing core file marks the instance for a main SDK update; all files present
 			// leave the flag as the tools revision set it.
 			if (!exists || percentPresent < 100d) {

@@ -137,7 +137,7 @@ namespace Xamarin.Installer.AndroidSDK
 		/// True when at least one of the files exists below basePath; percentPresent tells how
 		/// many of them do.
 		/// </summary>
-		internal static bool CheckWheterFilesExist (string basePath, string componentName, List<string> files, out double percentPresent)
+		internal static bool CheckWhetherFilesExist (string basePath, string componentName, List<string> files, out double percentPresent)
 		{
 			percentPresent = 0;
 			if (files == null || files.Count == 0)
