@@ -76,7 +76,7 @@ namespace Xamarin.Installer.AndroidSDK
             // A false result from DoInstall and a thrown exception both end in one
             // InvalidOperationException, and only the exception case carries an inner exception.
             bool error = false;
-            Exception saveException = null;
+            Exception installException = null;
             try {
                 if (!DoInstall (archivePath, targetBasePath, new string [] { "build-tools", Revision })) {
                     Logger.Error ("Android SDK Build Tools component failed to install.");
@@ -87,11 +87,11 @@ namespace Xamarin.Installer.AndroidSDK
             } catch (Exception ex) {
                 Logger.Exception ("Failed to install Android SDK Build Tools component", ex);
                 error = true;
-                saveException = ex;
+                installException = ex;
             }
 
             if (error)
-                throw new InvalidOperationException (Resources.ComponentInstallationFailed, saveException);
+                throw new InvalidOperationException (Resources.ComponentInstallationFailed, installException);
         }
 
         protected override bool Detect (string androidSdkRoot)

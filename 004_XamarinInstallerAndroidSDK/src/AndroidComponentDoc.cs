@@ -60,7 +60,7 @@ namespace Xamarin.Installer.AndroidSDK
             // A false result from DoInstall and an exception both end in one
             // InvalidOperationException, and only the exception case keeps an inner exception.
             bool error = false;
-            Exception saveException = null;
+            Exception installException = null;
 
             try {
                 if (!DoInstall (archivePath, androidSdkRoot, new string [] { DOCS_COMPONENT_NAME })) {
@@ -71,12 +71,12 @@ namespace Xamarin.Installer.AndroidSDK
                 }
             } catch (Exception ex) {
                 Logger.Exception ("Failed to install Android SDK Tools component. Exception was thrown.", ex);
-                saveException = ex;
+                installException = ex;
                 error = true;
             }
 
             if (error)
-                throw new InvalidOperationException (Resources.ComponentInstallationFailed, saveException);
+                throw new InvalidOperationException (Resources.ComponentInstallationFailed, installException);
         }
 
         protected override bool Detect (string androidSdkRoot)

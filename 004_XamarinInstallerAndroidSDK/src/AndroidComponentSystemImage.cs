@@ -106,29 +106,29 @@ namespace Xamarin.Installer.AndroidSDK
 			if (String.IsNullOrEmpty (androidSdkRoot))
 				return true;
 
-			string persistentPath = null;
+			string detectedBasePath = null;
 			// Every candidate is checked and the last existing one wins, so when both layouts
 			// exist the tag-less folder is chosen.
 			for (int i = 0; i < possibleBasePaths.Count; i++) {
 				if (!Directory.Exists (IOPath.Combine (androidSdkRoot, possibleBasePaths [i])))
 					continue;
 				detectedBasePathIndex = i;
-				persistentPath = possibleBasePaths [i];
+				detectedBasePath = possibleBasePaths [i];
 			}
 
 			// When neither folder exists, false is returned with Present false and NeedsUpdate
 			// true.
-			if (String.IsNullOrEmpty (persistentPath))
+			if (String.IsNullOrEmpty (detectedBasePath))
 				return false;
 
 			ExistenceCheckPaths = new List<string> {
-				IOPath.Combine (persistentPath, "kernel-qemu"),
-				IOPath.Combine (persistentPath, "system.img"),
-				IOPath.Combine (persistentPath, "ramdisk.img"),
-				IOPath.Combine (persistentPath, "userdata.img")
+				IOPath.Combine (detectedBasePath, "kernel-qemu"),
+				IOPath.Combine (detectedBasePath, "system.img"),
+				IOPath.Combine (detectedBasePath, "ramdisk.img"),
+				IOPath.Combine (detectedBasePath, "userdata.img")
 			};
 
-			JavaProperties props = AndroidUtilities.ReadAndroidProperties (IOPath.Combine (androidSdkRoot, persistentPath, "source.properties"));
+			JavaProperties props = AndroidUtilities.ReadAndroidProperties (IOPath.Combine (androidSdkRoot, detectedBasePath, "source.properties"));
 			string rev;
 			Version installedVersion;
 			if (!AndroidExtensions.GetPkgRevision (props, out rev, out installedVersion, Name))

@@ -41,11 +41,11 @@ namespace Xamarin.Installer.AndroidSDK
 		{
 			base.Init (descriptor, repositoryUrl);
 
-			var tDescriptor = descriptor as AndroidToolDescriptor;
-			if (tDescriptor == null)
+			var toolDescriptor = descriptor as AndroidToolDescriptor;
+			if (toolDescriptor == null)
 				throw new InvalidOperationException ("Unexpected descriptor type");
 
-			MinPlatformToolsRev = tDescriptor.MinPlatformToolsRev;
+			MinPlatformToolsRev = toolDescriptor.MinPlatformToolsRev;
 
 			switch (AndroidSDKContext.Instance.Platform) {
 			case AndroidSDKPlatform.Linux:
@@ -104,9 +104,9 @@ namespace Xamarin.Installer.AndroidSDK
 
 			JavaProperties sourceProperties = AndroidUtilities.ReadAndroidProperties (Path.Combine (androidSdkRoot, TOOLS_COMPONENT_NAME, "source.properties"));
 
-			string verString;
-			Version tVersion;
-			if (!sourceProperties.GetPkgRevision (out verString, out tVersion, Name))
+			string revision;
+			Version installedVersion;
+			if (!sourceProperties.GetPkgRevision (out revision, out installedVersion, Name))
 				return true;
 
 			Present = true;
@@ -117,7 +117,7 @@ namespace Xamarin.Installer.AndroidSDK
 			// Revision is parsed as an Android version and compared with the installed version.
 			// Only a strictly greater value counts as an update, so equal versions give false.
 			var detectedVersion = AndroidExtensions.TryParseAsAndroidVersion (Revision, true);
-			bool updateAvailable = detectedVersion > tVersion;
+			bool updateAvailable = detectedVersion > installedVersion;
 
 			return SetNeedsUpdateForDetect (updateAvailable);
 		}

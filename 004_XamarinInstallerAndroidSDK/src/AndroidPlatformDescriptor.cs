@@ -107,15 +107,15 @@ namespace Xamarin.Installer.AndroidSDK
 				return;
 			uint? api = null;
 			uint? revision = null;
-			uint putmp;
+			uint parsed;
 			XmlElement sub = e.GetChildElement (nsmgr, "sdk:api", false);
 			// Unparsable api or revision text becomes null instead of throwing, unlike api-level
 			// and min-tools-rev.
-			if (sub != null && UInt32.TryParse (sub.InnerText.Trim (), out putmp))
-				api = putmp;
+			if (sub != null && UInt32.TryParse (sub.InnerText.Trim (), out parsed))
+				api = parsed;
 			sub = e.GetChildElement (nsmgr, "sdk:revision", false);
-			if (sub != null && UInt32.TryParse (sub.InnerText.Trim (), out putmp))
-				revision = putmp;
+			if (sub != null && UInt32.TryParse (sub.InnerText.Trim (), out parsed))
+				revision = parsed;
 			Layoutlib = new AndroidLayoutlibSpec (api, revision);
 		}
 
@@ -124,12 +124,12 @@ namespace Xamarin.Installer.AndroidSDK
 			ReadVersion (element.GetChildElement(nsmgr, "sdk:version", true).InnerText.Trim ());
 		}
 
-		void ReadVersion (string vsrc)
+		void ReadVersion (string versionText)
 		{
 			string tag;
 			Version version;
-			if (!AndroidUtilities.ParsePlatformVersion (vsrc, out version, out tag))
-				Logger.Warning ("Failed to parse Aroid platform version from string '{0}'", vsrc);
+			if (!AndroidUtilities.ParsePlatformVersion (versionText, out version, out tag))
+				Logger.Warning ("Failed to parse Aroid platform version from string '{0}'", versionText);
 			else {
 				Version = version ?? new Version (0, 0, 0, 0);
 				VersionTag = tag ?? String.Empty;

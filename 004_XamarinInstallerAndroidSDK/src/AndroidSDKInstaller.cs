@@ -1578,12 +1578,12 @@ namespace Xamarin.Installer.AndroidSDK
 		/// <summary>
 		/// For strings an empty value also counts as unset; other types fall back only when null.
 		/// </summary>
-		static T GetURIComponent<T> (T field, T deflt) where T : class
+		static T GetURIComponent<T> (T field, T defaultValue) where T : class
 		{
 			if (typeof (T) == typeof (string))
-				return String.IsNullOrEmpty ((object)field as string) ? deflt : field;
+				return String.IsNullOrEmpty ((object)field as string) ? defaultValue : field;
 
-			return field ?? deflt;
+			return field ?? defaultValue;
 		}
 	}
 }
