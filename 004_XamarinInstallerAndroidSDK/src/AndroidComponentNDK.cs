@@ -187,8 +187,7 @@ namespace Xamarin.Installer.AndroidSDK
 			if (!HaveTargetDir)
 				throw new InvalidOperationException ("Internal error");
 
-			string dest = IOPath.Combine (TargetDir, String.Format ("android-ndk-r{0}{1}", Version, VersionTag));
-			return dest;
+			return IOPath.Combine (TargetDir, String.Format ("android-ndk-r{0}{1}", Version, VersionTag));
 		}
 
 		/// <summary>
@@ -290,8 +289,7 @@ namespace Xamarin.Installer.AndroidSDK
 		        return false;
 		    }
 		    // Check all known locations first
-			string androidndkPath = TargetDir;
-			string thisReleaseDirectory = Path.Combine (androidndkPath, $"android-ndk-r{Version}{VersionTag}");
+			string thisReleaseDirectory = Path.Combine (TargetDir, $"android-ndk-r{Version}{VersionTag}");
 			var knownLocations = new List<string>();
 			if (Xamarin.AndroidTools.AndroidSdk.AllAndroidNdkPaths != null && Xamarin.AndroidTools.AndroidSdk.AllAndroidNdkPaths.Length > 0)
 				knownLocations.AddRange (Xamarin.AndroidTools.AndroidSdk.AllAndroidNdkPaths);
@@ -322,14 +320,14 @@ namespace Xamarin.Installer.AndroidSDK
 				}
 			}
 
-			if (!Directory.Exists (androidndkPath))
+			if (!Directory.Exists (TargetDir))
 				return true; // no NDK installed
 
 			// Present is set once TargetDir exists, even if none of its folders turns out to be
 			// new enough.
 			Present = true;
 			// Now check Xamarin specific installation locations
-		    foreach (var path in Directory.EnumerateDirectories (androidndkPath, "android-ndk-*", SearchOption.TopDirectoryOnly)) {
+		    foreach (var path in Directory.EnumerateDirectories (TargetDir, "android-ndk-*", SearchOption.TopDirectoryOnly)) {
 			    if (IsSameOrNewer (path)) {
 			        return SetNeedsUpdateForDetect (false);
 			    }

@@ -116,10 +116,7 @@ namespace Xamarin.Installer.AndroidSDK
 
 			// Revision is parsed as an Android version and compared with the installed version.
 			// Only a strictly greater value counts as an update, so equal versions give false.
-			var detectedVersion = AndroidExtensions.TryParseAsAndroidVersion (Revision, true);
-			bool updateAvailable = detectedVersion > installedVersion;
-
-			return SetNeedsUpdateForDetect (updateAvailable);
+			return SetNeedsUpdateForDetect (AndroidExtensions.TryParseAsAndroidVersion (Revision, true) > installedVersion);
 		}
 
 		protected override void UpdateSourceProperties (string androidSdkRoot)

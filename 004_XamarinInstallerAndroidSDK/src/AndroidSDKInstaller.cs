@@ -1066,10 +1066,9 @@ namespace Xamarin.Installer.AndroidSDK
 			if (components == null || components.Count == 0)
 				return;
 
-			List<AndroidComponentSystemImage> images = components.OfType<AndroidComponentSystemImage> ()
+			InstallComponents (components.OfType<AndroidComponentSystemImage> ()
 				.Where (c => String.Compare (apiLevel, c.ApiLevel, StringComparison.Ordinal) == 0)
-				.ToList ();
-			InstallComponents (images, instance);
+				.ToList (), instance);
 		}
 
 		/// <summary>
