@@ -361,7 +361,7 @@ namespace Xamarin.Web.Installer
 				if (element.GetAttributeValue <bool> ("downloadAll", out downloadAll))
 					SystemImageOptions.DownloadAllTags = downloadAll;
 				// Falls back to a single "default" tag when the list reader returns null.
-				SystemImageOptions.Tags = Utilities.ReadCommaSeparatedList (element.InnerText.SafeTrim (), readOnly: true) ?? new List <string> { "default" };
+				SystemImageOptions.Tags = Utilities.ReadCommaSeparatedList (element.InnerText.SafeTrim (), readOnly: true) ?? new List <string> { Constants.Android.DefaultTag };
 			} else if (String.Equals (element.LocalName, "SystemImageABIs", StringComparison.OrdinalIgnoreCase)) {
 				if (element.GetAttributeValue <bool> ("downloadAll", out downloadAll))
 					SystemImageOptions.DownloadAllABIs = downloadAll;
@@ -487,7 +487,7 @@ namespace Xamarin.Web.Installer
 			}
 			// Guarantees at least one tag: missing, null or empty kinds become a single "default".
 			if (avd.Tags == null || avd.Tags.Count == 0)
-				avd.Tags = new List <string> { "default" };
+				avd.Tags = new List <string> { Constants.Android.DefaultTag };
 
 			if (element.GetChildValue <uint> ("DataPartitionSize", out uintValue)) {
 				avd.DataPartitionSize = uintValue;
