@@ -52,7 +52,7 @@ namespace Xamarin.Web.Installer
             // A list that is not an ICollection has no SyncRoot to share, so a private object is
             // used and only this wrapper's members are serialized.
             ICollection collection = list as ICollection;
-            syncRoot = collection == null ? new Object() : collection.SyncRoot; ;
+            syncRoot = collection == null ? new Object() : collection.SyncRoot;
         }
 
         public void Add(T item)
@@ -234,12 +234,12 @@ namespace Xamarin.Web.Installer
         {
             lock (syncRoot)
             {
-                var i = list.Count;
-                if (i == 0)
+                var count = list.Count;
+                if (count == 0)
                 {
                     return new T[0];
                 }
-                T[] array = new T[i];
+                T[] array = new T[count];
                 list.CopyTo(array, 0);
                 return array;
             }
