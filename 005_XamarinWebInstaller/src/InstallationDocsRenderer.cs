@@ -199,9 +199,9 @@ body {
 
 			// Preference order is the full culture name, then its two-letter language; for "pt-BR"
 			// it tries "pt-BR" before "pt", and if neither matches it falls back to index 0.
-			CultureInfo ci = Thread.CurrentThread.CurrentUICulture;
-			string cultureName = ci.Name;
-			string languageName = ci.TwoLetterISOLanguageName;
+			CultureInfo uiCulture = Thread.CurrentThread.CurrentUICulture;
+			string cultureName = uiCulture.Name;
+			string languageName = uiCulture.TwoLetterISOLanguageName;
 			XmlNode node = null;
 			Log.Debug (String.Format ("  will attempt to find node for language, in order of preference: {0}, {1}", cultureName, languageName));
 			
@@ -319,12 +319,12 @@ body {
 			try {
 				// Only "ul" or "ol", matched with case, pick the list type; anything else,
 				// including a missing attribute, gives "ul".
-				string ltype = self.GetAttribute ("type")?.SafeTrim ();
+				string listType = self.GetAttribute ("type")?.SafeTrim ();
 				string tagName;
 
-				if (String.Compare ("ul", ltype, StringComparison.Ordinal) == 0)
+				if (String.Compare ("ul", listType, StringComparison.Ordinal) == 0)
 					tagName = "ul";
-				else if (String.Compare ("ol", ltype, StringComparison.Ordinal) == 0)
+				else if (String.Compare ("ol", listType, StringComparison.Ordinal) == 0)
 					tagName = "ol";
 				else
 					tagName = "ul";
@@ -369,11 +369,11 @@ body {
 				List <string> repeatItems = new List <string> ();
 				if (String.Compare ("csl", format, StringComparison.OrdinalIgnoreCase) == 0) {
 					string[] items = varValue.Split (',');
-					foreach (string i in items) {
-						string ni = i.SafeTrim ();
-						if (String.IsNullOrEmpty (ni))
+					foreach (string part in items) {
+						string trimmedPart = part.SafeTrim ();
+						if (String.IsNullOrEmpty (trimmedPart))
 							continue;
-						repeatItems.Add (ni);
+						repeatItems.Add (trimmedPart);
 					}
 				} else {
 					// An unsupported format is only reported when the variable has a value,
@@ -384,8 +384,8 @@ body {
 				if (repeatItems.Count == 0)
 					return;
 
-				foreach (string ri in repeatItems) {
-					repeatItem = ri;
+				foreach (string value in repeatItems) {
+					repeatItem = value;
 					RenderItemRecursively (item, doc, parent, self);
 				}
 			} finally {
