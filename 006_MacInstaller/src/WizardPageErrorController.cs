@@ -54,20 +54,20 @@ namespace MacInstaller
             FormatErrorDetail(InstallationState.Instance);
         }
 
-        private void FormatErrorDetail(InstallationState iis)
+        private void FormatErrorDetail(InstallationState state)
         {
-            var items = iis.PostedErrors;
-            var error = ErrorsTextView;
+            var items = state.PostedErrors;
+            var errors = ErrorsTextView;
 
             // With no errors, a single bold notice is shown instead.
             if (items == null || items.Count == 0)
             {
-                AppendLineWithStyle(error, "No errors to report.", NSColor.Red, NSFontTraitMask.Bold);
+                AppendLineWithStyle(errors, "No errors to report.", NSColor.Red, NSFontTraitMask.Bold);
 
                 return;
             }
 
-            NSTextStorage text = error.TextStorage;
+            NSTextStorage text = errors.TextStorage;
             foreach (var ctx in items)
             {
                 if (ctx == null)
@@ -91,7 +91,7 @@ namespace MacInstaller
                     continue;
                 }
 
-                AppendLineWithStyle(error, title, FireBrick, NSFontTraitMask.Bold, prependNewline: false);
+                AppendLineWithStyle(errors, title, FireBrick, NSFontTraitMask.Bold, prependNewline: false);
 
                 Exception ex = ctx.Exception;
 
@@ -100,10 +100,10 @@ namespace MacInstaller
                     // The message is not repeated when it already served as the summary.
                     if (!exceptionMessageUsed)
                     {
-                        AppendLineWithStyle(error, ex.Message, DarkRed, NSFontTraitMask.Bold, 1);
+                        AppendLineWithStyle(errors, ex.Message, DarkRed, NSFontTraitMask.Bold, 1);
                     }
 
-                    FormatStackTraceRecursively(error, ex, 0);
+                    FormatStackTraceRecursively(errors, ex, 0);
                 }
 
                 text.Append(newline);
