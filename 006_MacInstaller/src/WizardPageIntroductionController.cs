@@ -93,10 +93,10 @@ namespace MacInstaller {
 			Owner.DisableContinue ();
 			this.Spinner.StartAnimation (this);
 
-			var tm = TasksManager.Instance;
+			var tasksManager = TasksManager.Instance;
 			// Progress can arrive off the main thread, so the label is only updated through
 			// BeginInvokeOnMainThread. The handler is removed when the page is left.
-			tm.InitialTaskProgress += initialTaskProgress = (string message) => {
+			tasksManager.InitialTaskProgress += initialTaskProgress = (string message) => {
 				using (ThreadWrapper.Get ()) {
 
 					BeginInvokeOnMainThread(() => {
@@ -105,25 +105,25 @@ namespace MacInstaller {
 
 				}
 			};
-			tm.Start ();
+			tasksManager.Start ();
 
-			var iis = InstallationState.Instance;
+			var state = InstallationState.Instance;
 
 			Task.Factory.StartNew (() => {
 				using (ThreadWrapper.Get ()) {
 
-					WaitForDetection (iis, tm);
+					WaitForDetection (state, tasksManager);
 
 				}
-			}, iis.CancellationToken, TaskCreationOptions.PreferFairness, TaskScheduler.Default).ContinueWith ((t) => {
+			}, state.CancellationToken, TaskCreationOptions.PreferFairness, TaskScheduler.Default).ContinueWith ((t) => {
 				using (ThreadWrapper.Get ()) {
 
 					// A faulted or cancelled wait leaves Continue disabled, but routing to the
 					// next page still happens, on the main thread since it drives the wizard.
-					BeginInvokeOnMainThread (() => DetectionComplete (iis, !t.IsFaulted && !t.IsCanceled));
+					BeginInvokeOnMainThread (() => DetectionComplete (state, !t.IsFaulted && !t.IsCanceled));
 
 				}
-			}, iis.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current);
+			}, state.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current);
 		}
 
 		public override void Deactivated ()
@@ -132,16 +132,16 @@ namespace MacInstaller {
 			TasksManager.Instance.InitialTaskProgress -= initialTaskProgress;
 		}
 
-		void WaitForDetection (InstallationState iis, TasksManager tm)
+		void WaitForDetection (InstallationState state, TasksManager tasksManager)
 		{
 			Log.Debug ("Waiting for manifests to finish downloading.");
-			Task task = tm.InitialTask;
+			Task task = tasksManager.InitialTask;
 
 			if (task != null && !task.IsCompleted)
-				tm.WaitForTask (task, "Initial");
+				tasksManager.WaitForTask (task, "Initial");
 		}
 
-		async Task DetectionComplete (InstallationState iis, bool canContinue)
+		async Task DetectionComplete (InstallationState state, bool canContinue)
 		{
 			Log.Debug ("Detection complete on the introduction page, determining the next step.");
 		    Utilities.ChangeManualInstructionsMenuState (true);
@@ -150,18 +150,18 @@ namespace MacInstaller {
 				Owner.EnableContinue ();
 
 			// After cancellation no page is activated.
-			if (iis.CancellationTokenSource.IsCancellationRequested)
+			if (state.CancellationTokenSource.IsCancellationRequested)
 				return;
 
-			if (iis.DetectionException != null || iis.Failure) {
+			if (state.DetectionException != null || state.Failure) {
 				Owner.ActivateErrorPage (true);
 				return;
 			}
 
-			if (iis.UserInteractionNeeded)
+			if (state.UserInteractionNeeded)
 				Owner.EnablePage (WizardPages.Interactions);
 
-			List <ISoftwareItem> licenseItems = iis.LicenseItems;
+			List <ISoftwareItem> licenseItems = state.LicenseItems;
 
 			bool enableLicenses = false;
 			if (licenseItems != null && licenseItems.Count > 0) {
@@ -172,7 +172,7 @@ namespace MacInstaller {
 
 			// Any selectable item that needs install, or a MonoDevelopSoftwareItem that needs
 			// install, means the product selection page must be shown.
-			var noVSWin = iis.SoftwareItems.Count (kvp => {
+			var productSelectionNeeded = state.SoftwareItems.Count (kvp => {
 				var item = kvp.Value;
 				if (item is MonoDevelopSoftwareItem)
 					if(item.NeedsInstall)
@@ -193,22 +193,22 @@ namespace MacInstaller {
 			EnableXcodeWarningIfNeeded();
 			
 			var nextPage = WizardPages.Unknown;
-			if (noVSWin) {
+			if (productSelectionNeeded) {
 				nextPage = WizardPages.ProductSelection;
 
 				Owner.EnablePage (WizardPages.ProductSelection);
 			} else {
 				Owner.DisablePage (WizardPages.ProductSelection);
 
-				if (iis.UserInteractionNeeded)
+				if (state.UserInteractionNeeded)
 					Owner.EnablePage (WizardPages.Interactions);
 
 				// With existing installations the flow goes through interactions or prerequisites,
 				// and otherwise straight to Xcode or download.
-				if (iis.NumberOfInstallations > 0)
-					nextPage = iis.UserInteractionNeeded ? WizardPages.Interactions : WizardPages.Prerequisites;
+				if (state.NumberOfInstallations > 0)
+					nextPage = state.UserInteractionNeeded ? WizardPages.Interactions : WizardPages.Prerequisites;
 				else
-					nextPage =  iis.XCodeIsMissing ? WizardPages.XCode : WizardPages.DownloadInstall;
+					nextPage =  state.XCodeIsMissing ? WizardPages.XCode : WizardPages.DownloadInstall;
 			}
 
 			if (nextPage == WizardPages.Unknown)
