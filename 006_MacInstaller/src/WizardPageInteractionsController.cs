@@ -87,24 +87,24 @@ namespace MacInstaller {
 			interactions = null;
 			currentInteraction = -1;
 
-			var iis = InstallationState.Instance;
-			if (!iis.UserInteractionNeeded)
+			var state = InstallationState.Instance;
+			if (!state.UserInteractionNeeded)
 				return;
 			
 			interactions = new List <IUserInteractionState> ();
-			foreach (var uis in iis.UserInteractions) {
-				if (uis == null || !uis.IsVisible ())
+			foreach (var interaction in state.UserInteractions) {
+				if (interaction == null || !interaction.IsVisible ())
 					continue;
 
 				// Busy events toggle Continue so the user cannot leave while an interaction is
 				// working; they are unsubscribed in SelectNextPage, and first here so that a page
 				// left another way and activated again subscribes once.
-				uis.BusyStart -= InteractionBusyStart;
-				uis.BusyStop -= InteractionBusyStop;
-				uis.BusyStart += InteractionBusyStart;
-				uis.BusyStop += InteractionBusyStop;
+				interaction.BusyStart -= InteractionBusyStart;
+				interaction.BusyStop -= InteractionBusyStop;
+				interaction.BusyStart += InteractionBusyStart;
+				interaction.BusyStop += InteractionBusyStop;
 
-				interactions.Add (uis);
+				interactions.Add (interaction);
 			}
 			// Runs before the empty check so Back is disabled even when no interaction is shown,
 			// since currentInteraction is -1 here.
@@ -132,7 +132,7 @@ namespace MacInstaller {
 
 		public override WizardPages SelectNextPage ()
 		{
-			var iis = InstallationState.Instance;
+			var state = InstallationState.Instance;
 
 			// False means an interaction is still incomplete or a new one was just shown, so the
 			// wizard stays on this page.
@@ -140,18 +140,18 @@ namespace MacInstaller {
 				return WizardPages.Unknown;
 
 			if (interactions != null) {
-				foreach (var uis in interactions) {
-					if (uis == null)
+				foreach (var interaction in interactions) {
+					if (interaction == null)
 						continue;
-					uis.BusyStart -= InteractionBusyStart;
-					uis.BusyStop -= InteractionBusyStop;
+					interaction.BusyStart -= InteractionBusyStart;
+					interaction.BusyStop -= InteractionBusyStop;
 				}
 			}
 			
 			// Stays true only when every item needing install already had its downloads enqueued;
 			// enqueuing anything here falls back to the base page choice.
 			bool enqueued = true;
-			foreach (var kvp in iis.SoftwareItems) {
+			foreach (var kvp in state.SoftwareItems) {
 				ISoftwareItem si = kvp.Value;
 
 				if (si == null || !si.NeedsInstall)
@@ -165,7 +165,7 @@ namespace MacInstaller {
 
 			if (enqueued) {
 				Owner.DisablePage (WizardPages.Prerequisites);
-				return iis.XCodeIsMissing ? WizardPages.XCode : WizardPages.DownloadInstall;
+				return state.XCodeIsMissing ? WizardPages.XCode : WizardPages.DownloadInstall;
 			}
 
 			return base.SelectNextPage ();
@@ -244,7 +244,7 @@ namespace MacInstaller {
 			if (prevUserInteraction != null && !prevUserInteraction.IsCompleted ())
 				return false;
 
-			InstallationState iis = InstallationState.Instance;
+			InstallationState state = InstallationState.Instance;
 			// Skips hidden interactions, interactions whose owner needs no interaction and items
 			// that are selectable but not selected, until one is shown or the index runs off
 			// either end.
@@ -265,30 +265,30 @@ namespace MacInstaller {
 					return true;
 				}
 
-				var uis = interactions [currentInteraction];
+				var interaction = interactions [currentInteraction];
 				// The same state can appear more than once in the list; a repeat is skipped
 				// without notifying its owner again.
-				if (uis == prevUserInteraction) {
+				if (interaction == prevUserInteraction) {
 					continue;
 				}
 
 				NotifyOwner (prevUserInteraction);
-				prevUserInteraction = uis;
-				if (!uis.IsVisible ())
+				prevUserInteraction = interaction;
+				if (!interaction.IsVisible ())
 					continue;
 
-				softwareItem = uis.Owner;
+				softwareItem = interaction.Owner;
 				if (softwareItem == null || !softwareItem.UserInteractionRequired || (softwareItem.IsSelectable && !softwareItem.SelectedForInstallation))
 					continue;
 
-				if (uis.IsCompleted ())
+				if (interaction.IsCompleted ())
 					NotifyOwner (prevUserInteraction);
 
 				try {
-					ActivateInteraction (uis);
+					ActivateInteraction (interaction);
 				} catch (Exception ex) {
 					Log.Exception ("Exception during user interaction for software item {0}", ex, softwareItem.Name);
-					iis.Status = InstallationStatus.Error;
+					state.Status = InstallationStatus.Error;
 					Xamarin.Web.Installer.Utilities.LogStatus (InstallationStatus.Error, InstallationFailureCause.Unknown, null, true);
 					ErrorService.Instance.Post (string.Format ("Exception while interacting with user in software item {0}", softwareItem.Name),
 						ErrorLocation.VisualStudioForMac, ex, null);
