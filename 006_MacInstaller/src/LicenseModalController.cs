@@ -84,13 +84,13 @@ namespace MacInstaller
 			// translated license string.
 			attributeString.Replace (new NSRange (0, LicenseText.AttributedString.Length), LICENSE_STRING);
 
-			var linkText = new NSMutableDictionary (LicenseText.LinkTextAttributes);
+			var linkAttributes = new NSMutableDictionary (LicenseText.LinkTextAttributes);
 			// Link colour is applied through LinkTextAttributes, because the text view styles
 			// links itself.
-			linkText.SetValueForKey (NSColor.FromRgb (32, 188, 239), NSStringAttributeKey.ForegroundColor);
+			linkAttributes.SetValueForKey (NSColor.FromRgb (32, 188, 239), NSStringAttributeKey.ForegroundColor);
 
 			LicenseText.TextStorage.SetString (attributeString.GetAttributedStringWithHyperlinks ());
-			LicenseText.LinkTextAttributes = linkText;
+			LicenseText.LinkTextAttributes = linkAttributes;
 
 			// Adjust line spacing
 			var paragraphMod = new NSMutableParagraphStyle ();

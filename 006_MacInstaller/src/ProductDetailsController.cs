@@ -651,12 +651,12 @@ namespace MacInstaller {
 			public void ReadDependenciesFromSoftwareItem (bool shouldDisableDependencies, ProductDetailsController parent)
 			{
 				// in order of selection, ensure SDK is last.
-				var dependenciesGenericNames = new HashSet<ISoftwareItem> ();
+				var allDependencies = new HashSet<ISoftwareItem> ();
 				// The HashSet removes items reached through more than one path. Its order is not
 				// used, because the list is sorted below.
-				Utilities.GatherAllDependencies (SoftwareItem, dependenciesGenericNames);
+				Utilities.GatherAllDependencies (SoftwareItem, allDependencies);
 				// The product itself and items the user cannot select are left out.
-				Dependencies = dependenciesGenericNames
+				Dependencies = allDependencies
 					.Where (dep => dep.GenericName != SoftwareItem.GenericName && dep.IsSelectable)
 					.Select (
 						dep => new ProductDependencyModel (dep, shouldDisableDependencies, parent)
