@@ -79,7 +79,7 @@ namespace MacInstaller
         {
             base.Initialize(kind, bulletText, pageTitle);
 
-            Stream lic = null; ;
+            Stream lic = null;
 
             try
             {
@@ -126,7 +126,7 @@ namespace MacInstaller
 
         public override void MouseEntered(NSEvent theEvent)
         {
-            PrivacyLink.AddCursorRect(PrivacyLink.Bounds, NSCursor.PointingHandCursor); ;
+            PrivacyLink.AddCursorRect(PrivacyLink.Bounds, NSCursor.PointingHandCursor);
         }
 
         public override void Activated(bool returningFromErrorPage)
