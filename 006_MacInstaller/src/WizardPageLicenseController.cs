@@ -140,40 +140,40 @@ namespace MacInstaller {
 				if (item == null)
 					continue;
 
-				ItemLicenseController ic = new ItemLicenseController (item);
-				ic.ShowLicense += (object sender, ShowLicenseEventArgs e) => {
+				ItemLicenseController licenseController = new ItemLicenseController (item);
+				licenseController.ShowLicense += (object sender, ShowLicenseEventArgs e) => {
 					ShowLicense (e);
 				};
 
-				if (ic.View.Frame.Width > maxLicenseWidth)
-					maxLicenseWidth = ic.View.Frame.Width;
-				licenseControllers.Add (ic);
+				if (licenseController.View.Frame.Width > maxLicenseWidth)
+					maxLicenseWidth = licenseController.View.Frame.Width;
+				licenseControllers.Add (licenseController);
 			}
 
-			ScrollableCustomViewContainerController svc = new ScrollableCustomViewContainerController ();
-			svc.View.Frame = new CGRect(0,0, Licenses.Frame.Width, Licenses.Frame.Height);
+			ScrollableCustomViewContainerController container = new ScrollableCustomViewContainerController ();
+			container.View.Frame = new CGRect(0,0, Licenses.Frame.Width, Licenses.Frame.Height);
 			// The container of an earlier activation goes, so the list is shown once.
 			foreach (var v in Licenses.Subviews)
 				v.RemoveFromSuperview ();
-			Licenses.AddSubview (svc.View);
+			Licenses.AddSubview (container.View);
 
 			// Clamped so that licenseX cannot go negative, e.g. container 400 and widest 300 gives
 			// licenseX 50.
-			if (maxLicenseWidth > svc.ContainerFrame.Width)
-				maxLicenseWidth = svc.ContainerFrame.Width;
+			if (maxLicenseWidth > container.ContainerFrame.Width)
+				maxLicenseWidth = container.ContainerFrame.Width;
 
-			nfloat licenseX = (svc.ContainerFrame.Width - maxLicenseWidth) / 2;
+			nfloat licenseX = (container.ContainerFrame.Width - maxLicenseWidth) / 2;
 			nfloat spacing = 5;
 			// Views are stacked from the top down because Cocoa's y axis grows upward; each step
 			// moves down by the view height plus a 5-point gap.
-			nfloat licenseY = svc.ContainerFrame.Height;
-			foreach (ItemLicenseController ilc in licenseControllers) {
-				ilc.View.Frame = new CGRect (licenseX, licenseY - ilc.View.Frame.Height, ilc.View.Frame.Width, ilc.View.Frame.Height);
-				svc.AddChildView (ilc.View, false);
-				licenseY -= ilc.View.Frame.Height + spacing;
+			nfloat licenseY = container.ContainerFrame.Height;
+			foreach (ItemLicenseController licenseController in licenseControllers) {
+				licenseController.View.Frame = new CGRect (licenseX, licenseY - licenseController.View.Frame.Height, licenseController.View.Frame.Width, licenseController.View.Frame.Height);
+				container.AddChildView (licenseController.View, false);
+				licenseY -= licenseController.View.Frame.Height + spacing;
 			}
 
-			svc.AdjustSize ();
+			container.AdjustSize ();
 
 			UpdateButtonsState (licenseItems);
 		}
@@ -227,7 +227,7 @@ namespace MacInstaller {
 
 			public override nint GetRowCount (NSTableView tableView)
 			{
-				return (nint) names.Count;
+				return names.Count;
 			}
 
 			public override NSObject GetObjectValue (NSTableView tableView, NSTableColumn tableColumn, nint row)
