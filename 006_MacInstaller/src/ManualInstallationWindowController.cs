@@ -160,7 +160,7 @@ namespace MacInstaller
 		class BrowserPolicyDelegate : WebKit.WebPolicyDelegate
 		{
 			readonly ManualInstallationWindowController owner;
-			static readonly HashSet<string> downloadableSchemas = new HashSet <string> (StringComparer.OrdinalIgnoreCase) {
+			static readonly HashSet<string> downloadableSchemes = new HashSet <string> (StringComparer.OrdinalIgnoreCase) {
 				"http",
 				"https",
 				"ftp"
@@ -210,7 +210,7 @@ namespace MacInstaller
 						return;
 					}
 
-					if (downloadableSchemas.Contains (request.Url.Scheme)) {
+					if (downloadableSchemes.Contains (request.Url.Scheme)) {
 						Xamarin.Web.Installer.Utilities.OpenUrlInDefaultBrowser (request.Url.ToString());
 					}
 
