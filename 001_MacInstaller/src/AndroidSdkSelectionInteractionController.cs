@@ -108,7 +108,7 @@ namespace MacInstaller
 	    /// Static, so each Initialize replaces it with one delegate for the controller just built;
 	    /// AwakeFromNib sets element 0 as the table's delegate.
 	    /// </summary>
-	    static List<SdkLocationsTableDelegate> justTesting;
+	    static List<SdkLocationsTableDelegate> tableDelegates;
 
 		public AndroidSdkSelectionInteractionController (IntPtr handle) : base (handle)
 		{
@@ -191,7 +191,7 @@ namespace MacInstaller
 
 		void Initialize ()
 		{
-	        justTesting = new List<SdkLocationsTableDelegate> () {
+	        tableDelegates = new List<SdkLocationsTableDelegate> () {
 	            new SdkLocationsTableDelegate (this)
 	        };
 		}
@@ -203,7 +203,7 @@ namespace MacInstaller
 			AddNewLocation.Activated += HandleAddNewLocation;
 
 			SdkLocations.DataSource = new SdkLocationsDataSource (this);
-	        SdkLocations.Delegate = justTesting[0];
+	        SdkLocations.Delegate = tableDelegates[0];
 			
 			if (interaction == null) {
 				return;
@@ -226,11 +226,11 @@ namespace MacInstaller
 				return "unknown";
 			}
 
-			decimal dsc;
-			string uom;
-			Utilities.FormatAmount ((ulong)amount, out dsc, out uom);
+			decimal value;
+			string unit;
+			Utilities.FormatAmount ((ulong)amount, out value, out unit);
 			
-			return String.Format ("{0} {1}", dsc, uom);
+			return String.Format ("{0} {1}", value, unit);
 		}
 
 		/// <summary>

@@ -75,12 +75,12 @@ namespace MacInstaller
 		#region Public Methods
 
 		/// <summary>
-		/// None and an empty text are rejected with ArgumentException. Finished pages get white
+		/// Unknown and an empty text are rejected with ArgumentException. Finished pages get white
 		/// text and the rest light gray.
 		/// </summary>
 		public void Add (WizardPages kind, string text, bool isVisible = true, bool isCurrent = false, bool isDone = false)
 		{
-			if(kind == WizardPages.None)
+			if(kind == WizardPages.Unknown)
 				throw new ArgumentException ("kind");
 			if (string.IsNullOrEmpty (text))
 				throw new ArgumentException ("text");
@@ -142,7 +142,7 @@ namespace MacInstaller
 			defaultBullet = bullet;
 
 			// Requests a redraw so the style change shows.
-			this.NeedsDisplay = true;;
+			this.NeedsDisplay = true;
 		}
 
 		public void Show (WizardPages kind)
@@ -157,8 +157,8 @@ namespace MacInstaller
 
 		private void SetHidden (WizardPages kind, bool hidden)
 		{
-			// Like Add, None is rejected; other kinds that are not registered are ignored.
-			if (kind == WizardPages.None)
+			// Like Add, Unknown is rejected; other kinds that are not registered are ignored.
+			if (kind == WizardPages.Unknown)
 				throw new ArgumentException ("kind");
 
 			Bullet bullet;
@@ -181,18 +181,18 @@ namespace MacInstaller
 			if (label == null)
 				return;
 
-			CGRect bullet;
+			CGRect frame;
 			if (relativeTo != null) {
-				bullet = relativeTo.Frame;
-				bullet.Y -= VerticalSpace + relativeTo.Frame.Height;
+				frame = relativeTo.Frame;
+				frame.Y -= VerticalSpace + relativeTo.Frame.Height;
 			} else {
 				var text = new NSString (label.StringValue);
 				var attrs = NSDictionary.FromObjectAndKey (label.Font, NSStringAttributeKey.Font);
 				var size = text.StringSize (attrs);
-				bullet = new CGRect (0, Frame.Height - size.Height, Frame.Width, size.Height);
+				frame = new CGRect (0, Frame.Height - size.Height, Frame.Width, size.Height);
 			}
 
-			label.Frame = bullet;
+			label.Frame = frame;
 		}
 
 		private void Reflow ()
