@@ -156,10 +156,10 @@ namespace MacInstaller {
 			// With no checkbox, the icon and text move left by the checkbox width to close the
 			// gap; a 20-point box moves an icon at X 24 to X 4.
 			if (!showCheck) {
-				nfloat ofs = Check.Frame.Width;
+				nfloat checkWidth = Check.Frame.Width;
 				Check.Hidden = true;
-				Icon.Frame = new CGRect (Icon.Frame.X - ofs, Icon.Frame.Y, Icon.Frame.Width, Icon.Frame.Height);
-				Info.Frame = new CGRect (Info.Frame.X - ofs, Info.Frame.Y, Info.Frame.Width, Info.Frame.Height);
+				Icon.Frame = new CGRect (Icon.Frame.X - checkWidth, Icon.Frame.Y, Icon.Frame.Width, Icon.Frame.Height);
+				Info.Frame = new CGRect (Info.Frame.X - checkWidth, Info.Frame.Y, Info.Frame.Width, Info.Frame.Height);
 			} else {
 				IsSelected = isSelected;
 				Check.Activated += (sender, e) => OnClicked ();

@@ -103,7 +103,7 @@ namespace MacInstaller
 			Owner.DisableGoBack ();
 			Owner.EnableContinue ();
 
-			InstallationState iis = InstallationState.Instance;
+			InstallationState state = InstallationState.Instance;
 
 			nfloat bottomMargin; //1st time Products frame is used to calculate layout. It's empty. So the height is ok.
 			nfloat productInfoHeight = 0;
@@ -118,29 +118,29 @@ namespace MacInstaller
 			productInfoControllers = new List<ProductInfoController> ();
 			bool anyLicensePresent = false;
 			ulong downloadLength = 0;
-			foreach (var kvp in iis.SoftwareItems) {
-				var si = kvp.Value;
-				if (si == null || !si.NeedsInstall)
+			foreach (var kvp in state.SoftwareItems) {
+				var item = kvp.Value;
+				if (item == null || !item.NeedsInstall)
 					continue;
 
 				// Once one item has non-blank licence text the flag stays true and later items are
 				// not checked.
 				if (!anyLicensePresent) {
-					var lic = (si.License ?? String.Empty).Trim ();
-					if (!String.IsNullOrWhiteSpace (lic)) {
+					var licenseText = (item.License ?? String.Empty).Trim ();
+					if (!String.IsNullOrWhiteSpace (licenseText)) {
 						anyLicensePresent = true;
 					}
 				}
 
 				// Icon for the product (software item)
-				var pic = new ProductInfoController (false, si.Name, si.VersionFull, false) {
+				var productInfoController = new ProductInfoController (false, item.Name, item.VersionFull, false) {
 					
-					IconImage = si.Icon.GetNativeImage<NSImage> ("missingimage")
+					IconImage = item.Icon.GetNativeImage<NSImage> ("missingimage")
 				};
 
 				// Save controller instance for reference later
-				productInfoControllers.Add (pic);
-				downloadLength += si.DownloadSize;
+				productInfoControllers.Add (productInfoController);
+				downloadLength += item.DownloadSize;
 			}
 
 			ArrangeProductInfo (productInfoControllers, Products, null);
@@ -152,14 +152,13 @@ namespace MacInstaller
 			
 			// Update text
 			if (downloadLength > 0) {
-				decimal amt;
+				decimal amount;
 				string unit;
 				// FormatAmount splits the summed size into a number and a unit, which are then
 				// joined into the sentence.
-				Utilities.FormatAmount (downloadLength, out amt, out unit);
+				Utilities.FormatAmount (downloadLength, out amount, out unit);
 				var sb = new System.Text.StringBuilder ("It's a total of ");
-				var idx = sb.Length - 1;
-				sb.Append (amt);
+				sb.Append (amount);
 				sb.Append (String.Format (" {0}", unit));
 				sb.Append (" to download.");
 				BulletText = sb.ToString ();
@@ -173,13 +172,13 @@ namespace MacInstaller
 			}
 
 			// Queue downloads for software items
-			foreach (var kvp in iis.SoftwareItems) {
-				var si = kvp.Value;
+			foreach (var kvp in state.SoftwareItems) {
+				var item = kvp.Value;
 				// The DownloadsEnqueued check keeps a repeat activation from queueing an item's
 				// downloads twice.
-				if (si == null || si.NeedsInstall == false || si.DownloadsEnqueued)
+				if (item == null || item.NeedsInstall == false || item.DownloadsEnqueued)
 					continue;
-				si.EnqueueDownloads ();
+				item.EnqueueDownloads ();
 			}
 
 			// Everything is ready, start downloads
