@@ -370,7 +370,7 @@ namespace Xamarin.Web.Installer
 				if (abiNames != null) {
 					// ToList parses every ABI immediately, so one unknown name throws here; a null
 					// list leaves any earlier ABIs in place.
-					SystemImageOptions.ABIs = abiNames.Select (aname => ParseAVDEnum <AndroidSystemImageAbi> (aname.SafeTrim (), element.Name)).ToList ();
+					SystemImageOptions.ABIs = abiNames.Select (abiName => ParseAVDEnum <AndroidSystemImageAbi> (abiName.SafeTrim (), element.Name)).ToList ();
 				}
 			} else
 				throw new InvalidOperationException (String.Format ("Unsupported system image option tag '{0}'", element.Name));
