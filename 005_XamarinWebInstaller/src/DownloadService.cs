@@ -418,14 +418,12 @@ namespace Xamarin.Web.Installer
 				return;
 
 			try {
-				ulong currentBPS = (ulong) Interlocked.Read (ref bytesPerSecond);
-
 				if (state.EventArgs == null)
 					state.EventArgs = new DownloadServiceProgressUpdateEventArgs ();
 
 				state.EventArgs.Downloaded = downloadedSoFar;
 				state.EventArgs.TotalToDownload = totalToDownload;
-				state.EventArgs.Speed = currentBPS;
+				state.EventArgs.Speed = (ulong) Interlocked.Read (ref bytesPerSecond);
 
 				state.EventArgs.Url = state.Url;
 				state.EventArgs.UrlDownloadSize = state.CurrentDownloadSize;
