@@ -126,8 +126,8 @@ namespace MacInstaller {
 			ComponentName.SizeToFit ();
 			// The view's width is set so it ends at the name label's right edge. For example, a
 			// label at X 40 with width 120 gives a width of 160.
-			var w = ComponentName.Frame.X + ComponentName.Frame.Width;
-			View.Frame = new CoreGraphics.CGRect(View.Frame.X, View.Frame.Y, w, View.Frame.Height);
+			var width = ComponentName.Frame.X + ComponentName.Frame.Width;
+			View.Frame = new CoreGraphics.CGRect(View.Frame.X, View.Frame.Y, width, View.Frame.Height);
         }
 
         private void OnShowLicense()

@@ -143,13 +143,13 @@ namespace MacInstaller
             }
             else
             {
-                var at = new NSMutableAttributedString(text.ToString());
+                var attributedText = new NSMutableAttributedString(text.ToString());
 
-                at.AddAttribute(NSStringAttributeKey.ForegroundColor, VersionColor, new NSRange(versionStart, versionLength));
+                attributedText.AddAttribute(NSStringAttributeKey.ForegroundColor, VersionColor, new NSRange(versionStart, versionLength));
 
                 RunOnMainThread(() =>
                 {
-                    Info.AttributedStringValue = at;
+                    Info.AttributedStringValue = attributedText;
                     Info.SizeToFit();
 
                     // The view width follows the text field's right edge after SizeToFit, so long

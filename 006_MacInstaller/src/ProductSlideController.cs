@@ -213,10 +213,10 @@ namespace MacInstaller
 		/// </summary>
 		public void FadeOut (bool immediately = false)
 		{
-			NSAnimationContext.RunAnimation ((obj) => {
+			NSAnimationContext.RunAnimation ((context) => {
 				// Zero duration is used when hiding slides at setup so they vanish without a
 				// visible fade.
-				obj.Duration = immediately ? 0 : 1;
+				context.Duration = immediately ? 0 : 1;
 				View.Animator.SetValueForKey (
 					NSNumber.FromFloat (0f),
 					new NSString ("alphaValue"));
@@ -236,8 +236,8 @@ namespace MacInstaller
 			// seen.
 			View.Hidden = false;
 
-			NSAnimationContext.RunAnimation ((obj) => {
-				obj.Duration = 1;
+			NSAnimationContext.RunAnimation ((context) => {
+				context.Duration = 1;
 				View.Animator.SetValueForKey (
 					NSNumber.FromFloat (1f),
 					new NSString ("alphaValue"));
