@@ -518,9 +518,9 @@ namespace MacInstaller
 
 				if (activePageController != null) {
 					activePageController.BeforeGoBack ();
-					WizardPages next = activePageController.SelectPreviousPage ();
-					if (next != WizardPages.First) {
-						ActivatePage (next);
+					WizardPages previous = activePageController.SelectPreviousPage ();
+					if (previous != WizardPages.First) {
+						ActivatePage (previous);
 						return;
 					}
 				}

@@ -129,8 +129,8 @@ namespace MacInstaller
 			if (SoftwareItems.Any (si => si.GenericName == "XAndroid" || si.GenericName == "XIOS"))
 				productSlideControllers.Add (new ProductSlideController (ProductSlideController.XFormsSlide));
 
-			foreach (var ps in productSlideControllers) {
-				View.AddSubview (ps.View);
+			foreach (var slideController in productSlideControllers) {
+				View.AddSubview (slideController.View);
 			}
 
 			// Subview order matches list order, so index 0 is the first slide shown and the rest
