@@ -50,10 +50,10 @@ namespace MacInstaller
 				throw new ArgumentNullException ("parent");
 			//arrange the icons
 			var orderedList = productInfoControllers
-				.Where(pic => pic != null ? pic.SoftwareItem.IsXamarin : false)
+				.Where(controller => controller != null ? controller.SoftwareItem.IsXamarin : false)
 				.ToList();
 			var thirdPartyStuff = productInfoControllers
-				.Where(pic => pic != null ? !pic.SoftwareItem.IsXamarin : false)
+				.Where(controller => controller != null ? !controller.SoftwareItem.IsXamarin : false)
 				.ToList();
 			if (null == comparison)
 			{
@@ -105,7 +105,7 @@ namespace MacInstaller
 						StringValue = string.Format ("Dependencies ({0})", thirdPartyStuff.Count),
 						Editable = false,
 						Bezeled = false,
-						Font = thirdPartyStuff.First (pic => pic != null).Font,
+						Font = thirdPartyStuff.First (controller => controller != null).Font,
 					};
 					title.SizeToFit ();
 					title.Frame = new CGRect (discovery.Frame.GetMaxX () + 4, discovery.Frame.Y, title.Frame.Width, title.Frame.Height);
@@ -120,9 +120,9 @@ namespace MacInstaller
 
 		private void SetVisibility (List<ProductInfoController> controllers, bool shown)
 		{
-			foreach (var pic in controllers) 
+			foreach (var controller in controllers) 
 			{
-				pic.View.Hidden = !shown;
+				controller.View.Hidden = !shown;
 			}
 		}
 
