@@ -93,20 +93,20 @@ namespace MacInstaller
             if (this.ContainerWidget == null || this.ContainerWidget.Subviews == null || this.ContainerWidget.Subviews.Length == 0)
                 return;
 
-            nfloat h = 0;
+            nfloat height = 0;
             foreach (var subview in this.ContainerWidget.Subviews) {
                 if (subview == null)
                     continue;
                 // The height comes from the lowest subview edge, e.g. subviews at Y=0,h=40 and
                 // Y=50,h=30 give 80.
-                if (subview.Frame.Y + subview.Frame.Height > h) {
-                    h = subview.Frame.Y + subview.Frame.Height;
+                if (subview.Frame.Y + subview.Frame.Height > height) {
+                    height = subview.Frame.Y + subview.Frame.Height;
                 }
             }
 
             // The height is never smaller than the scroll view, so short content still fills the
             // visible area.
-            this.ContainerWidget.Frame = new CGRect (this.ContainerWidget.Frame.X, this.ContainerWidget.Frame.Y, this.ContainerWidget.Frame.Width, Math.Max (h, ScrollViewWidget.Frame.Height));
+            this.ContainerWidget.Frame = new CGRect (this.ContainerWidget.Frame.X, this.ContainerWidget.Frame.Y, this.ContainerWidget.Frame.Width, Math.Max (height, ScrollViewWidget.Frame.Height));
             // Scrolls to the top edge of the content, which in unflipped coordinates is MaxY minus
             // the visible height.
             this.ScrollViewWidget.ContentView.ScrollToPoint (new CGPoint (0, this.ContainerWidget.Frame.GetMaxY () - this.ScrollViewWidget.Bounds.Height));

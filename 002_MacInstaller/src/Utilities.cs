@@ -84,14 +84,14 @@ namespace MacInstaller {
 			alert.RunModal ();
 			NSRunningApplication.CurrentApplication.Terminate ();
 		}
-		const string AnonimizedHomeDirectory = "<USER_HOME>";
+		const string AnonymizedHomeDirectory = "<USER_HOME>";
 
 		public static void InitializeInstaller (AnalyticsEnable analyticsMode = AnalyticsEnable.AnalyticsUntilQuit)
 		{
 			try {
 				// Maps the user data path to a placeholder so logs leave out the home directory; a
 				// failure here must not block startup.
-				Log.AnonymizationMappings.TryAdd (UserApplicationDataPath, AnonimizedHomeDirectory);
+				Log.AnonymizationMappings.TryAdd (UserApplicationDataPath, AnonymizedHomeDirectory);
 			} catch {
 				// Ignore
 			}
@@ -206,12 +206,12 @@ namespace MacInstaller {
 		
 		public TimeSpan QueryTimeout { get; set; } = TimeSpan.FromSeconds (DefaultQueryTimeoutSeconds);
 
-		CancellationToken ctoken;
+		CancellationToken cancellationToken;
 		ManualResetEventSlim finished;
 
-		public XcodeFinder (CancellationToken ctoken)
+		public XcodeFinder (CancellationToken cancellationToken)
 		{
-			this.ctoken = ctoken;
+			this.cancellationToken = cancellationToken;
 		}
 
 		public async Task<IList<XcodeInstance>> Run ()
@@ -220,7 +220,7 @@ namespace MacInstaller {
 
 			// Query blocks while waiting for the Spotlight notification, so it runs on a pool
 			// thread and not on the main thread.
-			return await Task.Run (Query, ctoken).ConfigureAwait (false);
+			return await Task.Run (Query, cancellationToken).ConfigureAwait (false);
 		}
 
 		void QueryFinished (NSNotification notification, NSMetadataQuery query, IList<XcodeInstance> xcodeInstances)
@@ -260,7 +260,7 @@ namespace MacInstaller {
 			// On timeout or partial completion the list may be empty or incomplete; a cancelled
 			// token throws instead. In every case the observer is removed and the query stopped.
 			try {
-				if (!finished.Wait (QueryTimeout, ctoken))
+				if (!finished.Wait (QueryTimeout, cancellationToken))
 					return xcodeInstances;
 			} finally {
 				NSNotificationCenter.DefaultCenter.RemoveObserver (observer);
