@@ -44,7 +44,7 @@ namespace Xamarin.Web.Installer
 		IProductStringsProvider stringsProvider;
 
 		static readonly string temporaryDir;
-		static readonly string frcPath;
+		static readonly string firstRunContentPath;
 		static readonly OperatingSystemInfo osinfo;
 
 		string logFilesPath;
@@ -53,7 +53,7 @@ namespace Xamarin.Web.Installer
 		static MacUtilitiesConfiguration ()
 		{
 			temporaryDir = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.Personal), "Library", "Caches", "XamarinInstaller");
-			frcPath = Path.Combine (Path.DirectorySeparatorChar.ToString (), "Library", "Xamarin", "FirstRunContent");
+			firstRunContentPath = Path.Combine (Path.DirectorySeparatorChar.ToString (), "Library", "Xamarin", "FirstRunContent");
 			osinfo = new MacOperatingSystemInfo ();
 			
 			archiveHandler = new MacInstallationArchiveHandler ();
@@ -125,12 +125,12 @@ namespace Xamarin.Web.Installer
 			get { return archiveHandler; }
 		}
 
-		public override string BaseTempSubirectory {
+		public override string BaseTempSubdirectory {
 			get { return stringsProvider.InstallerFlavorName; }
 		}
 
 		public override string FirstRunContentLocation {
-			get { return frcPath; }
+			get { return firstRunContentPath; }
 		}
 
 		#region Archive validation
@@ -325,12 +325,12 @@ namespace Xamarin.Web.Installer
 			if (!FileExists (filePath, true))
 				return false;
 
-			bool isLink;
+			bool exists;
 			Stat sbuf;
-			// A failed stat is treated as an error only when it still reports the path as a link.
+			// A failed stat is treated as an error only when it still reports the path as there.
 			// Otherwise the file is simply not special.
-			if (!Utilities.GetFileStat (filePath, out sbuf, out isLink)) {
-				if (isLink)
+			if (!Utilities.GetFileStat (filePath, out sbuf, out exists)) {
+				if (exists)
 					throw new InvalidOperationException (String.Format ("Could not check the type of file '{0}'.", filePath));
 				return false;
 			}
@@ -342,13 +342,13 @@ namespace Xamarin.Web.Installer
 		public override bool FileExists (string filePath, bool followSymlinks = true)
 		{
 			// Without link following, the base class answer is final. The variable is reused below
-			// as the link flag.
-			bool isLink = base.FileExists (filePath, followSymlinks);
+			// for the stat's answer.
+			bool exists = base.FileExists (filePath, followSymlinks);
 			if (!followSymlinks)
-				return isLink;
+				return exists;
 
 			Stat sbuf;
-			if (!Utilities.GetFileStat (filePath, out sbuf, out isLink))
+			if (!Utilities.GetFileStat (filePath, out sbuf, out exists))
 				return false;
 
 			if (!sbuf.IsSymlink ())

@@ -38,7 +38,7 @@ namespace Xamarin.Web.Installer
 		IProductStringsProvider stringsProvider;
 		
 		static readonly string temporaryDir;
-		static readonly string frcPath;
+		static readonly string firstRunContentPath;
 		static readonly OperatingSystemInfo osinfo;
 
 		string logFilesPath;
@@ -51,7 +51,7 @@ namespace Xamarin.Web.Installer
 			temporaryDir = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.Personal), "Library", "Caches", "XamarinInstaller");
 			// The leading separator string makes Path.Combine start at the root, giving
 			// /Library/Xamarin/FirstRunContent.
-			frcPath = Path.Combine (Path.DirectorySeparatorChar.ToString (), "Library", "Xamarin", "FirstRunContent");
+			firstRunContentPath = Path.Combine (Path.DirectorySeparatorChar.ToString (), "Library", "Xamarin", "FirstRunContent");
 			osinfo = new MacOperatingSystemInfo ();
 			archiveHandler = new MacInstallationArchiveHandler();
 
@@ -127,12 +127,12 @@ namespace Xamarin.Web.Installer
 			get {return archiveHandler;}
 		}
 
-		public override string BaseTempSubirectory {
+		public override string BaseTempSubdirectory {
 			get { return stringsProvider.InstallerFlavorName; }
 		}
 
 		public override string FirstRunContentLocation {
-			get { return frcPath; }
+			get { return firstRunContentPath; }
 		}
 		
 		bool ValidateDmg (string path)
@@ -172,21 +172,21 @@ namespace Xamarin.Web.Installer
 				return false;
 			}
 
-			PString cVal;
-			if (!calculated.TryGetValue<PString>("Checksum Value", out cVal) || cVal == null) {
+			PString calculatedStr;
+			if (!calculated.TryGetValue<PString>("Checksum Value", out calculatedStr) || calculatedStr == null) {
 				Log.Error("hdiutil did not return value for calculated checksum of the '{0}' archive", path);
 				return false;
 			}
 
-			PString eVal;
-			if (!expected.TryGetValue<PString>("Checksum Value", out eVal) || eVal == null) {
+			PString expectedStr;
+			if (!expected.TryGetValue<PString>("Checksum Value", out expectedStr) || expectedStr == null) {
 				Log.Error("hdiutil did not return value for expected checksum of the '{0}' archive", path);
 				return false;
 			}
 			
 			// The comparison is ordinal, so the checksums match only when the strings are
 			// identical, case included.
-			return String.Compare (cVal.Value, eVal.Value, StringComparison.Ordinal) == 0;
+			return String.Compare (calculatedStr.Value, expectedStr.Value, StringComparison.Ordinal) == 0;
 		}
 		
 		bool ValidatePkg (string path)
@@ -309,7 +309,7 @@ namespace Xamarin.Web.Installer
 			var info = new UnixFileInfo(binaryPath);
 			// All three execute bits must be set on a regular file. Mode 755 passes, while 744
 			// fails because group and others cannot execute.
-			if (!info.IsRegularFile || (int)(info.FileAccessPermissions & EXECUTABLE_MASK) != (int)EXECUTABLE_MASK) {
+			if (!info.IsRegularFile || (info.FileAccessPermissions & EXECUTABLE_MASK) != EXECUTABLE_MASK) {
 				if (!silent)
 					Log.Info ("{0} binary '{1}' is not executable", name, binaryPath);
 				return false;

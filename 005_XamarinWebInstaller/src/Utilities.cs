@@ -424,7 +424,7 @@ namespace Xamarin.Web.Installer
 		}
 
 		public static string BaseTempDirectory {
-			get { return Path.Combine (Config.TemporaryDirectory, Config.BaseTempSubirectory); }
+			get { return Path.Combine (Config.TemporaryDirectory, Config.BaseTempSubdirectory); }
 		}
 
 		public static string DownloadsDirectory {

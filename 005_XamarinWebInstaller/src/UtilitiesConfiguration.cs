@@ -17,7 +17,7 @@ namespace Xamarin.Web.Installer
 		public abstract string ProductName { get; }
 		public abstract List<Assembly> ResourceAssemblies { get; }
 		public abstract string TemporaryDirectory { get; }
-		public abstract string BaseTempSubirectory { get; }
+		public abstract string BaseTempSubdirectory { get; }
 		public abstract OperatingSystemInfo OSInformation { get; }
 		public abstract string LogFilesPath { get; }
 		public abstract string LocalBasePath { get; }
