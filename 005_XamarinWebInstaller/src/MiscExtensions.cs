@@ -67,9 +67,9 @@ namespace Xamarin.Web.Installer
 
 			// A typed native wrapper is preferred. Otherwise the untyped ImageObject is cast, and
 			// a null or wrongly typed image object throws instead of returning null.
-			var resize = res as INativeImageResource<TImage>;
-			if (resize != null)
-				return resize.Image;
+			var nativeRes = res as INativeImageResource<TImage>;
+			if (nativeRes != null)
+				return nativeRes.Image;
 
 			var ret =  res.ImageObject as TImage;
 			if (ret == null)
@@ -119,7 +119,7 @@ namespace Xamarin.Web.Installer
 		
 		#endregion
 
-		#region SynchronziedCollection
+		#region SynchronizedCollection
 				
 		public static ReadOnlyCollection<T> AsReadOnly <T>(this SynchronizedCollection<T> collection)
 		{
@@ -386,11 +386,11 @@ namespace Xamarin.Web.Installer
 				// Each indent level is 8 points, applied to the first line and the lines after it,
 				// so indent 2 gives a 16-point margin. Zero or a negative value adds no paragraph
 				// style.
-				var ind = (indent * 8);
-				var stl = new NSMutableParagraphStyle ();
-				stl.FirstLineHeadIndent = ind;
-				stl.HeadIndent = ind;
-				dict.Add (NSStringAttributeKey.ParagraphStyle, stl);
+				var margin = indent * 8;
+				var paragraphStyle = new NSMutableParagraphStyle ();
+				paragraphStyle.FirstLineHeadIndent = margin;
+				paragraphStyle.HeadIndent = margin;
+				dict.Add (NSStringAttributeKey.ParagraphStyle, paragraphStyle);
 			}
 
 			return new NSAttributedString (str, NSDictionary.FromDictionary (dict));
