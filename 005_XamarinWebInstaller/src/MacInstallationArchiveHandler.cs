@@ -103,7 +103,7 @@ namespace Xamarin.Web.Installer
 			int    exitCode;
 			string output = CommonUtilities.RunCommand ("/usr/bin/hdiutil", out exitCode, "detach", mountpoint);
 			if (exitCode != 0) {
-				// Failure is not TOO bad, but quensch the exception
+				// Failure is not TOO bad, but quench the exception
 				Log.Error ("Failed to unmount DMG. The installation will not be interrupted.");
 				if (!String.IsNullOrEmpty (output)) {
 					Log.Info ("hdiutil output:");
@@ -200,7 +200,7 @@ namespace Xamarin.Web.Installer
 			
 			// One progress object is reused for the whole run; the line handler compares each line
 			// against it, so events fire only on change.
-			var yieldState = new Installer.InstallationProgressEventArgs {
+			var progressState = new Installer.InstallationProgressEventArgs {
 				Percentage = 0.0,
 				Message = String.Empty
 			};
@@ -306,10 +306,9 @@ namespace Xamarin.Web.Installer
 					if (update)
 						OnProgressUpdate (state);
 
-				}), yieldState, needsPrivileges, out exitCode, "/usr/sbin/installer", "-pkg", path, "-target", "/", "-verboseR");
+				}), progressState, needsPrivileges, out exitCode, "/usr/sbin/installer", "-pkg", path, "-target", "/", "-verboseR");
 
-				string status = success ? String.Empty : "out";
-				Log.Debug ("Installer finished with{0} success. Exit code was {1}", status, exitCode);
+				Log.Debug ("Installer finished with{0} success. Exit code was {1}", success ? String.Empty : "out", exitCode);
 				// An exit code of Int32.MinValue skips these checks, so the parsed success flag
 				// alone decides the result.
 				if (exitCode != Int32.MinValue) {
