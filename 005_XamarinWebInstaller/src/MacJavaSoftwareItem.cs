@@ -39,7 +39,7 @@ namespace Xamarin.Web.Installer
 		/// Paths relative to a JDK home; every one must exist before a directory's version is even
 		/// read.
 		/// </summary>
-		static readonly string[] oracle_java_files = new string[] {
+		static readonly string[] oracleJavaFiles = new string[] {
 			Path.Combine ("bin", "java"),
 			Path.Combine ("bin", "javac"),
 			Path.Combine ("bin", "jarsigner")
@@ -127,14 +127,14 @@ namespace Xamarin.Web.Installer
 				updateVersion = new Version (major, minor, build, update);
 			}
 
-			string link = Path.Combine (systemJavaVMDir, "Current", "Commands", "java_home");
+			string javaHomeTool = Path.Combine (systemJavaVMDir, "Current", "Commands", "java_home");
 			// java_home prints the home of the current JDK; its output counts only when it exits
 			// with 0 and prints something.
-			if (Utilities.IsFileExecutable (link, null, false)) {
-				int ret;
-				string current = CommonUtilities.RunCommand (link, out ret).SafeTrim ();
+			if (Utilities.IsFileExecutable (javaHomeTool, null, false)) {
+				int exitCode;
+				string current = CommonUtilities.RunCommand (javaHomeTool, out exitCode).SafeTrim ();
 
-				if (ret == 0 && !string.IsNullOrEmpty (current) && IsUpToDateOracleJavaThere (current, updateVersion)) {
+				if (exitCode == 0 && !string.IsNullOrEmpty (current) && IsUpToDateOracleJavaThere (current, updateVersion)) {
 					IsInstalled = true;
 					return false; // update not needed
 				}
@@ -172,12 +172,12 @@ namespace Xamarin.Web.Installer
 				return false;
 
 			// first, check for files which should exist in the Java dir
-			foreach (string rel in oracle_java_files) {
+			foreach (string rel in oracleJavaFiles) {
 				if (string.IsNullOrEmpty (rel))
 					continue;
 
-				string cur = Path.Combine (dir, rel);
-				if (!Utilities.FileExists (cur, followSymlinks: true))
+				string path = Path.Combine (dir, rel);
+				if (!Utilities.FileExists (path, followSymlinks: true))
 					return false;
 			}
 
@@ -212,7 +212,7 @@ namespace Xamarin.Web.Installer
 		bool MacJavaNeedsUpdate (Version updateVersion, string systemJavaVMDir)
 		{
 			// Each of the three directory checks below returns true (install needed) on its own.
-			string systemJavaVMLocation = Path.Combine (Path.DirectorySeparatorChar + Path.Combine ("System", "Library", "Java", "JavaVirtualMachines"));
+			string systemJavaVMLocation = Path.DirectorySeparatorChar + Path.Combine ("System", "Library", "Java", "JavaVirtualMachines");
 			
 			if (!Directory.Exists (systemJavaVMLocation)) {
  				Log.Info ("System Java VM directory not found.");
@@ -367,10 +367,10 @@ namespace Xamarin.Web.Installer
 
 		bool IsJavacValid ()
 		{
-			int ret;
-			CommonUtilities.RunCommand ("/usr/bin/javac", out ret, "-version");
+			int exitCode;
+			CommonUtilities.RunCommand ("/usr/bin/javac", out exitCode, "-version");
 			
-			return ret == 0;
+			return exitCode == 0;
 		}
 	}
 }
