@@ -47,11 +47,11 @@ namespace Xamarin.Web.Installer
 			// An unparsable Info.Version skips the disk check entirely, so Mono is reported as
 			// needing install.
 			if (Version.TryParse (Info.Version, out monoVersion)) {
-				Version currentvVersion;
-				if (IsCurrentMonoNewEnough (FrameworkBasePath, monoVersion, out currentvVersion)) {
+				Version currentVersion;
+				if (IsCurrentMonoNewEnough (FrameworkBasePath, monoVersion, out currentVersion)) {
 					IsInstalled = true;
 					NeedsInstall = false;
-					InstalledVersion = currentvVersion;
+					InstalledVersion = currentVersion;
 				}
 			} else {
 				Log.Error ("Failed to parse Mono update version from '{0}'", Info.Version);
@@ -101,18 +101,18 @@ namespace Xamarin.Web.Installer
 			Log.Debug (string.Format ("current symlink: {0}", sb.ToString ()));
 
 			// Should be like /Library/Frameworks/Mono.framework/Versions/4.0.1.19
-			string startupCwd = Path.GetFileName (sb.ToString ());
-			Log.Debug (string.Format ("file name: {0}", startupCwd));
+			string linkedFolderName = Path.GetFileName (sb.ToString ());
+			Log.Debug (string.Format ("file name: {0}", linkedFolderName));
 
-			Version startupCwdVersion;
-			if (!Version.TryParse (startupCwd, out startupCwdVersion)) {
-				Log.Info (string.Format ("Error parsing Mono version from '{0}'", startupCwd));
+			Version linkedVersion;
+			if (!Version.TryParse (linkedFolderName, out linkedVersion)) {
+				Log.Info (string.Format ("Error parsing Mono version from '{0}'", linkedFolderName));
 				return false;
 			}
 
-			Log.Debug (string.Format ("parsed version: {0}", startupCwdVersion.ToString ()));
+			Log.Debug (string.Format ("parsed version: {0}", linkedVersion.ToString ()));
 
-			currentVersion = startupCwdVersion;
+			currentVersion = linkedVersion;
 
 			return (currentVersion >= monoVersion);
 		}
