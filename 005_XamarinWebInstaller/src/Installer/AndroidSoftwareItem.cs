@@ -467,16 +467,16 @@ namespace Xamarin.Web.Installer.Installer
 		/// </summary>
 		Version GetMyVersion ()
 		{
-			string verstr = Info.Version as string;
+			string versionString = Info.Version as string;
 			Version ret = null;
 			
-			if (!String.IsNullOrEmpty (verstr)) {
-				if (verstr [0] == 'r') // tools r18 are the first one to start with an 'r'
-					verstr = verstr.Substring (1);
+			if (!String.IsNullOrEmpty (versionString)) {
+				if (versionString [0] == 'r') // tools r18 are the first one to start with an 'r'
+					versionString = versionString.Substring (1);
 
-				uint maj;
-				if (UInt32.TryParse (verstr, out maj))
-					ret = new Version ((int) maj, 0).CloneFillWithZeros ();
+				uint major;
+				if (UInt32.TryParse (versionString, out major))
+					ret = new Version ((int) major, 0).CloneFillWithZeros ();
 			}
 
 			if (ret == null)
@@ -513,28 +513,28 @@ namespace Xamarin.Web.Installer.Installer
 		/// With neither, it aborts and throws. It then recomputes NeedsInstall against the chosen
 		/// instance.
 		/// </summary>
-		public override void UserInteractionComplete (IUserInteractionState theState)
+		public override void UserInteractionComplete (IUserInteractionState state)
 		{
-			AndroidSelectSdkInteraction iact = theState as AndroidSelectSdkInteraction;
-			if (iact == null)
+			AndroidSelectSdkInteraction interaction = state as AndroidSelectSdkInteraction;
+			if (interaction == null)
 				return;
 			
-			if (!iact.Proceed) {
+			if (!interaction.Proceed) {
 				Log.Warning ("User chose no SDK to use in installation.");
-				iact.AbortInstallation = true;
+				interaction.AbortInstallation = true;
 				return;
 			}
 			
 			// Cleared so that an earlier pick cannot survive when the dialog returns no selection.
 			selectedSdk = null;
-			if (iact.AvailableSdks != null && iact.AvailableSdks.Count > 0) {
-				selectedSdk = iact.AvailableSdks.FirstOrDefault (instance => instance != null && instance.Selected);
-				if (selectedSdk == null && iact.UseDefaultSdkLocation)
-					selectedSdk = iact.AvailableSdks.FirstOrDefault (instance => instance != null && instance.IsOfficial);
+			if (interaction.AvailableSdks != null && interaction.AvailableSdks.Count > 0) {
+				selectedSdk = interaction.AvailableSdks.FirstOrDefault (instance => instance != null && instance.Selected);
+				if (selectedSdk == null && interaction.UseDefaultSdkLocation)
+					selectedSdk = interaction.AvailableSdks.FirstOrDefault (instance => instance != null && instance.IsOfficial);
 			}
 			
 			if (selectedSdk == null) {
-				iact.AbortInstallation = true;
+				interaction.AbortInstallation = true;
 				throw new InstallException ("No Android SDK location selected for installation.");
 			}
 
@@ -554,7 +554,7 @@ namespace Xamarin.Web.Installer.Installer
 				NeedsInstall = true;
 			}
 
-			iact.AbortInstallation = false;
+			interaction.AbortInstallation = false;
 		}
 		
 		/// <summary>
@@ -584,26 +584,26 @@ namespace Xamarin.Web.Installer.Installer
 			IList <AndroidDownloadItem> components = installer.GetDownloadItems (selectedSdk, installationSet);
 			if (components != null && components.Count > 0) {
 				Log.Info ("{0} Android SDK components need to be downloaded.", components.Count);
-				foreach (AndroidDownloadItem ctmp in components) {
+				foreach (AndroidDownloadItem component in components) {
 					// Components the installer reports as already complete are not downloaded
 					// again.
-					if (ctmp.IsComponentInstallationComplete)
+					if (component.IsComponentInstallationComplete)
 						continue;
 
 					// A component without a URL is logged and skipped rather than failing the
 					// whole job.
-					if (ctmp.Url == null) {
-						Log.Error ("Android SDK component {0} is missing archive URL", ctmp.Name);
+					if (component.Url == null) {
+						Log.Error ("Android SDK component {0} is missing archive URL", component.Name);
 						continue;
 					}
 
-					Log.Debug ("Enqueueing Android SDK component: {0} (\"{1}\")", ctmp.Name, ctmp.Description);
-					var cpu = new DownloadItemUrl {
-						Url = ctmp.Url.ToString (),
+					Log.Debug ("Enqueueing Android SDK component: {0} (\"{1}\")", component.Name, component.Description);
+					var componentUrl = new DownloadItemUrl {
+						Url = component.Url.ToString (),
 						DestinationDrive = drive,
 					};
-					componentToUrl [ctmp.Name] = cpu;
-					urls.Add (cpu);
+					componentToUrl [component.Name] = componentUrl;
+					urls.Add (componentUrl);
 				}
 			}
 
@@ -742,13 +742,13 @@ namespace Xamarin.Web.Installer.Installer
 			if (string.IsNullOrEmpty (key) || downloadedPaths == null || downloadedPaths.Count == 0 || componentToUrl == null || componentToUrl.Count == 0)
 				return null;
 
-			if (!componentToUrl.TryGetValue (key, out var addon_download) || string.IsNullOrEmpty (addon_download.Url))
+			if (!componentToUrl.TryGetValue (key, out var download) || string.IsNullOrEmpty (download.Url))
 				return null;
 
-			if (!downloadedPaths.TryGetValue (addon_download.Url, out var addon_archive_path) || string.IsNullOrEmpty (addon_archive_path))
+			if (!downloadedPaths.TryGetValue (download.Url, out var archivePath) || string.IsNullOrEmpty (archivePath))
 				return null;
 
-			return addon_archive_path;
+			return archivePath;
 		}
 
 		/// <summary>
@@ -784,10 +784,10 @@ namespace Xamarin.Web.Installer.Installer
 			IList <AndroidDownloadItem> components = installer.GetDownloadItems (selectedSdk, installationSet);
 			// Downloads are awaited when the installer reports any items or the main SDK is
 			// needed; otherwise downloadedPaths stays null and archive lookups return empty.
-			bool onlyMainSdkDownload = components != null && components.Count > 0;
+			bool hasComponentDownloads = components != null && components.Count > 0;
 
 			DownloadServiceWorkItem dsi = null;
-			if (onlyMainSdkDownload || selectedSdk.NeedsMainSDKUpdate) {
+			if (hasComponentDownloads || selectedSdk.NeedsMainSDKUpdate) {
 				WaitForDownloadToFinish (tryNumber);
 				dsi = ValidateDownloadItem ();
 				downloadedPaths = dsi.DownloadedFilePaths;
@@ -884,11 +884,11 @@ namespace Xamarin.Web.Installer.Installer
 		/// </summary>
 		bool AvdNeedsUpdate (AvdInfo info, string tagId, AndroidSystemImageAbi abi)
 		{
-			string avdPath, avdRealPath, relativeImagePath;
+			string avdBasePath, avdRealPath, relativeImagePath;
 			string avdName = GetAvdName (info, abi, tagId);
-			GetAvdPaths (info, avdName, out avdPath, out avdRealPath, out relativeImagePath);
+			GetAvdPaths (info, avdName, out avdBasePath, out avdRealPath, out relativeImagePath);
 
-			Log.Debug ("AVD paths: base: {0}; AVD: {1}", avdPath, avdRealPath);
+			Log.Debug ("AVD paths: base: {0}; AVD: {1}", avdBasePath, avdRealPath);
 			if (String.IsNullOrEmpty (avdRealPath))
 				return false;
 
@@ -960,10 +960,10 @@ namespace Xamarin.Web.Installer.Installer
 		/// booleans become "yes" or "no"; for example, true gives "yes" and a null RamSize with
 		/// default "512" gives "512".
 		/// </summary>
-		static string GetAvdConfig <T> (T o, string deflt = null)
+		static string GetAvdConfig <T> (T o, string defaultValue = null)
 		{
 			if (o == null)
-				return deflt;
+				return defaultValue;
 
 			// Also covers bool? with a value, since boxing a non-null bool? yields a plain bool.
 			if (typeof(T) == typeof(bool) || typeof(T) == typeof(bool?)) {
@@ -972,7 +972,7 @@ namespace Xamarin.Web.Installer.Installer
 			}
 
 			string s = o.ToString ();
-			return String.IsNullOrEmpty (s) ? deflt : s;
+			return String.IsNullOrEmpty (s) ? defaultValue : s;
 		}
 
 		/// <summary>
@@ -1126,8 +1126,8 @@ namespace Xamarin.Web.Installer.Installer
 				throw new InstallException (String.Format ("Android platform directory '{0}' not found", platformDir));
 			}
 
-			string avdPath, avdRealPath, relativeImagePath;
-			GetAvdPaths (info, avdName, out avdPath, out avdRealPath, out relativeImagePath);
+			string avdBasePath, avdRealPath, relativeImagePath;
+			GetAvdPaths (info, avdName, out avdBasePath, out avdRealPath, out relativeImagePath);
 			
 			if (AvdExists (avdRealPath)) {
 				Log.Debug ("AVD {0} at {1} already exists", avdName, avdRealPath);
@@ -1150,7 +1150,7 @@ namespace Xamarin.Web.Installer.Installer
 				
 				// Name.ini sits in ~/.android/avd next to the .avd directory. It holds the
 				// absolute path, the path relative to ~/.android and the target.
-				string fileName = Path.Combine (avdPath, avdName + ".ini");
+				string fileName = Path.Combine (avdBasePath, avdName + ".ini");
 
 				// No byte-order mark is written, matching the avd.ini.encoding=UTF-8 line each
 				// file starts with.
@@ -1170,27 +1170,27 @@ namespace Xamarin.Web.Installer.Installer
 						string target = buildTarget;
 						if (File.Exists (systemImageSourcePropertiesPath)) {
 							// Looks like an addon. Use the full image target
-							var p = new Kajabity.Tools.Java.JavaProperties ();
+							var properties = new Kajabity.Tools.Java.JavaProperties ();
 							string addonVendor = null;
-							string tagId2 = null;
+							string imageTagDisplay = null;
 							try {
 								using (var fs = File.OpenRead (systemImageSourcePropertiesPath)) {
-									p.Load (fs);
+									properties.Load (fs);
 								}
-								addonVendor = p.GetProperty ("Addon.VendorDisplay", null).SafeTrim ();
-								tagId2 = p.GetProperty ("SystemImage.TagDisplay", "default");
+								addonVendor = properties.GetProperty ("Addon.VendorDisplay", null).SafeTrim ();
+								imageTagDisplay = properties.GetProperty ("SystemImage.TagDisplay", "default");
 
 							} catch (Exception ex) {
 								Log.Warning ("Failed to read {0}, assuming system image is not an addon. {1}", systemImageSourcePropertiesPath, ex.Message);
 							}
-							tagDisplay = tagId2;
+							tagDisplay = imageTagDisplay;
 
 							// An add-on vendor turns the target into vendor:tag:platform, for
 							// example "Vendor:Tag:21". A read failure leaves addonVendor null, so
 							// the plain target stays.
 							if (!String.IsNullOrEmpty (addonVendor)) {
 								Log.Debug ("System image in {0} appears to be an add-on. Using three-elemment target", Path.GetDirectoryName (systemImageSourcePropertiesPath));
-								target = $"{addonVendor}:{tagId2}:{basePlatform}";
+								target = $"{addonVendor}:{imageTagDisplay}:{basePlatform}";
 							}
 						}
 						sw.WriteLine ("target={0}", target);
@@ -1389,7 +1389,7 @@ namespace Xamarin.Web.Installer.Installer
 				// The whole set includes the main SDK archive, which otherwise only the SDK choice
 				// hands on.
 				installationSet.MainSdkUrl = new Uri (Info.Url as string, UriKind.Absolute);
-				return installer.GetDownloadItems (installationSet).Select (aurl => aurl.Url.ToString ()).ToList ();
+				return installer.GetDownloadItems (installationSet).Select (download => download.Url.ToString ()).ToList ();
 			} catch (Exception ex) {
 				throw new InstallException (Xamarin.Web.Installer.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.CouldNotGetComponentList, ex);
 			}
