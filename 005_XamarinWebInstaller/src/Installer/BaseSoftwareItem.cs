@@ -922,9 +922,9 @@ namespace Xamarin.Web.Installer.Installer
 		/// </summary>
 		string CombineVersions (string main, string tag)
 		{
-			string v2 = (tag ?? String.Empty).Trim ();
-			if (!String.IsNullOrEmpty (v2))
-				return main + " " + v2;
+			string trimmedTag = (tag ?? String.Empty).Trim ();
+			if (!String.IsNullOrEmpty (trimmedTag))
+				return main + " " + trimmedTag;
 
 			return main;
 		}

@@ -106,10 +106,9 @@ namespace Xamarin.Web.Installer.Installer {
 
 			// A null version means Detect found nothing usable. Example: detected 7.5.1 against
 			// offered 7.6.0 gives true, and detected 7.6.0 gives false.
-			var needsInstall = host_haxm_version == null || (host_haxm_version != null && host_haxm_version < haxm_update_version);
-			NeedsInstall = needsInstall;
+			NeedsInstall = host_haxm_version == null || (host_haxm_version != null && host_haxm_version < haxm_update_version);
 
-			return needsInstall;
+			return NeedsInstall;
 		}
 
 		protected override bool CustomArchiveInstallation (string file, bool needsAdminRights)
@@ -117,19 +116,19 @@ namespace Xamarin.Web.Installer.Installer {
 			// Picks random hex-named folders under the temp path until one does not exist yet, so
 			// leftovers from an earlier extraction are never reused.
 			var rnd = new Random ();
-			string wdir;
+			string workDir;
 			do {
-				wdir = Path.Combine (Path.GetTempPath (), string.Format ("x-haxm-{0:x}", rnd.Next ()));
-			} while (Directory.Exists (wdir));
+				workDir = Path.Combine (Path.GetTempPath (), string.Format ("x-haxm-{0:x}", rnd.Next ()));
+			} while (Directory.Exists (workDir));
 
-			Directory.CreateDirectory (wdir);
+			Directory.CreateDirectory (workDir);
 
 			// The folder is deleted even when unzipping or installing throws; exceptions propagate
 			// to the caller, so reaching the return means the install script succeeded.
 			try {
-				InstallHAXM (Utilities.Unzip (wdir, file));
+				InstallHAXM (Utilities.Unzip (workDir, file));
 			} finally {
-				CommonUtilities.DeleteDirectoryRecursively (wdir);
+				CommonUtilities.DeleteDirectoryRecursively (workDir);
 			}
 
 			return true;
@@ -273,13 +272,13 @@ namespace Xamarin.Web.Installer.Installer {
 			if (!Utilities.LoadPlist (infoSheetPath, out infoSheet))
 				return false;
 
-			PString hav;
-			if (!infoSheet.TryGetValue ("CFBundleShortVersionString", out hav)) {
+			PString shortVersion;
+			if (!infoSheet.TryGetValue ("CFBundleShortVersionString", out shortVersion)) {
 				Log.Info ("Unable to determine HAXM version from {0}, no version key", infoSheetPath);
 				return false;
 			}
 
-			var trimmed = hav.Value.SafeTrim ();
+			var trimmed = shortVersion.Value.SafeTrim ();
 			if (string.IsNullOrEmpty (trimmed)) {
 				Log.Info ("Unable to determine HAXM version from {0}, version key has empty value", infoSheetPath);
 				return false;
@@ -300,13 +299,13 @@ namespace Xamarin.Web.Installer.Installer {
 		/// </summary>
 		string GetExtensionDir ()
 		{
-			int ec;
-			var output = CommonUtilities.RunCommand ("/usr/sbin/kextfind", out ec, false, psi => {
+			int exitCode;
+			var output = CommonUtilities.RunCommand ("/usr/sbin/kextfind", out exitCode, false, psi => {
 				psi.RedirectStandardError = false; // Don't redirect. Suppress errors as they're normal if the
 				psi.StandardErrorEncoding = null; // extension isn't installed.
 			}, new string[]{ "-b", HAXMBundleId });
 
-			return ec == 0 ? output.SafeTrim () : null;
+			return exitCode == 0 ? output.SafeTrim () : null;
 		}
 
 		/// <summary>
@@ -397,8 +396,8 @@ namespace Xamarin.Web.Installer.Installer {
 
 			Log.Debug ("HAXM extension dir: {0}", string.IsNullOrEmpty (dir) ? "not found" : dir);
 
-			int ec;
-			var output = CommonUtilities.RunCommand ("/usr/sbin/kextstat", out ec, new string[]{ "-b", HAXMBundleId }).SafeTrim ();
+			int exitCode;
+			var output = CommonUtilities.RunCommand ("/usr/sbin/kextstat", out exitCode, new string[]{ "-b", HAXMBundleId }).SafeTrim ();
 
 			if (!string.IsNullOrEmpty(output)) {
 				Log.Debug ("HAXM extension status:");

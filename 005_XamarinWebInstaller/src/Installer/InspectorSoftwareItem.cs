@@ -89,26 +89,26 @@ namespace Xamarin.Web.Installer.Installer {
 				return false;
 			}
 
-			PDictionary val = null;
-			if (!Utilities.LoadPlist (PlistPath, out val) || val == null) {
+			PDictionary plist = null;
+			if (!Utilities.LoadPlist (PlistPath, out plist) || plist == null) {
 				Log.Info ($"Unable to read {productName} information file '{PlistPath}'");
 				return false;
 			}
 
-			PString val_version;
-			if (!val.TryGetValue<PString> ("CFBundleShortVersionString", out val_version) || val_version == null || string.IsNullOrEmpty (val_version.Value)) {
+			PString bundleVersion;
+			if (!plist.TryGetValue<PString> ("CFBundleShortVersionString", out bundleVersion) || bundleVersion == null || string.IsNullOrEmpty (bundleVersion.Value)) {
 				Log.Info ($"{productName}: no bundle version found.");
 				return false;
 			}
 
-			Version version_n;
-			if (!Version.TryParse (val_version.Value, out version_n)) {
-				Log.Info ($"Unable to parse {productName} version info from string '{val_version.Value}'");
+			Version parsedVersion;
+			if (!Version.TryParse (bundleVersion.Value, out parsedVersion)) {
+				Log.Info ($"Unable to parse {productName} version info from string '{bundleVersion.Value}'");
 				return false;
 			}
 
 			// Going here means we have a valid version string...
-			inspectorv = version_n.CloneValidVersion ();
+			inspectorv = parsedVersion.CloneValidVersion ();
 
 			return true;
 		}

@@ -138,15 +138,15 @@ namespace Xamarin.Web.Installer.Installer
 			// The loop does not stop at the first match, so the last executable runtime in the
 			// list is the one kept.
 			foreach (string path in mfaMonoRuntimes) {
-				string ccPath = Path.Combine (mfaRoot, path);
-				if (!File.Exists (ccPath))
+				string runtimePath = Path.Combine (mfaRoot, path);
+				if (!File.Exists (runtimePath))
 					continue;
 
-				if (!Utilities.IsFileExecutable (ccPath, "Mono runtime", true))
+				if (!Utilities.IsFileExecutable (runtimePath, "Mono runtime", true))
 					continue;
 
-				Log.Info ("Found Mono runtime for Xamarin.Android: {0}", ccPath);
-				monoRuntime = ccPath;
+				Log.Info ("Found Mono runtime for Xamarin.Android: {0}", runtimePath);
+				monoRuntime = runtimePath;
 			}
 
 			if (monoRuntime == null) {
@@ -157,14 +157,14 @@ namespace Xamarin.Web.Installer.Installer
 
 			// Unlike a missing root or runtime, a missing or non-executable mandroid returns false
 			// without setting NeedsInstall.
-			string genPath = Path.Combine (mfaRoot, "usr", "bin", "mandroid");
-			if (!File.Exists (genPath) || !Utilities.IsFileExecutable (genPath, $"{ExtensionName} runtime", false)) {
+			string mandroidPath = Path.Combine (mfaRoot, "usr", "bin", "mandroid");
+			if (!File.Exists (mandroidPath) || !Utilities.IsFileExecutable (mandroidPath, $"{ExtensionName} runtime", false)) {
 				Log.Info ($"{ExtensionName} runtime not found.");
 				return false;
 			}
 
-			int ret;
-			string output = CommonUtilities.RunCommand (genPath, out ret, new[] {"--version"});
+			int exitCode;
+			string output = CommonUtilities.RunCommand (mandroidPath, out exitCode, new[] {"--version"});
 			if (String.IsNullOrEmpty (output)) {
 				Log.Info ($"{ExtensionName} runtime not usable.");
 				return false;
@@ -183,14 +183,14 @@ namespace Xamarin.Web.Installer.Installer
 
 		public override bool Install (uint tryNumber)
 		{
-			bool mfaHeadlessInstallTmp = false;
+			bool removeHeadlessMarker = false;
 			// The marker is created only when it is absent. The flag records that this call
 			// created it, so a marker that existed beforehand is never deleted.
 			if (InstallationState.Instance.OfflineMode && !File.Exists ("/tmp/MONODROID_HEADLESS_INSTALL")) {
 				try {
 					using (StreamWriter tf = File.CreateText ("/tmp/MONODROID_HEADLESS_INSTALL")) {
 						tf.WriteLine ("Xamarin Unified Installer");
-						mfaHeadlessInstallTmp = true;
+						removeHeadlessMarker = true;
 					}
 				} catch {
 				}
@@ -199,7 +199,7 @@ namespace Xamarin.Web.Installer.Installer
 			try {
 				return base.Install (tryNumber);
 			} finally {
-				if (mfaHeadlessInstallTmp && File.Exists ("/tmp/MONODROID_HEADLESS_INSTALL")) {
+				if (removeHeadlessMarker && File.Exists ("/tmp/MONODROID_HEADLESS_INSTALL")) {
 					try {
 						File.Delete ("/tmp/MONODROID_HEADLESS_INSTALL");
 					} catch {

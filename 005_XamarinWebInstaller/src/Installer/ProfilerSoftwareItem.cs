@@ -86,45 +86,44 @@ namespace Xamarin.Web.Installer.Installer {
 				return false;
 			}
 
-			PDictionary val = null;
-			if (!Utilities.LoadPlist (PlistPath, out val) || val == null) {
+			PDictionary plist = null;
+			if (!Utilities.LoadPlist (PlistPath, out plist) || plist == null) {
 				Log.Info ($"Unable to read {productName} information file '{PlistPath}'");
 				return false;
 			}
 
-			PString val_version;
-			if (!val.TryGetValue<PString> ("CFBundleShortVersionString", out val_version) || val_version == null || string.IsNullOrEmpty (val_version.Value)) {
+			PString bundleVersion;
+			if (!plist.TryGetValue<PString> ("CFBundleShortVersionString", out bundleVersion) || bundleVersion == null || string.IsNullOrEmpty (bundleVersion.Value)) {
 				Log.Info ($"{productName}: no bundle version found.");
 				return false;
 			}
 
 			// Comes in the form "<version>-<revision>"
-			var indexOfRevisionStr = val_version.Value.IndexOf ('-');
+			var indexOfRevisionStr = bundleVersion.Value.IndexOf ('-');
 
 			// Splits at the first dash: "1.6.3-12" gives revision 12 and version 1.6.3. "1.6.3"
 			// has no dash and fails, and "1.6-beta-3" fails because "beta-3" is not an integer.
 			if (indexOfRevisionStr < 0) {
-				Log.Info ($"Unexpected {productName} version format: '{val_version.Value}'");
+				Log.Info ($"Unexpected {productName} version format: '{bundleVersion.Value}'");
 				return false;
 			}
 
 			int revision;
-			if (!int.TryParse (val_version.Value.Substring (indexOfRevisionStr + 1), out revision)) {
-				Log.Info ($"Unable to parse {productName} revision number from version string '{val_version.Value}'");
+			if (!int.TryParse (bundleVersion.Value.Substring (indexOfRevisionStr + 1), out revision)) {
+				Log.Info ($"Unable to parse {productName} revision number from version string '{bundleVersion.Value}'");
 				return false;
 			}
 
-			Version version_n;
+			Version parsedVersion;
 			// Only the text before the dash has to parse as a Version; any failure leaves
 			// profilerv null.
-			if (!Version.TryParse (val_version.Value.Substring (0, indexOfRevisionStr), out version_n)) {
-				Log.Info ($"Unable to parse {productName} version info from string '{val_version.Value}'");
+			if (!Version.TryParse (bundleVersion.Value.Substring (0, indexOfRevisionStr), out parsedVersion)) {
+				Log.Info ($"Unable to parse {productName} version info from string '{bundleVersion.Value}'");
 				return false;
 			}
 
 			// Going here means we have a valid version string...
-			int revisionToUse = revision;
-			profilerv = version_n.CloneValidVersion (-1, -1, -1, revisionToUse);
+			profilerv = parsedVersion.CloneValidVersion (-1, -1, -1, revision);
 
 			return true;
 		}

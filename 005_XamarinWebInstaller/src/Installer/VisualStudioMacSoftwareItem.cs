@@ -81,10 +81,10 @@ namespace Xamarin.Web.Installer.Installer
 							string releaseId = Info.ReleaseId as string;
 							if (!string.IsNullOrEmpty(releaseId))
 							{
-								long verInt, fileInt;
-								if (long.TryParse(releaseId, out verInt) &&
-									long.TryParse(ideReleaseId, out fileInt) &&
-									verInt > fileInt)
+								long offeredId, installedId;
+								if (long.TryParse(releaseId, out offeredId) &&
+									long.TryParse(ideReleaseId, out installedId) &&
+									offeredId > installedId)
 								{
 									NeedsInstall = true;
 								}

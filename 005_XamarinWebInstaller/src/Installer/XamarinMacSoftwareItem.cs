@@ -40,13 +40,13 @@ namespace Xamarin.Web.Installer.Installer
 			IsInstalled = false;
 			NeedsInstall = true;
 			InstalledVersion = null;
+			Version updateVersion;
 			Version installedVersion;
-			Version installedBuild;
-			if (Utilities.GetMacPackageVersions ("Xamarin.Mac", Info.Version, InstallationBasePath, out installedVersion, out installedBuild)) {
-				if (VerifyXamarinMacIsReallyThere (InstallationBasePath) && installedBuild >= installedVersion) {
+			if (Utilities.GetMacPackageVersions ("Xamarin.Mac", Info.Version, InstallationBasePath, out updateVersion, out installedVersion)) {
+				if (VerifyXamarinMacIsReallyThere (InstallationBasePath) && installedVersion >= updateVersion) {
 					IsInstalled = true;
 					NeedsInstall = false;
-					InstalledVersion = installedBuild;
+					InstalledVersion = installedVersion;
 				}
 			}
 
