@@ -58,7 +58,7 @@ namespace Xamarin.Web.Installer
 
         public void Start ()
         {
-            InstallationState iis = InstallationState.Instance;
+            InstallationState state = InstallationState.Instance;
             // Routes exceptions from tasks that nobody waited on to UnhandledTaskException, so
             // they are logged and posted rather than lost.
             TaskScheduler.UnobservedTaskException += UnhandledTaskException;
@@ -70,7 +70,7 @@ namespace Xamarin.Web.Installer
 
             // The fallback runs once here, before the background task starts, and again below when
             // connectivity is missing.
-            Utilities.FallBackToEmbeddedManifest(iis);
+            Utilities.FallBackToEmbeddedManifest(state);
 
             Task.Factory.StartNew (e => {
                 using (ThreadWrapper.Get ())
@@ -83,17 +83,17 @@ namespace Xamarin.Web.Installer
                             Log.Info ("No network connectivity. Falling back to embedded manifest. Software might be " +
                                       "older versions than currently published!");
                             Analytics.session.PostOperation ("xamarininstaller/taskmanager/no_network", TelemetryResult.UserFault);
-                            Utilities.FallBackToEmbeddedManifest (iis);
+                            Utilities.FallBackToEmbeddedManifest (state);
                             return;
                         }
 
                         // The manifest, sizes and detection are loaded only when items are not
                         // already loaded; either way the task then reports "Success!" and a true
                         // result.
-                        if (!iis.ItemsLoaded) {
+                        if (!state.ItemsLoaded) {
                             OnInitialTaskProgress (GettextHelper.GetString ("Warming up the registers…"));
-                            iis.SetInstallationPath (Utilities.GetInstallerManifest(), force: false);
-                            iis.InstallationSizes = Utilities.GetInstallationSizes ();
+                            state.SetInstallationPath (Utilities.GetInstallerManifest(), force: false);
+                            state.InstallationSizes = Utilities.GetInstallationSizes ();
                             DetectComponents ();
                         }
 
@@ -105,7 +105,7 @@ namespace Xamarin.Web.Installer
                         Log.Exception ("We ran into an issue with the installer", ex);
                     }
                 }
-            }, iis.CancellationToken, TaskCreationOptions.LongRunning).ContinueWith (t => {
+            }, state.CancellationToken, TaskCreationOptions.LongRunning).ContinueWith (t => {
                 // Maps the outer task's own end state onto InitialTask; because of the TrySet
                 // calls, this has no effect if the body already completed it.
                 if (t.IsFaulted) {
@@ -115,7 +115,7 @@ namespace Xamarin.Web.Installer
                         initialTaskCompletionSource.TrySetResult (false);
                 } else if (t.IsCanceled)
                     initialTaskCompletionSource.TrySetCanceled ();
-            }, iis.CancellationToken);
+            }, state.CancellationToken);
         }
 
         void OnInitialTaskProgress (string message)
@@ -138,14 +138,14 @@ namespace Xamarin.Web.Installer
             }
 
             var ret = new List<Tuple<string, string>> ();
-            InstallationState iis = InstallationState.Instance;
+            InstallationState state = InstallationState.Instance;
 
             monitor.Phase ("downloading manifest");
             string manifestFile = Utilities.GetInstallerManifest ();
             monitor.Phase ("setting up instance to use the manifest");
-            iis.SetInstallationPath (manifestFile, false);
+            state.SetInstallationPath (manifestFile, false);
 
-            foreach (var item in iis.SoftwareItems)
+            foreach (var item in state.SoftwareItems)
             {
                 var si = item.Value;
 
@@ -220,13 +220,13 @@ namespace Xamarin.Web.Installer
             }
 
             Log.Debug ("{0} task executing ({1}). Waiting for it to finish.", taskName, task.Status);
-            var iis = InstallationState.Instance;
+            var state = InstallationState.Instance;
             bool wasCanceled = false;
             // Wait throws OperationCanceledException when the shared token is cancelled during the
             // wait, and AggregateException when the task itself faults or is cancelled.
             try {
                 // Blocking & waiting function due to synchronous nature of TaskManager.Instance.WaitForTask task
-                task.Wait (iis.CancellationToken);
+                task.Wait (state.CancellationToken);
             } catch (OperationCanceledException) {
                 wasCanceled = true;
             } catch (ObjectDisposedException ex) {
@@ -234,12 +234,12 @@ namespace Xamarin.Web.Installer
                 ErrorService.Instance.Post (
                     string.Format (GettextHelper.GetString ("{0} task was disposed"), taskName),
                     ErrorLocation.TasksManager, ex);
-                iis.Status = InstallationStatus.Failed;
-                Utilities.LogStatus (iis.Status, ex: ex);
+                state.Status = InstallationStatus.Failed;
+                Utilities.LogStatus (state.Status, ex: ex);
                 return false;
             } catch (AggregateException aex) {
-                iis.Status = InstallationStatus.Failed;
-                Utilities.LogStatus (iis.Status, ex: aex);
+                state.Status = InstallationStatus.Failed;
+                Utilities.LogStatus (state.Status, ex: aex);
                 Log.Exception ("{0} task interrupted by exception", aex, taskName);
                 if (aex.InnerExceptions != null && aex.InnerExceptions.Count > 0) {
                     var eservice = ErrorService.Instance;
@@ -261,10 +261,10 @@ namespace Xamarin.Web.Installer
             // notice is posted.
             if (wasCanceled || task.IsCanceled) {
                 Log.Info ("{0} was cancelled.", taskName);
-                iis.Status = InstallationStatus.AbortedByUser;
+                state.Status = InstallationStatus.AbortedByUser;
                 ErrorService.Instance.Post (string.Format (GettextHelper.GetString ("{0} was cancelled."), taskName),
                     ErrorLocation.TasksManager);
-                Utilities.LogStatus (iis.Status);
+                Utilities.LogStatus (state.Status);
 
                 return false;
             }
@@ -275,7 +275,7 @@ namespace Xamarin.Web.Installer
                 } else {
                     Log.Exception ("{0} task faulted", task.Exception, taskName);
                 }
-                iis.Status = InstallationStatus.Failed;
+                state.Status = InstallationStatus.Failed;
                 Utilities.LogStatus (InstallationStatus.Failed);
                 ErrorService.Instance.Post (
                     string.Format (GettextHelper.GetString ("{0} task faulted"), taskName),
@@ -290,10 +290,10 @@ namespace Xamarin.Web.Installer
 
         public void Stop ()
         {
-            var iis = InstallationState.Instance;
+            var state = InstallationState.Instance;
             // Passing false lets every registered cancellation callback run even if one throws;
             // their exceptions are gathered into one AggregateException afterwards.
-            iis.CancellationTokenSource.Cancel (false);
+            state.CancellationTokenSource.Cancel (false);
         }
 
         /// <summary>
@@ -303,8 +303,8 @@ namespace Xamarin.Web.Installer
         /// </summary>
         public bool IsThereEnoughSpace ()
         {
-            var iis = InstallationState.Instance;
-            if (iis.IgnoreDiskSpace)
+            var state = InstallationState.Instance;
+            if (state.IgnoreDiskSpace)
                 return true;
 
             try {
@@ -324,7 +324,7 @@ namespace Xamarin.Web.Installer
         /// </summary>
         public bool StartDownloads ()
         {
-            var iis = InstallationState.Instance;
+            var state = InstallationState.Instance;
             if (!IsThereEnoughSpace ())
                 return false;
 
@@ -333,7 +333,7 @@ namespace Xamarin.Web.Installer
                 {
                     DownloadService.Run();
                 }
-            }, iis.CancellationToken, TaskCreationOptions.AttachedToParent | TaskCreationOptions.PreferFairness,
+            }, state.CancellationToken, TaskCreationOptions.AttachedToParent | TaskCreationOptions.PreferFairness,
                 TaskScheduler.Current).ContinueWith (t => {
                 using (ThreadWrapper.Get ())
                 {
@@ -354,19 +354,19 @@ namespace Xamarin.Web.Installer
                             t.Exception);
                     }
                 }
-            }, iis.CancellationToken);
+            }, state.CancellationToken);
 
             return true;
         }
 
         public void DetectComponents ()
         {
-            var iis = InstallationState.Instance;
+            var state = InstallationState.Instance;
             // DetectionComplete stays false if any item throws, because the loop rethrows before
             // reaching the line that sets it true.
-            iis.DetectionComplete = false;
+            state.DetectionComplete = false;
 
-            foreach (var kvp in iis.SoftwareItems)
+            foreach (var kvp in state.SoftwareItems)
             {
                 var si = kvp.Value;
                 if (si == null) {
@@ -375,7 +375,7 @@ namespace Xamarin.Web.Installer
 
                 // In offline build mode, items are only announced; no detection or size
                 // calculation runs for them.
-                if (iis.OfflineBuildMode)
+                if (state.OfflineBuildMode)
                 {
                     OnInitialTaskProgress(string.Format(GettextHelper.GetString("Found {0}"), si.Name));
                     continue;
@@ -408,7 +408,7 @@ namespace Xamarin.Web.Installer
             }
 
 
-            iis.DetectionComplete = true;
+            state.DetectionComplete = true;
             Log.Info ("Detection complete");
         }
 
@@ -425,12 +425,12 @@ namespace Xamarin.Web.Installer
                 throw new InvalidOperationException("State passed to componenent detector is of invalid type or null.");
             }
 
-            var iis = InstallationState.Instance;
+            var state = InstallationState.Instance;
 
-            if (iis.CancellationToken.IsCancellationRequested)
+            if (state.CancellationToken.IsCancellationRequested)
             {
                 Log.Info("Component '{0}' detection canceled before it started", si.Name);
-                iis.CancellationToken.ThrowIfCancellationRequested();
+                state.CancellationToken.ThrowIfCancellationRequested();
             }
 
             try
@@ -485,12 +485,12 @@ namespace Xamarin.Web.Installer
                     if (!string.IsNullOrEmpty(tmp))
                     {
                         si.LicenseShown = si.LicenseAccepted;
-                        iis.AddLicenseItem(si);
+                        state.AddLicenseItem(si);
                     }
                 }
                 // A cancellation requested during detection still surfaces here, after the result
                 // and logs are set, and is handled by the catch below.
-                iis.CancellationToken.ThrowIfCancellationRequested();
+                state.CancellationToken.ThrowIfCancellationRequested();
             }
             catch (OperationCanceledException e)
             {

@@ -494,9 +494,9 @@ namespace Xamarin.Web.Installer
 		public static string GetShortServerName (string url)
 		{
 			ISoftwareItem si;
-			InstallationState iis = InstallationState.Instance;
+			InstallationState state = InstallationState.Instance;
 
-			if (String.IsNullOrEmpty (url) || !iis.UrlOwnerMap.TryGetValue (url, out si) || si == null || String.IsNullOrEmpty (si.ShortServerName)) {
+			if (String.IsNullOrEmpty (url) || !state.UrlOwnerMap.TryGetValue (url, out si) || si == null || String.IsNullOrEmpty (si.ShortServerName)) {
 				return Xamarin_Web_Installer_Installer_Utilities.UnknownServerName;
 			}
 
@@ -916,10 +916,10 @@ namespace Xamarin.Web.Installer
 			return ret;
 		}
 
-		public static void FallBackToEmbeddedManifest (InstallationState iis = null)
+		public static void FallBackToEmbeddedManifest (InstallationState state = null)
 		{
-			if (iis == null)
-				iis = InstallationState.Instance;
+			if (state == null)
+				state = InstallationState.Instance;
 
 			string embeddedManifestXML = null;
 			try {
@@ -927,7 +927,7 @@ namespace Xamarin.Web.Installer
 			} catch (Exception ex) {
 				Log.Exception ("Warning: failed to read the embedded manifest. Installation may fail if the online manifest isn't read.", ex);
 			}
-			iis.SetInstallationPath (embeddedManifestXML, true);
+			state.SetInstallationPath (embeddedManifestXML, true);
 		}
 
 		public static string GetEmbeddedInstallationSizes (bool quiet = true, bool throwOnMissing = false)
@@ -1956,13 +1956,13 @@ namespace Xamarin.Web.Installer
 			if (code == null)
 				throw new ArgumentNullException ("code");
 
-			InstallationState iis = InstallationState.Instance;
+			InstallationState state = InstallationState.Instance;
 			foreach (string dep in si.DependsOn) {
 				string depkey = dep == null ? null : dep.Trim ();
 				if (String.IsNullOrEmpty (depkey))
 					continue;
 
-				ISoftwareItem depItem = iis.GetSoftwareItemByGenericName (depkey);
+				ISoftwareItem depItem = state.GetSoftwareItemByGenericName (depkey);
 				if (depItem == null)
 					continue;
 
@@ -1972,8 +1972,8 @@ namespace Xamarin.Web.Installer
 
 		public static void UpdateInstallationStateAndInteractions ()
 		{
-			InstallationState iis = InstallationState.Instance;
-			foreach (ISoftwareItem si in iis.SoftwareItems.Values) {
+			InstallationState state = InstallationState.Instance;
+			foreach (ISoftwareItem si in state.SoftwareItems.Values) {
 				if (si == null || !si.IsSelectable)
 					continue;
 
@@ -1986,11 +1986,11 @@ namespace Xamarin.Web.Installer
 				si.NeedsInstall = false;
 
 				// Not selectable, so we'll remove any interactions belonging to this item
-				if (iis.UserInteractions == null || iis.UserInteractions.Count == 0)
+				if (state.UserInteractions == null || state.UserInteractions.Count == 0)
 					continue;
 
-				foreach (IUserInteractionState ui in iis.UserInteractions.Where (interaction => (interaction != null && interaction.Owner == si)).ToList ()) {
-					iis.UserInteractions.Remove (ui);
+				foreach (IUserInteractionState ui in state.UserInteractions.Where (interaction => (interaction != null && interaction.Owner == si)).ToList ()) {
+					state.UserInteractions.Remove (ui);
 				}
 			}
 		}
@@ -2020,7 +2020,7 @@ namespace Xamarin.Web.Installer
 		//
 		public static Dictionary <ISoftwareItem, int> UpdateComponentsInstallationState (ISoftwareItem changedSI = null)
 		{
-			InstallationState iis = InstallationState.Instance;
+			InstallationState state = InstallationState.Instance;
 			var depcount = new Dictionary<ISoftwareItem, int> ();
 			List <ISoftwareItem> items;
 			bool fillDepCount;
@@ -2035,7 +2035,7 @@ namespace Xamarin.Web.Installer
 				fillDepCount = false;
 			} else {
 				items =
-					iis.SoftwareItems
+					state.SoftwareItems
 					.Where (kvp => kvp.Value != null)
 					.Select (kvp => kvp.Value)
 					.ToList ();
