@@ -182,7 +182,7 @@ namespace MacInstaller
 		
 		void HandleAddNewLocation (object sender, EventArgs e)
 		{
-			var dlg = new NSOpenPanel () {
+			var openPanel = new NSOpenPanel () {
 				CanChooseFiles = false,
 				CanChooseDirectories = true,
 				CanCreateDirectories = true,
@@ -190,14 +190,14 @@ namespace MacInstaller
 				DirectoryUrl = new NSUrl (Environment.GetFolderPath (Environment.SpecialFolder.Personal), true)
 			};
 			
-			dlg.Center ();
+			openPanel.Center ();
 			
 			// Cancel or an empty selection leaves the SDK list unchanged.
-			if (dlg.RunModal () != (int) NSModalResponse.OK || dlg.Urls == null || dlg.Urls.Length == 0)
+			if (openPanel.RunModal () != (int) NSModalResponse.OK || openPanel.Urls == null || openPanel.Urls.Length == 0)
 				return;
 			
 			NSUrl url = null;
-			foreach (var u in dlg.Urls) {
+			foreach (var u in openPanel.Urls) {
 				if (u == null)
 					continue;
 				url = u;

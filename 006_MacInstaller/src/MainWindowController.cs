@@ -179,8 +179,7 @@ namespace MacInstaller
 				return;
 			}
 
-			bool showMoreInfoButton = false;
-			showMoreInfoButton = errors.Count > 1;
+			bool showMoreInfoButton = errors.Count > 1;
 
 			ErrorContext error = errors [0];
 			ErrorLine.StringValue = error.ErrorSummary;
