@@ -61,12 +61,12 @@ namespace MacInstaller
 					Environment.Exit (1);
 				}
 
-				var env_xi_options = Environment.GetEnvironmentVariable ("XI_OPTIONS");
+				var environmentOptions = Environment.GetEnvironmentVariable ("XI_OPTIONS");
 				var xiArgs = new List<string> ();
-				if (!string.IsNullOrEmpty (env_xi_options)) {
+				if (!string.IsNullOrEmpty (environmentOptions)) {
 					// Split on spaces with empty entries dropped and no quoting, so "a  b" gives
 					// two arguments.
-					string[] argv = env_xi_options.Split (new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+					string[] argv = environmentOptions.Split (new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 					xiArgs.AddRange (argv);
 					ParseOptions (argv);
 				}

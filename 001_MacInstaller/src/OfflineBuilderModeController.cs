@@ -224,15 +224,15 @@ namespace MacInstaller {
 				CurrentDownloadProgress.DoubleValue = totalPercent;
 			});
 
-			decimal cBytes;
-			string cUnit;
-			Utilities.FormatAmount ((ulong) currentBytes, out cBytes, out cUnit);
+			decimal currentAmount;
+			string currentUnit;
+			Utilities.FormatAmount ((ulong) currentBytes, out currentAmount, out currentUnit);
 
-			decimal tBytes;
-			string tUnit;
-			Utilities.FormatAmount ((ulong) totalBytes, out tBytes, out tUnit);
+			decimal totalAmount;
+			string totalUnit;
+			Utilities.FormatAmount ((ulong) totalBytes, out totalAmount, out totalUnit);
 
-			SetProgressMessage ("{0} {1} of {2} {3} ({4:F2} {5})", cBytes, cUnit, tBytes, tUnit, speed, speedUnit);
+			SetProgressMessage ("{0} {1} of {2} {3} ({4:F2} {5})", currentAmount, currentUnit, totalAmount, totalUnit, speed, speedUnit);
 		}
 
 		/// <summary>

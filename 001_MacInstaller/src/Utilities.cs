@@ -82,12 +82,12 @@ namespace MacInstaller
         static bool CheckXcode ()
         {
             // Looks for /Applications/Xcode.app, then /Developer/Applications/Xcode.app.
-            string xcPath = Path.Combine ("Applications", "Xcode.app");
+            string xcodeBundle = Path.Combine ("Applications", "Xcode.app");
 
-            if (Directory.Exists (Path.Combine (Path.DirectorySeparatorChar.ToString (), xcPath)))
+            if (Directory.Exists (Path.Combine (Path.DirectorySeparatorChar.ToString (), xcodeBundle)))
                 return true;
 
-            if (Directory.Exists (Path.Combine ("/Developer", xcPath)))
+            if (Directory.Exists (Path.Combine ("/Developer", xcodeBundle)))
                 return true;
 
             Log.Info ("Xcode must be installed.");
