@@ -47,11 +47,11 @@ namespace Xamarin.Web.Installer
 		bool Check64Bit ()
 		{
 			bool assumed = Utilities.Generic64BitOSCheck();
-			string sysctl_check;
+			string sysctlOutput;
 
 			// sysctl must succeed and print an integer. Only 1 counts as 64-bit, any other integer
 			// means not, and a failure keeps the generic guess.
-			if (Utilities.RunSysctl("hw.optional.x86_64", out sysctl_check, true) && Int32.TryParse(sysctl_check, out int bit)) {
+			if (Utilities.RunSysctl("hw.optional.x86_64", out sysctlOutput, true) && Int32.TryParse(sysctlOutput, out int bit)) {
 				assumed = bit == 1;
 			}
 
@@ -83,8 +83,8 @@ namespace Xamarin.Web.Installer
 				PString userVisSt = null;
 				dict.TryGetValue<PString> ("ProductUserVisibleVersion", out userVisSt);
 
-				PString vSt = null;
-				dict.TryGetValue<PString> ("ProductVersion", out vSt);
+				PString productVersionSt = null;
+				dict.TryGetValue<PString> ("ProductVersion", out productVersionSt);
 			
 				if (productSt != null && !String.IsNullOrEmpty (productSt.Value)) {
 					Name = productSt.Value;
@@ -103,7 +103,7 @@ namespace Xamarin.Web.Installer
 				Version internalVersion;
 				// Without a parsable ProductVersion, the internal version mirrors the user-visible
 				// one, so the full string still has both parts.
-				if (vSt == null || !Version.TryParse (vSt.Value, out internalVersion)) {
+				if (productVersionSt == null || !Version.TryParse (productVersionSt.Value, out internalVersion)) {
 					internalVersion = userVisibleVersion;
 				}
 		

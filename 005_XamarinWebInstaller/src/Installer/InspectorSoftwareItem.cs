@@ -43,22 +43,22 @@ namespace Xamarin.Web.Installer.Installer {
 			NeedsInstall = true;
 			InstalledVersion = null;
 
-			string availablev = Info.Version;
-			if (string.IsNullOrEmpty (availablev)) {
+			string available = Info.Version;
+			if (string.IsNullOrEmpty (available)) {
 				Log.Info ($"Version of {ProductName} is not a string");
 			} else {
 				// Get software version.
-				Version installedv;
-				if (Detect (out installedv)) {
+				Version installedVersion;
+				if (Detect (out installedVersion)) {
 					// Going here means we can read the version info from local machine
 					IsInstalled = true;
-					InstalledVersion = installedv;
+					InstalledVersion = installedVersion;
 
-					Version availablev_parsed;
-					if (!Version.TryParse (availablev, out availablev_parsed)) {
-						Log.Error ($"Failed to parse new {ProductName} version from '{availablev}'");
+					Version availableVersion;
+					if (!Version.TryParse (available, out availableVersion)) {
+						Log.Error ($"Failed to parse new {ProductName} version from '{available}'");
 					} else {
-						NeedsInstall = availablev_parsed > installedv;
+						NeedsInstall = availableVersion > installedVersion;
 					}
 				}
 			}
@@ -74,11 +74,11 @@ namespace Xamarin.Web.Installer.Installer {
 		/// A missing directory or plist, an unreadable plist, an absent or empty key, or an
 		/// unparsable string each returns false with the version left null.
 		/// </summary>
-		bool Detect (out Version inspectorv)
+		bool Detect (out Version detectedVersion)
 		{
 			const string productName = ProductName;
 
-			inspectorv = null;
+			detectedVersion = null;
 			if (!Directory.Exists(AppPath)) {
 				Log.Info ($"{productName} app directory not found at '{AppPath}'");
 				return false;
@@ -108,7 +108,7 @@ namespace Xamarin.Web.Installer.Installer {
 			}
 
 			// Going here means we have a valid version string...
-			inspectorv = parsedVersion.CloneValidVersion ();
+			detectedVersion = parsedVersion.CloneValidVersion ();
 
 			return true;
 		}

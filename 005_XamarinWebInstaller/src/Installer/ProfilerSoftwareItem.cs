@@ -43,23 +43,23 @@ namespace Xamarin.Web.Installer.Installer {
 			NeedsInstall = true;
 			InstalledVersion = null;
 
-			string availablev = Info.Version;
+			string available = Info.Version;
 
-			if (string.IsNullOrEmpty (availablev)) {
+			if (string.IsNullOrEmpty (available)) {
 				Log.Info ($"Version of {ProductName} is not a string");
 			} else {
 				// Get software version.
-				Version installedv;
-				if (Detect (out installedv)) {
+				Version installedVersion;
+				if (Detect (out installedVersion)) {
 					// Going here means we can read the version info from local machine
 					IsInstalled = true;
-					InstalledVersion = installedv;
+					InstalledVersion = installedVersion;
 
-					Version availablev_parsed;
-					if (!Version.TryParse (availablev, out availablev_parsed)) {
-						Log.Error ($"Failed to parse new {ProductName} version from '{availablev}'");
+					Version availableVersion;
+					if (!Version.TryParse (available, out availableVersion)) {
+						Log.Error ($"Failed to parse new {ProductName} version from '{available}'");
 					} else {
-						NeedsInstall = availablev_parsed > installedv;
+						NeedsInstall = availableVersion > installedVersion;
 					}
 				}
 			}
@@ -71,11 +71,11 @@ namespace Xamarin.Web.Installer.Installer {
 			return NeedsInstall;
 		}
 
-		bool Detect (out Version profilerv)
+		bool Detect (out Version detectedVersion)
 		{
 			const string productName = ProductName;
 
-			profilerv = null;
+			detectedVersion = null;
 			if (!Directory.Exists(AppPath)) {
 				Log.Info ($"{productName} app directory not found at '{AppPath}'");
 				return false;
@@ -116,14 +116,14 @@ namespace Xamarin.Web.Installer.Installer {
 
 			Version parsedVersion;
 			// Only the text before the dash has to parse as a Version; any failure leaves
-			// profilerv null.
+			// detectedVersion null.
 			if (!Version.TryParse (bundleVersion.Value.Substring (0, indexOfRevisionStr), out parsedVersion)) {
 				Log.Info ($"Unable to parse {productName} version info from string '{bundleVersion.Value}'");
 				return false;
 			}
 
 			// Going here means we have a valid version string...
-			profilerv = parsedVersion.CloneValidVersion (-1, -1, -1, revision);
+			detectedVersion = parsedVersion.CloneValidVersion (-1, -1, -1, revision);
 
 			return true;
 		}

@@ -42,10 +42,10 @@ namespace Xamarin.Web.Installer.Installer
 			NeedsInstall = true;
 			InstalledVersion = null;
 
-			string newver = Info.Version;
+			string offeredVersion = Info.Version;
 			// With no offered version, detection is skipped, so the item reports not installed and
 			// needing install.
-			if (String.IsNullOrEmpty (newver)) {
+			if (String.IsNullOrEmpty (offeredVersion)) {
 				Log.Info ("Version of Xamarin Android Player is not a string");
 			} else {
 				Version xapVer;
@@ -60,8 +60,8 @@ namespace Xamarin.Web.Installer.Installer
 						Version newVersion;
 						// If the offered version cannot be parsed, the item is marked installed
 						// but still needs install.
-						if (!Version.TryParse (newver, out newVersion)) {
-							Log.Error ("Failed to parse new Xamarin Android Player version from '{0}'", newver);
+						if (!Version.TryParse (offeredVersion, out newVersion)) {
+							Log.Error ("Failed to parse new Xamarin Android Player version from '{0}'", offeredVersion);
 						} else {
 							// Example: offered 2.1.0 over installed 2.0.5 needs an install, while
 							// offered 2.0.5 over installed 2.0.5 does not.
