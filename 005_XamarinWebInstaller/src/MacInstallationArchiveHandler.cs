@@ -147,11 +147,11 @@ namespace Xamarin.Web.Installer
 					if (entry == null)
 						continue;
 
-					PString mp;
-					if (!entry.TryGetValue<PString> ("mount-point", out mp) || mp == null)
+					PString mountPointStr;
+					if (!entry.TryGetValue<PString> ("mount-point", out mountPointStr) || mountPointStr == null)
 						continue;
 
-					mountpoint = mp.Value;
+					mountpoint = mountPointStr.Value;
 					break;
 				}
 

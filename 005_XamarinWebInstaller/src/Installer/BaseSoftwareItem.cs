@@ -569,8 +569,8 @@ namespace Xamarin.Web.Installer.Installer
 				sizes = null;
 			
 			if (downloadUrlsMap != null && item.Urls != null) {
-				foreach (DownloadItemUrl iu in item.Urls) {
-					string url = iu == null ? null : iu.Url;
+				foreach (DownloadItemUrl itemUrl in item.Urls) {
+					string url = itemUrl == null ? null : itemUrl.Url;
 					if (String.IsNullOrEmpty (url))
 						continue;
 					dlCount++;
@@ -580,7 +580,7 @@ namespace Xamarin.Web.Installer.Installer
 					if (item.DownloadFinished)
 						continue;
 					if (sizes == null) {
-						this.DownloadSize += Utilities.GetDownloadSize (url, true, iu.Headers, iu.Cookies);
+						this.DownloadSize += Utilities.GetDownloadSize (url, true, itemUrl.Headers, itemUrl.Cookies);
 						continue;
 					}
 				
@@ -592,7 +592,7 @@ namespace Xamarin.Web.Installer.Installer
 						if (!sizes.GetSizes (url, out packageSize, out dataSize))
 							continue;
 						UpdateDiskRequirementsForDrive (Utilities.SystemDrive, dataSize);
-						UpdateDiskRequirementsForDrive (iu.DestinationDrive, packageSize);
+						UpdateDiskRequirementsForDrive (itemUrl.DestinationDrive, packageSize);
 						this.DownloadSize += (ulong)packageSize;
 					} catch {
 						// ignore
