@@ -171,8 +171,8 @@ namespace Xamarin.Installer.AndroidSDK
 			var accessFlags = (FilePermissions) attributes;
 			if (attributes == 0)
 				accessFlags = (FilePermissions) 0x1a4;
-			else if (((int)accessFlags &  0x100) == 0)
-				accessFlags |= (FilePermissions) 0x100;
+			else if ((accessFlags & FilePermissions.S_IRUSR) == 0)
+				accessFlags |= FilePermissions.S_IRUSR;
 			if (Syscall.chmod (filePath, accessFlags) == -1)
 				throw new InvalidOperationException (String.Format ("Failed to set file attributes for '{0}'. {1}", filePath, Stdlib.strerror (Stdlib.GetLastError ())));
 		}
