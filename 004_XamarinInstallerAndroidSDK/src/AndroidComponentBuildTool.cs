@@ -12,6 +12,7 @@ using System.IO;
 using Kajabity.Tools.Java;
 
 using Xamarin.Installer.Common;
+using Xamarin.AndroidTools;
 using Xamarin.Installer.AndroidSDK.Properties;
 
 namespace Xamarin.Installer.AndroidSDK

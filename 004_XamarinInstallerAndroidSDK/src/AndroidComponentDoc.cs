@@ -9,6 +9,7 @@ using System;
 using System.IO;
 
 using Xamarin.Installer.Common;
+using Xamarin.AndroidTools;
 using Xamarin.Installer.AndroidSDK.Properties;
 using Kajabity.Tools.Java;
 

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 
 using Xamarin.Installer.Common;
 using Xamarin.AndroidTools;
+using AndroidExtensions = Xamarin.AndroidTools.Extensions;
 using Kajabity.Tools.Java;
 using Xamarin.Installer.AndroidSDK.Properties;
 

@@ -18,6 +18,8 @@ using System.Runtime.Versioning;
 using Kajabity.Tools.Java;
 
 using Xamarin.Installer.Common;
+using Xamarin.AndroidTools;
+using AndroidExtensions = Xamarin.AndroidTools.Extensions;
 using Xamarin.Installer.AndroidSDK.Properties;
 namespace Xamarin.Installer.AndroidSDK {
 	[AndroidComponent ("sdk:add-on", "addon", typeof (AndroidComponentAddon))]

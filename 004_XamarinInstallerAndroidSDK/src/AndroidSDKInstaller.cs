@@ -21,6 +21,7 @@ using Xamarin.Installer.Common;
 using Mono.Unix.Native;
 using Kajabity.Tools.Java;
 using Xamarin.AndroidTools;
+using AndroidExtensions = Xamarin.AndroidTools.Extensions;
 
 namespace Xamarin.Installer.AndroidSDK
 {
