@@ -341,8 +341,8 @@ namespace Xamarin.Web.Installer.Installer
 				samples = Info.Samples as string;
 				
 				if (String.IsNullOrEmpty (samples)) {
-					Log.Info ("Using default samples: {0}", String.Empty);
-					samples = String.Empty;
+					Log.Info ("Using default samples: {0}", DEFAULT_SAMPLES);
+					samples = DEFAULT_SAMPLES;
 				}
 			}
 				
