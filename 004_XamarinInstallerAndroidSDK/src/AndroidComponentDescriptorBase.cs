@@ -242,7 +242,7 @@ namespace Xamarin.Installer.AndroidSDK
         ///  In order to create additional Android SDK manifest entry types we can:
         /// 
         ///  - Add the type to the list of descriptors in <see cref="descriptorRegistry"/>. This is the easiest method and probably the
-        ///    best if our new entry requires differnt construction logic (eg. different <see cref="CreateComponent"/> implementation).
+        ///    best if our new entry requires different construction logic (eg. different <see cref="CreateComponent"/> implementation).
         ///  
         ///  - Add a new instance of <see cref="AndroidComponentAttribute"/> to an existing descriptor implementation (a single class
         ///    may have multiple attributes attached).

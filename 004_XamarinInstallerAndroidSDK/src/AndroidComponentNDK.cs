@@ -436,7 +436,7 @@ namespace Xamarin.Installer.AndroidSDK
 			//
 			// We assume that a lexicographic comparison is sufficient since the release item is there only in order
 			// to replace a release with a fixed version. The r5b -> r5c came up with a repackaging of the release
-			// which was not present on the website. Loosing track of which .exe was the "right" one, we decided to
+			// which was not present on the website. Losing track of which .exe was the "right" one, we decided to
 			// add to the suffix so that it wasn't a carbon copy of the initial r5 release.
 			//
 			return String.Compare (tag, VersionTag, StringComparison.OrdinalIgnoreCase) >= 0;
