@@ -1,6 +1,6 @@
 /*
  * The host platform the Android SDK is installed for. The program is the Mac installer, so every
- * host that is not Windows counts as the Mac (here Linux stands in for macOS).
+ * host that is not Windows, Linux included, counts as the Mac.
  */
 using System;
 
