@@ -187,7 +187,7 @@ namespace Xamarin.Installer.AndroidSDK
 			if (!HaveTargetDir)
 				throw new InvalidOperationException ("Internal error");
 
-			return IOPath.Combine (TargetDir, String.Format ("android-ndk-r{0}{1}", Version, VersionTag));
+			return IOPath.Combine (TargetDir, String.Format (NDK_NAME_FORMAT, Version, VersionTag));
 		}
 
 		/// <summary>
