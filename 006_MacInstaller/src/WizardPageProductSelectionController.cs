@@ -118,13 +118,13 @@ namespace MacInstaller
 				// considered.
 				if (si == null || !si.IsSelectable) continue;
 				if (!(si.IsInstalled || si.NeedsInstall)) continue;
-				// isRequired is true only for items that need installing and are not required
+				// canToggle is true only for items that need installing and are not required
 				// dependencies. These are the only items the user can toggle (Enabled).
-				var isRequired = si.NeedsInstall && !si.IsRequiredDependency;
+				var canToggle = si.NeedsInstall && !si.IsRequiredDependency;
 				// Required dependencies and default-selected items start selected only when they
 				// are toggleable. All others take SelectedByDefault. Earlier user choices are
 				// cleared.
-				var isSelected = (si.IsRequiredDependency || si.SelectedByDefault) ? isRequired: si.SelectedByDefault;
+				var isSelected = (si.IsRequiredDependency || si.SelectedByDefault) ? canToggle: si.SelectedByDefault;
 				si.SelectedForInstallation = isSelected;
 				si.UserSelectedForInstallation = UserSelectionState.NotSelected;
 			}
@@ -132,13 +132,13 @@ namespace MacInstaller
 			{
 				ISoftwareItem si = item.Value;
 				if (si == null || !si.IsSelectable) continue;
-				var isRequired = si.NeedsInstall && !si.IsRequiredDependency;
+				var canToggle = si.NeedsInstall && !si.IsRequiredDependency;
 				var isSelected = si.SelectedForInstallation;
 				if (!(si.IsInstalled || si.NeedsInstall)) continue;
 				var productInfoController = new ProductInfoController(true, si)
 				{
 					IconImage = si.Icon.GetNativeImage<NSImage>("missingimage"),
-					Enabled = isRequired,
+					Enabled = canToggle,
 					IsSelected = isSelected
 				};
 				productInfoController.Clicked+= ProductSelected;
