@@ -111,11 +111,11 @@ namespace MacInstaller
                 return;
             }
 
-            var info = SoftwareItem;
+            var item = SoftwareItem;
 
-            text = new StringBuilder(info.Name);
+            text = new StringBuilder(item.Name);
 
-            if (!string.IsNullOrEmpty(info.VersionFull ?? info.VersionShort))
+            if (!string.IsNullOrEmpty(item.VersionFull ?? item.VersionShort))
             {
                 text.Append(' ');
 
@@ -123,12 +123,12 @@ namespace MacInstaller
                 // and "1.2", versionStart is 5 and versionLength is 4.
                 versionStart = text.Length - 1;
 
-                text.Append(info.VersionFull ?? info.VersionShort);
+                text.Append(item.VersionFull ?? item.VersionShort);
 
                 versionLength = text.Length - versionStart;
             }
 
-            var state = Xamarin.Web.Installer.Utilities.GetStateInfoForProductSelectionItem(info);
+            var state = Xamarin.Web.Installer.Utilities.GetStateInfoForProductSelectionItem(item);
 
             if (!string.IsNullOrEmpty(state))
             {
