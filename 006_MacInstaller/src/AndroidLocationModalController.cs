@@ -423,20 +423,20 @@ namespace MacInstaller {
 			ulong best = 0;
 			AndroidSdkInstance bestInstance = null;
 
-			foreach (var r in interaction.AvailableSdks) {
-				if (r == null)
+			foreach (var candidate in interaction.AvailableSdks) {
+				if (candidate == null)
 					continue;
 				// If a non-null sdk is passed in, it alone is compared, so the user's pick and the
 				// Selected flags SelectSdk has just set stay as they are.
-				if (sdk != null && r != sdk)
+				if (sdk != null && candidate != sdk)
 					continue;
-				var size = await Task.Factory.StartNew<ulong> (() => r.GetDownloadSize (interaction.Installer, interaction.InstallationSet)).ConfigureAwait (false);
+				var size = await Task.Factory.StartNew<ulong> (() => candidate.GetDownloadSize (interaction.Installer, interaction.InstallationSet)).ConfigureAwait (false);
 				// The first non-null entry always becomes the best pick, whatever its size. After
 				// that, only a selected entry with a strictly smaller size replaces it. Example:
 				// if the entries are unselected 5 GB, then selected 3 GB, then selected 4 GB, the
 				// pick is the 3 GB entry.
-				if (bestInstance == null || (r.Selected && best > size)) {
-					bestInstance = r;
+				if (bestInstance == null || (candidate.Selected && best > size)) {
+					bestInstance = candidate;
 					best = size;
 				}
 			}
@@ -454,10 +454,10 @@ namespace MacInstaller {
 			}
 
 			if (initial) {
-				foreach (var r in interaction.AvailableSdks) {
-					if (r == null)
+				foreach (var candidate in interaction.AvailableSdks) {
+					if (candidate == null)
 						continue;
-					r.Selected = (r == sdk);
+					candidate.Selected = (candidate == sdk);
 				}
 			}
 
