@@ -109,11 +109,11 @@ namespace MacInstaller {
 		void OnAcceptLicenseClicked (NSButton sender)
 		{
 			if (licenseItems != null) {
-				bool state = AcceptLicense.State == NSCellStateValue.On;
+				bool accept = AcceptLicense.State == NSCellStateValue.On;
 
 				// One checkbox accepts or revokes every listed license at once.
 				foreach (ISoftwareItem si in licenseItems)
-					si.LicenseAccepted = state;
+					si.LicenseAccepted = accept;
 			}
 
 			UpdateButtonsState (licenseItems);
