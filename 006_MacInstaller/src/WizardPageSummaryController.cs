@@ -154,10 +154,10 @@ namespace MacInstaller
 						return;
 					}
 					int commandExit;
-					var osVersion = new Version (10, 7, 0);
+					var minimumVersion = new Version (10, 7, 0);
 					// On 10.7 and later, open is passed -F, so the IDE starts fresh without
 					// restoring its previous windows.
-					if (Utilities.OSInformation.Version >= osVersion)
+					if (Utilities.OSInformation.Version >= minimumVersion)
 					{
 						CommonUtilities.RunCommand(FILE_LAUNCHER, out commandExit, true, 
 							                           new[] { "-F", monoDevelopDirectory });
