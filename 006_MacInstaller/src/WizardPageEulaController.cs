@@ -79,26 +79,26 @@ namespace MacInstaller
         {
             base.Initialize(kind, bulletText, pageTitle);
 
-            Stream lic = null;
+            Stream resource = null;
 
             try
             {
-                lic = Xamarin.Web.Installer.Utilities.GetManifestResourceStream(Assembly.GetEntryAssembly(), "license.txt", "MacInstaller.Resources" );
+                resource = Xamarin.Web.Installer.Utilities.GetManifestResourceStream(Assembly.GetEntryAssembly(), "license.txt", "MacInstaller.Resources" );
 
-                if (lic == null)
+                if (resource == null)
                 {
                     throw new InvalidOperationException("No EULA found");
                 }
 
-                using (var rdr = new StreamReader(lic))
+                using (var reader = new StreamReader(resource))
                 {
-                    eula = rdr.ReadToEnd();
+                    eula = reader.ReadToEnd();
                 }
             }
             finally
             {
                 // The stream is closed here even if the reader fails to open.
-                lic?.Close();
+                resource?.Close();
             }
         }
 
