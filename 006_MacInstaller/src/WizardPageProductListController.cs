@@ -170,10 +170,10 @@ namespace MacInstaller
 			}
 			// After the loop the cursor moves down by the last item's height, and once more when
 			// the count is odd, because the unpaired last row never advanced.
-			nfloat maxHeight = controllers [controllers.Count - 1].View.Frame.Height;
-			startY -= maxHeight;
+			nfloat lastHeight = controllers [controllers.Count - 1].View.Frame.Height;
+			startY -= lastHeight;
 			if (controllers.Count % 2 != 0)
-				startY -= maxHeight;
+				startY -= lastHeight;
 			// startX is handed back as x0, so a following group reuses the same left column.
 			startX = x0;
 		}
