@@ -93,13 +93,13 @@ namespace MacInstaller
 			LicenseText.LinkTextAttributes = linkAttributes;
 
 			// Adjust line spacing
-			var paragraphMod = new NSMutableParagraphStyle ();
-			paragraphMod.LineHeightMultiple = 1.18f;
+			var paragraphStyle = new NSMutableParagraphStyle ();
+			paragraphStyle.LineHeightMultiple = 1.18f;
 
-			LicenseText.DefaultParagraphStyle = paragraphMod;
+			LicenseText.DefaultParagraphStyle = paragraphStyle;
 			// The default paragraph style only affects newly typed text, so the existing text gets
 			// the same line spacing as an explicit attribute.
-			LicenseText.TextStorage.AddAttribute (NSStringAttributeKey.ParagraphStyle, paragraphMod, new NSRange (0, LicenseText.TextStorage.Length));
+			LicenseText.TextStorage.AddAttribute (NSStringAttributeKey.ParagraphStyle, paragraphStyle, new NSRange (0, LicenseText.TextStorage.Length));
 		}
 
 		public override void ViewDidAppear ()

@@ -391,7 +391,7 @@ namespace MacInstaller
 					throw new InvalidOperationException ("View must be present.");
 				}
 
-				// Set Button Titles to to default states
+				// Set Button Titles to default states
 				ContinueButton.Cell.Title = "Continue";
 
 				if(pageController.PageKind == WizardPages.Introduction  )
