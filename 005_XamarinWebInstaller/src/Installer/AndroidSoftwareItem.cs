@@ -285,7 +285,7 @@ namespace Xamarin.Web.Installer.Installer
 			// Falls back to the "default" tag, which GetAvdUserDataImagePath also uses as its
 			// directory name for empty tags.
 			if (systemTags.Count == 0)
-				systemTags.Add ("default");
+				systemTags.Add (Constants.Android.DefaultTag);
 
 			var ret = new List<SystemImageSpec> ();
 			// Produces one spec per pair; for example, ABIs {X86, X86_64} with tags {default,
@@ -374,8 +374,7 @@ namespace Xamarin.Web.Installer.Installer
 			if (installationSet != null)
 				return;
 
-			AndroidSystemImageOptions systemImageOptions;
-			systemImageOptions = Info.SystemImageOptions ?? GetDefaultSystemImageOptions ();
+			AndroidSystemImageOptions systemImageOptions = Info.SystemImageOptions ?? GetDefaultSystemImageOptions ();
 			NdkInfo ndk = Info.NDK;
 			// Discovery must finish before NeedsUpdate reads DiscoveredSdkInstances. It receives
 			// the manifest SDK version and the NDK target directory.
@@ -496,8 +495,7 @@ namespace Xamarin.Web.Installer.Installer
 				return;
 
 			Log.Info ("Asking user to select the Android SDK to update");
-			AndroidSelectSdkInteraction interaction;
-			interaction = new AndroidSelectSdkInteraction (this, installer, installationSet) {
+			AndroidSelectSdkInteraction interaction = new AndroidSelectSdkInteraction (this, installer, installationSet) {
 				Proceed        = false,
 				InteractionId  = 1,
 				AvailableSdks  = installer.DiscoveredSdkInstances,
@@ -1037,7 +1035,7 @@ namespace Xamarin.Web.Installer.Installer
 		/// </summary>
 		static string GetAvdUserDataImagePath (string basePath, string target, string platformPath, AndroidSystemImageAbi abi, string tagId, out string relativeImageDirectory, out string abiName, out string abiType)
 		{
-			tagId = String.IsNullOrEmpty (tagId) ? "default" : tagId;
+			tagId = String.IsNullOrEmpty (tagId) ? Constants.Android.DefaultTag : tagId;
 			switch (abi) {
 				case AndroidSystemImageAbi.X86:
 					abiName = "x86";
@@ -1222,9 +1220,9 @@ namespace Xamarin.Web.Installer.Installer
 
 						// The skin path points into the platform's skins directory when that skin
 						// exists there; otherwise the bare skin name is written, for example QVGA.
-						var sp = Path.Combine ("platforms", buildTarget, "skins", skinName);
-						string fp = Path.Combine (basePath, sp);
-						sw.WriteLine ("skin.path={0}", Directory.Exists (fp) ? sp : skinName);
+						var skinPath = Path.Combine ("platforms", buildTarget, "skins", skinName);
+						string skinFullPath = Path.Combine (basePath, skinPath);
+						sw.WriteLine ("skin.path={0}", Directory.Exists (skinFullPath) ? skinPath : skinName);
 
 						string val = GetAvdConfig (info.SkinDynamic, "no");
 						sw.WriteLine ("skin.dynamic={0}", val);
