@@ -481,8 +481,8 @@ namespace Xamarin.Web.Installer
 
                     // A licence that is null, empty or only whitespace is skipped. Otherwise the
                     // item is queued for consent, with LicenseShown copied from LicenseAccepted.
-                    string tmp = (si.License ?? string.Empty).Trim();
-                    if (!string.IsNullOrEmpty(tmp))
+                    string license = (si.License ?? string.Empty).Trim();
+                    if (!string.IsNullOrEmpty(license))
                     {
                         si.LicenseShown = si.LicenseAccepted;
                         state.AddLicenseItem(si);
