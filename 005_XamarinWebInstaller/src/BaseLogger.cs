@@ -179,13 +179,13 @@ namespace Xamarin.Web.Installer
 			string[] lines = text.Split (lineSplit, StringSplitOptions.RemoveEmptyEntries);
 
 			foreach (string line in lines) {
-				string l = line.Trim ();
-				if (String.IsNullOrEmpty (l))
+				string trimmedLine = line.Trim ();
+				if (String.IsNullOrEmpty (trimmedLine))
 					continue;
 				if (!noTimeStamp)
 					WriteLogStamp (sw);
 				sw.Write ("[{0}] ", level);
-				sw.WriteLine (l);
+				sw.WriteLine (trimmedLine);
 			}
 		}
 

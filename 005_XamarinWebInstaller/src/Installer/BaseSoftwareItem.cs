@@ -786,10 +786,10 @@ namespace Xamarin.Web.Installer.Installer
 				return;
 			
 			InstallationState installationState = InstallationState.Instance;
-			foreach (IUserInteractionState ius in interactions) {
-				if (ius == null)
+			foreach (IUserInteractionState interaction in interactions) {
+				if (interaction == null)
 					continue;
-				installationState.UserInteractions.Add (ius);
+				installationState.UserInteractions.Add (interaction);
 			}
 		}
 		
