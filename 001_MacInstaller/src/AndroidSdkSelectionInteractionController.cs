@@ -352,12 +352,12 @@ namespace MacInstaller
 			interaction.UseDefaultSdkLocation = false;
 			interaction.Proceed = true;
 
-			foreach (var iterSdk in interaction.AvailableSdks) {
-				if (iterSdk == null || iterSdk == sdk) {
+			foreach (var availableSdk in interaction.AvailableSdks) {
+				if (availableSdk == null || availableSdk == sdk) {
 					continue;
 				}
 
-				iterSdk.Selected = false;
+				availableSdk.Selected = false;
 			}
 		}
 

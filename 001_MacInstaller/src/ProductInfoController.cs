@@ -199,15 +199,15 @@ namespace MacInstaller {
 				return;
 			}
 
-			var nsString = new NSMutableAttributedString (text.ToString ());
-			nsString.AddAttribute (NSStringAttributeKey.ForegroundColor, VersionColor, new NSRange (versionStart, versionLength));
+			var attributedText = new NSMutableAttributedString (text.ToString ());
+			attributedText.AddAttribute (NSStringAttributeKey.ForegroundColor, VersionColor, new NSRange (versionStart, versionLength));
 			// After fitting the text, the view is widened to its right edge; a text field at X 40
 			// that is 120 wide gives a view 160 wide.
 			RunOnMainThread (() => {
-				Info.AttributedStringValue = nsString;
+				Info.AttributedStringValue = attributedText;
 				Info.SizeToFit ();
-				nfloat w = Info.Frame.X + Info.Frame.Width;
-				View.Frame = new CGRect (View.Frame.X, View.Frame.Y, w, View.Frame.Height);
+				nfloat viewWidth = Info.Frame.X + Info.Frame.Width;
+				View.Frame = new CGRect (View.Frame.X, View.Frame.Y, viewWidth, View.Frame.Height);
 			});
 		}
 
