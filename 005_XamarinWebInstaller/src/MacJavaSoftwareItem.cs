@@ -140,8 +140,7 @@ namespace Xamarin.Web.Installer
 				}
 			}
 
-			string javaLocation;
-			javaLocation = Path.Combine (Path.DirectorySeparatorChar.ToString (), "Library", "Java", "JavaVirtualMachines");
+			string javaLocation = Path.Combine (Path.DirectorySeparatorChar.ToString (), "Library", "Java", "JavaVirtualMachines");
 			// With no vendor JDK directory at all, installation is needed.
 			if (!Directory.Exists (javaLocation)) {
 				Log.Info ("Java system location does not exist at {0}. Will install {1} JDK blindly", javaLocation, JDKName);
