@@ -147,9 +147,9 @@ namespace Xamarin.Web.Installer
 
 			// The marker is created only when it is absent, and removeHeadlessMarker records that
 			// this call owns it; if writing fails, the install still proceeds.
-			if (InstallationState.Instance.OfflineMode && !Utilities.FileExists ("/tmp/MONOTOUCH_HEADLESS_INSTALL", true)) {
+			if (InstallationState.Instance.OfflineMode && !Utilities.FileExists (Constants.MonoTouchHeadlessFlagFile, true)) {
 				try {
-					using (StreamWriter sw = File.CreateText ("/tmp/MONOTOUCH_HEADLESS_INSTALL")) {
+					using (StreamWriter sw = File.CreateText (Constants.MonoTouchHeadlessFlagFile)) {
 						sw.WriteLine ("Xamarin Unified Installer");
 						removeHeadlessMarker = true;
 					}
@@ -162,9 +162,9 @@ namespace Xamarin.Web.Installer
 			} finally {
 				// The finally block deletes only a marker this call created, even when
 				// base.Install throws, and it ignores deletion errors.
-				if (removeHeadlessMarker && Utilities.FileExists ("/tmp/MONOTOUCH_HEADLESS_INSTALL", true)) {
+				if (removeHeadlessMarker && Utilities.FileExists (Constants.MonoTouchHeadlessFlagFile, true)) {
 					try {
-						File.Delete ("/tmp/MONOTOUCH_HEADLESS_INSTALL");
+						File.Delete (Constants.MonoTouchHeadlessFlagFile);
 					} catch {
 					}
 				}

@@ -186,9 +186,9 @@ namespace Xamarin.Web.Installer.Installer
 			bool removeHeadlessMarker = false;
 			// The marker is created only when it is absent. The flag records that this call
 			// created it, so a marker that existed beforehand is never deleted.
-			if (InstallationState.Instance.OfflineMode && !File.Exists ("/tmp/MONODROID_HEADLESS_INSTALL")) {
+			if (InstallationState.Instance.OfflineMode && !File.Exists (Constants.MonoAndroidHeadlessFlagFile)) {
 				try {
-					using (StreamWriter tf = File.CreateText ("/tmp/MONODROID_HEADLESS_INSTALL")) {
+					using (StreamWriter tf = File.CreateText (Constants.MonoAndroidHeadlessFlagFile)) {
 						tf.WriteLine ("Xamarin Unified Installer");
 						removeHeadlessMarker = true;
 					}
@@ -199,9 +199,9 @@ namespace Xamarin.Web.Installer.Installer
 			try {
 				return base.Install (tryNumber);
 			} finally {
-				if (removeHeadlessMarker && File.Exists ("/tmp/MONODROID_HEADLESS_INSTALL")) {
+				if (removeHeadlessMarker && File.Exists (Constants.MonoAndroidHeadlessFlagFile)) {
 					try {
-						File.Delete ("/tmp/MONODROID_HEADLESS_INSTALL");
+						File.Delete (Constants.MonoAndroidHeadlessFlagFile);
 					} catch {
 					}
 				}
