@@ -30,9 +30,9 @@ namespace Xamarin.Web.Installer
         public string ManifestDownloadRelativeURL { get; private set; }
         public string SizesDownloadRelativeURL { get; private set; }
         public string ManifestResourceNamespace { get; private set; }
-        public string SizesResourceName { get { return "InstallationSizes.xml"; } }
-        public string ManifestResourceName { get { return "InstallationManifest.xml"; } }
-        public string ProductName { get { return "Visual Studio"; } }
+        public string SizesResourceName { get { return Constants.InstallationSizesResourceName; } }
+        public string ManifestResourceName { get { return Constants.InstallationManifestResourceName; } }
+        public string ProductName { get { return Constants.ProductName; } }
         public string InstallerFlavorName { get { return "Universal"; } }
     }
 }
