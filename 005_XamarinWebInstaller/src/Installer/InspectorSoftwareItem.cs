@@ -76,34 +76,32 @@ namespace Xamarin.Web.Installer.Installer {
 		/// </summary>
 		bool Detect (out Version detectedVersion)
 		{
-			const string productName = ProductName;
-
 			detectedVersion = null;
 			if (!Directory.Exists(AppPath)) {
-				Log.Info ($"{productName} app directory not found at '{AppPath}'");
+				Log.Info ($"{ProductName} app directory not found at '{AppPath}'");
 				return false;
 			}
 
 			if (!File.Exists (PlistPath)) {
-				Log.Info ($"{productName} app info not found at '{PlistPath}'. Cannot read version information");
+				Log.Info ($"{ProductName} app info not found at '{PlistPath}'. Cannot read version information");
 				return false;
 			}
 
 			PDictionary plist = null;
 			if (!Utilities.LoadPlist (PlistPath, out plist) || plist == null) {
-				Log.Info ($"Unable to read {productName} information file '{PlistPath}'");
+				Log.Info ($"Unable to read {ProductName} information file '{PlistPath}'");
 				return false;
 			}
 
 			PString bundleVersion;
 			if (!plist.TryGetValue<PString> ("CFBundleShortVersionString", out bundleVersion) || bundleVersion == null || string.IsNullOrEmpty (bundleVersion.Value)) {
-				Log.Info ($"{productName}: no bundle version found.");
+				Log.Info ($"{ProductName}: no bundle version found.");
 				return false;
 			}
 
 			Version parsedVersion;
 			if (!Version.TryParse (bundleVersion.Value, out parsedVersion)) {
-				Log.Info ($"Unable to parse {productName} version info from string '{bundleVersion.Value}'");
+				Log.Info ($"Unable to parse {ProductName} version info from string '{bundleVersion.Value}'");
 				return false;
 			}
 

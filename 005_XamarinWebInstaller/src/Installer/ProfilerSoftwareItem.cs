@@ -73,28 +73,26 @@ namespace Xamarin.Web.Installer.Installer {
 
 		bool Detect (out Version detectedVersion)
 		{
-			const string productName = ProductName;
-
 			detectedVersion = null;
 			if (!Directory.Exists(AppPath)) {
-				Log.Info ($"{productName} app directory not found at '{AppPath}'");
+				Log.Info ($"{ProductName} app directory not found at '{AppPath}'");
 				return false;
 			}
 
 			if (!File.Exists (PlistPath)) {
-				Log.Info ($"{productName} app info not found at '{PlistPath}'. Cannot read version information");
+				Log.Info ($"{ProductName} app info not found at '{PlistPath}'. Cannot read version information");
 				return false;
 			}
 
 			PDictionary plist = null;
 			if (!Utilities.LoadPlist (PlistPath, out plist) || plist == null) {
-				Log.Info ($"Unable to read {productName} information file '{PlistPath}'");
+				Log.Info ($"Unable to read {ProductName} information file '{PlistPath}'");
 				return false;
 			}
 
 			PString bundleVersion;
 			if (!plist.TryGetValue<PString> ("CFBundleShortVersionString", out bundleVersion) || bundleVersion == null || string.IsNullOrEmpty (bundleVersion.Value)) {
-				Log.Info ($"{productName}: no bundle version found.");
+				Log.Info ($"{ProductName}: no bundle version found.");
 				return false;
 			}
 
@@ -104,13 +102,13 @@ namespace Xamarin.Web.Installer.Installer {
 			// Splits at the first dash: "1.6.3-12" gives revision 12 and version 1.6.3. "1.6.3"
 			// has no dash and fails, and "1.6-beta-3" fails because "beta-3" is not an integer.
 			if (indexOfRevisionStr < 0) {
-				Log.Info ($"Unexpected {productName} version format: '{bundleVersion.Value}'");
+				Log.Info ($"Unexpected {ProductName} version format: '{bundleVersion.Value}'");
 				return false;
 			}
 
 			int revision;
 			if (!int.TryParse (bundleVersion.Value.Substring (indexOfRevisionStr + 1), out revision)) {
-				Log.Info ($"Unable to parse {productName} revision number from version string '{bundleVersion.Value}'");
+				Log.Info ($"Unable to parse {ProductName} revision number from version string '{bundleVersion.Value}'");
 				return false;
 			}
 
@@ -118,7 +116,7 @@ namespace Xamarin.Web.Installer.Installer {
 			// Only the text before the dash has to parse as a Version; any failure leaves
 			// detectedVersion null.
 			if (!Version.TryParse (bundleVersion.Value.Substring (0, indexOfRevisionStr), out parsedVersion)) {
-				Log.Info ($"Unable to parse {productName} version info from string '{bundleVersion.Value}'");
+				Log.Info ($"Unable to parse {ProductName} version info from string '{bundleVersion.Value}'");
 				return false;
 			}
 
