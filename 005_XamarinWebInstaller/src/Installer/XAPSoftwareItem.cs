@@ -92,9 +92,9 @@ namespace Xamarin.Web.Installer.Installer
 			return true;
 		}
 
-		bool Detect (out Version xapv, out string xapHome)
+		bool Detect (out Version detectedVersion, out string xapHome)
 		{
-			xapv = null;
+			detectedVersion = null;
 
 			// The bundle path is fixed, so an app installed anywhere else is not detected.
 			xapHome = "/Applications/Xamarin Android Player.app";
@@ -122,9 +122,9 @@ namespace Xamarin.Web.Installer.Installer
 				Log.Info ("Unable to determine Xamarin Android Player version from {0}, version key has empty value", plistPath);
 				return false;
 			}
-			// Every false return leaves xapv null, because Version.TryParse also sets it to null
+			// Every false return leaves detectedVersion null, because Version.TryParse also sets it to null
 			// when parsing fails.
-			if (!Version.TryParse (verString, out xapv)) {
+			if (!Version.TryParse (verString, out detectedVersion)) {
 				Log.Info ("Unable to determine Xamarin Android Player version from {0}, version string \"{1}\" cannot be parsed as a valid version",
 					  plistPath, verString);
 				return false;
