@@ -289,7 +289,7 @@ namespace Xamarin.Installer.AndroidSDK
 		        return false;
 		    }
 		    // Check all known locations first
-			string thisReleaseDirectory = Path.Combine (TargetDir, $"android-ndk-r{Version}{VersionTag}");
+			string thisReleaseDirectory = Path.Combine (TargetDir, String.Format (NDK_NAME_FORMAT, Version, VersionTag));
 			var knownLocations = new List<string>();
 			if (Xamarin.AndroidTools.AndroidSdk.AllAndroidNdkPaths != null && Xamarin.AndroidTools.AndroidSdk.AllAndroidNdkPaths.Length > 0)
 				knownLocations.AddRange (Xamarin.AndroidTools.AndroidSdk.AllAndroidNdkPaths);
