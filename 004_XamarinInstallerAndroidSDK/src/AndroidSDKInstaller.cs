@@ -1564,9 +1564,9 @@ namespace Xamarin.Installer.AndroidSDK
 		void SetURIComponent<T> (T value, ref T field) where T : class
 		{
 			if (typeof (T) == typeof (string)) {
-				string s = ((object)value as string).SafeTrim ();
+				string s = (value as string).SafeTrim ();
 				if (!String.IsNullOrEmpty (s))
-					field = (object)s as T;
+					field = s as T;
 				else
 					field = null;
 			} else
@@ -1581,7 +1581,7 @@ namespace Xamarin.Installer.AndroidSDK
 		static T GetURIComponent<T> (T field, T defaultValue) where T : class
 		{
 			if (typeof (T) == typeof (string))
-				return String.IsNullOrEmpty ((object)field as string) ? defaultValue : field;
+				return String.IsNullOrEmpty (field as string) ? defaultValue : field;
 
 			return field ?? defaultValue;
 		}
