@@ -387,10 +387,10 @@ namespace Xamarin.Installer.AndroidSDK
 			// Since r11 the NDK contains - in a dedicated source.properties file - revision information which we
 			// can use to see whether it's newer or not.
 			//
-			// The revision is in major.minor.build format and while minor version is usually 0 (see Version property
-			// comment in AndroidNDKDescriptor) the build number still counts. Since we have the same major/minor format
+			// The revision is in major.minor.build format and while minor version is usually 0,
+			// the build number still counts. Since we have the same major/minor format
 			// we can compare the builds. Note that we may only have major.minor in Version and may be 0 in build,
-			// so also we always compile to source version >= our version
+			// so also we always compare source version >= our version
 			//
 			return sourceVersion >= ourVersion;
 		}
