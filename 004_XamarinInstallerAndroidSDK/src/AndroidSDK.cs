@@ -238,8 +238,8 @@ namespace Xamarin.Installer.AndroidSDK {
 			
 			var properties = AndroidUtilities.ReadAndroidProperties (sourceProperties);
 			string revision;
-			Version androidVersion;
-			if (!properties.GetPkgRevision (out revision, out androidVersion, Name))
+			Version installedVersion;
+			if (!properties.GetPkgRevision (out revision, out installedVersion, Name))
 				return true;
 
 			// Present becomes true once a revision is read, even if a later identity check fails.
@@ -258,7 +258,7 @@ namespace Xamarin.Installer.AndroidSDK {
 
 			// Update is wanted only when the catalogue revision is strictly newer, e.g. catalogue
 			// "3" against installed 2 passes true, equal revisions pass false.
-			return SetNeedsUpdateForDetect (AndroidExtensions.TryParseAsAndroidVersion (Revision, true) > androidVersion);
+			return SetNeedsUpdateForDetect (AndroidExtensions.TryParseAsAndroidVersion (Revision, true) > installedVersion);
 		}
 
 		protected override void UpdateSourceProperties (string androidSdkRoot)
