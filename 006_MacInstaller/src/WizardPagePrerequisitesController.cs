@@ -150,13 +150,13 @@ namespace MacInstaller
 			if (downloadSize > 0)
 			{
 				decimal amount;
-				string scale;
+				string unit;
 				// FormatAmount splits the byte total into a number and a unit name, giving "It's a
-				// total of <amount> <scale> to download."
-				Utilities.FormatAmount(downloadSize, out amount, out scale);
+				// total of <amount> <unit> to download."
+				Utilities.FormatAmount(downloadSize, out amount, out unit);
 				var sb = new System.Text.StringBuilder ("It's a total of ");
 				sb.Append (amount);
-				sb.Append (string.Format (" {0}", scale)); 
+				sb.Append (string.Format (" {0}", unit)); 
 				sb.Append (" to download.");
 				this.BulletText = sb.ToString ();
             }
