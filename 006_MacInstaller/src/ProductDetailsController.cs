@@ -307,8 +307,8 @@ namespace MacInstaller {
 				// is off.
 				LicenseWarning.Selectable = true;
 
-				var linesize = LicenseWarning.AttributedString.SizeForWidth ((float)LicenseWarning.Frame.Size.Width, float.MaxValue);
-				LicenseWarning.EnclosingScrollView.HeightAnchor.ConstraintEqualToConstant (linesize.Height).Active = true;
+				var licenseSize = LicenseWarning.AttributedString.SizeForWidth ((float)LicenseWarning.Frame.Size.Width, float.MaxValue);
+				LicenseWarning.EnclosingScrollView.HeightAnchor.ConstraintEqualToConstant (licenseSize.Height).Active = true;
 				break;
 			case ("XInspector"):
 				IconContainer.Hidden = false;

@@ -210,9 +210,9 @@ namespace MacInstaller {
 		{
 			// Back is offered only after the first interaction, because stepping back from index 0
 			// leaves the page.
-			bool goBack = currentInteraction > 0;
+			bool canGoBack = currentInteraction > 0;
 
-			if (goBack)
+			if (canGoBack)
 				Owner.EnableGoBack ();
 			else
 				Owner.DisableGoBack ();
