@@ -77,7 +77,7 @@ namespace Xamarin.Web.Installer.Installer
 		}
 
 		protected override string MSBuildProductRootDirName {
-			get { return "Android"; }
+			get { return Constants.MSBuildAndroidRoot; }
 		}
 
 		protected override bool GetExtensionVersion (out string extensionVersion, out System.Version version)

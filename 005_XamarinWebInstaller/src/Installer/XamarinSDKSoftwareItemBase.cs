@@ -68,7 +68,7 @@ namespace Xamarin.Web.Installer.Installer {
 			}
 
 			string MSBuildDir = Path.Combine (
-				Path.DirectorySeparatorChar + Path.Combine ("Library", "Frameworks", "Mono.framework", "External", "xbuild", "Xamarin"),
+				Path.DirectorySeparatorChar + Path.Combine ("Library", "Frameworks", "Mono.framework", "External", "xbuild", Constants.MSBuildVendorRoot),
 				MSBuildProductRootDirName
 			);
 
