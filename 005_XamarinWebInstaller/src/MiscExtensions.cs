@@ -346,14 +346,14 @@ namespace Xamarin.Web.Installer
 		public static NSMutableAttributedString GetAttributedStringWithHyperlinks(this NSAttributedString message)
 		{
 			var ret = new NSMutableAttributedString(message);
-			var link = new Regex(linkMessageFormat);
+			var linkRegex = new Regex(linkMessageFormat);
 			Match m;
 			int start = 0;
 
 			// Each pass re-runs the match on the already modified text, from its start or past the
 			// last span that is no link, so ranges from earlier replacements need no offset
 			// adjustment.
-			while ((m = link.Match(ret.Value, start)).Success) {
+			while ((m = linkRegex.Match(ret.Value, start)).Success) {
 				// replace all <link> constructs with their values at this point
 				var msgLink = new MacLinkString(m.Value);
 				if (msgLink.Link == null) {
@@ -399,8 +399,8 @@ namespace Xamarin.Web.Installer
 		public static CGSize SizeForWidth (this NSAttributedString attributedString, float width, float height)
 		{
 			CGSize size = CGSize.Empty;
-			var sz = new CGSize (width, height);
-			var container = new NSTextContainer (sz);
+			var containerSize = new CGSize (width, height);
+			var container = new NSTextContainer (containerSize);
 			var storage   = new NSTextStorage (attributedString);
 			var manager   = new NSLayoutManager ();
 			
@@ -419,7 +419,7 @@ namespace Xamarin.Web.Installer
 			
 			// Asking for the glyph range forces layout, so the used rectangle read next reflects
 			// the full text.
-			manager.GlyphRangeForBoundingRect (new CGRect (0, 0, sz.Width, sz.Height), container);
+			manager.GlyphRangeForBoundingRect (new CGRect (0, 0, containerSize.Width, containerSize.Height), container);
 			size = manager.GetUsedRectForTextContainer (container).Size;
 
 			var extraSize = manager.ExtraLineFragmentRect.Size;
