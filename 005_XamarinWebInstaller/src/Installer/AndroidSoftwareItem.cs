@@ -187,23 +187,23 @@ namespace Xamarin.Web.Installer.Installer
 		{
 			string targetDir = selectedSdk == null ? privateSdkTargetPath : selectedSdk.Path;
 
-			SetDocVariableValue ("TargetDir", targetDir);
+			SetDocVariableValue (Constants.AndroidManualInstallationDocVariables.TargetDir, targetDir);
 			// platforms stays null until InitInstaller runs, so the Init-time call shows
 			// DEFAULT_PLATFORMS.
-			SetDocVariableValue ("Platforms", platforms ?? DEFAULT_PLATFORMS);
+			SetDocVariableValue (Constants.AndroidManualInstallationDocVariables.Platforms, platforms ?? DEFAULT_PLATFORMS);
 
 			NdkInfo ndk = Info.NDK;
 			if (ndk != null) {
-				SetDocVariableValue ("NDKTargetDir", AndroidUtilities.ParseDirectoryWithSpecialFolderPlaceholders (ndk.TargetDir));
-				SetDocVariableValue ("NDKUrl", ndk.Url);
+				SetDocVariableValue (Constants.AndroidManualInstallationDocVariables.NDKTargetDir, AndroidUtilities.ParseDirectoryWithSpecialFolderPlaceholders (ndk.TargetDir));
+				SetDocVariableValue (Constants.AndroidManualInstallationDocVariables.NDKUrl, ndk.Url);
 				// The NDK version is prefixed with "r" and suffixed with its tag; for example,
 				// Version "10" with VersionTag "e" gives "r10e".
-				SetDocVariableValue ("NDKVersion", $"r{ndk.Version}{ndk.VersionTag}");
+				SetDocVariableValue (Constants.AndroidManualInstallationDocVariables.NDKVersion, $"r{ndk.Version}{ndk.VersionTag}");
 			}
 
-			SetDocCondition ("NeedMainSDK", selectedSdk == null || selectedSdk.NeedsMainSDKUpdate);
+			SetDocCondition (Constants.AndroidManualInstallationDocConditions.NeedMainSDK, selectedSdk == null || selectedSdk.NeedsMainSDKUpdate);
 			// Reports the NDK as needed until the installer exists and has run discovery.
-			SetDocCondition ("NeedNDK", installer == null || installer.NeedsNDKUpdate);
+			SetDocCondition (Constants.AndroidManualInstallationDocConditions.NeedNDK, installer == null || installer.NeedsNDKUpdate);
 
 			UpdateManualInstallationEnvironmentForPlatform (targetDir, ndk);
 		}
@@ -1417,16 +1417,16 @@ namespace Xamarin.Web.Installer.Installer
 			// Checks the placeholder-expanded NDK path, as the NDKTargetDir variable holds it; an
 			// NDK without a TargetDir is not under ~/Library.
 			if (ndk != null)
-				SetDocCondition ("NDKTargetDirIsLibrary", (AndroidUtilities.ParseDirectoryWithSpecialFolderPlaceholders (ndk.TargetDir) ?? String.Empty).StartsWith (libraryDir, StringComparison.Ordinal));
+				SetDocCondition (Constants.AndroidManualInstallationDocConditions.NDKTargetDirIsLibrary, (AndroidUtilities.ParseDirectoryWithSpecialFolderPlaceholders (ndk.TargetDir) ?? String.Empty).StartsWith (libraryDir, StringComparison.Ordinal));
 
-			SetDocCondition ("TargetDirIsLibrary", targetDir.StartsWith (libraryDir, StringComparison.Ordinal));
+			SetDocCondition (Constants.AndroidManualInstallationDocConditions.TargetDirIsLibrary, targetDir.StartsWith (libraryDir, StringComparison.Ordinal));
 
-			SetDocExecutable ("SdkManager", new DocExecutable {
+			SetDocExecutable (Constants.AndroidManualInstallationDocExecutables.SdkManager, new DocExecutable {
 				Path = Path.Combine (targetDir, "tools", "android"),
 				Arguments = new List <string> {"sdk"}
 			});
 
-			SetDocExecutable ("AvdManager", new DocExecutable {
+			SetDocExecutable (Constants.AndroidManualInstallationDocExecutables.AvdManager, new DocExecutable {
 				Path = Path.Combine (targetDir, "tools", "android"),
 				Arguments = new List <string> {"avd"}
 			});

@@ -366,7 +366,7 @@ namespace Xamarin.Web.Installer.Installer
 		/// </summary>
 		void InitPlatformDocExecutableVariables ()
 		{
-			SetDocExecutable ("TerminalApp", new DocExecutable { Path = "/usr/bin/open", Arguments = new List <string> { "-a", "Terminal" } });
+			SetDocExecutable (Constants.CommonManualInstallationDocExecutables.TerminalApp, new DocExecutable { Path = "/usr/bin/open", Arguments = new List <string> { "-a", "Terminal" } });
 		}
 		
 		/// <summary>
@@ -889,9 +889,9 @@ namespace Xamarin.Web.Installer.Installer
 				throw new ArgumentNullException ("info");
 			
 			Info = info;
-			SetDocVariableValue ("Name", Name);
-			SetDocVariableValue ("Url", info.Url);
-			SetDocVariableValue ("Version", VersionFull);
+			SetDocVariableValue (Constants.CommonManualInstallationDocVariables.Name, Name);
+			SetDocVariableValue (Constants.CommonManualInstallationDocVariables.Url, info.Url);
+			SetDocVariableValue (Constants.CommonManualInstallationDocVariables.Version, VersionFull);
 			
 			InitPlatformDocExecutableVariables ();
 		}
