@@ -159,7 +159,7 @@ namespace Xamarin.Web.Installer.Installer
 
 			string defAbi = Info.DefaultABI as string;
 			if (String.IsNullOrEmpty (defAbi))
-				defaultABI = AndroidSystemImageAbi.X86;
+				defaultABI = Constants.Android.DefaultABI;
 			else {
 				// The parse ignores case, so "x86" matches X86; any value that is not an enum name
 				// throws here and stops the item from initialising.
