@@ -15,7 +15,7 @@ namespace Xamarin.Web.Installer.Installer
 	/// </summary>
 	public class SoftwareItemState : DynamicObject
 	{
-		Dictionary <string, object> extraElements;
+		Dictionary <string, object> members;
 
 		public override bool TryGetMember (GetMemberBinder binder, out object result)
 		{
@@ -24,7 +24,7 @@ namespace Xamarin.Web.Installer.Installer
 
 			// A null result also covers a member explicitly set to null, so callers cannot tell
 			// the two cases apart.
-			if (extraElements == null || extraElements.Count == 0 || !extraElements.TryGetValue (binder.Name, out result))
+			if (members == null || members.Count == 0 || !members.TryGetValue (binder.Name, out result))
 				result = null;
 
 			return true;
@@ -35,11 +35,11 @@ namespace Xamarin.Web.Installer.Installer
 			if (binder == null)
 				throw new ArgumentNullException (nameof (binder));
 
-			if (extraElements == null)
-				extraElements = new Dictionary<string, object> (StringComparer.Ordinal);
+			if (members == null)
+				members = new Dictionary<string, object> (StringComparer.Ordinal);
 
 			// Assigning the same name again overwrites the earlier value.
-			extraElements [binder.Name] = value;
+			members [binder.Name] = value;
 
 			return true;
 		}
