@@ -89,7 +89,7 @@ namespace Xamarin.Web.Installer
 
 			Version serverVersion, installedVersion;
 
-			if (!Utilities.GetMacPackageVersions ("Xamarin.iOS", Info.Version, basePath, out serverVersion, out installedVersion)) {
+			if (!Utilities.GetMacPackageVersions (Constants.ProductNames.MonoTouch, Info.Version, basePath, out serverVersion, out installedVersion)) {
 				return true;
 			}
 

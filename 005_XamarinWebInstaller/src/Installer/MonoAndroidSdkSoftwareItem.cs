@@ -35,7 +35,7 @@ namespace Xamarin.Web.Installer.Installer
 
 		protected override string ExtensionName {
 			get {
-				return "Xamarin.Android";
+				return Constants.ProductNames.Android;
 			}
 		}
 
