@@ -1012,15 +1012,15 @@ namespace Xamarin.Web.Installer.Installer
 				return false;
 			}
 				
-			string fp = Path.Combine (avdPath, "config.ini");
-			if (!File.Exists (fp)) {
-				Log.Debug ("AVD configuration not found at {0}", fp);
+			string filePath = Path.Combine (avdPath, "config.ini");
+			if (!File.Exists (filePath)) {
+				Log.Debug ("AVD configuration not found at {0}", filePath);
 				return false;
 			}
 			
-			fp = Path.Combine (avdPath, "userdata.img");
-			if (!File.Exists (fp)) {
-				Log.Debug ("AVD user data not found at {0}", fp);
+			filePath = Path.Combine (avdPath, "userdata.img");
+			if (!File.Exists (filePath)) {
+				Log.Debug ("AVD user data not found at {0}", filePath);
 				return false;
 			}
 			
